@@ -1,0 +1,13 @@
+namespace IposCoreWebApi
+{
+    public static class ConfigurationHelper
+    {
+        public static string? HQRConnectionString => Config.GetConnectionString("HQR");
+        public static IConfiguration Config { get; private set; }
+
+        public static void Initialize(IConfiguration Configuration)
+        {
+            Config = Configuration;
+        }
+    }
+}

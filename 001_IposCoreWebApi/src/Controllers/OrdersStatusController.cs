@@ -1,0 +1,42 @@
+using DordeTor;
+using DordeTor.Models;
+using Microsoft.AspNetCore.Mvc;
+using DevExpress.Xpo;
+using System;
+using System.Collections.Generic;
+
+namespace IposCoreWebApi.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class OrdersStatusController : Controller
+    {
+        public OrdersStatusController(UnitOfWork uow)
+        {
+        }
+
+        [Route("GetByTimeStamp")]
+        [HttpGet]
+        public List<OrderStatus> Get(DateTime fromTime, DateTime toTime, string storeCode)
+        {
+            IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
+
+            //Run rerieval logic
+            List<OrderStatus> statuses = m.GetOrderStatuses(fromTime, toTime, storeCode);
+
+            return statuses;
+        }
+
+        [Route("GetByExternalCode")]
+        [HttpGet]
+        public List<OrderStatus> GetStatusByExternalCode(string externalCode)
+        {
+            IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
+
+            //Run rerieval logic
+            List<OrderStatus> statuses = m.GetOrderStatusByExternalCode(externalCode);
+
+            return statuses;
+        }
+    }
+}

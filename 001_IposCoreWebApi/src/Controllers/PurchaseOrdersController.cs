@@ -1,0 +1,30 @@
+using DordeTor;
+using DordeTor.Models;
+using Microsoft.AspNetCore.Mvc;
+using DevExpress.Xpo;
+using System;
+using System.Collections.Generic;
+
+namespace IposCoreWebApi.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class PurchaseOrdersController : ControllerBase
+    {
+        private UnitOfWork uow;
+
+        public PurchaseOrdersController(UnitOfWork uow)
+        {
+            this.uow = uow;
+        }
+
+        [HttpGet]
+        public List<PurchaseOrder> Get(DateTime updatedAfter, DateTime updatedBefore)
+        {
+            IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
+
+            List<PurchaseOrder> purchaseOrders = m.GetPurchaseOrders(updatedAfter, updatedBefore);
+            return purchaseOrders;
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using DevExpress.Data.Filtering;
+using DevExpress.Data.Linq.Helpers;
+using DevExpress.Xpo;
+using DevExpress.Xpo.DB;
+using DevExpress.Xpo.DB.Helpers;
+using DevExpress.Xpo.Logger;
+using DevExpress.Xpo.Metadata;
+using DevExpress.Xpo.Providers;
+using IposCoreXPO.HQR;
+using Microsoft.Extensions.Configuration;
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+
+namespace IposCoreWebApi.Helpers
+{
+    public class ProgressivesHelper
+    {
+        public static IDataLayer CreateSimpleDataLayer(out IDisposable[] objectsToDisposeOnDisconnect)
+        {
+            // Xpo data layer
+            ReflectionDictionary dictionaryXpo = new ReflectionDictionary();
+
+            // IMPORTANT: GetDataStoreSchema has been called by 'dbClient' with that option so don't enable it on IposCore: try to use only one assembly (so Tables have a prefix like [IPOSHQR.dbo.xx]
+            dictionaryXpo.GetDataStoreSchema(typeof(Contacts).Assembly);
+
+            // IUnitOfWork
+            IDataLayer dataLayerXpo = DevExpress.Xpo.XpoDefault.GetDataLayer(ConfigurationHelper.HQRConnectionString, dictionaryXpo, DevExpress.Xpo.DB.AutoCreateOption.SchemaAlreadyExists, out objectsToDisposeOnDisconnect);
+            return dataLayerXpo;
+        }
+
+        public static string GenerateNewCardBarcodeEAN13(UnitOfWork transactionUnitOfWork, string keyTable, string prefix)
+        {
+            if (prefix == null)
+            {
+                prefix = "04";
+            }
+            if (!int.TryParse(prefix, out _) || prefix.Length > 3)
+            {
+                // check prefix
+                throw new Exception("The configured barcode " + prefix + " is not valid. It must be numeric with a maximum of 3 characters");
+            }
+
+            transactionUnitOfWork.ExecuteQuery("UPDATE Progressives SET Counter = Counter + 1 WHERE KeyTable = @keyTable AND StoreId = 0 AND CashRegister = 0 AND KeyYear = 0",
+                new QueryParameterCollection(new OperandValue(keyTable)), new string[] { "@keyTable" });
+
+            Progressives progressive = transactionUnitOfWork.Query<Progressives>().FirstOrDefault(x => x.KeyTable == keyTable && x.StoreId == 0 && x.CashRegister == 0 && x.KeyYear == 0);
+            if (progressive == null)
+            {
+                throw new Exception(keyTable + " Progressive not set");
+            }
+
+            // +1 because yearly 0 => 99999
+            int keyYearLength = 1;
+            string counter = progressive.Counter.ToString();
+            // create a random number to push the card sequence in order to avoid "last card used" hacks.
+            string newCardSequence = RandomNumberGenerator.GetInt32(99).ToString();
+            // lenght for new progressive
+            int extraSpaceToPad = 13 - (prefix.Length + newCardSequence.Length + keyYearLength);
+            if (extraSpaceToPad < 0 || extraSpaceToPad > 13)
+            {
+                throw new Exception("The calculate barcode lenght is invalid. Check the barcode prefix for FidelityCard/Voucher");
+            }
+            string barCode = prefix + counter.PadLeft(extraSpaceToPad, '0') + newCardSequence;
+
+            string barCodeCalculated = CalculateEan13(barCode);
+            return barCodeCalculated;
+        }
+
+        /// <summary>
+        /// Special EAN13 barCode
+        /// </summary>
+        /// <param name="input12char"></param>
+        /// <returns></returns>
+        public static string CalculateEan13(string input12char)
+        {
+            string input = input12char;
+            int sum = 0;
+            int checkDigit;
+            for (int i = input.Length; i >= 1; i--)
+            {
+                int temp = Convert.ToInt32(input.Substring(i - 1, 1));
+                if (i % 2 == 0)
+                {
+                    sum = sum + temp * 3;
+                }
+                else
+                {
+                    sum = sum + temp;
+                }
+            }
+            checkDigit = (10 - (sum % 10)) % 10;
+            string calculatedResult = $"{input}{checkDigit}";
+            return calculatedResult;
+        }
+    }
+}
