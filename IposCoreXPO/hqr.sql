@@ -1,0 +1,1 @@
+-- HQR schema: tables, view, procedures and functions follow.
