@@ -1,4 +1,3 @@
-using IposCoreXPO.POS;
 
 namespace IposCoreWebApi
 {

@@ -1,5 +1,4 @@
 using DevExpress.Data.Filtering;
-using DevExpress.Utils.Filtering.Internal;
 using DevExpress.Xpo;
 using Newtonsoft.Json;
 using System;
@@ -9,7 +8,6 @@ using System.Security.Cryptography;
 using DordeTor.Models;
 using IposCoreXPO.HQR;
 using System.Threading.Tasks;
-using DordeTor.Common;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;

@@ -5,7 +5,6 @@ using DevExpress.Xpo.DB.Exceptions;
 using DevExpress.Xpo.DB.Helpers;
 using IposCoreXPO.HQR;
 using NLog;
-using static DevExpress.Xpo.DB.UpdateSchemaResult;
 
 namespace DordeTor
 {

@@ -1,7 +1,4 @@
-using CommonData;
 using DevExpress.Data.Filtering;
-using DevExpress.Utils.Design;
-using DevExpress.Utils.Extensions;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DordeTor.Models;

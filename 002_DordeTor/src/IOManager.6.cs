@@ -1,7 +1,7 @@
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using DordeTor.Models;
-using BravadorCoreXPO.HQR;
+using IposCoreXPO.HQR;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Configuration;
 using System.Linq;
 using DevExpress.Xpo;
 using IposCoreXPO.HQR;

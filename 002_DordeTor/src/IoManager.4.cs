@@ -1,6 +1,5 @@
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
-using IposCore.Libraries.Internals;
 using DordeTor.Models;
 using IposCoreXPO.HQR;
 using System;

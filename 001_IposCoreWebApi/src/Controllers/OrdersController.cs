@@ -1,4 +1,3 @@
-using DevExpress.Data.Helpers;
 using DevExpress.Xpo;
 using DordeTor;
 using DordeTor.Models;

@@ -1,4 +1,4 @@
-using DordeTor.HQR;
+using IposCoreXPO.HQR;
 using IposCoreWebApi.Models;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;

@@ -1,4 +1,4 @@
-using DordeTor.HQR;
+using IposCoreXPO.HQR;
 using Microsoft.AspNetCore.Mvc;
 using DevExpress.Xpo;
 using System.Collections.Generic;

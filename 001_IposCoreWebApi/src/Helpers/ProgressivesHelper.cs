@@ -1,11 +1,8 @@
 using DevExpress.Data.Filtering;
-using DevExpress.Data.Linq.Helpers;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.DB.Helpers;
-using DevExpress.Xpo.Logger;
 using DevExpress.Xpo.Metadata;
-using DevExpress.Xpo.Providers;
 using IposCoreXPO.HQR;
 using Microsoft.Extensions.Configuration;
 using System;

@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 
 using DordeTor.Dalvifen.Models;
 
-using BravadorCoreXPO.HQR;
+using IposCoreXPO.HQR;
 
 namespace DordeTor.Dalvifen
 {

@@ -1,5 +1,4 @@
 using DordeTor.Interfaces;
-using IposCoreXPO.ERP;
 using System;
 
 namespace DordeTor.Models
