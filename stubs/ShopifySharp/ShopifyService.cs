@@ -1,15 +1,18 @@
 // Replacement of ShopifySharp written for this project (only what the project's files call), and also the
-// shop's stand-in: no shop is reached. The services keep the shop's records as JSON in the folder named by
-// their first constructor argument (the setting shpapURL); the access token is not checked.
-// One file per kind of record, each a JSON array of objects with the shop's snake_case field names
-// (no file: no records): customers.json (addresses, default_address inside), orders.json (customer,
-// line_items, fulfillments, refunds inside; an order's customer found by id in customers.json is read from
-// there), products.json (variants inside), product_images.json (product_id), locations.json,
-// inventory_levels.json (inventory_item_id, location_id, available), gift_cards.json,
-// gift_card_adjustments.json (gift_card_id; creating one adds its amount to the card's balance),
-// metafields.json (owner_resource as the caller names it, e.g. "customers", owner_id, namespace, key, value).
-// Creating assigns the next id of its kind (ids are longs) and created_at/updated_at; lists are ordered by id
-// and paged (limit, default 50); searches take one field:value term (field:>'v', field:=='v', ...).
+// shop's stand-in: no shop is reached. The services keep the shop's records as JSON files in the folder named
+// by their first constructor argument (the setting shpapURL); the access token is not checked.
+// Each file is a JSON array of records with the shop's snake_case field names (no file: no records):
+//   customers.json      customers, with addresses and default_address inside
+//   orders.json         orders, with customer, line_items, fulfillments, refunds inside (a customer whose id
+//                       is in customers.json is read from there)
+//   products.json       products, with variants inside (each with id, barcode, sku, inventory_item_id)
+//   product_images.json images, with product_id
+//   locations.json      locations; inventory_levels.json: inventory_item_id, location_id, available
+//   gift_cards.json     gift cards; gift_card_adjustments.json: gift_card_id, amount (added to the balance)
+//   metafields.json     owner_resource as the caller names it ("customers"), owner_id, namespace, key, value
+// Creating assigns ids (longs, one more than the largest of the kind, from 1000000000001) and created_at and
+// updated_at; lists are ordered by id and paged (limit, 50 by default); searches take one term such as
+// updated_at:>'2024-05-01T10:00:00+02:00' or email:=='a@b.it'; a metafield created again replaces its value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

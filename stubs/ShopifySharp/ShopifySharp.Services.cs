@@ -195,8 +195,6 @@ namespace ShopifySharp
             {
                 variant["id"] = NextId(variants.Select(v => v["id"]));
                 variant["inventory_item_id"] = NextId(variants.Select(v => v["inventory_item_id"]));
-                variant["product_id"] = product["id"];
-                variant["created_at"] = variant["updated_at"] = DateTimeOffset.Now;
             }
             Save("products", products);
             return FromJson<Product>(product);
