@@ -1,0 +1,28 @@
+using DevExpress.Xpo;
+
+namespace IposCoreXPO.HQR
+{
+    public class Companies : XPLiteObject
+    {
+        public Companies(Session session) : base(session) { }
+
+        [Key(true)]
+        public int CompanyId { get; set; }
+        public string Code { get; set; }
+        public string ExternalCode { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public CompanyTypes Type { get; set; }
+        public string VatCode { get; set; }
+        public string FiscalCode { get; set; }
+        public string Address { get; set; }
+        public string PostalCode { get; set; }
+        public string City { get; set; }
+        public string RegionCode { get; set; }
+        public Countries CountryId { get; set; }
+        public string Tel { get; set; }
+        public string Fax { get; set; }
+        public string Email { get; set; }
+        public bool IsInConsignment { get; set; }
+    }
+}

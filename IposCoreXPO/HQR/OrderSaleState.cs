@@ -1,0 +1,7 @@
+namespace IposCoreXPO.HQR
+{
+    public enum OrderSaleState
+    {
+        Accounted
+    }
+}

@@ -1,0 +1,15 @@
+using DevExpress.Xpo;
+
+namespace IposCoreXPO.HQR
+{
+    public class ProductAttributes5 : XPLiteObject
+    {
+        public ProductAttributes5(Session session) : base(session) { }
+
+        [Key(true)]
+        public int ProductAttributeId { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public bool IsEnabled { get; set; }
+    }
+}
