@@ -742,7 +742,7 @@ namespace DordeTor
                             BELTELOR_IsEnabled__c = fidelityCard.IsEnabled,
                             BELTELOR_ActivationStoreId__c = fidelityCard.ActivationStoreId.StoreId,
                             BELTELOR_ActivationTime__c = fidelityCard.ActivationTime,
-                            BELTELOR_PointsBalance__c = GetAvailableBalance(unitOfWork, fidelityCard.ContactId),
+                            BELTELOR_PointsBalance__c = GetAvailableBalance(unitOfWork, fidelityCard.ContactId.ContactId),
                             BELTELOR_PointsBalanceUpdateTime__c = DateTime.Now
                         };
                         fidelityRecords.Add(fidelity);

@@ -54,7 +54,5 @@ namespace IposCoreXPO.HQR
         public DateTime? LastUpdateTime { get; set; }
         [Association("Contacts-FidelityCards")]
         public XPCollection<FidelityCards> FidelityCardsCollection => GetCollection<FidelityCards>(nameof(FidelityCardsCollection));
-
-        public static implicit operator Guid(Contacts contact) => contact.ContactId;
     }
 }
