@@ -59,7 +59,7 @@ namespace DordeTor
                     storeDayClosure.Vats.Add(storeDayClosureVats);
                 }
 
-                foreach (BravadorCoreXPO.HQR.MoneyMovements mm in sdc.MoneyMovementsCollection)
+                foreach (IposCoreXPO.HQR.MoneyMovements mm in sdc.MoneyMovementsCollection)
                 {
                     Models.MoneyMovements moneyMovements = new Models.MoneyMovements()
                     {

@@ -1,4 +1,5 @@
 using DordeTor.Models;
+using EntranceGoods = DordeTor.Models.EntranceGoods;
 using Microsoft.AspNetCore.Mvc;
 using IposCoreWebApi;
 using DordeTor;

@@ -404,14 +404,14 @@ namespace DordeTor.Dalvifen
             resumenCierre resumenCierre = new resumenCierre();
             List<ExportData> exportDataSubfamilies = GetExportDataSubfamilies();
 
-            BravadorCoreXPO.HQR.StoreDayCloses storeDayClose = unitOfWork.Query<StoreDayCloses>().Where(sdc => sdc.StoreDayCloseId == storeDayCloseId).FirstOrDefault()!;
+            IposCoreXPO.HQR.StoreDayCloses storeDayClose = unitOfWork.Query<StoreDayCloses>().Where(sdc => sdc.StoreDayCloseId == storeDayCloseId).FirstOrDefault()!;
             // The closing window runs from the previous close of the same store and cash register,
             // exclusive, up to this close's certify time, inclusive.
             DateTime previousStoreDayCloseDate = GetPreviousStoreDayCloseDate(storeDayClose);
 
             // Only movements tied to a receipt and belonging to the same store are counted in the
             // summary.
-            List<BravadorCoreXPO.HQR.Movements> movs = unitOfWork.Query<BravadorCoreXPO.HQR.Movements>().Where(x => x.ReceiptId != null && x.ReceiptId.CreateTime <= storeDayClose.CertifyTime && x.ReceiptId.CreateTime > previousStoreDayCloseDate && x.StoreId == storeDayClose.StoreId).ToList();
+            List<IposCoreXPO.HQR.Movements> movs = unitOfWork.Query<IposCoreXPO.HQR.Movements>().Where(x => x.ReceiptId != null && x.ReceiptId.CreateTime <= storeDayClose.CertifyTime && x.ReceiptId.CreateTime > previousStoreDayCloseDate && x.StoreId == storeDayClose.StoreId).ToList();
 
             List<lineasDeAgregacion> agregaciones = new List<lineasDeAgregacion>();//contiene a todas las lineas
             // Aggregation lines group by subfamily and VAT id; each group splits sales (positive
@@ -487,9 +487,9 @@ namespace DordeTor.Dalvifen
             return resumenCierre.ToString();
         }
 
-        private DateTime GetPreviousStoreDayCloseDate(BravadorCoreXPO.HQR.StoreDayCloses storeDayClose)
+        private DateTime GetPreviousStoreDayCloseDate(IposCoreXPO.HQR.StoreDayCloses storeDayClose)
         {
-            BravadorCoreXPO.HQR.StoreDayCloses previousStoreDayClose = unitOfWork.Query<StoreDayCloses>().Where(s => s.StoreDayCloseId != storeDayClose.StoreDayCloseId && s.StoreId.StoreId == storeDayClose.StoreId.StoreId && s.CashRegister == storeDayClose.CashRegister && s.CertifyTime < storeDayClose.CertifyTime).OrderByDescending(s => s.CertifyTime).FirstOrDefault()!;
+            IposCoreXPO.HQR.StoreDayCloses previousStoreDayClose = unitOfWork.Query<StoreDayCloses>().Where(s => s.StoreDayCloseId != storeDayClose.StoreDayCloseId && s.StoreId.StoreId == storeDayClose.StoreId.StoreId && s.CashRegister == storeDayClose.CashRegister && s.CertifyTime < storeDayClose.CertifyTime).OrderByDescending(s => s.CertifyTime).FirstOrDefault()!;
             // With no earlier close, the window starts at midnight of this close's day.
             return previousStoreDayClose != null ? previousStoreDayClose.CertifyTime : storeDayClose.CertifyTime.Date;
         }
