@@ -16,8 +16,8 @@ namespace DevExpress.Xpo
         readonly DataLayer layer;
         readonly Dictionary<(Type, object), XPBaseObject> map = new();
         readonly Dictionary<Type, List<XPBaseObject>> byType = new();
-        internal readonly List<XPBaseObject> Created = new();
-        internal readonly List<XPBaseObject> Deleted = new();
+        readonly List<XPBaseObject> created = new();
+        readonly List<XPBaseObject> deleted = new();
         bool loading;
         MySqlConnection connection;
         MySqlTransaction transaction;
@@ -38,17 +38,17 @@ namespace DevExpress.Xpo
             return Load(ci, $" WHERE `{ci.Columns[ci.KeyIndex]}` = @p0", new[] { key }).Cast<T>().FirstOrDefault();
         }
 
-        public void Save(XPBaseObject theObject)
+        internal void Save(XPBaseObject theObject)
         {
             if (this is UnitOfWork) return;
             var reached = new HashSet<XPBaseObject>();
             Reach(theObject, reached);
-            Flush(Created.Where(reached.Contains), new[] { theObject }, Array.Empty<XPBaseObject>());
+            Flush(created.Where(reached.Contains), new[] { theObject }, Array.Empty<XPBaseObject>());
         }
 
         public void Delete(XPBaseObject theObject)
         {
-            if (!Deleted.Contains(theObject)) Deleted.Add(theObject);
+            if (!deleted.Contains(theObject)) deleted.Add(theObject);
             if (!(this is UnitOfWork)) Flush(Array.Empty<XPBaseObject>(), Array.Empty<XPBaseObject>(), new[] { theObject });
         }
 
@@ -60,8 +60,8 @@ namespace DevExpress.Xpo
         /// <summary>Drops the new objects and pending deletions and reads the changed objects again.</summary>
         public void ReloadChangedObjects()
         {
-            foreach (var o in Created.ToList()) Forget(o);
-            Deleted.Clear();
+            foreach (var o in created.ToList()) Forget(o);
+            deleted.Clear();
             foreach (var o in map.Values.Where(Changed).ToList())
             {
                 var ci = ClassInfo.Get(o.GetType());
@@ -176,7 +176,7 @@ namespace DevExpress.Xpo
             var ci = ClassInfo.Get(o.GetType());
             if (ci == null) return;
             if (ci.AutoGuid) ci.Properties[ci.KeyIndex].SetValue(o, Guid.NewGuid());
-            Created.Add(o);
+            created.Add(o);
             Of(ci.Type).Add(o);
         }
 
@@ -190,11 +190,11 @@ namespace DevExpress.Xpo
             {
                 if (owner.Loaded != null && owner.LoadedCollections.Add(propertyName))
                     Load(ci, $" WHERE `{ci.Columns[reference]}` = @p0", new[] { ClassInfo.Get(owner.GetType()).KeyOf(owner) });
-                return Of(ci.Type).Where(o => ci.Properties[reference].GetValue(o) == owner && !Deleted.Contains(o)).Cast<T>().ToList();
+                return Of(ci.Type).Where(o => ci.Properties[reference].GetValue(o) == owner && !deleted.Contains(o)).Cast<T>().ToList();
             }, item => ci.Properties[reference].SetValue(item, owner));
         }
 
-        internal void CommitAll() => Flush(Created.Where(o => !Deleted.Contains(o)), map.Values.Where(o => !Deleted.Contains(o)), Deleted);
+        internal void CommitAll() => Flush(created.Where(o => !deleted.Contains(o)), map.Values.Where(o => !deleted.Contains(o)), deleted);
 
         List<XPBaseObject> Of(Type t) => byType.TryGetValue(t, out var l) ? l : byType[t] = new List<XPBaseObject>();
 
@@ -207,8 +207,8 @@ namespace DevExpress.Xpo
 
         void Forget(XPBaseObject o)
         {
-            Created.Remove(o);
-            Deleted.Remove(o);
+            created.Remove(o);
+            deleted.Remove(o);
             Of(o.GetType()).Remove(o);
             if (o.Loaded != null) map.Remove((o.GetType(), o.Loaded[ClassInfo.Get(o.GetType()).KeyIndex]));
         }
@@ -291,7 +291,7 @@ namespace DevExpress.Xpo
                 var ci = ClassInfo.Get(o.GetType());
                 o.Loaded = ci.Snapshot(o);
                 map[(ci.Type, o.Loaded[ci.KeyIndex])] = o;
-                Created.Remove(o);
+                created.Remove(o);
             }
             foreach (var (o, now) in updated) o.Loaded = now;
             allDeletes.ForEach(Forget);
