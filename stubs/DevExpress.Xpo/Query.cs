@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reflection;
 using System.Threading.Tasks;
 
 namespace DevExpress.Xpo
@@ -34,7 +35,7 @@ namespace DevExpress.Xpo
 
         IQueryable IQueryProvider.CreateQuery(Expression expression) =>
             (IQueryable)Activator.CreateInstance(typeof(XPQuery<>).MakeGenericType(expression.Type.GetGenericArguments()[0]),
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { session, expression }, null);
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { session, expression }, null);
 
         R IQueryProvider.Execute<R>(Expression expression) => (R)Run(expression);
         object IQueryProvider.Execute(Expression expression) => Run(expression);
@@ -108,6 +109,12 @@ namespace DevExpress.Xpo
                     l, r, Expression.Constant(StringComparison.OrdinalIgnoreCase));
                 return node.NodeType == ExpressionType.Equal ? eq : Expression.Not(eq);
             }
+            if ((node.NodeType == ExpressionType.Equal || node.NodeType == ExpressionType.NotEqual) && node.Method == null
+                && typeof(XPBaseObject).IsAssignableFrom(l.Type) && typeof(XPBaseObject).IsAssignableFrom(r.Type))
+            {
+                Expression eq = Expression.Call(typeof(Rewriter).GetMethod(nameof(SameKey), BindingFlags.NonPublic | BindingFlags.Static), l, r);
+                return node.NodeType == ExpressionType.Equal ? eq : Expression.Not(eq);
+            }
             if (l.Type == node.Left.Type && r.Type == node.Right.Type) return node.Update(l, null, r);
             return Expression.MakeBinary(node.NodeType, ToNullable(l), ToNullable(r), false, node.Method);
         }
@@ -138,6 +145,10 @@ namespace DevExpress.Xpo
         protected override Expression VisitInvocation(InvocationExpression node) => node.Update(Visit(node.Expression), node.Arguments.Select(Keep));
         protected override MemberAssignment VisitMemberAssignment(MemberAssignment node) => node.Update(Keep(node.Expression));
         protected override ElementInit VisitElementInit(ElementInit node) => node.Update(node.Arguments.Select(Keep));
+
+        // References compare by key, so objects of different sessions for the same row are equal.
+        static bool SameKey(XPBaseObject a, XPBaseObject b) => a == b || a != null && b != null && a.GetType() == b.GetType()
+            && Equals(ClassInfo.Get(a.GetType()).KeyOf(a), ClassInfo.Get(b.GetType()).KeyOf(b));
 
         // Visits a node and gives it back its original type (a null that was carried along becomes the type's default).
         Expression Keep(Expression node)
