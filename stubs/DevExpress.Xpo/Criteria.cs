@@ -80,7 +80,7 @@ namespace DevExpress.Data.Filtering
         public CriteriaOperator Parse()
         {
             var c = And();
-            if (at < tokens.Count || end < text.TrimEnd().Length) throw new FormatException($"Unexpected '{tokens[at]}' in criteria");
+            if (at < tokens.Count || end < text.TrimEnd().Length) throw new FormatException($"Cannot parse criteria '{text}'");
             return c;
         }
 

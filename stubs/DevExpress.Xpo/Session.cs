@@ -151,7 +151,7 @@ namespace DevExpress.Xpo
         /// <summary>Runs the SQL as written, @p0…@pN bound to the arguments; columns fill T's public fields by position.</summary>
         public ICollection<T> GetObjectsFromQuery<T>(string sql, params object[] parameters)
         {
-            var fields = typeof(T).GetFields().OrderBy(f => f.MetadataToken).ToArray();
+            var fields = typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).OrderBy(f => f.MetadataToken).ToArray();
             var rows = Rows(sql, parameters);
             var result = new List<T>();
             foreach (var row in rows)
