@@ -1,8 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
-using DevExpress.Xpo.DB.Exceptions;
-using DevExpress.Xpo.DB.Helpers;
 using IposCoreXPO.HQR;
 using NLog;
 

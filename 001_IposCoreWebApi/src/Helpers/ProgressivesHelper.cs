@@ -1,7 +1,6 @@
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
-using DevExpress.Xpo.DB.Helpers;
 using DevExpress.Xpo.Metadata;
 using IposCoreXPO.HQR;
 using Microsoft.Extensions.Configuration;
