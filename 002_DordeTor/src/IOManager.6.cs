@@ -1,6 +1,7 @@
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using DordeTor.Models;
+using IposCoreWebApi.Models;
 using IposCoreXPO.HQR;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using DevExpress.Xpo;
 using DordeTor.PRIRERIO_SAP.Models;
 using DordeTor.Interfaces;
 using DordeTor.Models;
+using IposCoreWebApi.Models;
 using IposCoreXPO.HQR;
 using Microsoft.Extensions.Configuration;
 using NLog;
