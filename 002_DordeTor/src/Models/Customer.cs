@@ -29,7 +29,7 @@ namespace DordeTor.Models
         public string City { get; set; }
         public string RegionCode { get; set; }
         public string CountryCodeISO { get; set; }
-        public bool? IsUE { get; set; }
+        public bool IsUE { get; set; }
         public string LandlinePhoneNumber { get; set; }
         public string MobilePhoneNumber { get; set; }
         public string Email { get; set; }

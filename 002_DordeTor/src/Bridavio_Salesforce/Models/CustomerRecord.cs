@@ -32,14 +32,14 @@ namespace DordeTor.Bridavio_Salesforce.Models
         public string ShippingCountry { get; set; }
         public bool? BELTELOR_RestrictedTrafficZone__c { get; set; }
         public bool? BELTELOR_Lift__c { get; set; }
-        public DateTime? BELTELOR_RegisteredDate__c { get; set; }
-        public DateTime? BELTELOR_CreateTime__c { get; set; }
+        public DateTime BELTELOR_RegisteredDate__c { get; set; }
+        public DateTime BELTELOR_CreateTime__c { get; set; }
         public string BELTELOR_FacebookId__c { get; set; }
         public string BELTELOR_TwitterId__c { get; set; }
         public string BELTELOR_Notes__c { get; set; }
         public string BELTELOR_Gender__c { get; set; }
         public int? BELTELOR_CreateStoreId__c { get; set; }
-        public int? BELTELOR_Preferedstoreid__c { get; set; }
+        public string BELTELOR_Preferedstoreid__c { get; set; }
         public string BELTELOR_LastPurchaseDate__c { get; set; }
         public string BELTELOR_CountryVatId__c { get; set; }
         public bool BELTELOR_IsLegalPerson__c { get; set; }

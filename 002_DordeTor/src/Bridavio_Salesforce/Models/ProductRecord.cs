@@ -23,11 +23,11 @@ namespace DordeTor.Bridavio_Salesforce.Models
         public string BELTELOR_VatCode__c { get; set; }
         public int BELTELOR_WeightInGrams__c { get; set; }
         public int BELTELOR_VolumeInCm3__c { get; set; }
-        public bool? BELTELOR_IsNickelFree__c { get; set; }
+        public bool BELTELOR_IsNickelFree__c { get; set; }
         public DateTime? BELTELOR_DisableTime__c { get; set; }
         public string BELTELOR_Attribute6Name__c { get; set; }
         public decimal? BELTELOR_StandardCost__c { get; set; }
-        public bool? BELTELOR_MedicalDevice__c { get; set; }
-        public bool? BELTELOR_IsPosSaleEnabled__c { get; set; }
+        public bool BELTELOR_MedicalDevice__c { get; set; }
+        public bool BELTELOR_IsPosSaleEnabled__c { get; set; }
     }
 }

@@ -19,10 +19,10 @@ namespace DordeTor.Bridavio_Salesforce.Models
         public string BELTELOR_Description__c { get; set; }
         public int BELTELOR_CompanyId__c { get; set; }
         public bool BELTELOR_IsWarehouse__c { get; set; }
-        public DateTime? BELTELOR_OpenDate__c { get; set; }
+        public DateTime BELTELOR_OpenDate__c { get; set; }
         public DateTime? BELTELOR_CloseDate__c { get; set; }
         public string BELTELOR_Notes__c { get; set; }
-        public int? BELTELOR_CashRegisterCount__c { get; set; }
+        public int BELTELOR_CashRegisterCount__c { get; set; }
         public string BELTELOR_Address__c { get; set; }
         public string BELTELOR_StreetNumber__c { get; set; }
         public string BELTELOR_PostalCode__c { get; set; }

@@ -21,7 +21,7 @@ namespace DordeTor.Bridavio_Salesforce.Models
         public string BELTELOR_InvoiceNumber__c { get; set; }
         public DateTime? BELTELOR_InvoiceDate__c { get; set; }
         public string BELTELOR_InvoiceContactId__c { get; set; }
-        public int? BELTELOR_TransactionSign__c { get; set; }
+        public int BELTELOR_TransactionSign__c { get; set; }
         public string BELTELOR_FiscalPrinterSN__c { get; set; }
         public int? BELTELOR_UsedPoints__c { get; set; }
         public int? BELTELOR_GainedPoints__c { get; set; }
