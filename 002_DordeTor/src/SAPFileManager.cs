@@ -4,6 +4,7 @@ using DordeTor.PRIRERIO_SAP.Models;
 using DordeTor.Interfaces;
 using DordeTor.Models;
 using EntranceGoods = IposCoreXPO.HQR.EntranceGoods;
+using IposCoreWebApi.Models;
 using IposCoreXPO.HQR;
 using Microsoft.Extensions.Configuration;
 using NLog;
