@@ -378,7 +378,7 @@ CREATE TABLE Movements (
   CashierUserId CHAR(36) NULL,
   ReceiptId CHAR(36) NULL,
   ReceiptNumber INT NOT NULL,
-  ReceiptRowIndex SMALLINT NOT NULL,
+  ReceiptRowIndex INT NOT NULL,
   DeliveryDocumentDetailsId CHAR(36) NULL,
   EntranceGoodsDeliveryDetailId CHAR(36) NULL,
   EntranceGoodsOrderDetailId CHAR(36) NULL,
@@ -411,7 +411,7 @@ CREATE TABLE OrderDetailDiscounts (
 CREATE TABLE OrderDetails (
   OrderDetailId CHAR(36) NOT NULL PRIMARY KEY,
   OrderId CHAR(36) NULL,
-  OrderDetailRowNumber SMALLINT NOT NULL,
+  OrderDetailRowNumber INT NOT NULL,
   RowType VARCHAR(255) NULL,
   PrintType VARCHAR(255) NULL,
   OperationType VARCHAR(255) NULL,

@@ -9,7 +9,7 @@ namespace DordeTor
     public class AppException : Exception
     {
         public string ErrorCode { get; set; }
-        public AppException(string errorCode, string errorMessage) : base(errorMessage)
+        public AppException(string errorCode, string message) : base(message)
         {
             ErrorCode = errorCode;
         }

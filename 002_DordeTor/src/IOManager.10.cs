@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using DordeTor.Models;
+using IposCoreXPO;
 using IposCoreXPO.HQR;
 using System.Threading.Tasks;
 using System.Text.Json;

@@ -414,7 +414,7 @@ namespace DordeTor
         /// entity type, then commits. Entities owned by IPos are looked up by internal key, others
         /// by external key, so the lookup key decides which side may change on an existing link.
         /// </summary>
-        public void MapKeys(ApiEntity apiEntity, string internalKey, string externalKey, bool isEntityOwnedByIPos)
+        public void MapKeys(ApiEntity apiEntity, string internalKey, string externalKey, bool isEntityOwnedByIPos = true)
         {
             var exportType = Partner + "-" + apiEntity.ToString();
             ExportData exportData = null;

@@ -36,11 +36,9 @@ namespace DordeTor
                     case "DALMERIO":
                         new SAPFileManager(connectionString).Run(operation);
                         break;
-#if SHOPIFY
                     case "SHPAP":
                         new ShopifyIOManager(null, connectionString).Run(operation);
                         break;
-#endif
                     case "MIRODOR":
                         new SalesforceIOManager(connectionString).Run(operation);
                         break;

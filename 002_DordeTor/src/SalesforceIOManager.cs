@@ -14,7 +14,6 @@ using IposCoreXPO.HQR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using static DordeTor.ListHelper;
-using static DordeTor.Utils;
 
 namespace DordeTor
 {

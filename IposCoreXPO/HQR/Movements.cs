@@ -35,7 +35,7 @@ namespace IposCoreXPO.HQR
         [Association("Receipts-Movements")]
         public Receipts ReceiptId { get; set; }
         public int ReceiptNumber { get; set; }
-        public short ReceiptRowIndex { get; set; }
+        public int ReceiptRowIndex { get; set; }
         [Association("DeliveryDocumentDetails-Movements")]
         public DeliveryDocumentDetails DeliveryDocumentDetailsId { get; set; }
         public Guid? EntranceGoodsDeliveryDetailId { get; set; }

@@ -11,7 +11,7 @@ namespace IposCoreXPO.HQR
         public Guid OrderDetailId { get; set; }
         [Association("Orders-OrderDetails")]
         public Orders OrderId { get; set; }
-        public short OrderDetailRowNumber { get; set; }
+        public int OrderDetailRowNumber { get; set; }
         public string RowType { get; set; }
         public string PrintType { get; set; }
         public string OperationType { get; set; }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Mail;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
-using IposCoreWebApi.Helpers;
 using IposCoreXPO;
 using IposCoreXPO.HQR;
 using Microsoft.AspNetCore.Mvc;
@@ -464,7 +463,7 @@ namespace IposCoreWebApi.Controllers
 
 
 			// Creation du bon manuellement (pas en appellant le Voucher Genarator de IPOS qui essaie de creation tous les bons de la promotion)
-			DevExpress.Xpo.IDataLayer dataLayer = ProgressivesHelper.CreateSimpleDataLayer(out System.IDisposable[] disposableObjects);
+			DevExpress.Xpo.IDataLayer dataLayer = ProgressivesHelper.CreateSimpleDataLayer(out System.IDisposable[] disposableObjects, ConfigurationHelper.HQRConnectionString);
 			using (UnitOfWork insertUow = new UnitOfWork(dataLayer))
 			{
 				try

@@ -9,7 +9,7 @@ using System.Text.Json;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using IposCoreWebApi.Controllers;
-using IposCoreWebApi.Helpers;
+using IposCoreXPO;
 using IposCoreXPO.HQR;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -87,7 +87,7 @@ namespace IposCoreWebApi.Controllers
                 return Conflict(new ErrorResult("ERR_FIDELITYCARD_EXISTS", "The Contact already has a Fidelity Card"));
             }
 
-            var ds = ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects);
+            var ds = ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects, ConfigurationHelper.HQRConnectionString);
             using(var uow2 = new UnitOfWork(ds)) {
                 try {
                     uow2.ExplicitBeginTransaction();
@@ -158,7 +158,7 @@ namespace IposCoreWebApi.Controllers
 
             //Create Transaction
             byte CashRegister = 0;
-            var ds = ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects);
+            var ds = ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects, ConfigurationHelper.HQRConnectionString);
             using(var uow2 = new UnitOfWork(ds)) {
                 try {
                     uow2.ExplicitBeginTransaction();

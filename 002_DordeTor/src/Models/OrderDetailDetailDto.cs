@@ -11,7 +11,7 @@ namespace DordeTor.Models
         /// <summary>
         /// A short, so row numbers are limited to 32767.
         /// </summary>
-        public short RowNumber { get; set; }
+        public int RowNumber { get; set; }
         public string RowType { get; set; }
         /// <summary>
         /// Nullable, while StyleCode is not, so a row can carry the code without an id.

@@ -3,17 +3,16 @@ using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
 using DevExpress.Xpo.Metadata;
 using IposCoreXPO.HQR;
-using Microsoft.Extensions.Configuration;
 using System;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 
-namespace IposCoreWebApi.Helpers
+namespace IposCoreXPO
 {
     public class ProgressivesHelper
     {
-        public static IDataLayer CreateSimpleDataLayer(out IDisposable[] objectsToDisposeOnDisconnect)
+        public static IDataLayer CreateSimpleDataLayer(out IDisposable[] objectsToDisposeOnDisconnect, string connectionString)
         {
             // Xpo data layer
             ReflectionDictionary dictionaryXpo = new ReflectionDictionary();
@@ -22,7 +21,7 @@ namespace IposCoreWebApi.Helpers
             dictionaryXpo.GetDataStoreSchema(typeof(Contacts).Assembly);
 
             // IUnitOfWork
-            IDataLayer dataLayerXpo = DevExpress.Xpo.XpoDefault.GetDataLayer(ConfigurationHelper.HQRConnectionString, dictionaryXpo, DevExpress.Xpo.DB.AutoCreateOption.SchemaAlreadyExists, out objectsToDisposeOnDisconnect);
+            IDataLayer dataLayerXpo = DevExpress.Xpo.XpoDefault.GetDataLayer(connectionString, dictionaryXpo, DevExpress.Xpo.DB.AutoCreateOption.SchemaAlreadyExists, out objectsToDisposeOnDisconnect);
             return dataLayerXpo;
         }
 
