@@ -91,5 +91,86 @@ namespace IposCore.Tests
                 Assert.Equal((order.ExternalId, "DELIVERED"), (status.ExternalCode, status.Status));
             }
         }
+
+        static readonly Lazy<Rows> shared = new(NewRows);
+
+        [Theory]
+        [InlineData("store", "Orders.CreateStoreCode NOWHERE not found in IPOS!")]
+        [InlineData("contact", "Invoice Contact is required.")]
+        [InlineData("barcode", "OrderDetails.Barcode: 'NOWHERE' not found in IPOS!")]
+        [InlineData("vatCode", "OrderDetail.VatCode: 'NOWHERE' not found in IPOS in CountryVats")]
+        [InlineData("vatRate", "OrderDetail.VatRate: '19.00' not found in IPOS in CountryVats")]
+        [InlineData("currency", "Orders.CurrencyCode: 'XYZ' not found in IPOS")]
+        [InlineData("payment", "Payment code: 'NOWHERE' not found!")]
+        [InlineData("payments", "Orders.OrderPayments can't contain more than one Payment!")]
+        [InlineData("paid", "Orders.OrderPayments value must be equal with the value of the order!")]
+        [InlineData("rowValue", "must be equal with orderDetailDto.NetRowValueVatIncluded")]
+        [InlineData("discounts", "OrderDetail.RowDiscountValue must be equal with sum(orderDetail.OrderDetailDiscounts")]
+        [InlineData("discountCause", "detailDiscount.DiscountCauseCode: 'NOWHERE' not found in IPOS!")]
+        [InlineData("none", null)]
+        public async Task An_order_failing_a_check_is_refused_with_its_error_and_nothing_is_saved(string fault, string error)
+        {
+            var order = Order(shared.Value, new DateTime(2024, 6, 2));
+            var row = order.FulfillmentsDto[0].FulfillementOrderDetails[0];
+            switch (fault)
+            {
+                case "store": order.CreateStoreCode = "NOWHERE"; break;
+                case "contact": order.InvoiceContactEmail = null; break;
+                case "barcode": row.Barcode = "NOWHERE"; break;
+                case "vatCode": row.VatCode = "NOWHERE"; break;
+                case "vatRate": row.VatCode = null; row.VatRate = 0.19m; break;
+                case "none": row.VatCode = null; break;
+                case "currency": order.CurrencyCode = "XYZ"; break;
+                case "payment": order.OrderPayments[0].PaymentTypeCode = "NOWHERE"; break;
+                case "payments": order.OrderPayments.Add(new PaymentDTO { PaymentTypeCode = shared.Value.PosPayment }); break;
+                case "paid": order.OrderPayments[0].Amount = 44.99m; break;
+                case "rowValue": row.NetRowValueVatIncluded = 19.99m; break;
+                case "discounts": row.OrderDetailDiscounts[0].DiscountValue = 4; break;
+                case "discountCause": row.OrderDetailDiscounts[0].DiscountCauseCode = "NOWHERE"; break;
+            }
+
+            var response = await WebApi.Client().PostAsJsonAsync("/api/Orders/SaveOrder", order);
+
+            var saved = Hqr.UnitOfWork().Query<HQR.Orders>().Where(o => o.ExternalCode == order.ExternalId).ToList();
+            if (error == null)
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Single(saved);
+                return;
+            }
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains(error, await response.Content.ReadAsStringAsync());
+            Assert.Empty(saved);
+        }
+
+        [Fact]
+        public async Task An_order_sent_again_adds_receipts_for_new_shipments_and_refunds_only_and_reserves_what_is_still_open()
+        {
+            var rows = NewRows();
+            var created = new DateTime(2024, 6, 3, 9, 0, 0);
+            var order = Order(rows, created);
+            var second = Row(rows, 1, 3, 22);
+            second.RowNumber = 2;
+            second.OrderDetailDiscounts[0].DiscountValue = 3;
+            order.OrderDetails.Add(second);
+            order.FulfillmentsDto[0].FulfillementOrderDetails.Add(second);
+            (order.GrossValueVatIncluded, order.DiscountValue, order.NetValueVatIncluded, order.OrderPayments[0].Amount) = (75, 8, 67, 67);
+            var client = WebApi.Client();
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/Orders/SaveOrder", order)).StatusCode);
+
+            order.FulfillmentsDto.Add(new FulfillmentDto { Id = "SHIP-2", CreateTime = created.AddDays(2), FulfillementOrderDetails = new() { Row(rows, 1, 5, 20) } });
+            order.RefundsDto = new() { new RefundsDTO { Id = "REF-1", CreateTime = created.AddDays(3), RefundOrderDetails = new() { second } } };
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/Orders/SaveOrder", order)).StatusCode);
+
+            var uow = Hqr.UnitOfWork();
+            var orderId = Assert.Single(uow.Query<HQR.Orders>().Where(o => o.ExternalCode == order.ExternalId)).OrderId;
+            var receipts = uow.Query<HQR.Receipts>().Where(r => r.OrderId == orderId).OrderBy(r => r.CreateTime).ToList();
+            Assert.Equal(new[] { ("SHIP-1", 1, 42m), ("SHIP-2", 1, 20m), ("REF-1", -1, 22m) }, receipts.Select(r => (r.Notes, r.TransactionSign, r.TotalAmount)));
+            Assert.Equal(new[] { (1, 5m), (2, 3m) }, receipts[0].MovementsCollection.OrderBy(m => m.ReceiptRowIndex)
+                .Select(m => (m.ReceiptRowIndex, Assert.Single(m.MovementDiscountsCollection).DiscountValue)));
+            var refund = Assert.Single(receipts[2].MovementsCollection);
+            Assert.Equal((11, -1m), (refund.CauseId.CauseId, refund.Quantity));
+            Assert.Empty(uow.Query<HQR.Movements>().Where(m => m.StoreId.Code == rows.Store && m.CauseId.CauseId == 111));
+        }
     }
 }

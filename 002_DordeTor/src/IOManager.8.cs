@@ -250,6 +250,7 @@ namespace DordeTor
             {
                 orderDto = this.SaveOrderDtoAsOrder(orderDto, createStore, deliveryStore, orderType_, invoiceContact, deliveryCountry, adminUser, currency_);
             }
+            else orderDto.OrderId = localOrder.OrderId;
 
             // Reservations are removed before the receipts are written and are rebuilt at the end.
             // Keep this order so stock is never reserved twice for the same order rows.
