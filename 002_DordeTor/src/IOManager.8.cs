@@ -499,7 +499,7 @@ namespace DordeTor
                         movementDiscounts.MovementId = salesMovement;
                         movementDiscounts.DiscountCauseId = this.unitOfWork.FindObject<DiscountCauses>(CriteriaOperator.Parse("Code = ?", orderDetailDiscountDTO.DiscountCauseCode));
                         movementDiscounts.DiscountValue = 0;
-                        movementDiscounts.DiscountValue = orderDetails.Sum(x => x.RowDiscountValue);
+                        movementDiscounts.DiscountValue = orderDetailDiscountDTO.DiscountValue;
                     }
                 }
             }
