@@ -9,10 +9,11 @@ namespace IposCore.Tests
 {
     public class EntranceGoodsTests
     {
-        /// <summary>A store, and a product with one style under a barcode, as the goods jobs read them.</summary>
+        /// <summary>A store of a company in Italy, and a product with one style under a barcode, as the goods jobs read them.</summary>
         internal static (HQR.Stores store, HQR.Styles style, string barcode) NewStoreAndStyle(UnitOfWork uow)
         {
-            var store = new HQR.Stores(uow) { Code = Hqr.Unique("E"), OpenDate = new DateTime(2020, 1, 1) };
+            var company = new HQR.Companies(uow) { Code = Hqr.Unique("C"), CountryId = new HQR.Countries(uow) { CodeISO2 = "IT" } };
+            var store = new HQR.Stores(uow) { Code = Hqr.Unique("E"), CompanyId = company, OpenDate = new DateTime(2020, 1, 1) };
             var product = new HQR.Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("PC"), Name = "Occhiale", CreateTime = DateTime.Now };
             var style = new HQR.Styles(uow) { Code = Hqr.Unique("ST"), ProductId = product };
             string barcode = Hqr.Unique("80");

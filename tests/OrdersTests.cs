@@ -18,8 +18,7 @@ namespace IposCore.Tests
             using var uow = Hqr.UnitOfWork();
             uow.ExecuteQuery("INSERT IGNORE INTO Causes (CauseId) VALUES (3), (11), (111)", new QueryParameterCollection(), Array.Empty<string>());
             var (store, style, barcode) = EntranceGoodsTests.NewStoreAndStyle(uow);
-            var country = new HQR.Countries(uow) { CodeISO2 = "IT" };
-            store.CompanyId = new HQR.Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
+            var country = store.CompanyId.CountryId;
             string vatCode = Hqr.Unique("V");
             var vat = new HQR.CountryVats(uow) { Code = vatCode, VatId = new HQR.Vats(uow) { Code = vatCode }, CountryId = country, Rate = 22 };
             var contact = new HQR.Contacts(uow) { Email = Hqr.Unique("c") + "@mail.test", FirstName = "Ada", CountryId = country, CreateTime = DateTime.Now };

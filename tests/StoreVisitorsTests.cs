@@ -12,11 +12,8 @@ namespace IposCore.Tests
     {
         static string NewStore()
         {
-            string code = Hqr.Unique("V");
             using var uow = Hqr.UnitOfWork();
-            new Stores(uow) { Code = code, OpenDate = new DateTime(2020, 1, 1) };
-            uow.CommitChanges();
-            return code;
+            return EntranceGoodsTests.NewStoreAndStyle(uow).store.Code;
         }
 
         static List<StoreVisitors> Visitors(string storeCode)
