@@ -106,7 +106,7 @@ namespace IposCore.Tests
         [InlineData("rowValue", "must be equal with orderDetailDto.NetRowValueVatIncluded")]
         [InlineData("discounts", "OrderDetail.RowDiscountValue must be equal with sum(orderDetail.OrderDetailDiscounts")]
         [InlineData("discountCause", "detailDiscount.DiscountCauseCode: 'NOWHERE' not found in IPOS!")]
-        [InlineData("none", null)]
+        [InlineData("vatRateFound", null)]
         public async Task An_order_failing_a_check_is_refused_with_its_error_and_nothing_is_saved(string fault, string error)
         {
             var order = Order(shared.Value, new DateTime(2024, 6, 2));
@@ -118,7 +118,7 @@ namespace IposCore.Tests
                 case "barcode": row.Barcode = "NOWHERE"; break;
                 case "vatCode": row.VatCode = "NOWHERE"; break;
                 case "vatRate": row.VatCode = null; row.VatRate = 0.19m; break;
-                case "none": row.VatCode = null; break;
+                case "vatRateFound": row.VatCode = null; break;
                 case "currency": order.CurrencyCode = "XYZ"; break;
                 case "payment": order.OrderPayments[0].PaymentTypeCode = "NOWHERE"; break;
                 case "payments": order.OrderPayments.Add(new PaymentDTO { PaymentTypeCode = shared.Value.PosPayment }); break;
