@@ -9,5 +9,6 @@ namespace IposCoreXPO.HQR
         [Key(true)]
         public int CauseId { get; set; }
         public string ExternalCode { get; set; }
+        public CauseGroups CauseGroupId { get; set; }
     }
 }
