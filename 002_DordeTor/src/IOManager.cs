@@ -201,9 +201,8 @@ namespace DordeTor
 
         public List<PriceOut> GetPrices(string? storeCode, DateTime updatedBefore, DateTime updatedAfter)
         {
-            // Rows are filtered on PLD.ModifyTime between @p1 and @p2. @p1 is bound to
-            // updatedBefore and @p2 to updatedAfter, in that order. When @p0 is null, the store
-            // filter is skipped and rows for all stores are returned.
+            // Rows are filtered on PLD.ModifyTime between @p1 (updatedAfter) and @p2 (updatedBefore).
+            // When @p0 is null, the store filter is skipped and rows for all stores are returned.
             var queryText = @"
                     select s.Code,P.Code,pld.NetPrice,pld.ModifyTime
                     from B2CPriceLists b2cp
@@ -220,7 +219,7 @@ namespace DordeTor
                             and PLD.ModifyTime between @p1 and @p2";
 
             // The query rows are mapped to PriceOut here and materialised with ToList.
-            return this.unitOfWork.GetObjectsFromQuery<PricesOut>(queryText, storeCode, updatedBefore, updatedAfter)
+            return this.unitOfWork.GetObjectsFromQuery<PricesOut>(queryText, storeCode, updatedAfter, updatedBefore)
                 .Select(x => new PriceOut()
                 {
                     StoreCode = x.StoreCode,
