@@ -16,7 +16,7 @@ namespace IposCore.Tests
             using (var uow = Hqr.UnitOfWork())
             {
                 var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA" };
-                var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
+                var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } };
                 var store = new Stores(uow) { Code = code, Name = "Via Roma", CompanyId = company, OpenDate = new DateTime(2020, 1, 2) };
                 uow.CommitChanges();
                 storeId = store.StoreId;
