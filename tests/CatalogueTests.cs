@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using DevExpress.Xpo;
 using DordeTor.Models;
 using IposCoreXPO.HQR;
 using Xunit;
@@ -51,9 +52,9 @@ namespace IposCore.Tests
                 var lux = new Producers(uow) { Code = producerCode, Name = "Luxottica" };
                 new ProducerLines(uow) { Code = producerCode + "-1", Name = "Sole", ProducerId = lux };
                 new ProducerLines(uow) { Code = producerCode + "-2", Name = "Vista", ProducerId = lux };
-                var country = new Countries(uow) { Code = "IT", CodeISO2 = "IT" };
-                new Companies(uow) { Code = supplierCode, Name = "Fornitore", VatCode = "IT0123", CountryId = country, Type = new CompanyTypes(uow) { Code = "SUP" } };
-                new Companies(uow) { Code = otherCode, CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } };
+                var sup = Rows.Company(uow, "SUP", supplierCode);
+                (sup.Name, sup.VatCode) = ("Fornitore", "IT0123");
+                Rows.Company(uow, "STO", otherCode);
                 uow.CommitChanges();
             }
             var client = WebApi.Client();
@@ -82,7 +83,7 @@ namespace IposCore.Tests
                 new StyleBarcodes(uow) { Barcode = barcode, StyleId = new Styles(uow) { ProductId = product } };
                 var order = new PurchaseOrders(uow)
                 {
-                    PurchaseOrderGuid = guid, SupplierId = new Companies(uow) { Code = supplierCode, Type = new CompanyTypes(uow) { Code = "SUP" } },
+                    PurchaseOrderGuid = guid, SupplierId = Rows.Company(uow, "SUP", supplierCode),
                     DeliveryStartDate = t.Date.AddDays(7), CreateTime = t.AddDays(-1), ModifyTime = t,
                 };
                 var row = new PurchaseOrderProducts(uow) { PurchaseOrderId = order, ProductId = product, Quantity = 12 };
@@ -106,7 +107,7 @@ namespace IposCore.Tests
             var ids = new List<Guid>();
             using (var uow = Hqr.UnitOfWork())
             {
-                var store = new Stores(uow) { Code = storeCode };
+                var store = Rows.Store(uow, storeCode);
                 var style = new Styles(uow) { ProductId = new Products(uow) { ProductId = Hqr.Unique("P"), Code = productCode } };
                 new StyleBarcodes(uow) { Barcode = barcode, StyleId = style };
                 ProductContainers Container(string type, DateTime at) => new ProductContainers(uow)
@@ -114,7 +115,7 @@ namespace IposCore.Tests
                     ProductContainerName = type, ProductContainerTypeId = new ProductContainerTypes(uow) { Code = type }, StoreId = store, CreateTime = at, ModifyTime = at,
                 };
                 var pil = Container("pil", t);
-                pil.DeliveryStoreId = new Stores(uow) { Code = deliveryCode };
+                pil.DeliveryStoreId = Rows.Store(uow, deliveryCode);
                 new ProductContainerDetails(uow) { ProductContainerId = pil, RowId = 3, StyleId = style, Quantity = 2 };
                 var pal = Container("PAL", t.AddMilliseconds(500));
                 Container("BOX", t.AddMilliseconds(600));
@@ -131,5 +132,20 @@ namespace IposCore.Tests
             Assert.Equal(((int?)3, productCode, barcode, 2m), (d.RowNumber, d.ProductCode, d.Barcode, d.Quantity));
             Assert.Empty(lists.Single(x => x.ProductContainerName == "PAL").ProductContainerDetails);
         }
+    }
+
+    /// <summary>
+    /// Rows as HQR holds them, since the jobs list every row of these tables: each store belongs to a company
+    /// (the store list reads its country), each company has a type and a country (the supplier list reads them).
+    /// </summary>
+    static class Rows
+    {
+        public static Companies Company(UnitOfWork uow, string type, string code = null) => new Companies(uow)
+        {
+            Code = code ?? Hqr.Unique("C"), Type = new CompanyTypes(uow) { Code = type },
+            CountryId = new Countries(uow) { Code = "IT", CodeISO2 = "IT", CodeISO3 = "ITA" },
+        };
+
+        public static Stores Store(UnitOfWork uow, string code) => new Stores(uow) { Code = code, CompanyId = Company(uow, "STO") };
     }
 }
