@@ -44,27 +44,36 @@ namespace IposCore.Tests
         }
 
         [Fact]
-        public async Task Producers_are_listed_with_their_lines_and_suppliers_are_the_companies_of_type_SUP()
+        public async Task Producers_are_listed_with_their_lines()
         {
-            string producerCode = Hqr.Unique("R"), supplierCode = Hqr.Unique("C"), otherCode = Hqr.Unique("C");
+            string producerCode = Hqr.Unique("R");
             using (var uow = Hqr.UnitOfWork())
             {
                 var lux = new Producers(uow) { Code = producerCode, Name = "Luxottica" };
                 new ProducerLines(uow) { Code = producerCode + "-1", Name = "Sole", ProducerId = lux };
                 new ProducerLines(uow) { Code = producerCode + "-2", Name = "Vista", ProducerId = lux };
+                uow.CommitChanges();
+            }
+
+            var producer = Assert.Single(await WebApi.Client().GetFromJsonAsync<List<Producer>>("/api/Producers"), x => x.ExternalId == producerCode);
+            Assert.Equal("Luxottica", producer.Name);
+            Assert.Equal(new[] { "Sole", "Vista" }, producer.ProducerLines.OrderBy(l => l.Code).Select(l => l.Name));
+            Assert.All(producer.ProducerLines, l => Assert.Equal(producer.ProducerId, l.ProducerId));
+        }
+
+        [Fact]
+        public async Task Suppliers_are_the_companies_of_type_SUP()
+        {
+            string supplierCode = Hqr.Unique("C"), otherCode = Hqr.Unique("C");
+            using (var uow = Hqr.UnitOfWork())
+            {
                 var sup = Rows.Company(uow, "SUP", supplierCode);
                 (sup.Name, sup.VatCode) = ("Fornitore", "IT0123");
                 Rows.Company(uow, "STO", otherCode);
                 uow.CommitChanges();
             }
-            var client = WebApi.Client();
 
-            var producer = Assert.Single(await client.GetFromJsonAsync<List<Producer>>("/api/Producers"), x => x.ExternalId == producerCode);
-            Assert.Equal("Luxottica", producer.Name);
-            Assert.Equal(new[] { "Sole", "Vista" }, producer.ProducerLines.OrderBy(l => l.Code).Select(l => l.Name));
-            Assert.All(producer.ProducerLines, l => Assert.Equal(producer.ProducerId, l.ProducerId));
-
-            var suppliers = await client.GetFromJsonAsync<List<Supplier>>("/api/Suppliers");
+            var suppliers = await WebApi.Client().GetFromJsonAsync<List<Supplier>>("/api/Suppliers");
             var supplier = Assert.Single(suppliers, x => x.Code == supplierCode);
             Assert.Equal(("Fornitore", "IT0123", "IT"), (supplier.Name, supplier.VatCode, supplier.CountryISO));
             Assert.DoesNotContain(suppliers, x => x.Code == otherCode);
