@@ -1706,7 +1706,7 @@ namespace DordeTor
                 deliveryDocument.SourceStoreCode = fields[3];
                 deliveryDocument.DocumentNumber = fields[4];
                 deliveryDocument.ExternalId = fields[4];
-                deliveryDocument.CreateTime = DateTime.ParseExact(fields[5], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+                deliveryDocument.DocumentDate = deliveryDocument.CreateTime = DateTime.ParseExact(fields[5], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                 deliveryDocument.DestinationStoreCode = fields[0];
                 if (fields[6].Trim().Length > 0)
                 {
