@@ -10,7 +10,7 @@ namespace DordeTor.Models
     public class DeliveryDocumentDetail
     {
 
-        public Guid ExternalId { get; set; }
+        public Guid ExternalId { get; set; } = Guid.NewGuid();
         public Guid InternalId { get; set; }
         /// <summary>
         /// Nullable, so row order cannot be taken for granted.
