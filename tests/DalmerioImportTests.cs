@@ -36,6 +36,17 @@ namespace IposCore.Tests
             return (sizeClass, uom);
         }
 
+        /// <summary>A store code of the 3 characters the files hold.</summary>
+        internal static string StoreCode() => new string(Random.Shared.GetItems("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789".ToCharArray(), 3));
+
+        /// <summary>Company 1, which the code treats apart: made first when the database has none.</summary>
+        internal static Companies Company1(UnitOfWork uow)
+        {
+            var company = uow.GetObjectByKey<Companies>(1) ?? new Companies(uow) { Code = Hqr.Unique("C") };
+            uow.CommitChanges();
+            return company;
+        }
+
         static Dictionary<string, string> Settings(string sapDir) => new() { ["dalmerioSAPImportDir"] = sapDir };
 
         [Fact]
@@ -96,6 +107,104 @@ namespace IposCore.Tests
             Assert.False(uow.Query<Colors>().Any(c => c.Code == color));
             Assert.Equal(5, Directory.GetFiles(dir).Length);
             Assert.False(Directory.Exists(Path.Combine(dir, "DONE")));
+        }
+
+        static readonly int[] MVTES = { 3, 4, 2, 3, 8, 8, 10, 10, 1, 1, 8, 2, 5, 1, 4, 5, 12, 1, 3, 10, 10, 10, 8, 10, 3, 4, 2, 3, 8, 10, 5, 5, 5, 12, 4, 8, 4, 4, 4, 4, 4, 12, 1, 13, 6, 4, 2, 8, 1, 3, 8, 4, 10, 5, 3, 1, 1, 8, 1, 4, 14, 10, 1, 10, 1, 10 };
+        static readonly int[] MVRGQ = { 3, 4, 2, 3, 8, 5, 5, 8, 12, 12, 50, -1 };
+        static readonly int[] MVRIG = { 3, 4, 2, 3, 8, 5, 1, 3, 20, 10, 4, 4, 12, 3, 5, 12, 12, 12, 8, 12, 10, 3, 4, 3, 8, 5, 2, 4, 5, 1, 10, -1 };
+
+        /// <summary>An MVTES header line: destination, source, number, date, cause, total quantity, discount, carrier, packages.</summary>
+        static string Header(string dest, string src, string number, string date, string cause, string carrier = "", string packages = "00003")
+        {
+            var v = Enumerable.Repeat("", MVTES.Length).ToArray();
+            (v[0], v[3], v[4], v[5], v[6], v[29], v[30], v[52], v[53]) = (dest, src, number, date, cause, "0000003000", "00500", carrier, packages);
+            return Line(MVTES, v);
+        }
+
+        /// <summary>A warehouse and an open store of another company, 3-character codes; a product with a style, barcode and 22% VAT.</summary>
+        internal static (string wh, string store, string barcode, string product, int styleId) Delivery(UnitOfWork uow, string cause, string carrier)
+        {
+            Company1(uow);
+            var country = new Countries(uow) { Code = Hqr.Unique("K") };
+            var vat = new Vats(uow) { Code = Hqr.Unique("V") };
+            new CountryVats(uow) { VatId = vat, CountryId = country, Rate = 22 };
+            var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
+            var wh = new Stores(uow) { Code = StoreCode(), CompanyId = company, IsWarehouse = true, OpenDate = new DateTime(2020, 1, 1) };
+            var store = new Stores(uow) { Code = StoreCode(), CompanyId = company, OpenDate = new DateTime(2020, 1, 1) };
+            new Causes(uow) { ExternalCode = "TAD-" + cause };
+            new Carriers(uow) { Code = carrier };
+            var sc = new SizeClasses(uow) { Code = Hqr.Unique("Z") };
+            var product = new Products(uow) { ProductId = Hqr.Unique("D"), Code = Hqr.Unique("P"), VatId = vat, SizeClassId = sc, CreateTime = DateTime.Now };
+            var style = new Styles(uow) { Code = Hqr.Unique("Y"), ProductId = product, ColorId = new Colors(uow) { Code = Hqr.Unique("C") }, SizeId = new Sizes(uow) { Code = Hqr.Unique("M"), Name = "M", SizeClassId = sc } };
+            var barcode = new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsEnabled = true };
+            uow.CommitChanges();
+            return (wh.Code, store.Code, barcode.Barcode, product.Code, style.StyleId);
+        }
+
+        [Fact]
+        public void Import_delivery_documents_saves_certified_documents_with_rows_grouped_by_style_and_moves_the_files()
+        {
+            string cause = Hqr.Unique("R"), carrier = Hqr.Unique("K"), number = Random.Shared.Next(10000000, 99999999).ToString();
+            string wh, store, barcode, product; int styleId;
+            using (var uow = Hqr.UnitOfWork()) (wh, store, barcode, product, styleId) = Delivery(uow, cause, carrier);
+            var dir = DordeTorRun.Folder("tad");
+            File.WriteAllLines(Path.Combine(dir, "S2_MVTES.txt"), new[] { Header(store, wh, number, "20240315", cause, carrier) });
+            File.WriteAllLines(Path.Combine(dir, "S2_MVRGQ.txt"), new[] {
+                Line(MVRGQ, store, "", "", wh, number, "00001", "M", "00002000", "000000001250", "000000001000", barcode, ""),
+                Line(MVRGQ, store, "", "", wh, number, "00002", "M", "00001000", "000000001250", "000000001000", barcode, "") });
+            File.WriteAllLines(Path.Combine(dir, "S2_MVRIG.txt"), new[] { "00001", "00002" }.Select(row =>
+                Line(MVRIG, new[] { store, "", "", wh, number, row, "", "", product }.Concat(Enumerable.Repeat("", MVRIG.Length - 9)).ToArray())));
+
+            Assert.Equal(0, DordeTorRun.Main(new Dictionary<string, string> { ["dalmerioTADImportDir"] = dir }, "DALMERIO", "IMPORT-DELIVERYDOCUMENTS"));
+
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var doc = uow.Query<DeliveryDocuments>().Single(d => d.ExternalCode == number);
+                Assert.Equal((int.Parse(number), wh, store, "TAD-" + cause, carrier, 3, 0.05m), (doc.DocumentNumber, doc.StoreId.Code, doc.DestinationStoreId.Code, doc.CauseId.ExternalCode, doc.CarrierId.Code, doc.PackageCount, doc.Discount));
+                Assert.Equal((new DateTime(2024, 3, 15), new DateTime(2024, 3, 15)), (doc.CreateTime, doc.CertifyTime));
+                var row = Assert.Single(doc.DeliveryDocumentDetailsCollection);
+                Assert.Equal((1, styleId, 3m, 12.50m, 12.20m), (row.RowId, row.StyleId.StyleId, row.Quantity, row.GrossUnitValueVatExcluded, row.Price));
+                Assert.Equal(3m, uow.Query<Movements>().Single(m => m.DeliveryDocumentDetailsId == row && m.StoreId.Code == wh).Quantity);
+            }
+            Assert.Empty(Directory.GetFiles(dir));
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "DONE")).Length);
+        }
+
+        [Fact]
+        public void Import_delivery_documents_skips_closed_stores_and_missing_causes_and_a_bad_date_stops_the_run()
+        {
+            string cause = Hqr.Unique("R"), carrier = Hqr.Unique("K"), wh, store, barcode, product, closed;
+            using (var uow = Hqr.UnitOfWork())
+            {
+                (wh, store, barcode, product, _) = Delivery(uow, cause, carrier);
+                closed = new Stores(uow) { Code = StoreCode(), CompanyId = Company1(uow), OpenDate = new DateTime(2020, 1, 1), CloseDate = DateTime.Today }.Code;
+                uow.CommitChanges();
+            }
+            var numbers = Enumerable.Range(0, 4).Select(_ => Random.Shared.Next(10000000, 99999999).ToString()).ToArray();
+            var dests = new[] { store, store, closed, store };
+            var dir = DordeTorRun.Folder("tad");
+            void Write(string date) => File.WriteAllLines(Path.Combine(dir, "S2_MVTES.txt"), numbers.Select((n, i) => Header(dests[i], wh, n, date, i == 3 ? "" : cause)));
+            Write("20240315");
+            File.WriteAllLines(Path.Combine(dir, "S2_MVRGQ.txt"), numbers.Select((n, i) => Line(MVRGQ, dests[i], "", "", wh, n, "00001", "M", "00001500", "", "", barcode, "")));
+            File.WriteAllLines(Path.Combine(dir, "S2_MVRIG.txt"), numbers.Select((n, i) => Line(MVRIG, new[] { dests[i], "", "", wh, n, "00001", "", "", product }.Concat(Enumerable.Repeat("", MVRIG.Length - 9)).ToArray())));
+            var settings = new Dictionary<string, string> { ["dalmerioTADImportDir"] = dir };
+
+            DordeTorRun.Main(settings, "DALMERIO", "IMPORT-DELIVERYDOCUMENTS");
+
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var saved = uow.Query<DeliveryDocuments>().Where(d => numbers.Contains(d.ExternalCode)).ToList();
+                Assert.Equal(numbers[..2].Order(), saved.Select(d => d.ExternalCode).Order());
+                Assert.All(saved, d => Assert.Equal(1m, Assert.Single(d.DeliveryDocumentDetailsCollection).Quantity));
+            }
+            Assert.Empty(Directory.GetFiles(dir));
+
+            numbers[0] = Random.Shared.Next(10000000, 99999999).ToString();
+            Write("15/03/24");
+            File.Copy(Directory.GetFiles(Path.Combine(dir, "DONE"), "*MVRGQ*")[0], Path.Combine(dir, "S2_MVRGQ.txt"));
+            DordeTorRun.Main(settings, "DALMERIO", "IMPORT-DELIVERYDOCUMENTS");
+            using (var uow = Hqr.UnitOfWork()) Assert.False(uow.Query<DeliveryDocuments>().Any(d => d.ExternalCode == numbers[0]));
+            Assert.Equal(2, Directory.GetFiles(dir).Length);
         }
     }
 }
