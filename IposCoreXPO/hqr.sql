@@ -1048,19 +1048,19 @@ BEGIN
       r.VatCode, r.VatRate, r.VatValue, CONCAT(IF(r.Doc = 0, 'COR ', 'INC '), st.Code, ' ', DATE(s.Day)), NOW(3), r.Type
     FROM StoreDayCloses s JOIN Stores st ON st.StoreId = s.StoreId JOIN (
       SELECT 0 AS Doc, 1 AS RowNumber, 'E' AS Type, NULL AS AccountantCode, SUM(v.ValueVatIncluded) AS Debit, 0 AS Credit,
-        SUM(v.ValueVatExcluded) AS Excluded, NULL AS VatCode, NULL AS VatRate, SUM(v.VatValue) AS VatValue
+        SUM(v.ValueVatExcluded) AS Excluded, '' AS VatCode, NULL AS VatRate, SUM(v.VatValue) AS VatValue
       FROM StoreDayCloseVats v WHERE v.StoreDayCloseId = vId HAVING COUNT(*) > 0
       UNION ALL
-      SELECT 0, 2, 'G', NULL, 0, SUM(v.ValueVatExcluded), SUM(v.ValueVatExcluded), NULL, NULL, 0
+      SELECT 0, 2, 'G', NULL, 0, SUM(v.ValueVatExcluded), SUM(v.ValueVatExcluded), '', NULL, 0
       FROM StoreDayCloseVats v WHERE v.StoreDayCloseId = vId HAVING COUNT(*) > 0
       UNION ALL
       SELECT 0, 2 + ROW_NUMBER() OVER (ORDER BY x.Code), 'V', x.Code, 0, v.VatValue, v.ValueVatExcluded, x.Code, v.VatRate, v.VatValue
       FROM StoreDayCloseVats v JOIN Vats x ON x.VatId = v.VatId WHERE v.StoreDayCloseId = vId
       UNION ALL
-      SELECT 1, ROW_NUMBER() OVER (ORDER BY k.Code), 'F', k.Code, m.Amount, 0, m.Amount, NULL, NULL, 0
+      SELECT 1, ROW_NUMBER() OVER (ORDER BY k.Code), 'F', k.Code, m.Amount, 0, m.Amount, '', NULL, 0
       FROM MoneyMovements m JOIN CauseAccountantKeys k ON k.CauseAccountantKeyId = m.CauseAccountantKeyId WHERE m.StoreDayCloseId = vId
       UNION ALL
-      SELECT 1, COUNT(*) + 1, 'H', NULL, 0, SUM(m.Amount), SUM(m.Amount), NULL, NULL, 0
+      SELECT 1, COUNT(*) + 1, 'H', NULL, 0, SUM(m.Amount), SUM(m.Amount), '', NULL, 0
       FROM MoneyMovements m JOIN CauseAccountantKeys k ON k.CauseAccountantKeyId = m.CauseAccountantKeyId WHERE m.StoreDayCloseId = vId HAVING COUNT(*) > 0
     ) r
     WHERE s.StoreDayCloseId = vId;
