@@ -20,6 +20,7 @@ namespace DordeTor
     class SAPFileManager : IOManager
     {
         int fileLineNumber;
+        int progressiveNumber; // MOV files: one counter for the whole run, so files of one store written in the same second keep apart
         private string SapImportDir;
         private string TadImportDir;
         private string SapExportDir_VEN;
@@ -499,9 +500,6 @@ namespace DordeTor
 
         private void ExportDeliveryDocuments(Stores store)
         {
-            // Numbering starts again at 1 for each store and each document kind. The timestamp and
-            // store code in the file name keep the files apart.
-            var progressiveNumber = 0;
             var documentsForProcessing = GetDeliveryDocuments(store.StoreId);
             foreach (var document in documentsForProcessing)
             {
@@ -767,7 +765,6 @@ namespace DordeTor
         /// </summary>
         private void ExportEntranceGoodsOrders(Stores store)
         {
-            var progressiveNumber = 0;
             var entranceGoodsForProcessing = GetEntranceGoods(store.StoreId, "MOV-EGO");
             foreach (var entranceGood in entranceGoodsForProcessing)
             {
@@ -816,7 +813,6 @@ namespace DordeTor
         /// </summary>
         private void ExportEntranceGoodsDelivery(Stores store)
         {
-            var progressiveNumber = 0;
             var entranceGoodsForProcessing = GetEntranceGoods(store.StoreId, "MOV-EGD");
             foreach (var entranceGood in entranceGoodsForProcessing)
             {
@@ -868,7 +864,6 @@ namespace DordeTor
         /// </summary>
         private void ExportReceiptsAndManualMovements(Stores store)
         {
-            var progressiveNumber = 0;
             var storeDayClosesToExport = GetStoreDayClosesNotExported(store.StoreId, "MOV-SDC");
             foreach (var storeDayClose in storeDayClosesToExport)
             {
@@ -920,7 +915,6 @@ namespace DordeTor
         /// </summary>
         private void ExportInventories(Stores store)
         {
-            var progressiveNumber = 0;
             var inventoriesForProcessing = GetInventories(store.StoreId);
             foreach (var inventory in inventoriesForProcessing)
             {
