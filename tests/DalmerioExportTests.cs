@@ -9,7 +9,7 @@ namespace IposCore.Tests
     public class DalmerioExportTests
     {
         /// <summary>One day of a store of company 1: a received close of register 1 with a sale (receipt 1323 of register 6, row 225,
-        /// 45.00 net after a 5.00 discount), a manual movement of -2, a VAT line (100 + 22) and a money movement of 122.</summary>
+        /// 45.00 net after a 5.00 discount), a manual movement of -2, an inventory, a VAT line (100 + 22) and a money movement of 122.</summary>
         record Day(string Store, string External, string Product, string Uom, int UserCode, string DiscountCause, string Promotion, DateTime Date);
 
         static Day MakeDay()
@@ -34,6 +34,8 @@ namespace IposCore.Tests
                 Quantity = 1, CurrencyId = eur, NetRowValueVatIncluded = 45, RowDiscountValue = 5, CashierUserId = user, ReceiptId = receipt, ReceiptRowIndex = 225 };
             var discount = new MovementDiscounts(uow) { MovementId = sale, DiscountCauseId = new DiscountCauses(uow) { Code = "SC10" }, PromotionId = new Promotions(uow) { Code = Hqr.Unique("PR"), StartDate = day, EndDate = day, LastUpdateTime = day } };
             new Movements(uow) { StoreId = store, Year = (short)day.Year, MovementTime = at10, SystemTime = at10, CauseId = cause, CSO = 'S', StyleId = style, Quantity = -2, CurrencyId = eur };
+            new Movements(uow) { StoreId = store, MovementTime = at10, SystemTime = at10, CauseId = cause, StyleId = style, Quantity = 4,
+                InventoryId = new Inventories(uow) { StoreId = store, InventoryNumber = 9, CertifyTime = day.AddHours(18) } };
             uow.CommitChanges();
             return new Day(store.Code, store.ExternalCode, product.Code, uom.Code, user.UserCode, "SC10", discount.PromotionId.Code, day);
         }
@@ -83,7 +85,7 @@ namespace IposCore.Tests
         }
 
         [Fact]
-        public void Export_mov_writes_the_close_movements_as_an_edi_document()
+        public void Export_mov_writes_the_close_movements_and_the_inventory_as_edi_documents()
         {
             OthersExported();
             var day = MakeDay();
@@ -91,8 +93,10 @@ namespace IposCore.Tests
 
             Assert.Equal(0, DordeTorRun.Main(Settings(dir), "DALMERIO", "EXPORT-MOV"));
 
-            var lines = Lines(dir, "MOV", day);
-            Assert.Equal(4, lines.Length);
+            var files = Directory.GetFiles(Path.Combine(dir, "MOV"), $"MOV*{day.Store}.txt").Select(File.ReadAllLines).ToList();
+            Assert.Equal(2, files.Count);
+            var lines = Assert.Single(files, f => f.Length == 4);
+            Assert.Equal(day.Date.ToString("yyMMdd-") + day.Store + "-00009", At(Assert.Single(files, f => f.Length == 3)[1], 79, 16));
             Assert.StartsWith("EDI_DC40_U", lines[0]);
             Assert.Contains("SAPAFT    LS  AFTCLNT100", lines[0]);
             var date = day.Date.ToString("yyyyMMdd");
