@@ -10,7 +10,7 @@ namespace IposCore.Tests
     {
         /// <summary>One day of a store of company 1: a received close of register 1 with a sale (receipt 1323 of register 6, row 225,
         /// 45.00 net after a 5.00 discount), a manual movement of -2, an inventory, a VAT line (100 + 22) and a money movement of 122.</summary>
-        record Day(string Store, string External, string Product, string Uom, int UserCode, string DiscountCause, string Promotion, DateTime Date);
+        record Day(string Store, string External, string Product, string Uom, int UserCode, string DiscountCause, string Promotion, string Vat, DateTime Date);
 
         static Day MakeDay()
         {
@@ -20,14 +20,15 @@ namespace IposCore.Tests
             var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
             var store = new Stores(uow) { Code = DalmerioImportTests.StoreCode(), ExternalCode = Random.Shared.Next(1000, 9999).ToString(), CompanyId = company,
                 CountryId = new Countries(uow) { Code = Hqr.Unique("K"), CurrencyId = eur }, OpenDate = new DateTime(2020, 1, 1) };
-            var uom = new UnitsOfMeasure(uow) { Code = "PZ" };
+            var uom = new UnitsOfMeasure(uow) { Code = DalmerioImportTests.StoreCode() };
             var product = new Products(uow) { ProductId = Hqr.Unique("X"), Code = Hqr.Unique("P"), UnitOfMeasureId = uom, CreateTime = DateTime.Now };
             var style = new Styles(uow) { ProductId = product, ColorId = new Colors(uow) { Code = "BLU" }, SizeId = new Sizes(uow) { Code = "XL" } };
             var user = new SecuritySystemUser(uow) { UserName = Hqr.Unique("U"), UserCode = Random.Shared.Next(100, 999) };
             var cause = new Causes(uow) { ExternalCode = "C12" };
+            var vat = new Vats(uow) { Code = Hqr.Unique("V") };
             DateTime day = DateTime.Today, at10 = day.AddHours(10);
             var close = new StoreDayCloses(uow) { StoreId = store, CashRegister = 1, Day = day, CertifyTime = day.AddHours(20), ReceivedTime = day.AddHours(21), Notes = "Z-7" };
-            new StoreDayCloseVats(uow) { StoreDayCloseId = close, DocumentType = 'S', VatId = new Vats(uow) { Code = "22" }, VatRate = 22, VatValue = 22, ValueVatExcluded = 100, ValueVatIncluded = 122 };
+            new StoreDayCloseVats(uow) { StoreDayCloseId = close, DocumentType = 'S', VatId = vat, VatRate = 22, VatValue = 22, ValueVatExcluded = 100, ValueVatIncluded = 122 };
             new MoneyMovements(uow) { StoreDayCloseId = close, CreateTime = at10, CauseAccountantKeyId = new CauseAccountantKeys(uow) { Code = "K01" }, Amount = 122 };
             var receipt = new Receipts(uow) { StoreId = store, CashRegister = 6, Day = day, ReceiptNumber = 1323, ReceiptType = 'S', CreateTime = at10 };
             var sale = new Movements(uow) { StoreId = store, CashRegister = 6, Year = (short)day.Year, MovementTime = at10, SystemTime = at10, CauseId = cause, CSO = 'S', StyleId = style,
@@ -37,7 +38,7 @@ namespace IposCore.Tests
             new Movements(uow) { StoreId = store, MovementTime = at10, SystemTime = at10, CauseId = cause, StyleId = style, Quantity = 4,
                 InventoryId = new Inventories(uow) { StoreId = store, InventoryNumber = 9, CertifyTime = day.AddHours(18) } };
             uow.CommitChanges();
-            return new Day(store.Code, store.ExternalCode, product.Code, uom.Code, user.UserCode, "SC10", discount.PromotionId.Code, day);
+            return new Day(store.Code, store.ExternalCode, product.Code, uom.Code, user.UserCode, "SC10", discount.PromotionId.Code, vat.Code, day);
         }
 
         /// <summary>Marks what other tests left in HQR as exported, so that only this test's day is pending.</summary>
@@ -76,7 +77,7 @@ namespace IposCore.Tests
 
             var expected = "100" + day.External.PadRight(10) + "2" + day.Product.PadRight(18) + "BLU/XL".PadRight(8) + "1".PadRight(16) + "0601323225"
                 + day.Date.ToString("ddMMyyyy") + "982".PadRight(6) + "".PadRight(4) + "1".PadRight(13) + "50.00".PadRight(13) + "5.00".PadRight(13)
-                + day.DiscountCause.PadRight(6) + "PZ " + "EUR".PadRight(5) + "".PadRight(33) + "100000" + "".PadRight(8)
+                + day.DiscountCause.PadRight(6) + day.Uom + "EUR".PadRight(5) + "".PadRight(33) + "100000" + "".PadRight(8)
                 + day.UserCode.ToString().PadRight(10) + "".PadRight(13) + day.Promotion.PadRight(10) + "".PadRight(7);
             Assert.Equal(expected, Assert.Single(Lines(dir, "VEN", day)));
 
@@ -131,7 +132,7 @@ namespace IposCore.Tests
             Assert.Equal(new object[] {
                 ("E2FISEG", "001", "40", "S", "", "122.00", "", "", "CP0", ext, "", "TRA  " + ext),
                 ("E2FISEG", "002", "50", "H", "", "100.00", "", "", "", ext, ext, "VEN  " + ext),
-                ("E2FISEG", "003", "50", "H", "22", "22.00", "100.00", "MWS", "1", "0000000022", "", "MWS" + day.External) }, cor[2..].Select(Row));
+                ("E2FISEG", "003", "50", "H", day.Vat[..2], "22.00", "100.00", "MWS", "1", day.Vat.PadLeft(10, '0'), "", "MWS" + day.External) }, cor[2..].Select(Row));
             Assert.Equal(new object[] {
                 ("E2FISEG", "001", "40", "S", "", "122.00", "", "", "", ext, ext, "K01  " + ext),
                 ("E2FISEG", "002", "50", "H", "", "122.00", "", "", "CP0", ext, "", "TRA  " + ext) }, inc[2..].Select(Row));

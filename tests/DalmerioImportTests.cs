@@ -30,7 +30,7 @@ namespace IposCore.Tests
             new UnitsOfMeasure(uow) { Code = uom, Name = "pieces" };
             if (uow.FindObject<ProductFamilies>(DevExpress.Data.Filtering.CriteriaOperator.Parse("Code='-'")) == null)
                 new ProductFamilies(uow) { Code = "-", Name = "none", IsEnabled = true };
-            if (uow.GetObjectByKey<PriceLists>(1) == null) new PriceLists(uow) { Code = "B2C" };
+            if (uow.GetObjectByKey<PriceLists>(1) == null) new PriceLists(uow) { Code = Hqr.Unique("PL") };
             if (!uow.Query<Colors>().Any(c => c.Code == "000")) new Colors(uow) { Code = "000", Name = "no colour" };
             uow.CommitChanges();
             return (sizeClass, uom);
