@@ -1,3 +1,4 @@
+#nullable disable
 using DevExpress.Xpo;
 using DordeTor.Models;
 using IposCoreXPO.HQR;
