@@ -43,7 +43,9 @@ namespace IposCore.Tests
         {
             var redemption = new FidelityRedemptionTypes(uow);
             foreach (var (points, value) in steps) new FidelityRedemptionRules(uow) { FidelityRedemptionTypeId = redemption, RequiredPoints = points, RedemptionValue = value };
-            return new FidelityCardTypes(uow) { Name = Hqr.Unique("Card"), Prefix = "29", VoucherGeneratorId = generator, FidelityRedemptionTypeId = redemption };
+            var type = new FidelityCardTypes(uow) { Name = Hqr.Unique("Card"), Prefix = "29", VoucherGeneratorId = generator, FidelityRedemptionTypeId = redemption };
+            uow.CommitChanges(); // its id, which promotions name
+            return type;
         }
 
         public static Contacts Contact(UnitOfWork uow, DateTime? birthDate = null) =>
