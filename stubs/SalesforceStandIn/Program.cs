@@ -107,6 +107,7 @@ app.MapPatch("/services/data/{version}/composite/sobjects/{type}/{keyField}", as
     var body = (await JsonNode.ParseAsync(request.Body)).AsObject();
     var allOrNone = body["allOrNone"]?.GetValue<bool>() ?? false;
     var records = body["records"].AsArray().Select(n => n.AsObject()).ToList();
+    if (records.Count > 200) return Error(400, "EXCEEDED_ID_LIMIT", "record limit reached. cannot submit more than 200 records into this call");
     var failures = records.Select(r =>
         r["attributes"]?["type"]?.GetValue<string>() != type ? Failure("INVALID_TYPE", $"sObject type in attributes does not match {type}")
         : r[keyField] == null ? Failure("MISSING_ARGUMENT", $"{keyField} not specified")
