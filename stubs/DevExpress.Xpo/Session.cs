@@ -325,7 +325,7 @@ namespace DevExpress.Xpo
 
         XPBaseObject Materialize(ClassInfo ci, object[] row, List<(XPBaseObject, int, object)> pending, bool force)
         {
-            var values = row.Select((v, i) => ClassInfo.ToClr(v, ci.RawType(i))).ToArray();
+            var values = row.Select((v, i) => ci.IsReference(i) && v is null or DBNull ? null : ClassInfo.ToClr(v, ci.RawType(i))).ToArray();
             if (map.TryGetValue((ci.Type, values[ci.KeyIndex]), out var o))
             {
                 if (!force && Changed(o)) return o;
