@@ -304,7 +304,10 @@ namespace IposCore.Tests
             }
             Assert.Equal(0, Run("EXPORT-PRODUCTS"));
             Assert.Empty(Records("Product2", "BELTELOR_ProductId__c", before));
-            Assert.Single(Records("Product2", "BELTELOR_ProductId__c", after));
+            var sent = (DateTime)Assert.Single(Records("Product2", "BELTELOR_ProductId__c", after))["LastModifiedDate"];
+            // A product the run sent but did not change is not sent again.
+            Assert.Equal(0, Run("EXPORT-PRODUCTS"));
+            Assert.Equal(sent, (DateTime)Assert.Single(Records("Product2", "BELTELOR_ProductId__c", after))["LastModifiedDate"]);
         }
 
         [Fact]
