@@ -101,7 +101,7 @@ namespace IposCore.Tests
 
             Assert.Equal(0, Run("EXPORT-STORES"));
 
-            var sent = Record("Store__c", "BELTELOR_StoreId__c", storeId, "Name,BELTELOR_CashRegisterCount__c,BELTELOR_CompanyId__c");
+            var sent = Record("Store__c", "BELTELOR_StoreId__c", storeId, "Name,BELTELOR_CashRegisterCount__c");
             Assert.Equal("Corso Italia", (string)sent["Name"]);
             Assert.Equal(2, (int)sent["BELTELOR_CashRegisterCount__c"]);
         }
@@ -275,8 +275,7 @@ namespace IposCore.Tests
         {
             // Import: a second run fetches only the clusters changed after the first one's latest change.
             SetTimestamp("ContactClustersIn", Now().AddSeconds(-1));
-            var first = Hqr.Unique("CL");
-            var firstId = SeedCluster(first, NewContactRow());
+            var firstId = SeedCluster(Hqr.Unique("CL"), NewContactRow());
             Thread.Sleep(1100); // the query names whole seconds: the latest change kept must be a second later
             SeedCluster(Hqr.Unique("CL"), NewContactRow());
             Assert.Equal(0, Run("IMPORT-CONTACTCLUSTERS"));
