@@ -97,7 +97,7 @@ CREATE TABLE Companies (
   ExternalCode VARCHAR(255) NULL,
   Name VARCHAR(255) NULL,
   Description VARCHAR(255) NULL,
-  Type INT NOT NULL,
+  Type INT NULL,
   VatCode VARCHAR(255) NULL,
   FiscalCode VARCHAR(255) NULL,
   Address VARCHAR(255) NULL,
