@@ -410,11 +410,11 @@ namespace DordeTor
 
                 }
 
-                // The store code metafield holds the StoreId of the store that created the
-                // contact, compared as text.
-                if (contact.CreateStoreId.StoreId.ToString() != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.StoreId.ToString()).Any())
+                // The store code metafield holds the Code of the store that created the contact,
+                // the code that ConvertToCustomerDTO reads back as the customer's store.
+                if (contact.CreateStoreId.Code != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.Code).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.StoreId.ToString(), customerId, metaFieldService, META_store_code);
+                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
