@@ -1,0 +1,146 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Http.Json;
+using DevExpress.Xpo;
+using IposCoreXPO.HQR;
+using MySqlConnector;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IposCore.Tests
+{
+    /// <summary>DordeTor SHPAP and the Shopify webhooks, on shop folders the tests write (stubs/ShopifySharp).</summary>
+    public class ShopifyTests
+    {
+        record Base(string StoreCode, int StoreId, int CardTypeId, Stores Store);
+
+        // A web store of an Italian company, a card type and what orders need: made once for all these tests.
+        static readonly Lazy<Base> B = new(() =>
+        {
+            using var uow = Hqr.UnitOfWork();
+            var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
+            var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA", CurrencyId = eur };
+            var store = new Stores(uow) { Code = Hqr.Unique("W"), CompanyId = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country }, CountryId = country, OpenDate = DateTime.Today };
+            var type = new FidelityCardTypes(uow) { Name = "web", Prefix = "29" };
+            if (!uow.Query<Progressives>().Any(p => p.KeyTable == "FidelityCards" && p.StoreId == 0 && p.CashRegister == 0 && p.KeyYear == 0))
+                new Progressives(uow) { KeyTable = "FidelityCards" };
+            new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
+            if (!uow.Query<OrderTypes>().Any(t => t.Code == "ECM")) new OrderTypes(uow) { Code = "ECM" };
+            if (!uow.Query<PosPaymentTypes>().Any(t => t.Code == "DC1")) new PosPaymentTypes(uow) { Code = "DC1" };
+            if (!uow.Query<DiscountCauses>().Any(t => t.Code == "-4")) new DiscountCauses(uow) { Code = "-4" };
+            uow.CommitChanges();
+            return new Base(store.Code, store.StoreId, type.FidelityCardTypeId, store);
+        });
+
+        static long next = 2_000_000_000_000 + DateTime.Now.Ticks % 100_000_000_000 * 10;
+        static long Id() => Interlocked.Add(ref next, 10);
+
+        static Dictionary<string, string> Settings(string shop, int? stockStore = null) => new()
+        {
+            ["shpapURL"] = shop, ["shpapApiKey"] = "test", ["shpapStoreCode"] = B.Value.StoreCode,
+            ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString()
+        };
+
+        static int Run(string shop, string operation, int? stockStore = null) => DordeTorRun.Main(Settings(shop, stockStore), "SHPAP", operation);
+
+        static string Shop(params (string kind, string json)[] files)
+        {
+            string folder = DordeTorRun.Folder("shop");
+            foreach (var (kind, json) in files) File.WriteAllText(Path.Combine(folder, kind + ".json"), json);
+            return folder;
+        }
+
+        static JArray Read(string shop, string kind) =>
+            File.Exists(Path.Combine(shop, kind + ".json")) ? JArray.Parse(File.ReadAllText(Path.Combine(shop, kind + ".json"))) : new JArray();
+
+        static string Meta(string shop, long owner, string key) =>
+            (string)Read(shop, "metafields").FirstOrDefault(m => (long)m["owner_id"] == owner && (string)m["key"] == key)?["value"];
+
+        static string J(string s) => s == null ? "null" : "\"" + s + "\"";
+
+        static string Customer(long id, string email, string last = "Rossi", string address2 = "3") => $$"""
+            {"id":{{id}},"first_name":"Anna","last_name":{{J(last)}},"email":"{{email}}","phone":"+39333","note":"web",
+             "created_at":"2024-01-02T10:00:00+01:00","updated_at":"{{DateTimeOffset.Now:O}}","email_marketing_consent":{"state":"not_subscribed"},
+             "default_address":{"id":{{id + 1}},"address1":"Via Roma 1","address2":"{{address2}}","city":"Milano","zip":"20100","province_code":"MI","country_code":"IT","default":true},
+             "addresses":[{"id":{{id + 1}},"address1":"Via Roma 1","address2":"{{address2}}","city":"Milano","zip":"20100","province_code":"MI","country_code":"IT","default":true}]}
+            """;
+
+        static string Metafield(long owner, string key, string value) =>
+            $$"""{"id":{{Id()}},"owner_id":{{owner}},"owner_resource":"customers","namespace":"custom","key":"{{key}}","value":"{{value}}"}""";
+
+        // Sets the time of the last run of an operation, so that a run sees only what the test changes after it.
+        static void Since(string entity, DateTime time)
+        {
+            using var uow = Hqr.UnitOfWork();
+            var ts = uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)
+                ?? new IntegrationTimestamps(uow) { Partner = "SHPAP", EntityName = entity, LastExecutionTime = DateTime.Now };
+            ts.Timestamp = time;
+            uow.CommitChanges();
+        }
+
+        static DateTime? Stamp(string entity)
+        {
+            using var uow = Hqr.UnitOfWork();
+            return uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)?.Timestamp;
+        }
+
+        static string Key(string type, string internalKey = null, string exportKey = null)
+        {
+            using var uow = Hqr.UnitOfWork();
+            var row = uow.Query<ExportData>().FirstOrDefault(x => x.ExportType == type && (internalKey == null || x.InternalKey == internalKey) && (exportKey == null || x.ExportKey == exportKey));
+            return internalKey == null ? row?.InternalKey : row?.ExportKey;
+        }
+
+        static void MapKey(string type, string internalKey, string exportKey)
+        {
+            using var uow = Hqr.UnitOfWork();
+            new ExportData(uow) { ExportType = type, InternalKey = internalKey, ExportKey = exportKey, ExportTime = DateTime.Now };
+            uow.CommitChanges();
+        }
+
+        static void Sql(string sql, params object[] args)
+        {
+            using var c = new MySqlConnection(string.Join(";", Hqr.ConnectionString.Split(';').Where(p => !p.StartsWith("XpoProvider"))));
+            c.Open();
+            using var cmd = new MySqlCommand(sql, c);
+            for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+            cmd.ExecuteNonQuery();
+        }
+
+        // A product with one style per size (colour Rosso), each with a barcode, priced in the store 1 B2C list in force.
+        static Products Product(UnitOfWork uow, bool ecommerce, params string[] sizes)
+        {
+            var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Shirt", Description = "Cotton", IsEcommerceEnabled = ecommerce, CreateTime = DateTime.Now };
+            var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Rosso" };
+            foreach (string size in sizes)
+            {
+                var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = new Sizes(uow) { Code = size } };
+                new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true };
+            }
+            return product;
+        }
+
+        [Fact]
+        public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
+        {
+            long anna = Id(), nameless = Id();
+            string email = Hqr.Unique("a") + "@shop.it";
+            string shop = Shop(("customers", $"[{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)}]"),
+                ("metafields", $"[{Metafield(anna, "birthday", "05/03/1990")}]"));
+
+            Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+
+            using var uow = Hqr.UnitOfWork();
+            var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
+            Assert.Equal(("Anna", "Rossi", email, "Via Roma 1", "3", B.Value.StoreCode), (contact.FirstName, contact.LastName, contact.Email, contact.StreetName, contact.StreetNumber, contact.CreateStoreId.Code));
+            Assert.Equal(new DateTime(1990, 3, 5), contact.BirthDate);
+            string card = contact.FidelityCardsCollection.Single().CardBarcode;
+            Assert.StartsWith("29", card);
+            Assert.Equal(card, Meta(shop, anna, "fidelity_card"));
+            Assert.Equal("0", Meta(shop, anna, "loyalty_points"));
+            Assert.Equal(B.Value.StoreCode, Meta(shop, anna, "store_code"));
+            Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
+            Assert.InRange(Stamp("CustomersIn").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+    }
+}
