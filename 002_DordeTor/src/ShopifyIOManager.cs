@@ -677,10 +677,9 @@ namespace DordeTor
                 orderDto.DeliveryAddress.Name = null;
                 var adr = sfOrder.ShippingAddress;
                 orderDto.DeliveryAddress.StreetName = adr.Address1;
-                // Address2 is appended to the street name with one space. For example, "Main St 4"
-                // with "Apt 2" becomes "Main St 4 Apt 2".
-                if (!string.IsNullOrEmpty(sfOrder.ShippingAddress.Address2))
-                    orderDto.DeliveryAddress.StreetName += " " + adr.Address2;
+                // SaveOrderInDb requires a street number and an email on a delivery address: Address2
+                // is the street number, as in ConvertToCustomerDTO, and the email is the customer's.
+                orderDto.DeliveryAddress.StreetNumber = adr.Address2;
                 orderDto.DeliveryAddress.ApartmentNumber = null;
                 orderDto.DeliveryAddress.PostalCode = adr.Zip;
                 orderDto.DeliveryAddress.City = adr.City;
@@ -688,6 +687,7 @@ namespace DordeTor
                 orderDto.DeliveryAddress.CountryCode = adr.CountryCode;
                 orderDto.DeliveryAddress.DeliveryStoreCode = null;
                 orderDto.DeliveryAddress.Phone = sfOrder.Customer.Phone;
+                orderDto.DeliveryAddress.Email = sfOrder.Customer.Email;
             }
 
 
