@@ -120,6 +120,37 @@ namespace IposCore.Tests
             return product;
         }
 
+
+        static async Task<HttpResponseMessage> Webhook(string shop, string controller, long id)
+        {
+            foreach (var s in Settings(shop)) Environment.SetEnvironmentVariable("ConnectionStrings__" + s.Key, s.Value);
+            DordeTor.Program.Config = null;
+            return await WebApi.Client(signedIn: false).PostAsJsonAsync("/api/" + controller, new { id });
+        }
+
+        // A style of a new product whose Shopify variant is the given one.
+        static Styles MappedStyle(UnitOfWork uow, long variant)
+        {
+            var style = Product(uow, false, "M").StylesCollection[0];
+            uow.CommitChanges();
+            MapKey("SHPAP-Styles", style.StyleId.ToString(), variant.ToString());
+            return style;
+        }
+
+        static string Line(long id, long variant, int quantity, decimal price, decimal discount) =>
+            $$"""{"id":{{id}},"variant_id":{{variant}},"name":"Shirt","quantity":{{quantity}},"price":{{price}},"tax_lines":[{"rate":0.22,"price":1.5}],"discount_allocations":[{"amount":"{{discount}}"}]}""";
+
+        static string Order(long id, int number, long customer, decimal gross, decimal net, string lines, string fulfilled, string refunds = "[]") => $$"""
+            [{"id":{{id}},"order_number":{{number}},"created_at":"{{DateTimeOffset.Now:O}}","updated_at":"{{DateTimeOffset.Now:O}}","customer":{"id":{{customer}}},"currency":"EUR","note":"gift",
+              "total_line_items_price":{{gross}},"current_total_discounts":{{gross - net}},"current_subtotal_price":{{net}},
+              "shipping_address":{"address1":"Via Po 2","address2":"4","city":"Torino","zip":"10100","province_code":"TO","country_code":"IT"},
+              "line_items":[{{lines}}],"fulfillments":[{"id":{{id + 1}},"created_at":"{{DateTimeOffset.Now:O}}","line_items":[{{fulfilled}}]}],"refunds":{{refunds}}}]
+            """;
+
+        // A contact the shop's customer already is in IPOS (made by an earlier import).
+        static Contacts Contact(UnitOfWork uow, long customer, string email) =>
+            new Contacts(uow) { ExternalCode = customer.ToString(), FirstName = "Anna", LastName = "Rossi", Email = email, CreateStoreId = uow.GetObjectByKey<Stores>(B.Value.StoreId), CreateTime = DateTime.Now };
+
         [Fact]
         public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
         {
@@ -141,6 +172,49 @@ namespace IposCore.Tests
             Assert.Equal(B.Value.StoreCode, Meta(shop, anna, "store_code"));
             Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
             Assert.InRange(Stamp("CustomersIn").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+        [Fact]
+        public async Task Webhook_ShopifyContacts_imports_that_customer()
+        {
+            long anna = Id();
+            string email = Hqr.Unique("c") + "@shop.it";
+            string shop = Shop(("customers", $"[{Customer(anna, email)}]"));
+
+            var response = await Webhook(shop, "ShopifyContacts", anna);
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using var uow = Hqr.UnitOfWork();
+            var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
+            Assert.Equal((email, "Milano"), (contact.Email, contact.City));
+            Assert.Equal(contact.FidelityCardsCollection.Single().CardBarcode, Meta(shop, anna, "fidelity_card"));
+        }
+
+        [Fact]
+        public async Task Webhook_ShopifyOrders_imports_that_order_with_its_fulfillment_receipt()
+        {
+            long customer = Id(), order = Id(), variant = Id();
+            int number = (int)(Id() % 1_000_000_000);
+            string email = Hqr.Unique("o") + "@shop.it";
+            int styleId;
+            using (var uow = Hqr.UnitOfWork())
+            {
+                styleId = MappedStyle(uow, variant).StyleId;
+                Contact(uow, customer, email);
+                uow.CommitChanges();
+            }
+            string line = Line(Id(), variant, 2, 20m, 5m);
+            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 40m, 35m, line, line)));
+
+            var response = await Webhook(shop, "ShopifyOrders", order);
+
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            using var check = Hqr.UnitOfWork();
+            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+            Assert.Equal((number, email, 40m, 35m, "Via Po 2", "Torino"), (saved.OrderNumber, saved.CreateContactId.Email, saved.GrossValueVatIncluded.Value, saved.NetValueVatIncluded.Value, saved.AlternativeAddressId.StreetName, saved.AlternativeAddressId.City));
+            var detail = check.Query<OrderDetails>().Single(d => d.OrderId.OrderId == saved.OrderId);
+            Assert.Equal((styleId, 2m, 35m), (detail.StyleId.StyleId, detail.OrderedQuantity, detail.NetRowValueVatIncluded));
+            var receipt = check.Query<Receipts>().Single(r => r.OrderId == saved.OrderId);
+            Assert.Equal((1, 35m, (order + 1).ToString()), (receipt.TransactionSign, receipt.TotalAmount, receipt.Notes));
         }
     }
 }
