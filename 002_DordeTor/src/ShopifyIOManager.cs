@@ -691,8 +691,8 @@ namespace DordeTor
             }
 
 
-            // Order lines, fulfillment lines and refund lines are all converted with the same row
-            // rules, so their row numbers each restart at 1.
+            // Fulfillment and refund lines take the row number of their order line, which
+            // SaveOrderInDb matches them to.
             orderDto.OrderDetails = GetOrderDetailsFromLineItems(sfOrder, sfOrder.LineItems);
             //fulfillments
             orderDto.FulfillmentsDto = sfOrder.Fulfillments.Select(f =>
@@ -740,14 +740,11 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromLineItems(Order sfOrder, IEnumerable<LineItem> lineItems)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            // Row numbers start at 1 and use short, so one list can hold at most 32767 rows.
-            short rowNumber = 0;
-
             foreach (LineItem lineItems1 in lineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                rowNumber++;
-                iposOrderDetailDto.RowNumber = rowNumber;
+                // The row number is the line's position in the order, starting at 1.
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 #region Manage GiftCard
@@ -826,13 +823,10 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromRefunds(Order sfOrder, Refund refund)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            short rowNumber = 0;
-
             foreach (RefundLineItem lineItems1 in refund.RefundLineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                rowNumber++;
-                iposOrderDetailDto.RowNumber = rowNumber;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.LineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 var styleId = GetInternalKey<int>(lineItems1.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
