@@ -216,5 +216,36 @@ namespace IposCore.Tests
             var receipt = check.Query<Receipts>().Single(r => r.OrderId == saved.OrderId);
             Assert.Equal((1, 35m, (order + 1).ToString()), (receipt.TransactionSign, receipt.TotalAmount, receipt.Notes));
         }
+        [Fact]
+        public async Task Fulfillment_and_refund_rows_keep_the_row_number_of_their_order_line()
+        {
+            long customer = Id(), order = Id(), shirtVariant = Id(), capVariant = Id(), shirtLine = Id(), capLine = Id();
+            int number = (int)(Id() % 1_000_000_000);
+            string email = Hqr.Unique("r") + "@shop.it";
+            int shirt, cap;
+            using (var uow = Hqr.UnitOfWork())
+            {
+                shirt = MappedStyle(uow, shirtVariant).StyleId;
+                cap = MappedStyle(uow, capVariant).StyleId;
+                Contact(uow, customer, email);
+                uow.CommitChanges();
+            }
+            // Two shirts and a cap ordered; the cap shipped, then refunded.
+            string cap1 = Line(capLine, capVariant, 1, 10m, 0m);
+            string refunds = $$"""[{"id":{{order + 2}},"created_at":"{{DateTimeOffset.Now:O}}","refund_line_items":[{"quantity":1,"line_item":{{cap1}}}]}]""";
+            string shop = Shop(("customers", $"[{Customer(customer, email)}]"),
+                ("orders", Order(order, number, customer, 50m, 50m, Line(shirtLine, shirtVariant, 2, 20m, 0m) + "," + cap1, cap1, refunds)));
+
+            Assert.True((await Webhook(shop, "ShopifyOrders", order)).IsSuccessStatusCode);
+
+            using var check = Hqr.UnitOfWork();
+            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+            Assert.Equal(new[] { (1, shirt), (2, cap) }, check.Query<OrderDetails>().Where(d => d.OrderId.OrderId == saved.OrderId).AsEnumerable().Select(d => (d.OrderDetailRowNumber, d.StyleId.StyleId)).OrderBy(r => r));
+            var sold = check.Query<Movements>().Where(m => m.ReceiptId != null && m.ReceiptId.OrderId == saved.OrderId).AsEnumerable();
+            Assert.Equal(new[] { (-1m, 2, cap), (1m, 2, cap) }, sold.Select(m => (m.Quantity, m.ReceiptRowIndex, m.StyleId.StyleId)).OrderBy(m => m));
+            // Only the shirts are still to ship: they alone are reserved.
+            var reserved = check.Query<Movements>().Where(m => m.ReceiptId == null && m.StoreId.StoreId == B.Value.StoreId && m.Notes == number.ToString()).AsEnumerable();
+            Assert.Equal(new[] { (shirt, 2m) }, reserved.Select(m => (m.StyleId.StyleId, m.Quantity)));
+        }
     }
 }
