@@ -247,5 +247,22 @@ namespace IposCore.Tests
             var reserved = check.Query<Movements>().Where(m => m.ReceiptId == null && m.StoreId.StoreId == B.Value.StoreId && m.Notes == number.ToString()).AsEnumerable();
             Assert.Equal(new[] { (shirt, 2m) }, reserved.Select(m => (m.StyleId.StyleId, m.Quantity)));
         }
+        [Fact]
+        public void Import_all_imports_customers_then_the_orders_created_since_the_last_run()
+        {
+            long customer = Id(), order = Id(), variant = Id();
+            int number = (int)(Id() % 1_000_000_000);
+            string email = Hqr.Unique("i") + "@shop.it";
+            using (var uow = Hqr.UnitOfWork()) MappedStyle(uow, variant);
+            string line = Line(Id(), variant, 1, 30m, 0m);
+            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 30m, 30m, line, line)));
+
+            Assert.Equal(0, Run(shop, "IMPORT-ALL"));
+
+            using var check = Hqr.UnitOfWork();
+            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+            Assert.Equal((number, customer.ToString(), 30m), (saved.OrderNumber, saved.CreateContactId.ExternalCode, saved.NetValueVatIncluded.Value));
+            Assert.InRange(Stamp("Orders").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
     }
 }
