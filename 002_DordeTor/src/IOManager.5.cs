@@ -464,6 +464,7 @@ namespace DordeTor
                     AuthSensitiveData = c.AuthSensitiveData,
                     AuthThirdPartiesAnalysis = c.AuthThirdPartiesAnalysis,
                     AuthSignTime = c.PrivacySignTime,
+                    FidelityCard = new FidelityCard { CardBarcode = c.FidelityCardsCollection.FirstOrDefault()?.CardBarcode },
                 };
 
                 if (c.CountryId != null)
