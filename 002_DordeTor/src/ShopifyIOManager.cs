@@ -419,16 +419,16 @@ namespace DordeTor
                 }
 
                 // The SMS and email notification metafields are both filled from
-                // AuthMarketingAnalysis, matching the same source value.
-                if (contact.AuthMarketingAnalysis != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingAnalysis.ToString()).Any())
+                // AuthMarketingNotifications, which ConvertToCustomerDTO reads them back into.
+                if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingAnalysis.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
+                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
-                if (contact.AuthMarketingAnalysis != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingAnalysis.ToString()).Any())
+                if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingAnalysis.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
+                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
