@@ -331,9 +331,8 @@ namespace DordeTor
                     // month/day/year hours:minutes:seconds, and parsing with the same culture
                     // reads it back unambiguously.
                     var time = DateTime.Parse((string)points_timestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
-                    // Minutes is the minutes component of the interval, from 0 to 59, not the
-                    // total elapsed minutes.
-                    if (points_timestamp == null || (DateTime.Now.Subtract(time).Minutes > 5))
+                    // Stamped again when more than 5 minutes have passed in all.
+                    if (points_timestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
                     {
                         await UpdateFidelityPointsUpdatedAtMetaField(customerId, metaFieldService);
                     }
