@@ -151,6 +151,18 @@ namespace IposCore.Tests
         static Contacts Contact(UnitOfWork uow, long customer, string email) =>
             new Contacts(uow) { ExternalCode = customer.ToString(), FirstName = "Anna", LastName = "Rossi", Email = email, CreateStoreId = uow.GetObjectByKey<Stores>(B.Value.StoreId), CreateTime = DateTime.Now };
 
+        // A contact changed after the last EXPORT-CUSTOMERS, known in the shop by its ExternalCode.
+        static Contacts Changed(UnitOfWork uow, long customer, string email)
+        {
+            Since("CustomersOut", DateTime.Now.AddSeconds(-1));
+            var contact = Contact(uow, customer, email);
+            (contact.FirstName, contact.LastName, contact.StreetName, contact.StreetNumber, contact.City, contact.PostalCode, contact.RegionCode, contact.Mobile, contact.Notes) =
+                ("Marco", "Bianchi", "Corso Italia", "7", "Roma", "00100", "RM", "+39111", "vip");
+            contact.CountryId = uow.GetObjectByKey<Stores>(B.Value.StoreId).CountryId;
+            contact.AuthMarketingNotifications = true;
+            return contact;
+        }
+
         [Fact]
         public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
         {
@@ -173,6 +185,7 @@ namespace IposCore.Tests
             Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
             Assert.InRange(Stamp("CustomersIn").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
         }
+
         [Fact]
         public async Task Webhook_ShopifyContacts_imports_that_customer()
         {
@@ -216,6 +229,7 @@ namespace IposCore.Tests
             var receipt = check.Query<Receipts>().Single(r => r.OrderId == saved.OrderId);
             Assert.Equal((1, 35m, (order + 1).ToString()), (receipt.TransactionSign, receipt.TotalAmount, receipt.Notes));
         }
+
         [Fact]
         public async Task Fulfillment_and_refund_rows_keep_the_row_number_of_their_order_line()
         {
@@ -247,6 +261,7 @@ namespace IposCore.Tests
             var reserved = check.Query<Movements>().Where(m => m.ReceiptId == null && m.StoreId.StoreId == B.Value.StoreId && m.Notes == number.ToString()).AsEnumerable();
             Assert.Equal(new[] { (shirt, 2m) }, reserved.Select(m => (m.StyleId.StyleId, m.Quantity)));
         }
+
         [Fact]
         public void Import_all_imports_customers_then_the_orders_created_since_the_last_run()
         {
@@ -263,6 +278,55 @@ namespace IposCore.Tests
             var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
             Assert.Equal((number, customer.ToString(), 30m), (saved.OrderNumber, saved.CreateContactId.ExternalCode, saved.NetValueVatIncluded.Value));
             Assert.InRange(Stamp("Orders").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void Export_customers_updates_the_shop_customers_of_the_same_email()
+        {
+            long customer = Id();
+            string email = Hqr.Unique("e") + "@shop.it";
+            using (var uow = Hqr.UnitOfWork()) { Changed(uow, customer, email); uow.CommitChanges(); }
+            string shop = Shop(("customers", $"[{Customer(customer, email)}]"));
+
+            Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+
+            var c = (JObject)Read(shop, "customers").Single();
+            Assert.Equal(("Marco", "Bianchi", "+39111", "vip", "subscribed"), ((string)c["first_name"], (string)c["last_name"], (string)c["phone"], (string)c["note"], (string)c["email_marketing_consent"]["state"]));
+            Assert.Equal(("Corso Italia", "7", "Roma", "RM", "IT"), ((string)c["addresses"][0]["address1"], (string)c["addresses"][0]["address2"], (string)c["default_address"]["city"], (string)c["default_address"]["province_code"], (string)c["default_address"]["country_code"]));
+            Assert.Equal(B.Value.StoreCode, Meta(shop, customer, "store_code"));
+            Assert.InRange(Stamp("CustomersOut").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void Customer_metafields_written_by_export_read_back_the_same_on_import()
+        {
+            long customer = Id();
+            string email = Hqr.Unique("m") + "@shop.it";
+            string card = Hqr.Unique("29");
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var contact = Changed(uow, customer, email);
+                (contact.BirthDate, contact.BirthDateChild1, contact.AuthMarketingAnalysis, contact.AuthThirdPartiesAnalysis, contact.PrivacySignTime) =
+                    (new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), false, true, new DateTime(2024, 2, 3, 4, 5, 6));
+                new FidelityCards(uow) { ContactId = contact, CardBarcode = card, FidelityCardTypeId = uow.GetObjectByKey<FidelityCardTypes>(B.Value.CardTypeId), ActivationTime = DateTime.Now, IsEnabled = true };
+                uow.CommitChanges();
+            }
+            // The points were last stamped 62 minutes ago: older than 5 minutes, so stamped again.
+            string stamped = DateTime.Now.AddMinutes(-62).ToString(CultureInfo.InvariantCulture);
+            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("metafields", $"[{Metafield(customer, "loyalty_points_updated_at_time", stamped)}]"));
+
+            Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+
+            Assert.Equal(new[] { "05/03/1990", "24/12/2015", "False", "True", "True", "True", "02/03/2024 04:05:06", B.Value.StoreCode, card },
+                new[] { "birthday", "birth_date_child1", "auth_marketing_analysis", "auth_third_parties", "auth_marketing_notification_email", "auth_marketing_notification_sms", "auth_updated_at_time", "store_code", "fidelity_card" }.Select(k => Meta(shop, customer, k)));
+            Assert.InRange(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
+
+            Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+
+            using var check = Hqr.UnitOfWork();
+            var back = check.Query<Contacts>().Single(c => c.ExternalCode == customer.ToString());
+            Assert.Equal((new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), true, false, true, new DateTime(2024, 2, 3, 4, 5, 6), B.Value.StoreCode, card),
+                (back.BirthDate, back.BirthDateChild1, back.AuthMarketingNotifications, back.AuthMarketingAnalysis, back.AuthThirdPartiesAnalysis, back.PrivacySignTime, back.CreateStoreId.Code, back.FidelityCardsCollection.Single().CardBarcode));
         }
     }
 }
