@@ -328,5 +328,28 @@ namespace IposCore.Tests
             Assert.Equal((new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), true, false, true, new DateTime(2024, 2, 3, 4, 5, 6), B.Value.StoreCode, card),
                 (back.BirthDate, back.BirthDateChild1, back.AuthMarketingNotifications, back.AuthMarketingAnalysis, back.AuthThirdPartiesAnalysis, back.PrivacySignTime, back.CreateStoreId.Code, back.FidelityCardsCollection.Single().CardBarcode));
         }
+
+        [Fact]
+        public void Export_fidelity_points_writes_card_and_points_of_shop_customers_changed_since_the_last_run()
+        {
+            long customer = Id();
+            string card = Hqr.Unique("29");
+            Since("FidelityPoints", DateTime.Now.AddSeconds(-1));
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var contact = Contact(uow, customer, Hqr.Unique("f") + "@shop.it");
+                new FidelityCards(uow) { ContactId = contact, CardBarcode = card, FidelityCardTypeId = uow.GetObjectByKey<FidelityCardTypes>(B.Value.CardTypeId), ActivationTime = DateTime.Now, IsEnabled = true };
+                uow.CommitChanges();
+                new Receipts(uow) { StoreId = contact.CreateStoreId, Day = DateTime.Today, ReceiptType = 'V', TransactionSign = 1, FidelityCardId = contact.ContactId, GainedPoints = 40, CreateTime = DateTime.Now };
+                uow.CommitChanges();
+            }
+            string shop = Shop();
+
+            Assert.Equal(0, Run(shop, "EXPORT-FIDELITYPOINTS"));
+
+            Assert.Equal((card, "40"), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "loyalty_points")));
+            Assert.InRange(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
+            Assert.InRange(Stamp("FidelityPoints").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
     }
 }
