@@ -1012,8 +1012,8 @@ namespace DordeTor
             // We should select all product variants for each product and for each variant look into DB for it's barcode
 
             ListResult<Product> productResult = await productService.ListAsync(new ProductListFilter { Limit = 250, Fields = fields, Status = "Active" });
-            // The first page is processed, then the next page is fetched. The loop continues while
-            // the newly fetched page reports a further page.
+            // Each page is processed, then the next page is fetched while the processed page
+            // reports one, so the last page is processed too.
             do
             {
                 #region Rollout the items of the list elements
@@ -1050,8 +1050,8 @@ namespace DordeTor
                     #endregion
 
                 }
-                productResult = await productService.ListAsync(productResult.GetNextPageFilter(fields: fields));
-            } while (productResult.HasNextPage);
+                productResult = productResult.HasNextPage ? await productService.ListAsync(productResult.GetNextPageFilter(fields: fields)) : null;
+            } while (productResult != null);
             SetTimestamp(IOManager.ApiEntity.Barcodes, startOfImport);
             LogHelper.LogInfo($"Finished Key map between product variant id from Shopify and Style id from Ipos");
 
@@ -1100,8 +1100,8 @@ namespace DordeTor
                     #endregion
 
                 }
-                productResult = await productService.ListAsync(productResult.GetNextPageFilter(fields: fields));
-            } while (productResult.HasNextPage);
+                productResult = productResult.HasNextPage ? await productService.ListAsync(productResult.GetNextPageFilter(fields: fields)) : null;
+            } while (productResult != null);
             SetTimestamp(IOManager.ApiEntity.Barcodes, startOfImport);
             LogHelper.LogInfo($"Finished Key map between product variant id from Shopify and Style id from Ipos");
 
