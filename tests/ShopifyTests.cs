@@ -163,6 +163,24 @@ namespace IposCore.Tests
             return contact;
         }
 
+        // 251 active shop products, one variant each, whose barcodes are those of 251 IPOS products: two pages of 250.
+        record Listed(string ProductId, int StyleId, long Product, long Variant);
+        static readonly Lazy<(string Json, List<Listed> Items)> Catalogue = new(() =>
+        {
+            using var uow = Hqr.UnitOfWork();
+            var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Blu" };
+            var size = new Sizes(uow) { Code = "U" };
+            var made = Enumerable.Range(0, 251).Select(_ =>
+            {
+                var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Sock", CreateTime = DateTime.Now };
+                var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = size };
+                return (product, style, barcode: new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true }, shop: Id());
+            }).ToList();
+            uow.CommitChanges();
+            string json = "[" + string.Join(",", made.Select(m => $$"""{"id":{{m.shop}},"title":"Sock","status":"active","variants":[{"id":{{m.shop + 1}},"barcode":"{{m.barcode.Barcode}}","sku":"x","inventory_item_id":{{m.shop + 2}}}]}""")) + "]";
+            return (json, made.Select(m => new Listed(m.product.ProductId, m.style.StyleId, m.shop, m.shop + 1)).ToList());
+        });
+
         [Fact]
         public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
         {
@@ -350,6 +368,29 @@ namespace IposCore.Tests
             Assert.Equal((card, "40"), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "loyalty_points")));
             Assert.InRange(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
             Assert.InRange(Stamp("FidelityPoints").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void Map_styles_maps_every_listed_variant_to_the_style_of_its_barcode()
+        {
+            string shop = Shop(("products", Catalogue.Value.Json));
+
+            Assert.Equal(0, Run(shop, "MAP-STYLES"));
+
+            foreach (var item in new[] { Catalogue.Value.Items[0], Catalogue.Value.Items[250] })
+                Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
+            Assert.InRange(Stamp("Barcodes").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void Map_products_maps_every_listed_product_to_the_product_of_its_first_variant()
+        {
+            string shop = Shop(("products", Catalogue.Value.Json));
+
+            Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
+
+            foreach (var item in new[] { Catalogue.Value.Items[0], Catalogue.Value.Items[250] })
+                Assert.Equal(item.Product.ToString(), Key("SHPAP-Products", internalKey: item.ProductId));
         }
     }
 }
