@@ -163,9 +163,9 @@ namespace IposCore.Tests
             return contact;
         }
 
-        // 251 active shop products, one variant each, whose barcodes are those of 251 IPOS products: two pages of 250.
-        record Listed(string ProductId, int StyleId, long Product, long Variant);
-        static readonly Lazy<(string Json, List<Listed> Items)> Catalogue = new(() =>
+        // 251 IPOS products of one style and barcode, and the shop products of their barcodes: two pages of 250.
+        record Listed(string ProductId, int StyleId, string Barcode, long Product, long Variant);
+        static readonly Lazy<List<Listed>> Catalogue = new(() =>
         {
             using var uow = Hqr.UnitOfWork();
             var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Blu" };
@@ -174,12 +174,15 @@ namespace IposCore.Tests
             {
                 var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Sock", CreateTime = DateTime.Now };
                 var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = size };
-                return (product, style, barcode: new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true }, shop: Id());
+                return (product, style, barcode: new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true });
             }).ToList();
             uow.CommitChanges();
-            string json = "[" + string.Join(",", made.Select(m => $$"""{"id":{{m.shop}},"title":"Sock","status":"active","variants":[{"id":{{m.shop + 1}},"barcode":"{{m.barcode.Barcode}}","sku":"x","inventory_item_id":{{m.shop + 2}}}]}""")) + "]";
-            return (json, made.Select(m => new Listed(m.product.ProductId, m.style.StyleId, m.shop, m.shop + 1)).ToList());
+            return made.Select(m => { long id = Id(); return new Listed(m.product.ProductId, m.style.StyleId, m.barcode.Barcode, id, id + 1); }).ToList();
         });
+
+        // The catalogue's shop products; those not chosen have no variants.
+        static string CatalogueShop(Func<int, bool> withVariant) => Shop(("products", "[" + string.Join(",", Catalogue.Value.Select((m, i) =>
+            $$"""{"id":{{m.Product}},"title":"Sock","status":"active","variants":[{{(withVariant(i) ? $$"""{"id":{{m.Variant}},"barcode":"{{m.Barcode}}","inventory_item_id":{{m.Variant + 1}}}""" : "")}}]}""")) + "]"));
 
         [Fact]
         public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
@@ -373,11 +376,11 @@ namespace IposCore.Tests
         [Fact]
         public void Map_styles_maps_every_listed_variant_to_the_style_of_its_barcode()
         {
-            string shop = Shop(("products", Catalogue.Value.Json));
+            string shop = CatalogueShop(i => i == 0 || i == 250);
 
             Assert.Equal(0, Run(shop, "MAP-STYLES"));
 
-            foreach (var item in new[] { Catalogue.Value.Items[0], Catalogue.Value.Items[250] })
+            foreach (var item in new[] { Catalogue.Value[0], Catalogue.Value[250] })
                 Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
             Assert.InRange(Stamp("Barcodes").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
         }
@@ -385,12 +388,19 @@ namespace IposCore.Tests
         [Fact]
         public void Map_products_maps_every_listed_product_to_the_product_of_its_first_variant()
         {
-            string shop = Shop(("products", Catalogue.Value.Json));
+            string shop = CatalogueShop(i => true);
+            // Products mapped already keep their mapping.
+            using (var uow = Hqr.UnitOfWork())
+            {
+                foreach (var item in Catalogue.Value.Skip(1).Take(249))
+                    new ExportData(uow) { ExportType = "SHPAP-Products", InternalKey = item.ProductId, ExportKey = "old" + item.Product, ExportTime = DateTime.Now };
+                uow.CommitChanges();
+            }
 
             Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
 
-            foreach (var item in new[] { Catalogue.Value.Items[0], Catalogue.Value.Items[250] })
-                Assert.Equal(item.Product.ToString(), Key("SHPAP-Products", internalKey: item.ProductId));
+            Assert.Equal(new[] { Catalogue.Value[0].Product.ToString(), "old" + Catalogue.Value[1].Product, Catalogue.Value[250].Product.ToString() },
+                new[] { 0, 1, 250 }.Select(i => Key("SHPAP-Products", internalKey: Catalogue.Value[i].ProductId)));
         }
     }
 }
