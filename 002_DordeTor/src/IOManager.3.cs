@@ -547,8 +547,21 @@ public partial class IOManager
 	                AND StoreId = @p0
 	                AND ModifyTime > @p1";
 
-        var stocks = await unitOfWork.GetObjectsFromQueryAsync<StyleStock>(query, new object[] { storeId, ts });
+        // The three columns fill StyleStockRow's fields by position (StyleStock has StoreCode third).
+        var stocks = await unitOfWork.GetObjectsFromQueryAsync<StyleStockRow>(query, new object[] { storeId, ts });
         
-        return stocks.ToList();
+        return stocks.Select(s => new StyleStock(unitOfWork) { StyleId = s.StyleId, StoreId = s.StoreId, AvailableStockQuantity = s.AvailableStockQuantity }).ToList();
+    }
+
+    [NonPersistent]
+    public class StyleStockRow : XPLiteObject
+    {
+        public int StyleId;
+        public int StoreId;
+        public decimal AvailableStockQuantity;
+
+        public StyleStockRow(Session session) : base(session)
+        {
+        }
     }
 }
