@@ -402,5 +402,31 @@ namespace IposCore.Tests
             Assert.Equal(new[] { Catalogue.Value[0].Product.ToString(), "old" + Catalogue.Value[1].Product, Catalogue.Value[250].Product.ToString() },
                 new[] { 0, 1, 250 }.Select(i => Key("SHPAP-Products", internalKey: Catalogue.Value[i].ProductId)));
         }
+
+        [Fact]
+        public void Export_stock_sets_the_available_quantity_of_mapped_styles_at_the_first_location()
+        {
+            long variant = Id(), item = Id(), location = Id();
+            int storeId;
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var store = new Stores(uow) { Code = Hqr.Unique("K"), CompanyId = uow.GetObjectByKey<Stores>(B.Value.StoreId).CompanyId, OpenDate = DateTime.Today };
+                var cause = new Causes(uow) { ExternalCode = Hqr.Unique("IN") };
+                var group = new CauseGroups(uow) { AvailableStockSign = 1 };
+                var style = MappedStyle(uow, variant);
+                new Movements(uow) { StoreId = store, Year = (short)DateTime.Now.Year, MovementTime = DateTime.Now, SystemTime = DateTime.Now, CauseId = cause, CSO = 'C', StyleId = style, Quantity = 7 };
+                uow.CommitChanges();
+                Sql("UPDATE Causes SET CauseGroupId = @p0 WHERE CauseId = @p1", group.CauseGroupId, cause.CauseId);
+                storeId = store.StoreId;
+            }
+            string shop = Shop(("products", $$"""[{"id":{{Id()}},"variants":[{"id":{{variant}},"inventory_item_id":{{item}}}]}]"""),
+                ("locations", $$"""[{"id":{{location}},"name":"Main"},{"id":{{location + 1}},"name":"Outlet"}]"""),
+                ("inventory_levels", $$"""[{"inventory_item_id":{{item}},"location_id":{{location}},"available":1},{"inventory_item_id":{{item}},"location_id":{{location + 1}},"available":1}]"""));
+
+            Assert.Equal(0, Run(shop, "EXPORT-STOCK", storeId));
+
+            Assert.Equal(new long[] { 7, 1 }, Read(shop, "inventory_levels").Select(l => (long)l["available"]));
+            Assert.InRange(Stamp("Stocks").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
     }
 }
