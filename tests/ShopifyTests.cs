@@ -428,5 +428,43 @@ namespace IposCore.Tests
             Assert.Equal(new long[] { 7, 1 }, Read(shop, "inventory_levels").Select(l => (long)l["available"]));
             Assert.InRange(Stamp("Stocks").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
         }
+
+        [Fact]
+        public void Export_products_creates_then_updates_the_shop_product_of_each_changed_ecommerce_product()
+        {
+            Since("Products", DateTime.Now.AddSeconds(-1));
+            string productId;
+            int[] styles;
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var list = DordeTor.IOManager.GetB2CPriceList(uow, 1) ?? new B2CPriceLists(uow) { StoreId = uow.GetObjectByKey<Stores>(1), PriceListId = new PriceLists(uow) { Code = Hqr.Unique("L") }, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1) };
+                var product = Product(uow, true, "M", "-");
+                new PriceListsDetails(uow) { PriceListId = list.PriceListId, ProductId = product, Price = 29.9m };
+                uow.CommitChanges();
+                (productId, styles) = (product.ProductId, product.StylesCollection.Select(x => x.StyleId).OrderBy(x => x).ToArray());
+            }
+            string shop = Shop();
+
+            Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
+
+            string shopId = Key("SHPAP-Products", internalKey: productId);
+            var created = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
+            Assert.Equal(("Shirt", "Cotton", "active"), ((string)created["title"], (string)created["body_html"], (string)created["status"]));
+            var variants = created["variants"].OrderBy(v => (int)v["sku"]).ToList();
+            Assert.Equal(new[] { ($"{styles[0]}", "Shirt Rosso M", "M", 29.9m), ($"{styles[1]}", "Shirt Rosso", "-", 29.9m) },
+                variants.Select(v => ((string)v["sku"], (string)v["title"], (string)v["option2"], (decimal)v["price"])));
+            Assert.Equal(variants.Select(v => (string)v["id"]), styles.Select(x => Key("SHPAP-Styles", internalKey: x.ToString())));
+
+            using (var uow = Hqr.UnitOfWork())
+            {
+                uow.GetObjectByKey<Products>(productId).Name = "Polo";
+                uow.CommitChanges();
+            }
+            Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
+
+            var updated = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
+            Assert.Equal("Polo", (string)updated["title"]);
+            Assert.Equal(variants.Select(v => (string)v["id"]), updated["variants"].OrderBy(v => (int)v["sku"]).Select(v => (string)v["id"]));
+        }
     }
 }
