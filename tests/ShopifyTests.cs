@@ -184,6 +184,19 @@ namespace IposCore.Tests
         static string CatalogueShop(Func<int, bool> withVariant) => Shop(("products", "[" + string.Join(",", Catalogue.Value.Select((m, i) =>
             $$"""{"id":{{m.Product}},"title":"Sock","status":"active","variants":[{{(withVariant(i) ? $$"""{"id":{{m.Variant}},"barcode":"{{m.Barcode}}","inventory_item_id":{{m.Variant + 1}}}""" : "")}}]}""")) + "]"));
 
+        // SYNC-VOUCHERS looks at every voucher of the last 100 days: one shop keeps their gift cards for all runs.
+        static readonly Lazy<string> VoucherShop = new(() => Shop());
+
+        static Vouchers Voucher(UnitOfWork uow, decimal value)
+        {
+            var v = new Vouchers(uow) { VoucherCode = Hqr.Unique("V"), VoucherNumber = 1, StoreId = uow.GetObjectByKey<Stores>(B.Value.StoreId), CurrencyId = uow.GetObjectByKey<Currencies>("EUR"), DiscountValue = value, CreateTime = DateTime.Now, ActivationTime = DateTime.Now, ExpireDate = DateTime.Today.AddYears(1) };
+            Movement(uow, v, 0, value);
+            return v;
+        }
+
+        static VoucherMovements Movement(UnitOfWork uow, Vouchers v, int number, decimal value) =>
+            new VoucherMovements(uow) { VoucherCode = v, StoreId = v.StoreId, MovementNumber = number, MovementTime = DateTime.Now, ReceiptDay = DateTime.Today, Value = value };
+
         [Fact]
         public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
         {
@@ -465,6 +478,49 @@ namespace IposCore.Tests
             var updated = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
             Assert.Equal("Polo", (string)updated["title"]);
             Assert.Equal(variants.Select(v => (string)v["id"]), updated["variants"].OrderBy(v => (int)v["sku"]).Select(v => (string)v["id"]));
+        }
+
+        [Fact]
+        public void Test_connection_lists_the_gift_cards_and_fails_on_an_unreadable_shop()
+        {
+            Assert.Equal(0, Run(Shop(("gift_cards", """[{"id":1,"code":"A"}]""")), "TEST-CONNECTION"));
+            Assert.Equal(1, Run(Shop(("gift_cards", "not json")), "TEST-CONNECTION"));
+        }
+
+        [Fact]
+        public void Sync_vouchers_creates_a_gift_card_for_each_new_voucher()
+        {
+            string code;
+            using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 50m).VoucherCode; uow.CommitChanges(); }
+
+            Assert.Equal(0, Run(VoucherShop.Value, "SYNC-VOUCHERS"));
+
+            var card = Read(VoucherShop.Value, "gift_cards").Single(g => (string)g["code"] == code);
+            Assert.Equal((50m, "EUR", (string)card["id"]), ((decimal)card["initial_value"], (string)card["currency"], Key("SHPAP-Vouchers", internalKey: code)));
+            Assert.InRange(Stamp("Vouchers").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void Sync_vouchers_sends_each_new_movement_and_books_each_shop_spending_once()
+        {
+            string shop = VoucherShop.Value, code;
+            using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 30m).VoucherCode; uow.CommitChanges(); }
+            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
+            long card = long.Parse(Key("SHPAP-Vouchers", internalKey: code));
+            int number = (int)(Id() % 1_000_000_000);
+            using (var uow = Hqr.UnitOfWork()) { Movement(uow, uow.GetObjectByKey<Vouchers>(code), number, -10m); uow.CommitChanges(); }
+            // Spent 4 in the shop, topped up by 5, spent 6.
+            var adjustments = Read(shop, "gift_card_adjustments");
+            foreach (decimal amount in new[] { -4m, 5m, -6m }) adjustments.Add(JObject.FromObject(new { id = Id(), gift_card_id = card, amount }));
+            File.WriteAllText(Path.Combine(shop, "gift_card_adjustments.json"), adjustments.ToString());
+
+            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
+            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
+
+            Assert.Single(Read(shop, "gift_card_adjustments"), a => (long)a["gift_card_id"] == card && (decimal)a["amount"] == -10m);
+            using var check = Hqr.UnitOfWork();
+            var booked = check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Select(m => m.Value).ToList();
+            Assert.Equal(new[] { -6m, -4m }, booked.Where(v => v == -4m || v == -6m || v == 5m).OrderBy(v => v));
         }
     }
 }

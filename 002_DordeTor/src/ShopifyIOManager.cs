@@ -1560,7 +1560,7 @@ namespace DordeTor
                 long shopifyGiftCardId;
 
                 //GiftCard already exists, we only need to sync GiftCardAdjustment
-                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-Voucher", out shopifyGiftCardId))
+                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
                 {
                     await SyncGiftCardAdjustment(voucher, giftCardAdjustmentService, shopifyGiftCardId);
                 }
