@@ -1578,7 +1578,7 @@ namespace DordeTor
                     long shopifyGiftCardAdjustmentId;
                     // Each movement is pushed once. Its number is mapped to the created adjustment
                     // so later runs skip it.
-                    if (!TryGetExternalKey<long>(voucherMovements.MovementNumber.ToString(), "voucherMovements", out shopifyGiftCardAdjustmentId))
+                    if (!TryGetExternalKey<long>(voucherMovements.MovementNumber.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.VoucherMovement.ToString(), out shopifyGiftCardAdjustmentId))
                     {
                         GiftCardAdjustment giftCardAdjustment = await giftCardAdjustmentService.CreateAsync(shopifyGiftCardId, new GiftCardAdjustment()
                         {
