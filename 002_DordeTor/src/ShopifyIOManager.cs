@@ -1601,7 +1601,7 @@ namespace DordeTor
                 // An adjustment is converted only when its Shopify id has no internal key under
                 // this entity yet, which keeps repeated runs from booking the same adjustment
                 // twice.
-                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), apiEntity.ToString(), out internalKey))
+                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + apiEntity.ToString(), out internalKey))
                 {
 
                     // A positive amount returns from the whole method, not just this iteration.
