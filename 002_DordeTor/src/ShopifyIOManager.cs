@@ -1604,12 +1604,10 @@ namespace DordeTor
                 if (!TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + apiEntity.ToString(), out internalKey))
                 {
 
-                    // A positive amount returns from the whole method, not just this iteration.
-                    // Adjustments for this card that come after it in the list are not processed
-                    // in this call.
+                    // A positive amount is skipped; the adjustments after it are still processed.
                     if (adjustment.Amount > 0)
                     {
-                        return;
+                        continue;
                     }
 
                     VoucherMovements voucherMovements = GenerateVoucherMovements(voucher, unitOfWork, adjustment.Amount);
