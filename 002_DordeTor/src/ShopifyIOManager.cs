@@ -1617,8 +1617,9 @@ namespace DordeTor
                     unitOfWork.CommitChanges();
 
                     // Recording the pair under GiftCardAdjustment is what the TryGetInternalKey
-                    // check above looks for on later runs.
-                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.MovementNumber.ToString(), adjustment.Id.ToString());
+                    // check above looks for on later runs. The adjustment is the shop's, so the
+                    // pair is kept per adjustment id (the movement numbers of these are all 0).
+                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.MovementNumber.ToString(), adjustment.Id.ToString(), false);
                 }
             }
         }
