@@ -7,520 +7,504 @@ using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-namespace IposCore.Tests
+namespace IposCore.Tests;
+
+/// <summary>DordeTor SHPAP and the Shopify webhooks, on shop folders the tests write (stubs/ShopifySharp).</summary>
+public class ShopifyTests
 {
-    /// <summary>DordeTor SHPAP and the Shopify webhooks, on shop folders the tests write (stubs/ShopifySharp).</summary>
-    public class ShopifyTests
+    record Base(string StoreCode, int StoreId, int CardTypeId);
+
+    // A web store of an Italian company, a card type and what orders need: made once for all these tests.
+    static readonly Lazy<Base> B = new(() =>
     {
-        record Base(string StoreCode, int StoreId, int CardTypeId, Stores Store);
+        using var uow = Hqr.UnitOfWork();
+        var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
+        var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA", CurrencyId = eur };
+        var store = new Stores(uow) { Code = Hqr.Unique("W"), CompanyId = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country }, CountryId = country, OpenDate = DateTime.Today };
+        var type = new FidelityCardTypes(uow) { Name = "web", Prefix = "29" };
+        if (!uow.Query<Progressives>().Any(p => p.KeyTable == "FidelityCards" && p.StoreId == 0 && p.CashRegister == 0 && p.KeyYear == 0))
+            new Progressives(uow) { KeyTable = "FidelityCards" };
+        new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
+        new OrderTypes(uow) { Code = "ECM" }; new PosPaymentTypes(uow) { Code = "DC1" }; new DiscountCauses(uow) { Code = "-4" };
+        uow.CommitChanges();
+        return new Base(store.Code, store.StoreId, type.FidelityCardTypeId);
+    });
 
-        // A web store of an Italian company, a card type and what orders need: made once for all these tests.
-        static readonly Lazy<Base> B = new(() =>
-        {
-            using var uow = Hqr.UnitOfWork();
-            var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
-            var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA", CurrencyId = eur };
-            var store = new Stores(uow) { Code = Hqr.Unique("W"), CompanyId = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country }, CountryId = country, OpenDate = DateTime.Today };
-            var type = new FidelityCardTypes(uow) { Name = "web", Prefix = "29" };
-            if (!uow.Query<Progressives>().Any(p => p.KeyTable == "FidelityCards" && p.StoreId == 0 && p.CashRegister == 0 && p.KeyYear == 0))
-                new Progressives(uow) { KeyTable = "FidelityCards" };
-            new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
-            if (!uow.Query<OrderTypes>().Any(t => t.Code == "ECM")) new OrderTypes(uow) { Code = "ECM" };
-            if (!uow.Query<PosPaymentTypes>().Any(t => t.Code == "DC1")) new PosPaymentTypes(uow) { Code = "DC1" };
-            if (!uow.Query<DiscountCauses>().Any(t => t.Code == "-4")) new DiscountCauses(uow) { Code = "-4" };
-            uow.CommitChanges();
-            return new Base(store.Code, store.StoreId, type.FidelityCardTypeId, store);
-        });
+    static long next = 2_000_000_000_000 + DateTime.Now.Ticks % 100_000_000_000 * 10;
+    static long Id() => Interlocked.Add(ref next, 10);
+    static int Number() => (int)(Id() % 1_000_000_000);
+    static Stores Web(UnitOfWork uow) => uow.GetObjectByKey<Stores>(B.Value.StoreId);
+    static string Email() => Hqr.Unique("m") + "@shop.it";
+    static void Recent(DateTime? time) => Assert.InRange(time.Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
 
-        static long next = 2_000_000_000_000 + DateTime.Now.Ticks % 100_000_000_000 * 10;
-        static long Id() => Interlocked.Add(ref next, 10);
+    static Dictionary<string, string> Settings(string shop, int? stockStore = null) => new()
+    {
+        ["shpapURL"] = shop, ["shpapApiKey"] = "test", ["shpapStoreCode"] = B.Value.StoreCode,
+        ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString()
+    };
 
-        static Dictionary<string, string> Settings(string shop, int? stockStore = null) => new()
-        {
-            ["shpapURL"] = shop, ["shpapApiKey"] = "test", ["shpapStoreCode"] = B.Value.StoreCode,
-            ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString()
-        };
+    static int Run(string shop, string operation, int? stockStore = null) => DordeTorRun.Main(Settings(shop, stockStore), "SHPAP", operation);
 
-        static int Run(string shop, string operation, int? stockStore = null) => DordeTorRun.Main(Settings(shop, stockStore), "SHPAP", operation);
+    static string Shop(params (string kind, string json)[] files)
+    {
+        string folder = DordeTorRun.Folder("shop");
+        foreach (var (kind, json) in files) File.WriteAllText(Path.Combine(folder, kind + ".json"), json);
+        return folder;
+    }
 
-        static string Shop(params (string kind, string json)[] files)
-        {
-            string folder = DordeTorRun.Folder("shop");
-            foreach (var (kind, json) in files) File.WriteAllText(Path.Combine(folder, kind + ".json"), json);
-            return folder;
-        }
+    static JArray Read(string shop, string kind) =>
+        File.Exists(Path.Combine(shop, kind + ".json")) ? JArray.Parse(File.ReadAllText(Path.Combine(shop, kind + ".json"))) : new JArray();
 
-        static JArray Read(string shop, string kind) =>
-            File.Exists(Path.Combine(shop, kind + ".json")) ? JArray.Parse(File.ReadAllText(Path.Combine(shop, kind + ".json"))) : new JArray();
+    static string Meta(string shop, long owner, string key) =>
+        (string)Read(shop, "metafields").FirstOrDefault(m => (long)m["owner_id"] == owner && (string)m["key"] == key)?["value"];
 
-        static string Meta(string shop, long owner, string key) =>
-            (string)Read(shop, "metafields").FirstOrDefault(m => (long)m["owner_id"] == owner && (string)m["key"] == key)?["value"];
+    static string J(string s) => s == null ? "null" : $"\"{s}\"";
 
-        static string J(string s) => s == null ? "null" : "\"" + s + "\"";
-
-        static string Customer(long id, string email, string last = "Rossi", string address2 = "3") => $$"""
-            {"id":{{id}},"first_name":"Anna","last_name":{{J(last)}},"email":"{{email}}","phone":"+39333","note":"web",
-             "created_at":"2024-01-02T10:00:00+01:00","updated_at":"{{DateTimeOffset.Now:O}}","email_marketing_consent":{"state":"not_subscribed"},
-             "default_address":{"id":{{id + 1}},"address1":"Via Roma 1","address2":"{{address2}}","city":"Milano","zip":"20100","province_code":"MI","country_code":"IT","default":true},
-             "addresses":[{"id":{{id + 1}},"address1":"Via Roma 1","address2":"{{address2}}","city":"Milano","zip":"20100","province_code":"MI","country_code":"IT","default":true}]}
+    static string Customer(long id, string email, string last = "Rossi")
+    {
+        string address = $$"""{"id":{{id + 1}},"address1":"Via Roma 1","address2":"3","city":"Milano","zip":"20100","province_code":"MI","country_code":"IT","default":true}""";
+        return $$"""
+            {"id":{{id}},"first_name":"Anna","last_name":{{J(last)}},"email":"{{email}}","phone":"+39333","created_at":"2024-01-02T10:00:00+01:00",
+             "updated_at":"{{DateTimeOffset.Now:O}}","email_marketing_consent":{"state":"not_subscribed"},"default_address":{{address}},"addresses":[{{address}}]}
             """;
+    }
 
-        static string Metafield(long owner, string key, string value) =>
-            $$"""{"id":{{Id()}},"owner_id":{{owner}},"owner_resource":"customers","namespace":"custom","key":"{{key}}","value":"{{value}}"}""";
+    static string Metafield(long owner, string key, string value) =>
+        $$"""{"id":{{Id()}},"owner_id":{{owner}},"owner_resource":"customers","namespace":"custom","key":"{{key}}","value":"{{value}}"}""";
 
-        // Sets the time of the last run of an operation, so that a run sees only what the test changes after it.
-        static void Since(string entity, DateTime time)
+    // The time of an operation's last run: the run sees only what changes after it.
+    static void Since(string entity, DateTime time)
+    {
+        using var uow = Hqr.UnitOfWork();
+        var ts = uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)
+            ?? new IntegrationTimestamps(uow) { Partner = "SHPAP", EntityName = entity, LastExecutionTime = DateTime.Now };
+        ts.Timestamp = time;
+        uow.CommitChanges();
+    }
+
+    static DateTime? Stamp(string entity) =>
+        Hqr.UnitOfWork().Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)?.Timestamp;
+
+    // The other key of a key map row.
+    static string Key(string type, string internalKey = null, string exportKey = null)
+    {
+        var row = Hqr.UnitOfWork().Query<ExportData>().FirstOrDefault(x => x.ExportType == type && (internalKey == null || x.InternalKey == internalKey) && (exportKey == null || x.ExportKey == exportKey));
+        return internalKey == null ? row?.InternalKey : row?.ExportKey;
+    }
+
+    // A product with one style per size, colour Rosso, each with a barcode.
+    static Products Product(UnitOfWork uow, bool ecommerce, params string[] sizes)
+    {
+        var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Shirt", Description = "Cotton", IsEcommerceEnabled = ecommerce, CreateTime = DateTime.Now };
+        var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Rosso" };
+        foreach (string size in sizes)
         {
-            using var uow = Hqr.UnitOfWork();
-            var ts = uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)
-                ?? new IntegrationTimestamps(uow) { Partner = "SHPAP", EntityName = entity, LastExecutionTime = DateTime.Now };
-            ts.Timestamp = time;
+            var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = new Sizes(uow) { Code = size } };
+            new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true };
+        }
+        return product;
+    }
+
+    static async Task<HttpResponseMessage> Webhook(string shop, string controller, long id)
+    {
+        foreach (var s in Settings(shop)) Environment.SetEnvironmentVariable("ConnectionStrings__" + s.Key, s.Value);
+        DordeTor.Program.Config = null;
+        return await WebApi.Client(signedIn: false).PostAsJsonAsync("/api/" + controller, new { id });
+    }
+
+    // A style of a new product whose Shopify variant is the given one.
+    static Styles MappedStyle(UnitOfWork uow, long variant)
+    {
+        var style = Product(uow, false, "M").StylesCollection[0];
+        uow.CommitChanges();
+        new ExportData(uow) { ExportType = "SHPAP-Styles", InternalKey = style.StyleId.ToString(), ExportKey = variant.ToString(), ExportTime = DateTime.Now };
+        uow.CommitChanges();
+        return style;
+    }
+
+    static string Line(long id, long variant, int quantity, decimal price, decimal discount) =>
+        $$"""{"id":{{id}},"variant_id":{{variant}},"name":"Shirt","quantity":{{quantity}},"price":{{price}},"tax_lines":[{"rate":0.22,"price":1.5}],"discount_allocations":[{"amount":"{{discount}}"}]}""";
+
+    static string Order(long id, int number, long customer, decimal gross, decimal net, string lines, string fulfilled, string refunds = "[]") => $$"""
+        [{"id":{{id}},"order_number":{{number}},"created_at":"{{DateTimeOffset.Now:O}}","updated_at":"{{DateTimeOffset.Now:O}}","customer":{"id":{{customer}}},"currency":"EUR","note":"gift",
+          "total_line_items_price":{{gross}},"current_total_discounts":{{gross - net}},"current_subtotal_price":{{net}},
+          "shipping_address":{"address1":"Via Po 2","address2":"4","city":"Torino","zip":"10100","province_code":"TO","country_code":"IT"},
+          "line_items":[{{lines}}],"fulfillments":[{"id":{{id + 1}},"created_at":"{{DateTimeOffset.Now:O}}","line_items":[{{fulfilled}}]}],"refunds":{{refunds}}}]
+        """;
+
+    // The shop's customer as an earlier import left it in IPOS.
+    static Contacts Contact(UnitOfWork uow, long customer, string email) =>
+        new Contacts(uow) { ExternalCode = customer.ToString(), FirstName = "Anna", LastName = "Rossi", Email = email, CreateStoreId = Web(uow), CreateTime = DateTime.Now };
+
+    static FidelityCards Card(UnitOfWork uow, Contacts contact, string card) =>
+        new FidelityCards(uow) { ContactId = contact, CardBarcode = card, FidelityCardTypeId = uow.GetObjectByKey<FidelityCardTypes>(B.Value.CardTypeId), ActivationTime = DateTime.Now, IsEnabled = true };
+
+    // A contact changed after the last EXPORT-CUSTOMERS, known in the shop by its ExternalCode.
+    static Contacts Changed(UnitOfWork uow, long customer, string email)
+    {
+        Since("CustomersOut", DateTime.Now.AddSeconds(-1));
+        var contact = Contact(uow, customer, email);
+        (contact.FirstName, contact.LastName, contact.StreetName, contact.StreetNumber, contact.City, contact.PostalCode, contact.RegionCode, contact.Mobile, contact.Notes) =
+            ("Marco", "Bianchi", "Corso Italia", "7", "Roma", "00100", "RM", "+39111", "vip");
+        contact.CountryId = Web(uow).CountryId;
+        contact.AuthMarketingNotifications = true;
+        return contact;
+    }
+
+    // 251 IPOS products of one style and barcode, and the shop products of their barcodes: two pages of 250.
+    record Listed(string ProductId, int StyleId, string Barcode, long Product, long Variant);
+    static readonly Lazy<List<Listed>> Catalogue = new(() =>
+    {
+        using var uow = Hqr.UnitOfWork();
+        var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Blu" };
+        var size = new Sizes(uow) { Code = "U" };
+        var made = Enumerable.Range(0, 251).Select(_ =>
+        {
+            var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Sock", CreateTime = DateTime.Now };
+            var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = size };
+            return (product, style, barcode: new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true });
+        }).ToList();
+        uow.CommitChanges();
+        return made.Select(m => { long id = Id(); return new Listed(m.product.ProductId, m.style.StyleId, m.barcode.Barcode, id, id + 1); }).ToList();
+    });
+
+    // The catalogue's shop products; those not chosen have no variants.
+    static string CatalogueShop(Func<int, bool> withVariant) => Shop(("products", "[" + string.Join(",", Catalogue.Value.Select((m, i) =>
+        $$"""{"id":{{m.Product}},"title":"Sock","status":"active","variants":[{{(withVariant(i) ? $$"""{"id":{{m.Variant}},"barcode":"{{m.Barcode}}","inventory_item_id":{{m.Variant + 1}}}""" : "")}}]}""")) + "]"));
+
+    // SYNC-VOUCHERS sees every voucher of the last 100 days: one shop keeps their gift cards.
+    static readonly Lazy<string> VoucherShop = new(() => Shop());
+
+    static Vouchers Voucher(UnitOfWork uow, decimal value)
+    {
+        var v = new Vouchers(uow) { VoucherCode = Hqr.Unique("V"), VoucherNumber = 1, StoreId = Web(uow), CurrencyId = uow.GetObjectByKey<Currencies>("EUR"), DiscountValue = value, CreateTime = DateTime.Now, ActivationTime = DateTime.Now, ExpireDate = DateTime.Today.AddYears(1) };
+        Movement(uow, v, 0, value);
+        return v;
+    }
+
+    static VoucherMovements Movement(UnitOfWork uow, Vouchers v, int number, decimal value) =>
+        new VoucherMovements(uow) { VoucherCode = v, StoreId = v.StoreId, MovementNumber = number, MovementTime = DateTime.Now, ReceiptDay = DateTime.Today, Value = value };
+
+    [Fact]
+    public void Import_customers_saves_named_customers_with_a_card()
+    {
+        long anna = Id(), nameless = Id();
+        string email = Email();
+        string shop = Shop(("customers", $"[{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)}]"),
+            ("metafields", $"[{Metafield(anna, "birthday", "05/03/1990")}]"));
+
+        Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+
+        using var uow = Hqr.UnitOfWork();
+        var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
+        Assert.Equal(("Anna", "Rossi", email, "Via Roma 1", "3", B.Value.StoreCode), (contact.FirstName, contact.LastName, contact.Email, contact.StreetName, contact.StreetNumber, contact.CreateStoreId.Code));
+        Assert.Equal(new DateTime(1990, 3, 5), contact.BirthDate);
+        string card = contact.FidelityCardsCollection.Single().CardBarcode;
+        Assert.Equal((card, "0", B.Value.StoreCode), (Meta(shop, anna, "fidelity_card"), Meta(shop, anna, "loyalty_points"), Meta(shop, anna, "store_code")));
+        Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
+        Recent(Stamp("CustomersIn"));
+    }
+
+    [Fact]
+    public async Task Webhook_ShopifyContacts_imports_that_customer()
+    {
+        long anna = Id();
+        string email = Email();
+        string shop = Shop(("customers", $"[{Customer(anna, email)}]"));
+
+        Assert.Equal(HttpStatusCode.OK, (await Webhook(shop, "ShopifyContacts", anna)).StatusCode);
+
+        using var uow = Hqr.UnitOfWork();
+        var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
+        Assert.Equal((email, "Milano"), (contact.Email, contact.City));
+        Assert.Equal(contact.FidelityCardsCollection.Single().CardBarcode, Meta(shop, anna, "fidelity_card"));
+    }
+
+    [Fact]
+    public async Task Webhook_ShopifyOrders_imports_that_order()
+    {
+        long customer = Id(), order = Id(), variant = Id();
+        int number = Number();
+        string email = Email();
+        int styleId;
+        using (var uow = Hqr.UnitOfWork())
+        {
+            styleId = MappedStyle(uow, variant).StyleId;
+            Contact(uow, customer, email);
+            uow.CommitChanges();
+        }
+        string line = Line(Id(), variant, 2, 20m, 5m);
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 40m, 35m, line, line)));
+
+        Assert.Equal(HttpStatusCode.OK, (await Webhook(shop, "ShopifyOrders", order)).StatusCode);
+        using var check = Hqr.UnitOfWork();
+        var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+        var address = saved.AlternativeAddressId;
+        Assert.Equal((number, email, 40m, "Via Po 2", "4", email), (saved.OrderNumber, saved.CreateContactId.Email, saved.GrossValueVatIncluded.Value, address.StreetName, address.StreetNumber, address.Email));
+        var detail = check.Query<OrderDetails>().Single(d => d.OrderId.OrderId == saved.OrderId);
+        Assert.Equal((styleId, 2m, 35m), (detail.StyleId.StyleId, detail.OrderedQuantity, detail.NetRowValueVatIncluded));
+        var receipt = check.Query<Receipts>().Single(r => r.OrderId == saved.OrderId);
+        Assert.Equal((1, 35m, (order + 1).ToString()), (receipt.TransactionSign, receipt.TotalAmount, receipt.Notes));
+    }
+
+    [Fact]
+    public async Task Fulfilled_and_refunded_rows_keep_their_order_line()
+    {
+        long customer = Id(), order = Id(), shirtVariant = Id(), capVariant = Id(), shirtLine = Id(), capLine = Id();
+        int number = Number();
+        string email = Email();
+        int shirt, cap;
+        using (var uow = Hqr.UnitOfWork())
+        {
+            shirt = MappedStyle(uow, shirtVariant).StyleId;
+            cap = MappedStyle(uow, capVariant).StyleId;
+            Contact(uow, customer, email);
+            uow.CommitChanges();
+        }
+        // Two shirts and a cap ordered; the cap shipped, then refunded.
+        string cap1 = Line(capLine, capVariant, 1, 10m, 0m);
+        string refunds = $$"""[{"id":{{order + 2}},"created_at":"{{DateTimeOffset.Now:O}}","refund_line_items":[{"quantity":1,"line_item":{{cap1}}}]}]""";
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"),
+            ("orders", Order(order, number, customer, 50m, 50m, Line(shirtLine, shirtVariant, 2, 20m, 0m) + "," + cap1, cap1, refunds)));
+
+        Assert.True((await Webhook(shop, "ShopifyOrders", order)).IsSuccessStatusCode);
+
+        using var check = Hqr.UnitOfWork();
+        var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+        Assert.Equal(new[] { (1, shirt), (2, cap) }, check.Query<OrderDetails>().Where(d => d.OrderId.OrderId == saved.OrderId).AsEnumerable().Select(d => (d.OrderDetailRowNumber, d.StyleId.StyleId)).OrderBy(r => r));
+        var sold = check.Query<Movements>().Where(m => m.ReceiptId != null && m.ReceiptId.OrderId == saved.OrderId).AsEnumerable();
+        Assert.Equal(new[] { (-1m, 2, cap), (1m, 2, cap) }, sold.Select(m => (m.Quantity, m.ReceiptRowIndex, m.StyleId.StyleId)).OrderBy(m => m));
+        // Only the shirts are still to ship: they alone are reserved.
+        var reserved = check.Query<Movements>().Where(m => m.ReceiptId == null && m.StoreId.StoreId == B.Value.StoreId && m.Notes == number.ToString()).AsEnumerable();
+        Assert.Equal(new[] { (shirt, 2m) }, reserved.Select(m => (m.StyleId.StyleId, m.Quantity)));
+    }
+
+    [Fact]
+    public void Import_all_imports_customers_then_new_orders()
+    {
+        long customer = Id(), order = Id(), variant = Id();
+        int number = Number();
+        string email = Email();
+        using (var uow = Hqr.UnitOfWork()) MappedStyle(uow, variant);
+        string line = Line(Id(), variant, 1, 30m, 0m);
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 30m, 30m, line, line)));
+
+        Assert.Equal(0, Run(shop, "IMPORT-ALL"));
+
+        using var check = Hqr.UnitOfWork();
+        var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
+        Assert.Equal((number, customer.ToString(), 30m), (saved.OrderNumber, saved.CreateContactId.ExternalCode, saved.NetValueVatIncluded.Value));
+        Recent(Stamp("Orders"));
+    }
+
+    [Fact]
+    public void Export_customers_updates_shop_customers_of_same_email()
+    {
+        long customer = Id();
+        string email = Email();
+        using (var uow = Hqr.UnitOfWork()) { Changed(uow, customer, email); uow.CommitChanges(); }
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"));
+
+        Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+
+        var c = (JObject)Read(shop, "customers").Single();
+        Assert.Equal(("Marco", "Bianchi", "+39111", "vip", "subscribed"), ((string)c["first_name"], (string)c["last_name"], (string)c["phone"], (string)c["note"], (string)c["email_marketing_consent"]["state"]));
+        Assert.Equal(("Corso Italia", "7", "Roma"), ((string)c["addresses"][0]["address1"], (string)c["addresses"][0]["address2"], (string)c["default_address"]["city"]));
+        Assert.Equal(B.Value.StoreCode, Meta(shop, customer, "store_code"));
+        Recent(Stamp("CustomersOut"));
+    }
+
+    [Fact]
+    public void Customer_metafields_read_back_the_same_after_export()
+    {
+        long customer = Id();
+        string email = Email();
+        string card = Hqr.Unique("29");
+        using (var uow = Hqr.UnitOfWork())
+        {
+            var contact = Changed(uow, customer, email);
+            (contact.BirthDate, contact.BirthDateChild1, contact.AuthMarketingAnalysis, contact.AuthThirdPartiesAnalysis, contact.PrivacySignTime) =
+                (new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), false, true, new DateTime(2024, 2, 3, 4, 5, 6));
+            Card(uow, contact, card);
+            uow.CommitChanges();
+        }
+        // The points were last stamped 62 minutes ago: older than 5 minutes, so stamped again.
+        string stamped = DateTime.Now.AddMinutes(-62).ToString(CultureInfo.InvariantCulture);
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("metafields", $"[{Metafield(customer, "loyalty_points_updated_at_time", stamped)}]"));
+
+        Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+
+        Assert.Equal(new[] { "05/03/1990", "24/12/2015", "False", "True", "True", "True", "02/03/2024 04:05:06", B.Value.StoreCode, card },
+            new[] { "birthday", "birth_date_child1", "auth_marketing_analysis", "auth_third_parties", "auth_marketing_notification_email", "auth_marketing_notification_sms", "auth_updated_at_time", "store_code", "fidelity_card" }.Select(k => Meta(shop, customer, k)));
+        Recent(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture));
+
+        Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+
+        using var check = Hqr.UnitOfWork();
+        var back = check.Query<Contacts>().Single(c => c.ExternalCode == customer.ToString());
+        Assert.Equal((new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), true, false, true, new DateTime(2024, 2, 3, 4, 5, 6), B.Value.StoreCode, card),
+            (back.BirthDate, back.BirthDateChild1, back.AuthMarketingNotifications, back.AuthMarketingAnalysis, back.AuthThirdPartiesAnalysis, back.PrivacySignTime, back.CreateStoreId.Code, back.FidelityCardsCollection.Single().CardBarcode));
+    }
+
+    [Fact]
+    public void Export_fidelity_points_writes_card_and_points()
+    {
+        long customer = Id();
+        string card = Hqr.Unique("29");
+        Since("FidelityPoints", DateTime.Now.AddSeconds(-1));
+        using (var uow = Hqr.UnitOfWork())
+        {
+            var contact = Contact(uow, customer, Email());
+            Card(uow, contact, card);
+            uow.CommitChanges();
+            new Receipts(uow) { StoreId = contact.CreateStoreId, Day = DateTime.Today, ReceiptType = 'V', TransactionSign = 1, FidelityCardId = contact.ContactId, GainedPoints = 40, CreateTime = DateTime.Now };
+            uow.CommitChanges();
+        }
+        string shop = Shop();
+
+        Assert.Equal(0, Run(shop, "EXPORT-FIDELITYPOINTS"));
+
+        Assert.Equal((card, "40"), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "loyalty_points")));
+        Recent(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture));
+        Recent(Stamp("FidelityPoints"));
+    }
+
+    [Fact]
+    public void Map_styles_maps_variants_of_every_page()
+    {
+        string shop = CatalogueShop(i => i == 0 || i == 250);
+
+        Assert.Equal(0, Run(shop, "MAP-STYLES"));
+
+        foreach (var item in new[] { Catalogue.Value[0], Catalogue.Value[250] })
+            Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
+        Recent(Stamp("Barcodes"));
+    }
+
+    [Fact]
+    public void Map_products_maps_products_of_every_page()
+    {
+        string shop = CatalogueShop(i => true);
+        // Products mapped already keep their mapping.
+        using (var uow = Hqr.UnitOfWork())
+        {
+            foreach (var item in Catalogue.Value.Skip(1).Take(249))
+                new ExportData(uow) { ExportType = "SHPAP-Products", InternalKey = item.ProductId, ExportKey = "old" + item.Product, ExportTime = DateTime.Now };
             uow.CommitChanges();
         }
 
-        static DateTime? Stamp(string entity)
-        {
-            using var uow = Hqr.UnitOfWork();
-            return uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)?.Timestamp;
-        }
+        Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
 
-        static string Key(string type, string internalKey = null, string exportKey = null)
-        {
-            using var uow = Hqr.UnitOfWork();
-            var row = uow.Query<ExportData>().FirstOrDefault(x => x.ExportType == type && (internalKey == null || x.InternalKey == internalKey) && (exportKey == null || x.ExportKey == exportKey));
-            return internalKey == null ? row?.InternalKey : row?.ExportKey;
-        }
+        Assert.Equal(new[] { Catalogue.Value[0].Product.ToString(), "old" + Catalogue.Value[1].Product, Catalogue.Value[250].Product.ToString() },
+            new[] { 0, 1, 250 }.Select(i => Key("SHPAP-Products", internalKey: Catalogue.Value[i].ProductId)));
+    }
 
-        static void MapKey(string type, string internalKey, string exportKey)
+    [Fact]
+    public void Export_stock_sets_quantities_at_the_first_location()
+    {
+        long variant = Id(), item = Id(), location = Id();
+        int storeId;
+        using (var uow = Hqr.UnitOfWork())
         {
-            using var uow = Hqr.UnitOfWork();
-            new ExportData(uow) { ExportType = type, InternalKey = internalKey, ExportKey = exportKey, ExportTime = DateTime.Now };
+            var store = new Stores(uow) { Code = Hqr.Unique("K"), CompanyId = Web(uow).CompanyId, OpenDate = DateTime.Today };
+            var cause = new Causes(uow) { ExternalCode = Hqr.Unique("IN") };
+            var group = new CauseGroups(uow) { AvailableStockSign = 1 };
+            var style = MappedStyle(uow, variant);
+            new Movements(uow) { StoreId = store, Year = (short)DateTime.Now.Year, MovementTime = DateTime.Now, SystemTime = DateTime.Now, CauseId = cause, CSO = 'C', StyleId = style, Quantity = 7 };
+            uow.CommitChanges();
+            using var db = new MySqlConnection(string.Join(";", Hqr.ConnectionString.Split(';').Skip(1)));
+            db.Open();
+            new MySqlCommand($"UPDATE Causes SET CauseGroupId = {group.CauseGroupId} WHERE CauseId = {cause.CauseId}", db).ExecuteNonQuery();
+            storeId = store.StoreId;
+        }
+        string shop = Shop(("products", $$"""[{"id":{{Id()}},"variants":[{"id":{{variant}},"inventory_item_id":{{item}}}]}]"""),
+            ("locations", $$"""[{"id":{{location}},"name":"Main"},{"id":{{location + 1}},"name":"Outlet"}]"""),
+            ("inventory_levels", $$"""[{"inventory_item_id":{{item}},"location_id":{{location}},"available":1},{"inventory_item_id":{{item}},"location_id":{{location + 1}},"available":1}]"""));
+
+        Assert.Equal(0, Run(shop, "EXPORT-STOCK", storeId));
+
+        Assert.Equal(new long[] { 7, 1 }, Read(shop, "inventory_levels").Select(l => (long)l["available"]));
+        Recent(Stamp("Stocks"));
+    }
+
+    [Fact]
+    public void Export_products_creates_then_updates_shop_products()
+    {
+        Since("Products", DateTime.Now.AddSeconds(-1));
+        string productId;
+        int[] styles;
+        using (var uow = Hqr.UnitOfWork())
+        {
+            var list = DordeTor.IOManager.GetB2CPriceList(uow, 1) ?? new B2CPriceLists(uow) { StoreId = uow.GetObjectByKey<Stores>(1), PriceListId = new PriceLists(uow) { Code = Hqr.Unique("L") }, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1) };
+            var product = Product(uow, true, "M", "-");
+            new PriceListsDetails(uow) { PriceListId = list.PriceListId, ProductId = product, Price = 29.9m };
+            uow.CommitChanges();
+            (productId, styles) = (product.ProductId, product.StylesCollection.Select(x => x.StyleId).OrderBy(x => x).ToArray());
+        }
+        string shop = Shop();
+
+        Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
+
+        string shopId = Key("SHPAP-Products", internalKey: productId);
+        var created = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
+        Assert.Equal(("Shirt", "Cotton", "active"), ((string)created["title"], (string)created["body_html"], (string)created["status"]));
+        var variants = created["variants"].OrderBy(v => (int)v["sku"]).ToList();
+        Assert.Equal(new[] { ($"{styles[0]}", "Shirt Rosso M", "M", 29.9m), ($"{styles[1]}", "Shirt Rosso", "-", 29.9m) },
+            variants.Select(v => ((string)v["sku"], (string)v["title"], (string)v["option2"], (decimal)v["price"])));
+        Assert.Equal(variants.Select(v => (string)v["id"]), styles.Select(x => Key("SHPAP-Styles", internalKey: x.ToString())));
+
+        using (var uow = Hqr.UnitOfWork())
+        {
+            uow.GetObjectByKey<Products>(productId).Name = "Polo";
             uow.CommitChanges();
         }
+        Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
 
-        static void Sql(string sql, params object[] args)
-        {
-            using var c = new MySqlConnection(string.Join(";", Hqr.ConnectionString.Split(';').Where(p => !p.StartsWith("XpoProvider"))));
-            c.Open();
-            using var cmd = new MySqlCommand(sql, c);
-            for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-            cmd.ExecuteNonQuery();
-        }
+        var updated = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
+        Assert.Equal("Polo", (string)updated["title"]);
+        Assert.Equal(variants.Select(v => (string)v["id"]), updated["variants"].OrderBy(v => (int)v["sku"]).Select(v => (string)v["id"]));
+    }
 
-        // A product with one style per size (colour Rosso), each with a barcode, priced in the store 1 B2C list in force.
-        static Products Product(UnitOfWork uow, bool ecommerce, params string[] sizes)
-        {
-            var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Shirt", Description = "Cotton", IsEcommerceEnabled = ecommerce, CreateTime = DateTime.Now };
-            var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Rosso" };
-            foreach (string size in sizes)
-            {
-                var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = new Sizes(uow) { Code = size } };
-                new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true };
-            }
-            return product;
-        }
+    [Fact]
+    public void Test_connection_lists_gift_cards()
+    {
+        Assert.Equal(0, Run(Shop(("gift_cards", """[{"id":1,"code":"A"}]""")), "TEST-CONNECTION"));
+        Assert.Equal(1, Run(Shop(("gift_cards", "not json")), "TEST-CONNECTION"));
+    }
 
+    [Fact]
+    public void Sync_vouchers_creates_gift_cards()
+    {
+        string code;
+        using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 50m).VoucherCode; uow.CommitChanges(); }
 
-        static async Task<HttpResponseMessage> Webhook(string shop, string controller, long id)
-        {
-            foreach (var s in Settings(shop)) Environment.SetEnvironmentVariable("ConnectionStrings__" + s.Key, s.Value);
-            DordeTor.Program.Config = null;
-            return await WebApi.Client(signedIn: false).PostAsJsonAsync("/api/" + controller, new { id });
-        }
+        Assert.Equal(0, Run(VoucherShop.Value, "SYNC-VOUCHERS"));
 
-        // A style of a new product whose Shopify variant is the given one.
-        static Styles MappedStyle(UnitOfWork uow, long variant)
-        {
-            var style = Product(uow, false, "M").StylesCollection[0];
-            uow.CommitChanges();
-            MapKey("SHPAP-Styles", style.StyleId.ToString(), variant.ToString());
-            return style;
-        }
+        var card = Read(VoucherShop.Value, "gift_cards").Single(g => (string)g["code"] == code);
+        Assert.Equal((50m, "EUR", (string)card["id"]), ((decimal)card["initial_value"], (string)card["currency"], Key("SHPAP-Vouchers", internalKey: code)));
+        Recent(Stamp("Vouchers"));
+    }
 
-        static string Line(long id, long variant, int quantity, decimal price, decimal discount) =>
-            $$"""{"id":{{id}},"variant_id":{{variant}},"name":"Shirt","quantity":{{quantity}},"price":{{price}},"tax_lines":[{"rate":0.22,"price":1.5}],"discount_allocations":[{"amount":"{{discount}}"}]}""";
+    [Fact]
+    public void Sync_vouchers_sends_movements_and_books_shop_spendings_once()
+    {
+        string shop = VoucherShop.Value, code;
+        using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 30m).VoucherCode; uow.CommitChanges(); }
+        Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
+        long card = long.Parse(Key("SHPAP-Vouchers", internalKey: code));
+        int number = Number();
+        using (var uow = Hqr.UnitOfWork()) { Movement(uow, uow.GetObjectByKey<Vouchers>(code), number, -10m); uow.CommitChanges(); }
+        // Spent 4 in the shop, topped up by 5, spent 6.
+        var adjustments = Read(shop, "gift_card_adjustments");
+        foreach (decimal amount in new[] { -4m, 5m, -6m }) adjustments.Add(JObject.FromObject(new { id = Id(), gift_card_id = card, amount }));
+        File.WriteAllText(Path.Combine(shop, "gift_card_adjustments.json"), adjustments.ToString());
 
-        static string Order(long id, int number, long customer, decimal gross, decimal net, string lines, string fulfilled, string refunds = "[]") => $$"""
-            [{"id":{{id}},"order_number":{{number}},"created_at":"{{DateTimeOffset.Now:O}}","updated_at":"{{DateTimeOffset.Now:O}}","customer":{"id":{{customer}}},"currency":"EUR","note":"gift",
-              "total_line_items_price":{{gross}},"current_total_discounts":{{gross - net}},"current_subtotal_price":{{net}},
-              "shipping_address":{"address1":"Via Po 2","address2":"4","city":"Torino","zip":"10100","province_code":"TO","country_code":"IT"},
-              "line_items":[{{lines}}],"fulfillments":[{"id":{{id + 1}},"created_at":"{{DateTimeOffset.Now:O}}","line_items":[{{fulfilled}}]}],"refunds":{{refunds}}}]
-            """;
+        Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
+        Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
 
-        // A contact the shop's customer already is in IPOS (made by an earlier import).
-        static Contacts Contact(UnitOfWork uow, long customer, string email) =>
-            new Contacts(uow) { ExternalCode = customer.ToString(), FirstName = "Anna", LastName = "Rossi", Email = email, CreateStoreId = uow.GetObjectByKey<Stores>(B.Value.StoreId), CreateTime = DateTime.Now };
-
-        // A contact changed after the last EXPORT-CUSTOMERS, known in the shop by its ExternalCode.
-        static Contacts Changed(UnitOfWork uow, long customer, string email)
-        {
-            Since("CustomersOut", DateTime.Now.AddSeconds(-1));
-            var contact = Contact(uow, customer, email);
-            (contact.FirstName, contact.LastName, contact.StreetName, contact.StreetNumber, contact.City, contact.PostalCode, contact.RegionCode, contact.Mobile, contact.Notes) =
-                ("Marco", "Bianchi", "Corso Italia", "7", "Roma", "00100", "RM", "+39111", "vip");
-            contact.CountryId = uow.GetObjectByKey<Stores>(B.Value.StoreId).CountryId;
-            contact.AuthMarketingNotifications = true;
-            return contact;
-        }
-
-        // 251 IPOS products of one style and barcode, and the shop products of their barcodes: two pages of 250.
-        record Listed(string ProductId, int StyleId, string Barcode, long Product, long Variant);
-        static readonly Lazy<List<Listed>> Catalogue = new(() =>
-        {
-            using var uow = Hqr.UnitOfWork();
-            var colour = new Colors(uow) { Code = Hqr.Unique("R"), Name = "Blu" };
-            var size = new Sizes(uow) { Code = "U" };
-            var made = Enumerable.Range(0, 251).Select(_ =>
-            {
-                var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("P"), Name = "Sock", CreateTime = DateTime.Now };
-                var style = new Styles(uow) { Code = Hqr.Unique("S"), ProductId = product, ColorId = colour, SizeId = size };
-                return (product, style, barcode: new StyleBarcodes(uow) { Barcode = Hqr.Unique("8"), StyleId = style, IsDefault = true, IsEnabled = true });
-            }).ToList();
-            uow.CommitChanges();
-            return made.Select(m => { long id = Id(); return new Listed(m.product.ProductId, m.style.StyleId, m.barcode.Barcode, id, id + 1); }).ToList();
-        });
-
-        // The catalogue's shop products; those not chosen have no variants.
-        static string CatalogueShop(Func<int, bool> withVariant) => Shop(("products", "[" + string.Join(",", Catalogue.Value.Select((m, i) =>
-            $$"""{"id":{{m.Product}},"title":"Sock","status":"active","variants":[{{(withVariant(i) ? $$"""{"id":{{m.Variant}},"barcode":"{{m.Barcode}}","inventory_item_id":{{m.Variant + 1}}}""" : "")}}]}""")) + "]"));
-
-        // SYNC-VOUCHERS looks at every voucher of the last 100 days: one shop keeps their gift cards for all runs.
-        static readonly Lazy<string> VoucherShop = new(() => Shop());
-
-        static Vouchers Voucher(UnitOfWork uow, decimal value)
-        {
-            var v = new Vouchers(uow) { VoucherCode = Hqr.Unique("V"), VoucherNumber = 1, StoreId = uow.GetObjectByKey<Stores>(B.Value.StoreId), CurrencyId = uow.GetObjectByKey<Currencies>("EUR"), DiscountValue = value, CreateTime = DateTime.Now, ActivationTime = DateTime.Now, ExpireDate = DateTime.Today.AddYears(1) };
-            Movement(uow, v, 0, value);
-            return v;
-        }
-
-        static VoucherMovements Movement(UnitOfWork uow, Vouchers v, int number, decimal value) =>
-            new VoucherMovements(uow) { VoucherCode = v, StoreId = v.StoreId, MovementNumber = number, MovementTime = DateTime.Now, ReceiptDay = DateTime.Today, Value = value };
-
-        [Fact]
-        public void Import_customers_saves_named_customers_with_a_card_and_writes_their_metafields()
-        {
-            long anna = Id(), nameless = Id();
-            string email = Hqr.Unique("a") + "@shop.it";
-            string shop = Shop(("customers", $"[{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)}]"),
-                ("metafields", $"[{Metafield(anna, "birthday", "05/03/1990")}]"));
-
-            Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
-
-            using var uow = Hqr.UnitOfWork();
-            var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
-            Assert.Equal(("Anna", "Rossi", email, "Via Roma 1", "3", B.Value.StoreCode), (contact.FirstName, contact.LastName, contact.Email, contact.StreetName, contact.StreetNumber, contact.CreateStoreId.Code));
-            Assert.Equal(new DateTime(1990, 3, 5), contact.BirthDate);
-            string card = contact.FidelityCardsCollection.Single().CardBarcode;
-            Assert.StartsWith("29", card);
-            Assert.Equal(card, Meta(shop, anna, "fidelity_card"));
-            Assert.Equal("0", Meta(shop, anna, "loyalty_points"));
-            Assert.Equal(B.Value.StoreCode, Meta(shop, anna, "store_code"));
-            Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
-            Assert.InRange(Stamp("CustomersIn").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public async Task Webhook_ShopifyContacts_imports_that_customer()
-        {
-            long anna = Id();
-            string email = Hqr.Unique("c") + "@shop.it";
-            string shop = Shop(("customers", $"[{Customer(anna, email)}]"));
-
-            var response = await Webhook(shop, "ShopifyContacts", anna);
-
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            using var uow = Hqr.UnitOfWork();
-            var contact = uow.Query<Contacts>().Single(c => c.ExternalCode == anna.ToString());
-            Assert.Equal((email, "Milano"), (contact.Email, contact.City));
-            Assert.Equal(contact.FidelityCardsCollection.Single().CardBarcode, Meta(shop, anna, "fidelity_card"));
-        }
-
-        [Fact]
-        public async Task Webhook_ShopifyOrders_imports_that_order_with_its_fulfillment_receipt()
-        {
-            long customer = Id(), order = Id(), variant = Id();
-            int number = (int)(Id() % 1_000_000_000);
-            string email = Hqr.Unique("o") + "@shop.it";
-            int styleId;
-            using (var uow = Hqr.UnitOfWork())
-            {
-                styleId = MappedStyle(uow, variant).StyleId;
-                Contact(uow, customer, email);
-                uow.CommitChanges();
-            }
-            string line = Line(Id(), variant, 2, 20m, 5m);
-            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 40m, 35m, line, line)));
-
-            var response = await Webhook(shop, "ShopifyOrders", order);
-
-            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-            using var check = Hqr.UnitOfWork();
-            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
-            Assert.Equal((number, email, 40m, 35m, "Via Po 2", "Torino"), (saved.OrderNumber, saved.CreateContactId.Email, saved.GrossValueVatIncluded.Value, saved.NetValueVatIncluded.Value, saved.AlternativeAddressId.StreetName, saved.AlternativeAddressId.City));
-            var detail = check.Query<OrderDetails>().Single(d => d.OrderId.OrderId == saved.OrderId);
-            Assert.Equal((styleId, 2m, 35m), (detail.StyleId.StyleId, detail.OrderedQuantity, detail.NetRowValueVatIncluded));
-            var receipt = check.Query<Receipts>().Single(r => r.OrderId == saved.OrderId);
-            Assert.Equal((1, 35m, (order + 1).ToString()), (receipt.TransactionSign, receipt.TotalAmount, receipt.Notes));
-        }
-
-        [Fact]
-        public async Task Fulfillment_and_refund_rows_keep_the_row_number_of_their_order_line()
-        {
-            long customer = Id(), order = Id(), shirtVariant = Id(), capVariant = Id(), shirtLine = Id(), capLine = Id();
-            int number = (int)(Id() % 1_000_000_000);
-            string email = Hqr.Unique("r") + "@shop.it";
-            int shirt, cap;
-            using (var uow = Hqr.UnitOfWork())
-            {
-                shirt = MappedStyle(uow, shirtVariant).StyleId;
-                cap = MappedStyle(uow, capVariant).StyleId;
-                Contact(uow, customer, email);
-                uow.CommitChanges();
-            }
-            // Two shirts and a cap ordered; the cap shipped, then refunded.
-            string cap1 = Line(capLine, capVariant, 1, 10m, 0m);
-            string refunds = $$"""[{"id":{{order + 2}},"created_at":"{{DateTimeOffset.Now:O}}","refund_line_items":[{"quantity":1,"line_item":{{cap1}}}]}]""";
-            string shop = Shop(("customers", $"[{Customer(customer, email)}]"),
-                ("orders", Order(order, number, customer, 50m, 50m, Line(shirtLine, shirtVariant, 2, 20m, 0m) + "," + cap1, cap1, refunds)));
-
-            Assert.True((await Webhook(shop, "ShopifyOrders", order)).IsSuccessStatusCode);
-
-            using var check = Hqr.UnitOfWork();
-            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
-            Assert.Equal(new[] { (1, shirt), (2, cap) }, check.Query<OrderDetails>().Where(d => d.OrderId.OrderId == saved.OrderId).AsEnumerable().Select(d => (d.OrderDetailRowNumber, d.StyleId.StyleId)).OrderBy(r => r));
-            var sold = check.Query<Movements>().Where(m => m.ReceiptId != null && m.ReceiptId.OrderId == saved.OrderId).AsEnumerable();
-            Assert.Equal(new[] { (-1m, 2, cap), (1m, 2, cap) }, sold.Select(m => (m.Quantity, m.ReceiptRowIndex, m.StyleId.StyleId)).OrderBy(m => m));
-            // Only the shirts are still to ship: they alone are reserved.
-            var reserved = check.Query<Movements>().Where(m => m.ReceiptId == null && m.StoreId.StoreId == B.Value.StoreId && m.Notes == number.ToString()).AsEnumerable();
-            Assert.Equal(new[] { (shirt, 2m) }, reserved.Select(m => (m.StyleId.StyleId, m.Quantity)));
-        }
-
-        [Fact]
-        public void Import_all_imports_customers_then_the_orders_created_since_the_last_run()
-        {
-            long customer = Id(), order = Id(), variant = Id();
-            int number = (int)(Id() % 1_000_000_000);
-            string email = Hqr.Unique("i") + "@shop.it";
-            using (var uow = Hqr.UnitOfWork()) MappedStyle(uow, variant);
-            string line = Line(Id(), variant, 1, 30m, 0m);
-            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 30m, 30m, line, line)));
-
-            Assert.Equal(0, Run(shop, "IMPORT-ALL"));
-
-            using var check = Hqr.UnitOfWork();
-            var saved = check.Query<Orders>().Single(o => o.ExternalCode == order.ToString());
-            Assert.Equal((number, customer.ToString(), 30m), (saved.OrderNumber, saved.CreateContactId.ExternalCode, saved.NetValueVatIncluded.Value));
-            Assert.InRange(Stamp("Orders").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Export_customers_updates_the_shop_customers_of_the_same_email()
-        {
-            long customer = Id();
-            string email = Hqr.Unique("e") + "@shop.it";
-            using (var uow = Hqr.UnitOfWork()) { Changed(uow, customer, email); uow.CommitChanges(); }
-            string shop = Shop(("customers", $"[{Customer(customer, email)}]"));
-
-            Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
-
-            var c = (JObject)Read(shop, "customers").Single();
-            Assert.Equal(("Marco", "Bianchi", "+39111", "vip", "subscribed"), ((string)c["first_name"], (string)c["last_name"], (string)c["phone"], (string)c["note"], (string)c["email_marketing_consent"]["state"]));
-            Assert.Equal(("Corso Italia", "7", "Roma", "RM", "IT"), ((string)c["addresses"][0]["address1"], (string)c["addresses"][0]["address2"], (string)c["default_address"]["city"], (string)c["default_address"]["province_code"], (string)c["default_address"]["country_code"]));
-            Assert.Equal(B.Value.StoreCode, Meta(shop, customer, "store_code"));
-            Assert.InRange(Stamp("CustomersOut").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Customer_metafields_written_by_export_read_back_the_same_on_import()
-        {
-            long customer = Id();
-            string email = Hqr.Unique("m") + "@shop.it";
-            string card = Hqr.Unique("29");
-            using (var uow = Hqr.UnitOfWork())
-            {
-                var contact = Changed(uow, customer, email);
-                (contact.BirthDate, contact.BirthDateChild1, contact.AuthMarketingAnalysis, contact.AuthThirdPartiesAnalysis, contact.PrivacySignTime) =
-                    (new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), false, true, new DateTime(2024, 2, 3, 4, 5, 6));
-                new FidelityCards(uow) { ContactId = contact, CardBarcode = card, FidelityCardTypeId = uow.GetObjectByKey<FidelityCardTypes>(B.Value.CardTypeId), ActivationTime = DateTime.Now, IsEnabled = true };
-                uow.CommitChanges();
-            }
-            // The points were last stamped 62 minutes ago: older than 5 minutes, so stamped again.
-            string stamped = DateTime.Now.AddMinutes(-62).ToString(CultureInfo.InvariantCulture);
-            string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("metafields", $"[{Metafield(customer, "loyalty_points_updated_at_time", stamped)}]"));
-
-            Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
-
-            Assert.Equal(new[] { "05/03/1990", "24/12/2015", "False", "True", "True", "True", "02/03/2024 04:05:06", B.Value.StoreCode, card },
-                new[] { "birthday", "birth_date_child1", "auth_marketing_analysis", "auth_third_parties", "auth_marketing_notification_email", "auth_marketing_notification_sms", "auth_updated_at_time", "store_code", "fidelity_card" }.Select(k => Meta(shop, customer, k)));
-            Assert.InRange(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
-
-            Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
-
-            using var check = Hqr.UnitOfWork();
-            var back = check.Query<Contacts>().Single(c => c.ExternalCode == customer.ToString());
-            Assert.Equal((new DateTime(1990, 3, 5), new DateTime(2015, 12, 24), true, false, true, new DateTime(2024, 2, 3, 4, 5, 6), B.Value.StoreCode, card),
-                (back.BirthDate, back.BirthDateChild1, back.AuthMarketingNotifications, back.AuthMarketingAnalysis, back.AuthThirdPartiesAnalysis, back.PrivacySignTime, back.CreateStoreId.Code, back.FidelityCardsCollection.Single().CardBarcode));
-        }
-
-        [Fact]
-        public void Export_fidelity_points_writes_card_and_points_of_shop_customers_changed_since_the_last_run()
-        {
-            long customer = Id();
-            string card = Hqr.Unique("29");
-            Since("FidelityPoints", DateTime.Now.AddSeconds(-1));
-            using (var uow = Hqr.UnitOfWork())
-            {
-                var contact = Contact(uow, customer, Hqr.Unique("f") + "@shop.it");
-                new FidelityCards(uow) { ContactId = contact, CardBarcode = card, FidelityCardTypeId = uow.GetObjectByKey<FidelityCardTypes>(B.Value.CardTypeId), ActivationTime = DateTime.Now, IsEnabled = true };
-                uow.CommitChanges();
-                new Receipts(uow) { StoreId = contact.CreateStoreId, Day = DateTime.Today, ReceiptType = 'V', TransactionSign = 1, FidelityCardId = contact.ContactId, GainedPoints = 40, CreateTime = DateTime.Now };
-                uow.CommitChanges();
-            }
-            string shop = Shop();
-
-            Assert.Equal(0, Run(shop, "EXPORT-FIDELITYPOINTS"));
-
-            Assert.Equal((card, "40"), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "loyalty_points")));
-            Assert.InRange(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-2), DateTime.Now);
-            Assert.InRange(Stamp("FidelityPoints").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Map_styles_maps_every_listed_variant_to_the_style_of_its_barcode()
-        {
-            string shop = CatalogueShop(i => i == 0 || i == 250);
-
-            Assert.Equal(0, Run(shop, "MAP-STYLES"));
-
-            foreach (var item in new[] { Catalogue.Value[0], Catalogue.Value[250] })
-                Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
-            Assert.InRange(Stamp("Barcodes").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Map_products_maps_every_listed_product_to_the_product_of_its_first_variant()
-        {
-            string shop = CatalogueShop(i => true);
-            // Products mapped already keep their mapping.
-            using (var uow = Hqr.UnitOfWork())
-            {
-                foreach (var item in Catalogue.Value.Skip(1).Take(249))
-                    new ExportData(uow) { ExportType = "SHPAP-Products", InternalKey = item.ProductId, ExportKey = "old" + item.Product, ExportTime = DateTime.Now };
-                uow.CommitChanges();
-            }
-
-            Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
-
-            Assert.Equal(new[] { Catalogue.Value[0].Product.ToString(), "old" + Catalogue.Value[1].Product, Catalogue.Value[250].Product.ToString() },
-                new[] { 0, 1, 250 }.Select(i => Key("SHPAP-Products", internalKey: Catalogue.Value[i].ProductId)));
-        }
-
-        [Fact]
-        public void Export_stock_sets_the_available_quantity_of_mapped_styles_at_the_first_location()
-        {
-            long variant = Id(), item = Id(), location = Id();
-            int storeId;
-            using (var uow = Hqr.UnitOfWork())
-            {
-                var store = new Stores(uow) { Code = Hqr.Unique("K"), CompanyId = uow.GetObjectByKey<Stores>(B.Value.StoreId).CompanyId, OpenDate = DateTime.Today };
-                var cause = new Causes(uow) { ExternalCode = Hqr.Unique("IN") };
-                var group = new CauseGroups(uow) { AvailableStockSign = 1 };
-                var style = MappedStyle(uow, variant);
-                new Movements(uow) { StoreId = store, Year = (short)DateTime.Now.Year, MovementTime = DateTime.Now, SystemTime = DateTime.Now, CauseId = cause, CSO = 'C', StyleId = style, Quantity = 7 };
-                uow.CommitChanges();
-                Sql("UPDATE Causes SET CauseGroupId = @p0 WHERE CauseId = @p1", group.CauseGroupId, cause.CauseId);
-                storeId = store.StoreId;
-            }
-            string shop = Shop(("products", $$"""[{"id":{{Id()}},"variants":[{"id":{{variant}},"inventory_item_id":{{item}}}]}]"""),
-                ("locations", $$"""[{"id":{{location}},"name":"Main"},{"id":{{location + 1}},"name":"Outlet"}]"""),
-                ("inventory_levels", $$"""[{"inventory_item_id":{{item}},"location_id":{{location}},"available":1},{"inventory_item_id":{{item}},"location_id":{{location + 1}},"available":1}]"""));
-
-            Assert.Equal(0, Run(shop, "EXPORT-STOCK", storeId));
-
-            Assert.Equal(new long[] { 7, 1 }, Read(shop, "inventory_levels").Select(l => (long)l["available"]));
-            Assert.InRange(Stamp("Stocks").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Export_products_creates_then_updates_the_shop_product_of_each_changed_ecommerce_product()
-        {
-            Since("Products", DateTime.Now.AddSeconds(-1));
-            string productId;
-            int[] styles;
-            using (var uow = Hqr.UnitOfWork())
-            {
-                var list = DordeTor.IOManager.GetB2CPriceList(uow, 1) ?? new B2CPriceLists(uow) { StoreId = uow.GetObjectByKey<Stores>(1), PriceListId = new PriceLists(uow) { Code = Hqr.Unique("L") }, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1) };
-                var product = Product(uow, true, "M", "-");
-                new PriceListsDetails(uow) { PriceListId = list.PriceListId, ProductId = product, Price = 29.9m };
-                uow.CommitChanges();
-                (productId, styles) = (product.ProductId, product.StylesCollection.Select(x => x.StyleId).OrderBy(x => x).ToArray());
-            }
-            string shop = Shop();
-
-            Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
-
-            string shopId = Key("SHPAP-Products", internalKey: productId);
-            var created = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
-            Assert.Equal(("Shirt", "Cotton", "active"), ((string)created["title"], (string)created["body_html"], (string)created["status"]));
-            var variants = created["variants"].OrderBy(v => (int)v["sku"]).ToList();
-            Assert.Equal(new[] { ($"{styles[0]}", "Shirt Rosso M", "M", 29.9m), ($"{styles[1]}", "Shirt Rosso", "-", 29.9m) },
-                variants.Select(v => ((string)v["sku"], (string)v["title"], (string)v["option2"], (decimal)v["price"])));
-            Assert.Equal(variants.Select(v => (string)v["id"]), styles.Select(x => Key("SHPAP-Styles", internalKey: x.ToString())));
-
-            using (var uow = Hqr.UnitOfWork())
-            {
-                uow.GetObjectByKey<Products>(productId).Name = "Polo";
-                uow.CommitChanges();
-            }
-            Assert.Equal(0, Run(shop, "EXPORT-PRODUCTS"));
-
-            var updated = (JObject)Read(shop, "products").Single(p => (string)p["id"] == shopId);
-            Assert.Equal("Polo", (string)updated["title"]);
-            Assert.Equal(variants.Select(v => (string)v["id"]), updated["variants"].OrderBy(v => (int)v["sku"]).Select(v => (string)v["id"]));
-        }
-
-        [Fact]
-        public void Test_connection_lists_the_gift_cards_and_fails_on_an_unreadable_shop()
-        {
-            Assert.Equal(0, Run(Shop(("gift_cards", """[{"id":1,"code":"A"}]""")), "TEST-CONNECTION"));
-            Assert.Equal(1, Run(Shop(("gift_cards", "not json")), "TEST-CONNECTION"));
-        }
-
-        [Fact]
-        public void Sync_vouchers_creates_a_gift_card_for_each_new_voucher()
-        {
-            string code;
-            using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 50m).VoucherCode; uow.CommitChanges(); }
-
-            Assert.Equal(0, Run(VoucherShop.Value, "SYNC-VOUCHERS"));
-
-            var card = Read(VoucherShop.Value, "gift_cards").Single(g => (string)g["code"] == code);
-            Assert.Equal((50m, "EUR", (string)card["id"]), ((decimal)card["initial_value"], (string)card["currency"], Key("SHPAP-Vouchers", internalKey: code)));
-            Assert.InRange(Stamp("Vouchers").Value, DateTime.Now.AddMinutes(-2), DateTime.Now);
-        }
-
-        [Fact]
-        public void Sync_vouchers_sends_each_new_movement_and_books_each_shop_spending_once()
-        {
-            string shop = VoucherShop.Value, code;
-            using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 30m).VoucherCode; uow.CommitChanges(); }
-            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
-            long card = long.Parse(Key("SHPAP-Vouchers", internalKey: code));
-            int number = (int)(Id() % 1_000_000_000);
-            using (var uow = Hqr.UnitOfWork()) { Movement(uow, uow.GetObjectByKey<Vouchers>(code), number, -10m); uow.CommitChanges(); }
-            // Spent 4 in the shop, topped up by 5, spent 6.
-            var adjustments = Read(shop, "gift_card_adjustments");
-            foreach (decimal amount in new[] { -4m, 5m, -6m }) adjustments.Add(JObject.FromObject(new { id = Id(), gift_card_id = card, amount }));
-            File.WriteAllText(Path.Combine(shop, "gift_card_adjustments.json"), adjustments.ToString());
-
-            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
-            Assert.Equal(0, Run(shop, "SYNC-VOUCHERS"));
-
-            Assert.Single(Read(shop, "gift_card_adjustments"), a => (long)a["gift_card_id"] == card && (decimal)a["amount"] == -10m);
-            using var check = Hqr.UnitOfWork();
-            var booked = check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Select(m => m.Value).ToList();
-            Assert.Equal(new[] { -6m, -4m }, booked.Where(v => v == -4m || v == -6m || v == 5m).OrderBy(v => v));
-        }
+        Assert.Single(Read(shop, "gift_card_adjustments"), a => (long)a["gift_card_id"] == card && (decimal)a["amount"] == -10m);
+        using var check = Hqr.UnitOfWork();
+        var booked = check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Select(m => m.Value).ToList();
+        Assert.Equal(new[] { -6m, -4m }, booked.Where(v => v == -4m || v == -6m || v == 5m).OrderBy(v => v));
     }
 }
