@@ -4,7 +4,8 @@
 // Each file is a JSON array of records with the shop's snake_case field names (no file: no records):
 //   customers.json      customers, with addresses and default_address inside
 //   orders.json         orders, with customer, line_items, fulfillments, refunds inside (a customer whose id
-//                       is in customers.json is read from there)
+//                       is in customers.json is read from there); the line items of fulfillments and refunds
+//                       (refund_line_items[].line_item) carry the id of their order line
 //   products.json       products, with variants inside (each with id, barcode, sku, inventory_item_id)
 //   product_images.json images, with product_id
 //   locations.json      locations; inventory_levels.json: inventory_item_id, location_id, available
