@@ -20,7 +20,7 @@ public class ShopifyTests
         using var uow = Hqr.UnitOfWork();
         var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
         var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA", CurrencyId = eur };
-        var store = new Stores(uow) { Code = Hqr.Unique("W"), CompanyId = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country }, CountryId = country, OpenDate = DateTime.Today };
+        var store = new Stores(uow) { Code = Hqr.Unique("W"), CompanyId = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } }, CountryId = country, OpenDate = DateTime.Today };
         var type = new FidelityCardTypes(uow) { Name = "web", Prefix = "29" };
         if (!uow.Query<Progressives>().Any(p => p.KeyTable == "FidelityCards" && p.StoreId == 0 && p.CashRegister == 0 && p.KeyYear == 0))
             new Progressives(uow) { KeyTable = "FidelityCards" };
@@ -72,14 +72,15 @@ public class ShopifyTests
     static string Metafield(long owner, string key, string value) =>
         $$"""{"id":{{Id()}},"owner_id":{{owner}},"owner_resource":"customers","namespace":"custom","key":"{{key}}","value":"{{value}}"}""";
 
-    // The time of an operation's last run: the run sees only what changes after it.
-    static void Since(string entity, DateTime time)
+    // An operation's last run is now: the run sees only what the test changes next.
+    static void Since(string entity)
     {
         using var uow = Hqr.UnitOfWork();
         var ts = uow.Query<IntegrationTimestamps>().FirstOrDefault(t => t.Partner == "SHPAP" && t.EntityName == entity)
             ?? new IntegrationTimestamps(uow) { Partner = "SHPAP", EntityName = entity, LastExecutionTime = DateTime.Now };
-        ts.Timestamp = time;
+        ts.Timestamp = DateTime.Now;
         uow.CommitChanges();
+        Thread.Sleep(10);
     }
 
     static DateTime? Stamp(string entity) =>
@@ -142,7 +143,7 @@ public class ShopifyTests
     // A contact changed after the last EXPORT-CUSTOMERS, known in the shop by its ExternalCode.
     static Contacts Changed(UnitOfWork uow, long customer, string email)
     {
-        Since("CustomersOut", DateTime.Now.AddSeconds(-1));
+        Since("CustomersOut");
         var contact = Contact(uow, customer, email);
         (contact.FirstName, contact.LastName, contact.StreetName, contact.StreetNumber, contact.City, contact.PostalCode, contact.RegionCode, contact.Mobile, contact.Notes) =
             ("Marco", "Bianchi", "Corso Italia", "7", "Roma", "00100", "RM", "+39111", "vip");
@@ -351,7 +352,7 @@ public class ShopifyTests
     {
         long customer = Id();
         string card = Hqr.Unique("29");
-        Since("FidelityPoints", DateTime.Now.AddSeconds(-1));
+        Since("FidelityPoints");
         using (var uow = Hqr.UnitOfWork())
         {
             var contact = Contact(uow, customer, Email());
@@ -430,7 +431,7 @@ public class ShopifyTests
     [Fact]
     public void Export_products_creates_then_updates_shop_products()
     {
-        Since("Products", DateTime.Now.AddSeconds(-1));
+        Since("Products");
         string productId;
         int[] styles;
         using (var uow = Hqr.UnitOfWork())
