@@ -331,9 +331,8 @@ namespace DordeTor
                     // month/day/year hours:minutes:seconds, and parsing with the same culture
                     // reads it back unambiguously.
                     var time = DateTime.Parse((string)points_timestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
-                    // Minutes is the minutes component of the interval, from 0 to 59, not the
-                    // total elapsed minutes.
-                    if (points_timestamp == null || (DateTime.Now.Subtract(time).Minutes > 5))
+                    // Stamped again when more than 5 minutes have passed in all.
+                    if (points_timestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
                     {
                         await UpdateFidelityPointsUpdatedAtMetaField(customerId, metaFieldService);
                     }
@@ -410,25 +409,25 @@ namespace DordeTor
 
                 }
 
-                // The store code metafield holds the StoreId of the store that created the
-                // contact, compared as text.
-                if (contact.CreateStoreId.StoreId.ToString() != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.StoreId.ToString()).Any())
+                // The store code metafield holds the Code of the store that created the contact,
+                // the code that ConvertToCustomerDTO reads back as the customer's store.
+                if (contact.CreateStoreId.Code != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.Code).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.StoreId.ToString(), customerId, metaFieldService, META_store_code);
+                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
                 // The SMS and email notification metafields are both filled from
-                // AuthMarketingAnalysis, matching the same source value.
-                if (contact.AuthMarketingAnalysis != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingAnalysis.ToString()).Any())
+                // AuthMarketingNotifications, which ConvertToCustomerDTO reads them back into.
+                if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingAnalysis.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
+                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
-                if (contact.AuthMarketingAnalysis != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingAnalysis.ToString()).Any())
+                if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingAnalysis.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
+                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
@@ -677,10 +676,9 @@ namespace DordeTor
                 orderDto.DeliveryAddress.Name = null;
                 var adr = sfOrder.ShippingAddress;
                 orderDto.DeliveryAddress.StreetName = adr.Address1;
-                // Address2 is appended to the street name with one space. For example, "Main St 4"
-                // with "Apt 2" becomes "Main St 4 Apt 2".
-                if (!string.IsNullOrEmpty(sfOrder.ShippingAddress.Address2))
-                    orderDto.DeliveryAddress.StreetName += " " + adr.Address2;
+                // SaveOrderInDb requires a street number and an email on a delivery address: Address2
+                // is the street number, as in ConvertToCustomerDTO, and the email is the customer's.
+                orderDto.DeliveryAddress.StreetNumber = adr.Address2;
                 orderDto.DeliveryAddress.ApartmentNumber = null;
                 orderDto.DeliveryAddress.PostalCode = adr.Zip;
                 orderDto.DeliveryAddress.City = adr.City;
@@ -688,11 +686,12 @@ namespace DordeTor
                 orderDto.DeliveryAddress.CountryCode = adr.CountryCode;
                 orderDto.DeliveryAddress.DeliveryStoreCode = null;
                 orderDto.DeliveryAddress.Phone = sfOrder.Customer.Phone;
+                orderDto.DeliveryAddress.Email = sfOrder.Customer.Email;
             }
 
 
-            // Order lines, fulfillment lines and refund lines are all converted with the same row
-            // rules, so their row numbers each restart at 1.
+            // Fulfillment and refund lines take the row number of their order line, which
+            // SaveOrderInDb matches them to.
             orderDto.OrderDetails = GetOrderDetailsFromLineItems(sfOrder, sfOrder.LineItems);
             //fulfillments
             orderDto.FulfillmentsDto = sfOrder.Fulfillments.Select(f =>
@@ -740,14 +739,11 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromLineItems(Order sfOrder, IEnumerable<LineItem> lineItems)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            // Row numbers start at 1 and use short, so one list can hold at most 32767 rows.
-            short rowNumber = 0;
-
             foreach (LineItem lineItems1 in lineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                rowNumber++;
-                iposOrderDetailDto.RowNumber = rowNumber;
+                // The row number is the line's position in the order, starting at 1.
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 #region Manage GiftCard
@@ -826,13 +822,10 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromRefunds(Order sfOrder, Refund refund)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            short rowNumber = 0;
-
             foreach (RefundLineItem lineItems1 in refund.RefundLineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                rowNumber++;
-                iposOrderDetailDto.RowNumber = rowNumber;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.LineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 var styleId = GetInternalKey<int>(lineItems1.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
@@ -1019,8 +1012,8 @@ namespace DordeTor
             // We should select all product variants for each product and for each variant look into DB for it's barcode
 
             ListResult<Product> productResult = await productService.ListAsync(new ProductListFilter { Limit = 250, Fields = fields, Status = "Active" });
-            // The first page is processed, then the next page is fetched. The loop continues while
-            // the newly fetched page reports a further page.
+            // Each page is processed, then the next page is fetched while the processed page
+            // reports one, so the last page is processed too.
             do
             {
                 #region Rollout the items of the list elements
@@ -1057,8 +1050,8 @@ namespace DordeTor
                     #endregion
 
                 }
-                productResult = await productService.ListAsync(productResult.GetNextPageFilter(fields: fields));
-            } while (productResult.HasNextPage);
+                productResult = productResult.HasNextPage ? await productService.ListAsync(productResult.GetNextPageFilter(fields: fields)) : null;
+            } while (productResult != null);
             SetTimestamp(IOManager.ApiEntity.Barcodes, startOfImport);
             LogHelper.LogInfo($"Finished Key map between product variant id from Shopify and Style id from Ipos");
 
@@ -1107,8 +1100,8 @@ namespace DordeTor
                     #endregion
 
                 }
-                productResult = await productService.ListAsync(productResult.GetNextPageFilter(fields: fields));
-            } while (productResult.HasNextPage);
+                productResult = productResult.HasNextPage ? await productService.ListAsync(productResult.GetNextPageFilter(fields: fields)) : null;
+            } while (productResult != null);
             SetTimestamp(IOManager.ApiEntity.Barcodes, startOfImport);
             LogHelper.LogInfo($"Finished Key map between product variant id from Shopify and Style id from Ipos");
 
@@ -1567,7 +1560,7 @@ namespace DordeTor
                 long shopifyGiftCardId;
 
                 //GiftCard already exists, we only need to sync GiftCardAdjustment
-                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-Voucher", out shopifyGiftCardId))
+                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
                 {
                     await SyncGiftCardAdjustment(voucher, giftCardAdjustmentService, shopifyGiftCardId);
                 }
@@ -1585,7 +1578,7 @@ namespace DordeTor
                     long shopifyGiftCardAdjustmentId;
                     // Each movement is pushed once. Its number is mapped to the created adjustment
                     // so later runs skip it.
-                    if (!TryGetExternalKey<long>(voucherMovements.MovementNumber.ToString(), "voucherMovements", out shopifyGiftCardAdjustmentId))
+                    if (!TryGetExternalKey<long>(voucherMovements.MovementNumber.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.VoucherMovement.ToString(), out shopifyGiftCardAdjustmentId))
                     {
                         GiftCardAdjustment giftCardAdjustment = await giftCardAdjustmentService.CreateAsync(shopifyGiftCardId, new GiftCardAdjustment()
                         {
@@ -1608,15 +1601,13 @@ namespace DordeTor
                 // An adjustment is converted only when its Shopify id has no internal key under
                 // this entity yet, which keeps repeated runs from booking the same adjustment
                 // twice.
-                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), apiEntity.ToString(), out internalKey))
+                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + apiEntity.ToString(), out internalKey))
                 {
 
-                    // A positive amount returns from the whole method, not just this iteration.
-                    // Adjustments for this card that come after it in the list are not processed
-                    // in this call.
+                    // A positive amount is skipped; the adjustments after it are still processed.
                     if (adjustment.Amount > 0)
                     {
-                        return;
+                        continue;
                     }
 
                     VoucherMovements voucherMovements = GenerateVoucherMovements(voucher, unitOfWork, adjustment.Amount);
@@ -1626,8 +1617,9 @@ namespace DordeTor
                     unitOfWork.CommitChanges();
 
                     // Recording the pair under GiftCardAdjustment is what the TryGetInternalKey
-                    // check above looks for on later runs.
-                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.MovementNumber.ToString(), adjustment.Id.ToString());
+                    // check above looks for on later runs. The adjustment is the shop's, so the
+                    // pair is kept per adjustment id (the movement numbers of these are all 0).
+                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.MovementNumber.ToString(), adjustment.Id.ToString(), false);
                 }
             }
         }
