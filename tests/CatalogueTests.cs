@@ -70,6 +70,8 @@ namespace IposCore.Tests
                 var sup = Rows.Company(uow, "SUP", supplierCode);
                 (sup.Name, sup.VatCode) = ("Fornitore", "IT0123");
                 Rows.Company(uow, "STO", otherCode);
+                // The list reads every company's type and country: other tests' companies get them.
+                foreach (var c in new XPCollection<Companies>(uow)) (c.Type, c.CountryId) = (c.Type ?? sup.Type, c.CountryId ?? sup.CountryId);
                 uow.CommitChanges();
             }
 
