@@ -1,5 +1,6 @@
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
+using IposCoreXPO.HQR;
 
 namespace IposCore.Tests
 {
@@ -14,5 +15,16 @@ namespace IposCore.Tests
 
         /// <summary>A text no other test uses, for codes and names.</summary>
         public static string Unique(string prefix = "T") => prefix + Guid.NewGuid().ToString("N")[..8];
+
+        /// <summary>A company as HQR holds it, with a type and a country: the supplier list reads them of every company.</summary>
+        public static Companies Company(UnitOfWork uow, string type = "STO", Countries country = null) => new Companies(uow)
+        {
+            Code = Unique("C"), Type = new CompanyTypes(uow) { Code = type },
+            CountryId = country ?? new Countries(uow) { Code = "IT", CodeISO2 = "IT", CodeISO3 = "ITA" },
+        };
+
+        /// <summary>A store as HQR holds it, of such a company: the store lists and exports read every store's company and its country.</summary>
+        public static Stores Store(UnitOfWork uow, string code = null, Countries country = null) =>
+            new Stores(uow) { Code = code ?? Unique("S"), CompanyId = Company(uow, "STO", country), OpenDate = new DateTime(2020, 1, 1) };
     }
 }
