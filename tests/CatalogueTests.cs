@@ -25,7 +25,7 @@ namespace IposCore.Tests
                 var product = new Products(uow)
                 {
                     ProductId = Hqr.Unique("P"), Code = code, Name = "Occhiale", ModifyTime = t, CreateTime = t.AddDays(-1), WeightInGrams = 25,
-                    ProductSubfamilyId = new ProductSubfamilies(uow) { Code = subfamily }, ProducerLineId = line,
+                    ProductSubfamilyId = new ProductSubfamilies(uow) { Code = subfamily, ProductFamilyId = new ProductFamilies(uow) }, ProducerLineId = line,
                     UnitOfMeasureId = new UnitsOfMeasure(uow) { Code = "PZ" },
                 };
                 var style = new Styles(uow) { ProductId = product, ColorId = new Colors(uow) { Code = "01", Name = "Nero" }, SizeId = new Sizes(uow) { Code = "52" } };
@@ -64,12 +64,12 @@ namespace IposCore.Tests
         [Fact]
         public async Task Suppliers_are_the_companies_of_type_SUP()
         {
-            string supplierCode = Hqr.Unique("C"), otherCode = Hqr.Unique("C");
+            string supplierCode, otherCode;
             using (var uow = Hqr.UnitOfWork())
             {
-                var sup = Rows.Company(uow, "SUP", supplierCode);
+                var sup = Hqr.Company(uow, "SUP");
                 (sup.Name, sup.VatCode) = ("Fornitore", "IT0123");
-                Rows.Company(uow, "STO", otherCode);
+                (supplierCode, otherCode) = (sup.Code, Hqr.Company(uow).Code);
                 // The list reads every company's type and country: other tests' companies get them.
                 foreach (var c in new XPCollection<Companies>(uow)) (c.Type, c.CountryId) = (c.Type ?? sup.Type, c.CountryId ?? sup.CountryId);
                 uow.CommitChanges();
@@ -85,22 +85,23 @@ namespace IposCore.Tests
         public async Task Purchase_orders_changed_in_the_period_come_with_their_rows_and_barcodes()
         {
             var t = UniqueTime();
-            string supplierCode = Hqr.Unique("C"), productCode = Hqr.Unique("P"), barcode = Hqr.Unique("B");
+            string productCode = Hqr.Unique("P"), barcode = Hqr.Unique("B");
             var guid = Guid.NewGuid();
             int orderId, rowId;
+            string supplierCode;
             using (var uow = Hqr.UnitOfWork())
             {
                 var product = new Products(uow) { ProductId = Hqr.Unique("P"), Code = productCode };
                 new StyleBarcodes(uow) { Barcode = barcode, StyleId = new Styles(uow) { ProductId = product } };
                 var order = new PurchaseOrders(uow)
                 {
-                    PurchaseOrderGuid = guid, SupplierId = Rows.Company(uow, "SUP", supplierCode),
+                    PurchaseOrderGuid = guid, SupplierId = Hqr.Company(uow, "SUP"),
                     DeliveryStartDate = t.Date.AddDays(7), CreateTime = t.AddDays(-1), ModifyTime = t,
                 };
                 var row = new PurchaseOrderProducts(uow) { PurchaseOrderId = order, ProductId = product, Quantity = 12 };
                 new PurchaseOrders(uow) { PurchaseOrderGuid = Guid.NewGuid(), SupplierId = order.SupplierId, DeliveryStartDate = t, CreateTime = t, ModifyTime = t.AddSeconds(1) };
                 uow.CommitChanges();
-                (orderId, rowId) = (order.PurchaseOrderId, row.PurchaseOrderProductId);
+                (orderId, rowId, supplierCode) = (order.PurchaseOrderId, row.PurchaseOrderProductId, order.SupplierId.Code);
             }
 
             var orders = await WebApi.Client().GetFromJsonAsync<List<PurchaseOrder>>($"/api/PurchaseOrders?updatedAfter={Q(t.AddMilliseconds(-1))}&updatedBefore={Q(t.AddSeconds(1))}");
@@ -118,7 +119,7 @@ namespace IposCore.Tests
             var ids = new List<Guid>();
             using (var uow = Hqr.UnitOfWork())
             {
-                var store = Rows.Store(uow, storeCode);
+                var store = Hqr.Store(uow, storeCode);
                 var style = new Styles(uow) { ProductId = new Products(uow) { ProductId = Hqr.Unique("P"), Code = productCode } };
                 new StyleBarcodes(uow) { Barcode = barcode, StyleId = style };
                 ProductContainers Container(string type, DateTime at) => new ProductContainers(uow)
@@ -126,7 +127,7 @@ namespace IposCore.Tests
                     ProductContainerName = type, ProductContainerTypeId = new ProductContainerTypes(uow) { Code = type }, StoreId = store, CreateTime = at, ModifyTime = at,
                 };
                 var pil = Container("pil", t);
-                pil.DeliveryStoreId = Rows.Store(uow, deliveryCode);
+                pil.DeliveryStoreId = Hqr.Store(uow, deliveryCode);
                 new ProductContainerDetails(uow) { ProductContainerId = pil, RowId = 3, StyleId = style, Quantity = 2 };
                 var pal = Container("PAL", t.AddMilliseconds(500));
                 Container("BOX", t.AddMilliseconds(600));
@@ -143,20 +144,5 @@ namespace IposCore.Tests
             Assert.Equal(((int?)3, productCode, barcode, 2m), (d.RowNumber, d.ProductCode, d.Barcode, d.Quantity));
             Assert.Empty(lists.Single(x => x.ProductContainerName == "PAL").ProductContainerDetails);
         }
-    }
-
-    /// <summary>
-    /// Rows as HQR holds them, since the jobs list every row of these tables: each store belongs to a company
-    /// (the store list reads its country), each company has a type and a country (the supplier list reads them).
-    /// </summary>
-    static class Rows
-    {
-        public static Companies Company(UnitOfWork uow, string type, string code = null) => new Companies(uow)
-        {
-            Code = code ?? Hqr.Unique("C"), Type = new CompanyTypes(uow) { Code = type },
-            CountryId = new Countries(uow) { Code = "IT", CodeISO2 = "IT", CodeISO3 = "ITA" },
-        };
-
-        public static Stores Store(UnitOfWork uow, string code) => new Stores(uow) { Code = code, CompanyId = Company(uow, "STO") };
     }
 }

@@ -19,8 +19,7 @@ static class LoyaltyRows
     {
         if (uow.GetObjectByKey<Currencies>("EUR") == null) { new Currencies(uow) { CurrencyId = "EUR" }; uow.CommitChanges(); }
         var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA", CurrencyId = uow.GetObjectByKey<Currencies>("EUR") };
-        var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
-        return new Stores(uow) { Code = Hqr.Unique("S"), CompanyId = company, OpenDate = new DateTime(2020, 1, 1) };
+        return Hqr.Store(uow, country: country);
     }
 
     // Store 1, where the contact discounts look: made if no test made it yet.

@@ -16,7 +16,7 @@ namespace IposCore.Tests
         {
             using var uow = Hqr.UnitOfWork();
             var company = DalmerioImportTests.Company1(uow);
-            if (uow.GetObjectByKey<Stores>(1) == null) { new Stores(uow) { Code = Hqr.Unique("S") }; uow.CommitChanges(); }
+            if (uow.GetObjectByKey<Stores>(1) == null) { Hqr.Store(uow); uow.CommitChanges(); }
             var eur = uow.GetObjectByKey<Currencies>("EUR") ?? new Currencies(uow) { CurrencyId = "EUR" };
             var store = new Stores(uow) { Code = DalmerioImportTests.StoreCode(), ExternalCode = Random.Shared.Next(1000, 9999).ToString(), CompanyId = company,
                 CountryId = new Countries(uow) { Code = Hqr.Unique("K"), CurrencyId = eur }, OpenDate = new DateTime(2020, 1, 1) };

@@ -42,7 +42,7 @@ namespace IposCore.Tests
         /// <summary>Company 1, which the code treats apart: made first when the database has none.</summary>
         internal static Companies Company1(UnitOfWork uow)
         {
-            var company = uow.GetObjectByKey<Companies>(1) ?? new Companies(uow) { Code = Hqr.Unique("C") };
+            var company = uow.GetObjectByKey<Companies>(1) ?? Hqr.Company(uow);
             uow.CommitChanges();
             return company;
         }
@@ -128,7 +128,7 @@ namespace IposCore.Tests
             var country = new Countries(uow) { Code = Hqr.Unique("K") };
             var vat = new Vats(uow) { Code = Hqr.Unique("V") };
             new CountryVats(uow) { VatId = vat, CountryId = country, Rate = 22 };
-            var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
+            var company = Hqr.Company(uow, "STO", country);
             var wh = new Stores(uow) { Code = StoreCode(), CompanyId = company, IsWarehouse = true, OpenDate = new DateTime(2020, 1, 1) };
             var store = new Stores(uow) { Code = StoreCode(), CompanyId = company, OpenDate = new DateTime(2020, 1, 1) };
             new Causes(uow) { ExternalCode = "TAD-" + cause };

@@ -18,9 +18,9 @@ namespace IposCore.Tests
             var vat = new HQR.Vats(uow) { Code = Hqr.Unique("V") };
             new HQR.CountryVats(uow) { Code = Hqr.Unique("CV"), VatId = vat, CountryId = country, Rate = 22 };
             var warehouse = new HQR.Stores(uow) { Code = Hqr.Unique("W"), IsWarehouse = sourceIsWarehouse, OpenDate = new DateTime(2020, 1, 1),
-                CompanyId = new HQR.Companies(uow) { Code = Hqr.Unique("C"), CountryId = country } };
+                CompanyId = Hqr.Company(uow, "STO", country) };
             uow.CommitChanges();
-            store.CompanyId = new HQR.Companies(uow) { Code = Hqr.Unique("C"), CountryId = country };
+            store.CompanyId = Hqr.Company(uow, "STO", country);
             style.ProductId.VatId = vat;
             var cause = new HQR.Causes(uow) { ExternalCode = Hqr.Unique("CA") };
             uow.CommitChanges();

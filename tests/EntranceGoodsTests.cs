@@ -12,8 +12,7 @@ namespace IposCore.Tests
         /// <summary>A store of a company in Italy, and a product with one style under a barcode, as the goods jobs read them.</summary>
         internal static (HQR.Stores store, HQR.Styles style, string barcode) NewStoreAndStyle(UnitOfWork uow)
         {
-            var company = new HQR.Companies(uow) { Code = Hqr.Unique("C"), CountryId = new HQR.Countries(uow) { CodeISO2 = "IT" } };
-            var store = new HQR.Stores(uow) { Code = Hqr.Unique("E"), CompanyId = company, OpenDate = new DateTime(2020, 1, 1) };
+            var store = Hqr.Store(uow);
             var product = new HQR.Products(uow) { ProductId = Hqr.Unique("P"), Code = Hqr.Unique("PC"), Name = "Occhiale", CreateTime = DateTime.Now };
             var style = new HQR.Styles(uow) { Code = Hqr.Unique("ST"), ProductId = product };
             string barcode = Hqr.Unique("80");

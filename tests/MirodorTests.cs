@@ -80,9 +80,9 @@ namespace IposCore.Tests
 
         static Stores NewStore(UnitOfWork uow, string name = "Corso Italia")
         {
-            var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA" };
-            var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } };
-            return new Stores(uow) { Code = Hqr.Unique("S"), Name = name, CompanyId = company, CountryId = country, OpenDate = new DateTime(2021, 3, 4), CashRegisterCount = 2 };
+            var store = Hqr.Store(uow);
+            (store.Name, store.CashRegisterCount) = (name, 2);
+            return store;
         }
 
         static PriceLists AcqList(UnitOfWork uow) => uow.Query<PriceLists>().FirstOrDefault(x => x.Code == "ACQ") ?? new PriceLists(uow) { Code = "ACQ" };

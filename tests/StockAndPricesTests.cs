@@ -24,8 +24,8 @@ namespace IposCore.Tests
                 new StyleBarcodes(uow) { Barcode = barcode, StyleId = style, IsDefault = true };
                 var load = new Causes(uow) { CauseGroupId = new CauseGroups(uow) { AvailableStockSign = 1 } };
                 var sale = new Causes(uow) { CauseGroupId = new CauseGroups(uow) { AvailableStockSign = -1 } };
-                var store1 = Rows.Store(uow, code1);
-                var store2 = Rows.Store(uow, code2);
+                var store1 = Hqr.Store(uow, code1);
+                var store2 = Hqr.Store(uow, code2);
                 void Move(Stores store, Causes cause, decimal quantity, DateTime at) => new Movements(uow)
                 {
                     StoreId = store, CauseId = cause, StyleId = style, Barcode = barcode, Quantity = quantity, CSO = 'S',
@@ -58,7 +58,7 @@ namespace IposCore.Tests
             using (var uow = Hqr.UnitOfWork())
             {
                 var priceList = new PriceLists(uow) { Code = Hqr.Unique("L") };
-                store = Rows.Store(uow, storeCode);
+                store = Hqr.Store(uow, storeCode);
                 new B2CPriceLists(uow) { StoreId = store, PriceListId = priceList, StartDate = before.AddDays(-1), EndDate = before.AddDays(1) };
                 new PriceListsDetails(uow) { PriceListId = priceList, ProductId = new Products(uow) { ProductId = Hqr.Unique("P"), Code = productCode }, Price = 50m, Discount = 0.2m };
                 uow.CommitChanges();

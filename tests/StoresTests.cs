@@ -15,9 +15,8 @@ namespace IposCore.Tests
             string code = Hqr.Unique("S");
             using (var uow = Hqr.UnitOfWork())
             {
-                var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA" };
-                var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } };
-                var store = new Stores(uow) { Code = code, Name = "Via Roma", CompanyId = company, OpenDate = new DateTime(2020, 1, 2) };
+                var store = Hqr.Store(uow, code);
+                store.Name = "Via Roma";
                 uow.CommitChanges();
                 storeId = store.StoreId;
             }
