@@ -259,6 +259,7 @@ namespace IposCore.Tests
             {
                 var sub = new ProductSubfamilies(uow) { ProductFamilyId = new ProductFamilies(uow) };
                 var vat = new Vats(uow) { Code = "4" };
+                AcqList(uow);
                 var modified = Now();
                 ids = Enumerable.Range(0, 201).Select(_ => NewProduct(uow, sub, vat, modified).ProductId).ToList();
                 uow.CommitChanges();
@@ -295,6 +296,7 @@ namespace IposCore.Tests
             {
                 var sub = new ProductSubfamilies(uow) { ProductFamilyId = new ProductFamilies(uow) };
                 var vat = new Vats(uow) { Code = "10" };
+                AcqList(uow);
                 before = NewProduct(uow, sub, vat, Now()).ProductId;
                 uow.CommitChanges();
                 SetTimestamp("ProductsOut", Now());
