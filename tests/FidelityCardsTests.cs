@@ -16,7 +16,9 @@ public class FidelityCardsTests
     [Fact]
     public async Task Cards_are_listed_and_read_with_their_points_balance_and_transactions()
     {
-        var before = DateTime.Now.AddSeconds(-1);
+        // The list holds only this test's cards: their contacts are stamped by HQR (in ms) after this time.
+        var before = DateTime.Now;
+        Thread.Sleep(5);
         using var uow = Hqr.UnitOfWork();
         var store = Store(uow);
         var contact = Contact(uow);
