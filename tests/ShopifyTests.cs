@@ -442,7 +442,8 @@ public class ShopifyTests
         int[] styles;
         using (var uow = Hqr.UnitOfWork())
         {
-            var list = DordeTor.IOManager.GetB2CPriceList(uow, 1) ?? new B2CPriceLists(uow) { StoreId = uow.GetObjectByKey<Stores>(1), PriceListId = new PriceLists(uow) { Code = Hqr.Unique("L") }, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1) };
+            // The export prices at store 1's list; with no store yet, the web store made now is store 1.
+            var list = DordeTor.IOManager.GetB2CPriceList(uow, 1) ?? new B2CPriceLists(uow) { StoreId = uow.GetObjectByKey<Stores>(1) ?? Web(uow), PriceListId = new PriceLists(uow) { Code = Hqr.Unique("L") }, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1) };
             var product = Product(uow, true, "M", "-");
             new PriceListsDetails(uow) { PriceListId = list.PriceListId, ProductId = product, Price = 29.9m };
             uow.CommitChanges();
