@@ -36,8 +36,16 @@ namespace IposCore.Tests
             return (sizeClass, uom);
         }
 
-        /// <summary>A store code of the 3 characters the files hold.</summary>
-        internal static string StoreCode() => new string(Random.Shared.GetItems("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789".ToCharArray(), 3));
+        static readonly HashSet<string> codes = new();
+
+        /// <summary>A store code of the 3 characters the files hold, none given before: the jobs find stores by code.</summary>
+        internal static string StoreCode()
+        {
+            string code;
+            do code = new string(Random.Shared.GetItems("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789".ToCharArray(), 3));
+            while (!codes.Add(code));
+            return code;
+        }
 
         /// <summary>Company 1, which the code treats apart: made first when the database has none.</summary>
         internal static Companies Company1(UnitOfWork uow)
