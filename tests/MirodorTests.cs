@@ -80,9 +80,9 @@ namespace IposCore.Tests
 
         static Stores NewStore(UnitOfWork uow, string name = "Corso Italia")
         {
-            var country = new Countries(uow) { CodeISO2 = "IT", CodeISO3 = "ITA" };
-            var company = new Companies(uow) { Code = Hqr.Unique("C"), CountryId = country, Type = new CompanyTypes(uow) { Code = "STO" } };
-            return new Stores(uow) { Code = Hqr.Unique("S"), Name = name, CompanyId = company, CountryId = country, OpenDate = new DateTime(2021, 3, 4), CashRegisterCount = 2 };
+            var store = Hqr.Store(uow);
+            (store.Name, store.CashRegisterCount) = (name, 2);
+            return store;
         }
 
         static PriceLists AcqList(UnitOfWork uow) => uow.Query<PriceLists>().FirstOrDefault(x => x.Code == "ACQ") ?? new PriceLists(uow) { Code = "ACQ" };
@@ -259,6 +259,7 @@ namespace IposCore.Tests
             {
                 var sub = new ProductSubfamilies(uow) { ProductFamilyId = new ProductFamilies(uow) };
                 var vat = new Vats(uow) { Code = "4" };
+                AcqList(uow);
                 var modified = Now();
                 ids = Enumerable.Range(0, 201).Select(_ => NewProduct(uow, sub, vat, modified).ProductId).ToList();
                 uow.CommitChanges();
@@ -295,6 +296,7 @@ namespace IposCore.Tests
             {
                 var sub = new ProductSubfamilies(uow) { ProductFamilyId = new ProductFamilies(uow) };
                 var vat = new Vats(uow) { Code = "10" };
+                AcqList(uow);
                 before = NewProduct(uow, sub, vat, Now()).ProductId;
                 uow.CommitChanges();
                 SetTimestamp("ProductsOut", Now());
