@@ -80,7 +80,8 @@ namespace IposCore.Tests
             var detail = Assert.Single(read.OrderDetails);
             Assert.Equal((rows.StyleId, 2m, 45m, rows.VatCode, 5m), (detail.StyleId, detail.Quantity, detail.NetRowValueVatIncluded, detail.VatCode, Assert.Single(detail.OrderDetailDiscounts).DiscountValue));
             Assert.Equal((rows.PosPayment, 45m), (Assert.Single(read.OrderPayments).PaymentTypeCode, read.OrderPayments[0].Amount));
-            Assert.Equal(("SHIP-1", 1m), (Assert.Single(read.FulfillmentsDto).Id, Assert.Single(read.FulfillmentsDto[0].FulfillementOrderDetails).Quantity));
+            var shipped = Assert.Single(Assert.Single(read.FulfillmentsDto).FulfillementOrderDetails);
+            Assert.Equal(("SHIP-1", 1m, 20m), (read.FulfillmentsDto[0].Id, shipped.Quantity, shipped.NetRowValueVatIncluded));
 
             foreach (var url in new[] { $"/api/Orders/GetOrderStatusByTimeStamp?fromTime={from:s}&toTime={to:s}&storeCode={rows.Store}",
                 $"/api/OrdersStatus/GetByTimeStamp?fromTime={from:s}&toTime={to:s}&storeCode={rows.Store}",

@@ -66,12 +66,12 @@ namespace IposCore.Tests
             var after = (await Now()).AddMilliseconds(1);
             var client = WebApi.Client();
 
-            // The given SQL matches the storeCode argument against the store's id.
-            var prices = await client.GetFromJsonAsync<List<PriceOut>>($"/api/Prices?afterTime={Q(before)}&beforeTime={Q(after)}&storeCode={store.StoreId}");
+            var prices = await client.GetFromJsonAsync<List<PriceOut>>($"/api/Prices?afterTime={Q(before)}&beforeTime={Q(after)}&storeCode={storeCode}");
             var price = Assert.Single(prices);
             Assert.Equal((storeCode, productCode, 40m), (price.StoreCode, price.ProductCode, price.Price));
             Assert.InRange(price.ModifyTime, before, after);
-            Assert.Empty(await client.GetFromJsonAsync<List<PriceOut>>($"/api/Prices?afterTime={Q(after)}&beforeTime={Q(after.AddMinutes(1))}&storeCode={store.StoreId}"));
+            Assert.Empty(await client.GetFromJsonAsync<List<PriceOut>>($"/api/Prices?afterTime={Q(after)}&beforeTime={Q(after.AddMinutes(1))}&storeCode={storeCode}"));
+            Assert.Empty(await client.GetFromJsonAsync<List<PriceOut>>($"/api/Prices?afterTime={Q(before)}&beforeTime={Q(after)}&storeCode={store.StoreId}"));
         }
 
         // The database's clock, which stamps PriceListsDetails.ModifyTime.

@@ -14,8 +14,9 @@ public class StoreDayClosuresTests
         var user = new SecuritySystemUser(uow) { UserName = Hqr.Unique("U") };
         var vat = new Vats(uow) { Code = "V22" };
         var cash = new PosPaymentTypes(uow) { Code = "CASH" };
-        StoreDayCloses Close(int day) => new(uow) { StoreId = store, CashRegister = 2, CertifyTime = new DateTime(2025, 3, day, 20, 0, 0), UserId = user };
+        StoreDayCloses Close(int day, byte register = 2, int hour = 20) => new(uow) { StoreId = store, CashRegister = register, CertifyTime = new DateTime(2025, 3, day, hour, 0, 0), UserId = user };
         Close(1);
+        Close(2, 3, 12); // another register, closed before this register's receipts of the day
         var close = Close(2);
         new StoreDayCloseVats(uow) { StoreDayCloseId = close, DocumentType = 'R', VatId = vat, VatValue = 22, ValueVatIncluded = 122 };
         new MoneyMovements(uow) { StoreDayCloseId = close, CauseAccountantKeyId = new CauseAccountantKeys(uow) { Code = "FONDO" }, PosPaymentTypeId = cash, Amount = 50, Notes = "till" };
@@ -33,7 +34,9 @@ public class StoreDayClosuresTests
         new MovementDiscounts(uow) { MovementId = mov, DiscountCauseId = new DiscountCauses(uow) { Code = "STAFF" }, DiscountValue = 2, DiscountPercentage = 1.5m };
         uow.CommitChanges();
 
-        var c = Assert.Single((await WebApi.Client().GetAsync($"/api/StoreDayClosures?fromDate=2025-03-02&toDate=2025-03-03&storeId={store.StoreId}").Json()).AsArray());
+        var closures = (await WebApi.Client().GetAsync($"/api/StoreDayClosures?fromDate=2025-03-02&toDate=2025-03-03&storeId={store.StoreId}").Json()).AsArray();
+        var c = Assert.Single(closures, x => (int)x["cashRegister"] == 2);
+        Assert.Equal(2, closures.Count);
         Assert.Equal((close.StoreDayCloseId.ToString(), 2, user.UserName), ((string)c["storeDayCloseId"], (int)c["cashRegister"], (string)c["username"]));
         var v = Assert.Single(c["vats"].AsArray());
         Assert.Equal(("R", "V22", 22m, 122m), ((string)v["documentType"], (string)v["vatCode"], (decimal)v["vatValue"], (decimal)v["valueVatIncluded"]));

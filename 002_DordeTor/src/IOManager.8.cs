@@ -543,6 +543,7 @@ namespace DordeTor
                 FidelityCardId = fidelityCard,
                 GrossUnitValueVatIncluded = orderDetailsDTO.GrossUnitValueVatIncluded,
                 NetUnitValueVatIncluded = Math.Round(orderDetailsDTO.NetRowValueVatIncluded / orderDetailsDTO.Quantity, 2),
+                NetRowValueVatIncluded = orderDetailsDTO.NetRowValueVatIncluded,
                 RowDiscountValue = orderDetailsDTO.RowDiscountValue,
                 VatRate = Convert.ToSingle(orderDetailsDTO.VatRate * 100),
                 VatId = countryVat.VatId,

@@ -215,7 +215,7 @@ namespace DordeTor
                         on P.ProductId = PLD.ProductId
                     on pl.PriceListId = pld.PriceListId
                         where
-                            ((b2cp.StoreId = @p0 AND @p0 is not null) OR @p0 is null)
+                            ((s.Code = @p0 AND @p0 is not null) OR @p0 is null)
                             and PLD.ModifyTime between @p1 and @p2";
 
             // The query rows are mapped to PriceOut here and materialised with ToList.

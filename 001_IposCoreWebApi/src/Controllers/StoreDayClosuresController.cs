@@ -225,7 +225,7 @@ namespace IposCoreWebApi.Controllers
         {
             XPQuery<IposCoreXPO.HQR.StoreDayCloses> _Query = new XPQuery<IposCoreXPO.HQR.StoreDayCloses>(unitOfWork);
 
-            var sdcs = _Query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId).OrderByDescending(x => x.CertifyTime).Take(1);
+            var sdcs = _Query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1);
 
             return sdcs.FirstOrDefault();
         }
