@@ -1,8 +1,10 @@
 // Stand-in of Amazon SQS and of the lens lab (SEL), written for this project.
-// SQS: answers SendMessage, ReceiveMessage and DeleteMessage as AWSSDK.SQS 4 sends them (POST /,
+// SQS: answers SendMessage, ReceiveMessage and DeleteMessage as AWSSDK.SQS 3.7, the version DordeTor
+// references, sends them (POST /,
 // X-Amz-Target: AmazonSQS.<Operation>, JSON body naming the QueueUrl) for any queue URL, keeping the
 // messages of each queue URL in memory with their attributes, receipt handles and visibility timeout
-// (a received message that is not deleted comes back when its timeout runs out). Signatures are not checked.
+// (a received message that is not deleted comes back when its timeout runs out). A receive that finds no
+// message answers without a Messages member, as SQS does. Signatures are not checked.
 // Lab: a job sent to a queue whose name (last part of the URL) contains "-send" is taken by the lab,
 // which puts one reply on the result queue, the same URL with that "-send" replaced by "-result"
 // (.../pegaso-send.fifo -> .../pegaso-result.fifo). The reply carries the job's externalSystemJobId
@@ -105,7 +107,7 @@ IResult Receive(JsonObject req)
       MD5OfMessageAttributes = attributes.Count > 0 ? AttributesMd5(attributes) : null
     });
   }
-  return Answer(new { Messages = messages });
+  return Answer(new { Messages = messages.Count > 0 ? messages : null });
 }
 
 IResult Delete(JsonObject req)
