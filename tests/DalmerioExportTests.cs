@@ -86,18 +86,34 @@ namespace IposCore.Tests
         }
 
         [Fact]
-        public void Export_mov_writes_the_close_movements_and_the_inventory_as_edi_documents()
+        public void Export_mov_writes_the_close_movements_the_inventory_and_each_entrance_once_as_edi_documents()
         {
             OthersExported();
             var day = MakeDay();
             var dir = DordeTorRun.Folder("sapout");
+            // an entrance against an order (no delivery document) and one against a delivery document not yet certified
+            using (var uow = Hqr.UnitOfWork())
+            {
+                var m = uow.Query<Movements>().First(x => x.StoreId.Code == day.Store && x.InventoryId != null);
+                var at = day.Date.AddHours(11);
+                EntranceGoods Entrance(string number, DeliveryDocuments delivery) => new(uow) { StoreId = m.StoreId, DeliveryDocumentId = delivery, EntranceNumber = number, DocumentDate = at, CreateTime = at, CertifyTime = at, ReceiveTime = at };
+                var delivery = new DeliveryDocuments(uow) { StoreId = m.StoreId, CreateTime = at };
+                new Movements(uow) { StoreId = m.StoreId, MovementTime = at, SystemTime = at, CauseId = m.CauseId, StyleId = m.StyleId, Quantity = 3, EntranceGoodsOrderDetailId = new EntranceGoodsOrderDetails(uow) { EntranceGoodsId = Entrance("7", null) } };
+                new Movements(uow) { StoreId = m.StoreId, MovementTime = at, SystemTime = at, CauseId = m.CauseId, StyleId = m.StyleId, Quantity = 5, DeliveryDocumentDetailsId = new DeliveryDocumentDetails(uow) { DeliveryDocumentId = delivery } };
+                Entrance("8", delivery);
+                uow.CommitChanges();
+            }
 
             Assert.Equal(0, DordeTorRun.Main(Settings(dir), "DALMERIO", "EXPORT-MOV"));
 
             var files = Directory.GetFiles(Path.Combine(dir, "MOV"), $"MOV*{day.Store}.txt").Select(File.ReadAllLines).ToList();
-            Assert.Equal(2, files.Count);
+            Assert.Equal(4, files.Count);
             var lines = Assert.Single(files, f => f.Length == 4);
-            Assert.Equal(day.Date.ToString("yyMMdd-") + day.Store + "-00009", At(Assert.Single(files, f => f.Length == 3)[1], 79, 16));
+            foreach (var (number, quantity) in new[] { ("00009", 4m), ("00007", 3m), ("00008", 5m) })
+            {
+                var file = Assert.Single(files, f => At(f[1], 79, 16) == day.Date.ToString("yyMMdd-") + day.Store + "-" + number);
+                Assert.Equal((3, quantity), (file.Length, decimal.Parse(At(file[2], 178, 15), CultureInfo.InvariantCulture)));
+            }
             Assert.StartsWith("EDI_DC40_U", lines[0]);
             Assert.Contains("SAPAFT    LS  AFTCLNT100", lines[0]);
             var date = day.Date.ToString("yyyyMMdd");

@@ -816,6 +816,7 @@ namespace DordeTor
             var entranceGoodsForProcessing = GetEntranceGoods(store.StoreId, "MOV-EGD");
             foreach (var entranceGood in entranceGoodsForProcessing)
             {
+                if (entranceGood.DeliveryDocumentId == null) { continue; }
                 var movementsForEGMovementCausesLogic = GetMovementsForEntranceGoodDeliveryDetails(entranceGood);
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
