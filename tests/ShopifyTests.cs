@@ -494,25 +494,31 @@ public class ShopifyTests
     }
 
     [Fact]
-    public void Sync_vouchers_sends_movements_and_books_shop_spendings_once()
+    public void Sync_vouchers_run_twice_counts_each_movement_once()
     {
-        string shop = VoucherShop.Value, code;
-        using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 30m).VoucherCode; uow.CommitChanges(); }
-        Assert.Equal(0, SyncVouchers());
-        long card = long.Parse(Key("SHPAP-Vouchers", internalKey: code));
+        string shop = VoucherShop.Value;
         int number = Number();
-        using (var uow = Hqr.UnitOfWork()) { Movement(uow, uow.GetObjectByKey<Vouchers>(code), number, -10m); uow.CommitChanges(); }
-        // Spent 4 in the shop, topped up by 5, spent 6.
-        var adjustments = Read(shop, "gift_card_adjustments");
-        foreach (decimal amount in new[] { -4m, 5m, -6m }) adjustments.Add(JObject.FromObject(new { id = Id(), gift_card_id = card, amount }));
-        File.WriteAllText(Path.Combine(shop, "gift_card_adjustments.json"), adjustments.ToString());
+        string[] codes;
+        using (var uow = Hqr.UnitOfWork())
+        {
+            // The last two spent in stores, under the same movement number.
+            var v = new[] { Voucher(uow, 50m), Voucher(uow, 30m), Voucher(uow, 20m) };
+            Movement(uow, v[1], number, -10m);
+            Movement(uow, v[2], number, -5m);
+            uow.CommitChanges();
+            codes = v.Select(x => x.VoucherCode).ToArray();
+        }
+        Assert.Equal(0, SyncVouchers());
+        long card = long.Parse(Key("SHPAP-Vouchers", internalKey: codes[1]));
+        // Spent 4 in the shop, topped up by 5 (the shop's alone: not booked), spent 6.
+        foreach (decimal amount in new[] { -4m, 5m, -6m }) new ShopifySharp.GiftCardAdjustmentService(shop, "test").CreateAsync(card, new() { Amount = amount }).Wait();
 
         Assert.Equal(0, SyncVouchers());
         Assert.Equal(0, SyncVouchers());
 
-        Assert.Single(Read(shop, "gift_card_adjustments"), a => (long)a["gift_card_id"] == card && (decimal)a["amount"] == -10m);
         using var check = Hqr.UnitOfWork();
-        var booked = check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Select(m => m.Value).ToList();
-        Assert.Equal(new[] { -6m, -4m }, booked.Where(v => v == -4m || v == -6m || v == 5m).OrderBy(v => v));
+        Assert.Equal(new[] { (50m, 50m), (15m, 10m), (15m, 15m) }, codes.Select(code => (
+            (decimal)Read(shop, "gift_cards").Single(g => (string)g["code"] == code)["balance"],
+            check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Sum(m => m.Value))));
     }
 }

@@ -1576,16 +1576,24 @@ namespace DordeTor
                 foreach (VoucherMovements voucherMovements in voucher.VoucherMovementsCollection)
                 {
                     long shopifyGiftCardAdjustmentId;
-                    // Each movement is pushed once. Its number is mapped to the created adjustment
-                    // so later runs skip it.
-                    if (!TryGetExternalKey<long>(voucherMovements.MovementNumber.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.VoucherMovement.ToString(), out shopifyGiftCardAdjustmentId))
+                    string movementId = voucherMovements.VoucherMovementId.ToString();
+                    // The opening movement (the first, of the voucher's value) is the card's
+                    // initial balance, and a movement booked from a shop adjustment is in the shop
+                    // already. Any other movement is pushed once: its id is mapped to the created
+                    // adjustment so later runs skip it.
+                    if (voucherMovements.Value == voucher.DiscountValue && !voucher.VoucherMovementsCollection.Any(m => m.MovementTime < voucherMovements.MovementTime))
+                    {
+                        continue;
+                    }
+                    if (!TryGetExternalKey<long>(movementId, ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.VoucherMovement.ToString(), out shopifyGiftCardAdjustmentId)
+                        && !TryGetExternalKey<long>(movementId, ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.GiftCardAdjustment.ToString(), out shopifyGiftCardAdjustmentId))
                     {
                         GiftCardAdjustment giftCardAdjustment = await giftCardAdjustmentService.CreateAsync(shopifyGiftCardId, new GiftCardAdjustment()
                         {
                             Amount = voucherMovements.Value
                         });
 
-                        MapKeys(ApiEntity.VoucherMovement, voucherMovements.MovementNumber.ToString(), giftCardAdjustment.Id.ToString());
+                        MapKeys(ApiEntity.VoucherMovement, movementId, giftCardAdjustment.Id.ToString());
                     }
                 }
             }
@@ -1600,8 +1608,9 @@ namespace DordeTor
                 string internalKey;
                 // An adjustment is converted only when its Shopify id has no internal key under
                 // this entity yet, which keeps repeated runs from booking the same adjustment
-                // twice.
-                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + apiEntity.ToString(), out internalKey))
+                // twice, nor under VoucherMovement, where the adjustments IPOS sent are mapped.
+                if (!TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + apiEntity.ToString(), out internalKey)
+                    && !TryGetInternalKey<string>(adjustment.Id.ToString(), Partner + "-" + ApiEntity.VoucherMovement.ToString(), out internalKey))
                 {
 
                     // A positive amount is skipped; the adjustments after it are still processed.
@@ -1612,14 +1621,15 @@ namespace DordeTor
 
                     VoucherMovements voucherMovements = GenerateVoucherMovements(voucher, unitOfWork, adjustment.Amount);
 
-                    // The new movement is committed before its number is read for the key map. The
+                    // The new movement is committed before its id is read for the key map. The
                     // map therefore records the movement as stored in the database.
                     unitOfWork.CommitChanges();
 
                     // Recording the pair under GiftCardAdjustment is what the TryGetInternalKey
-                    // check above looks for on later runs. The adjustment is the shop's, so the
-                    // pair is kept per adjustment id (the movement numbers of these are all 0).
-                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.MovementNumber.ToString(), adjustment.Id.ToString(), false);
+                    // check above looks for on later runs, and SyncGiftCardAdjustment finds the
+                    // movement's id there and does not send it back. The adjustment is the shop's,
+                    // so the pair is kept per adjustment id.
+                    MapKeys(ApiEntity.GiftCardAdjustment, voucherMovements.VoucherMovementId.ToString(), adjustment.Id.ToString(), false);
                 }
             }
         }
