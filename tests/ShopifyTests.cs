@@ -6,15 +6,17 @@ using IposCoreXPO.HQR;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static IposCore.Tests.LoyaltyRows;
 
 namespace IposCore.Tests;
 
 /// <summary>DordeTor SHPAP and the Shopify webhooks, on shop folders the tests write (stubs/ShopifySharp).</summary>
 public class ShopifyTests
 {
-    record Base(string StoreCode, int StoreId, int CardTypeId);
+    record Base(string StoreCode, int StoreId, int CardTypeId, int GiftCard, string GiftCardBarcode);
 
-    // A web store of an Italian company, a card type and what orders need: made once for all these tests.
+    // A web store of an Italian company, a card type, the gift card style and what orders and their gift
+    // cards' vouchers (generator 1) need: made once for all these tests.
     static readonly Lazy<Base> B = new(() =>
     {
         using var uow = Hqr.UnitOfWork();
@@ -26,8 +28,11 @@ public class ShopifyTests
             new Progressives(uow) { KeyTable = "FidelityCards" };
         new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
         new OrderTypes(uow) { Code = "ECM" }; new PosPaymentTypes(uow) { Code = "DC1" }; new DiscountCauses(uow) { Code = "-4" };
+        (uow.GetObjectByKey<VoucherGenerators>(1) ?? Generator(uow)).ValidityDays ??= 30;
+        Progressive(uow, "Voucher");
+        var gift = Product(uow, false, "U").StylesCollection[0];
         uow.CommitChanges();
-        return new Base(store.Code, store.StoreId, type.FidelityCardTypeId);
+        return new Base(store.Code, store.StoreId, type.FidelityCardTypeId, gift.StyleId, gift.StyleBarcodesCollection[0].Barcode);
     });
 
     static long next = 2_000_000_000_000 + DateTime.Now.Ticks % 100_000_000_000 * 10;
@@ -40,7 +45,8 @@ public class ShopifyTests
     static Dictionary<string, string> Settings(string shop, int? stockStore = null) => new()
     {
         ["shpapURL"] = shop, ["shpapApiKey"] = "test", ["shpapStoreCode"] = B.Value.StoreCode,
-        ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString()
+        ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString(),
+        ["shpapGiftCard"] = B.Value.GiftCard.ToString()
     };
 
     static int Run(string shop, string operation, int? stockStore = null) => DordeTorRun.Main(Settings(shop, stockStore), "SHPAP", operation);
@@ -306,6 +312,29 @@ public class ShopifyTests
     }
 
     [Fact]
+    public void Order_line_of_the_gift_card_makes_its_voucher()
+    {
+        long customer = Id(), order = Id(), variant = Id();
+        string email = Email();
+        using (var uow = Hqr.UnitOfWork())
+        {
+            new ExportData(uow) { ExportType = "SHPAP-Styles", InternalKey = B.Value.GiftCard.ToString(), ExportKey = variant.ToString(), ExportTime = DateTime.Now };
+            Contact(uow, customer, email);
+            Voucher(uow, 1m); // a new voucher's number follows the largest: there must be one
+            uow.CommitChanges();
+        }
+        string line = Line(Id(), variant, 1, 25m, 0m);
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, Number(), customer, 25m, 25m, line, line)));
+
+        Assert.Equal(0, Run(shop, "IMPORT-ALL"));
+
+        using var check = Hqr.UnitOfWork();
+        var row = check.Query<OrderDetails>().Single(d => d.OrderId.ExternalCode == order.ToString());
+        var voucher = check.GetObjectByKey<Vouchers>(row.Barcode);
+        Assert.Equal(("GFT", 25m, 25m), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value));
+    }
+
+    [Fact]
     public void Export_customers_updates_shop_customers_of_same_email()
     {
         long customer = Id();
@@ -386,6 +415,17 @@ public class ShopifyTests
         foreach (var item in new[] { Catalogue.Value[0], Catalogue.Value[250] })
             Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
         Recent(Stamp("Barcodes"));
+    }
+
+    [Fact]
+    public void Map_styles_maps_the_gift_card_past_a_variant_without_barcode()
+    {
+        long variant = Id();
+        string shop = Shop(("products", $$"""[{"id":{{Id()}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
+
+        Assert.Equal(0, Run(shop, "MAP-STYLES"));
+
+        Assert.Equal(new[] { B.Value.GiftCard.ToString(), B.Value.GiftCard.ToString() }, new[] { "SHPAP-GiftCard", "SHPAP-Styles" }.Select(t => Key(t, exportKey: (variant + 1).ToString())));
     }
 
     [Fact]
