@@ -338,8 +338,15 @@ public class ShopifyTests
     public void Export_customers_updates_shop_customers_of_same_email()
     {
         long customer = Id();
-        string email = Email();
-        using (var uow = Hqr.UnitOfWork()) { Changed(uow, customer, email); uow.CommitChanges(); }
+        string email = Email(), card = Hqr.Unique("29");
+        using (var uow = Hqr.UnitOfWork())
+        {
+            // Made in a store: no ExternalCode, found in the shop by its email alone.
+            var contact = Changed(uow, customer, email);
+            contact.ExternalCode = null;
+            Card(uow, contact, card);
+            uow.CommitChanges();
+        }
         string shop = Shop(("customers", $"[{Customer(customer, email)}]"));
 
         Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
@@ -347,6 +354,7 @@ public class ShopifyTests
         var c = (JObject)Read(shop, "customers").Single();
         Assert.Equal(("Marco", "Bianchi", "+39111", "vip", "subscribed"), ((string)c["first_name"], (string)c["last_name"], (string)c["phone"], (string)c["note"], (string)c["email_marketing_consent"]["state"]));
         Assert.Equal(("Corso Italia", "7", "Roma"), ((string)c["addresses"][0]["address1"], (string)c["addresses"][0]["address2"], (string)c["default_address"]["city"]));
+        Assert.Equal((card, B.Value.StoreCode), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "store_code")));
         Recent(Stamp("CustomersOut"));
     }
 

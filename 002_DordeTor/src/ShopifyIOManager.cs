@@ -925,9 +925,7 @@ namespace DordeTor
                             sfCustomer.UpdatedAt = iposCustomer.ModifyTime;
                             sfCustomer.Phone = iposCustomer.MobilePhoneNumber;
                             await customerService.UpdateAsync((long)sfCustomer.Id, sfCustomer);
-                            // The metafields are keyed by the customer's IPOS ExternalId, which
-                            // must therefore hold the numeric Shopify customer id.
-                            await UpdateCustomerMetaFields(iposCustomer.FidelityCard.CardBarcode, Convert.ToInt64(iposCustomer.ExternalId), metaFieldService, iposCustomer.Email);
+                            await UpdateCustomerMetaFields(iposCustomer.FidelityCard.CardBarcode, (long)sfCustomer.Id, metaFieldService, iposCustomer.Email);
 
                         }
 
