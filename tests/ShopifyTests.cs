@@ -6,15 +6,17 @@ using IposCoreXPO.HQR;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static IposCore.Tests.LoyaltyRows;
 
 namespace IposCore.Tests;
 
 /// <summary>DordeTor SHPAP and the Shopify webhooks, on shop folders the tests write (stubs/ShopifySharp).</summary>
 public class ShopifyTests
 {
-    record Base(string StoreCode, int StoreId, int CardTypeId);
+    record Base(string StoreCode, int StoreId, int CardTypeId, int GiftCard, string GiftCardBarcode);
 
-    // A web store of an Italian company, a card type and what orders need: made once for all these tests.
+    // A web store of an Italian company, a card type, the gift card style and what orders and their gift
+    // cards' vouchers (generator 1) need: made once for all these tests.
     static readonly Lazy<Base> B = new(() =>
     {
         using var uow = Hqr.UnitOfWork();
@@ -26,8 +28,11 @@ public class ShopifyTests
             new Progressives(uow) { KeyTable = "FidelityCards" };
         new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
         new OrderTypes(uow) { Code = "ECM" }; new PosPaymentTypes(uow) { Code = "DC1" }; new DiscountCauses(uow) { Code = "-4" };
+        (uow.GetObjectByKey<VoucherGenerators>(1) ?? Generator(uow)).ValidityDays ??= 30;
+        Progressive(uow, "Voucher");
+        var gift = Product(uow, false, "U").StylesCollection[0];
         uow.CommitChanges();
-        return new Base(store.Code, store.StoreId, type.FidelityCardTypeId);
+        return new Base(store.Code, store.StoreId, type.FidelityCardTypeId, gift.StyleId, gift.StyleBarcodesCollection[0].Barcode);
     });
 
     static long next = 2_000_000_000_000 + DateTime.Now.Ticks % 100_000_000_000 * 10;
@@ -40,7 +45,8 @@ public class ShopifyTests
     static Dictionary<string, string> Settings(string shop, int? stockStore = null) => new()
     {
         ["shpapURL"] = shop, ["shpapApiKey"] = "test", ["shpapStoreCode"] = B.Value.StoreCode,
-        ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString()
+        ["shpapStoreId"] = (stockStore ?? B.Value.StoreId).ToString(), ["shpapFidelityCardTypeId"] = B.Value.CardTypeId.ToString(),
+        ["shpapGiftCard"] = B.Value.GiftCard.ToString()
     };
 
     static int Run(string shop, string operation, int? stockStore = null) => DordeTorRun.Main(Settings(shop, stockStore), "SHPAP", operation);
@@ -306,11 +312,41 @@ public class ShopifyTests
     }
 
     [Fact]
+    public void Order_line_of_the_gift_card_makes_its_voucher()
+    {
+        long customer = Id(), order = Id(), variant = Id();
+        string email = Email();
+        using (var uow = Hqr.UnitOfWork())
+        {
+            new ExportData(uow) { ExportType = "SHPAP-Styles", InternalKey = B.Value.GiftCard.ToString(), ExportKey = variant.ToString(), ExportTime = DateTime.Now };
+            Contact(uow, customer, email);
+            Voucher(uow, 1m); // a new voucher's number follows the largest: there must be one
+            uow.CommitChanges();
+        }
+        string line = Line(Id(), variant, 1, 25m, 0m);
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, Number(), customer, 25m, 25m, line, line)));
+
+        Assert.Equal(0, Run(shop, "IMPORT-ALL"));
+
+        using var check = Hqr.UnitOfWork();
+        var row = check.Query<OrderDetails>().Single(d => d.OrderId.ExternalCode == order.ToString());
+        var voucher = check.GetObjectByKey<Vouchers>(row.Barcode);
+        Assert.Equal(("GFT", 25m, 25m), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value));
+    }
+
+    [Fact]
     public void Export_customers_updates_shop_customers_of_same_email()
     {
         long customer = Id();
-        string email = Email();
-        using (var uow = Hqr.UnitOfWork()) { Changed(uow, customer, email); uow.CommitChanges(); }
+        string email = Email(), card = Hqr.Unique("29");
+        using (var uow = Hqr.UnitOfWork())
+        {
+            // Made in a store: no ExternalCode, found in the shop by its email alone.
+            var contact = Changed(uow, customer, email);
+            contact.ExternalCode = null;
+            Card(uow, contact, card);
+            uow.CommitChanges();
+        }
         string shop = Shop(("customers", $"[{Customer(customer, email)}]"));
 
         Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
@@ -318,6 +354,7 @@ public class ShopifyTests
         var c = (JObject)Read(shop, "customers").Single();
         Assert.Equal(("Marco", "Bianchi", "+39111", "vip", "subscribed"), ((string)c["first_name"], (string)c["last_name"], (string)c["phone"], (string)c["note"], (string)c["email_marketing_consent"]["state"]));
         Assert.Equal(("Corso Italia", "7", "Roma"), ((string)c["addresses"][0]["address1"], (string)c["addresses"][0]["address2"], (string)c["default_address"]["city"]));
+        Assert.Equal((card, B.Value.StoreCode), (Meta(shop, customer, "fidelity_card"), Meta(shop, customer, "store_code")));
         Recent(Stamp("CustomersOut"));
     }
 
@@ -386,6 +423,17 @@ public class ShopifyTests
         foreach (var item in new[] { Catalogue.Value[0], Catalogue.Value[250] })
             Assert.Equal(item.StyleId.ToString(), Key("SHPAP-Styles", exportKey: item.Variant.ToString()));
         Recent(Stamp("Barcodes"));
+    }
+
+    [Fact]
+    public void Map_styles_maps_the_gift_card_past_a_variant_without_barcode()
+    {
+        long variant = Id();
+        string shop = Shop(("products", $$"""[{"id":{{Id()}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
+
+        Assert.Equal(0, Run(shop, "MAP-STYLES"));
+
+        Assert.Equal(new[] { B.Value.GiftCard.ToString(), B.Value.GiftCard.ToString() }, new[] { "SHPAP-GiftCard", "SHPAP-Styles" }.Select(t => Key(t, exportKey: (variant + 1).ToString())));
     }
 
     [Fact]
@@ -494,25 +542,31 @@ public class ShopifyTests
     }
 
     [Fact]
-    public void Sync_vouchers_sends_movements_and_books_shop_spendings_once()
+    public void Sync_vouchers_run_twice_counts_each_movement_once()
     {
-        string shop = VoucherShop.Value, code;
-        using (var uow = Hqr.UnitOfWork()) { code = Voucher(uow, 30m).VoucherCode; uow.CommitChanges(); }
-        Assert.Equal(0, SyncVouchers());
-        long card = long.Parse(Key("SHPAP-Vouchers", internalKey: code));
+        string shop = VoucherShop.Value;
         int number = Number();
-        using (var uow = Hqr.UnitOfWork()) { Movement(uow, uow.GetObjectByKey<Vouchers>(code), number, -10m); uow.CommitChanges(); }
-        // Spent 4 in the shop, topped up by 5, spent 6.
-        var adjustments = Read(shop, "gift_card_adjustments");
-        foreach (decimal amount in new[] { -4m, 5m, -6m }) adjustments.Add(JObject.FromObject(new { id = Id(), gift_card_id = card, amount }));
-        File.WriteAllText(Path.Combine(shop, "gift_card_adjustments.json"), adjustments.ToString());
+        string[] codes;
+        using (var uow = Hqr.UnitOfWork())
+        {
+            // The last two spent in stores, under the same movement number.
+            var v = new[] { Voucher(uow, 50m), Voucher(uow, 30m), Voucher(uow, 20m) };
+            Movement(uow, v[1], number, -10m);
+            Movement(uow, v[2], number, -5m);
+            uow.CommitChanges();
+            codes = v.Select(x => x.VoucherCode).ToArray();
+        }
+        Assert.Equal(0, SyncVouchers());
+        long card = long.Parse(Key("SHPAP-Vouchers", internalKey: codes[1]));
+        // Spent 4 in the shop, topped up by 5 (the shop's alone: not booked), spent 6.
+        foreach (decimal amount in new[] { -4m, 5m, -6m }) new ShopifySharp.GiftCardAdjustmentService(shop, "test").CreateAsync(card, new() { Amount = amount }).Wait();
 
         Assert.Equal(0, SyncVouchers());
         Assert.Equal(0, SyncVouchers());
 
-        Assert.Single(Read(shop, "gift_card_adjustments"), a => (long)a["gift_card_id"] == card && (decimal)a["amount"] == -10m);
         using var check = Hqr.UnitOfWork();
-        var booked = check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Select(m => m.Value).ToList();
-        Assert.Equal(new[] { -6m, -4m }, booked.Where(v => v == -4m || v == -6m || v == 5m).OrderBy(v => v));
+        Assert.Equal(new[] { (50m, 50m), (15m, 10m), (15m, 15m) }, codes.Select(code => (
+            (decimal)Read(shop, "gift_cards").Single(g => (string)g["code"] == code)["balance"],
+            check.Query<VoucherMovements>().Where(m => m.VoucherCode.VoucherCode == code).AsEnumerable().Sum(m => m.Value))));
     }
 }
