@@ -29,7 +29,7 @@ public class ShopifyTests
         new CountryVats(uow) { Code = Hqr.Unique("V"), VatId = new Vats(uow) { Code = Hqr.Unique("V") }, CountryId = country, Rate = 22 };
         new OrderTypes(uow) { Code = "ECM" }; new PosPaymentTypes(uow) { Code = "DC1" }; new DiscountCauses(uow) { Code = "-4" };
         (uow.GetObjectByKey<VoucherGenerators>(1) ?? Generator(uow)).ValidityDays ??= 30;
-        Progressive(uow, "Voucher");
+        Progressive(uow, "Vouchers");
         var gift = Product(uow, false, "U").StylesCollection[0];
         uow.CommitChanges();
         return new Base(store.Code, store.StoreId, type.FidelityCardTypeId, gift.StyleId, gift.StyleBarcodesCollection[0].Barcode);
@@ -316,12 +316,14 @@ public class ShopifyTests
     {
         long customer = Id(), order = Id(), variant = Id();
         string email = Email();
+        int counter;
         using (var uow = Hqr.UnitOfWork())
         {
             new ExportData(uow) { ExportType = "SHPAP-Styles", InternalKey = B.Value.GiftCard.ToString(), ExportKey = variant.ToString(), ExportTime = DateTime.Now };
             Contact(uow, customer, email);
             Voucher(uow, 1m); // a new voucher's number follows the largest: there must be one
             uow.CommitChanges();
+            counter = Progressive(uow, "Vouchers").Counter;
         }
         string line = Line(Id(), variant, 1, 25m, 0m);
         string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, Number(), customer, 25m, 25m, line, line)));
@@ -331,7 +333,8 @@ public class ShopifyTests
         using var check = Hqr.UnitOfWork();
         var row = check.Query<OrderDetails>().Single(d => d.OrderId.ExternalCode == order.ToString());
         var voucher = check.GetObjectByKey<Vouchers>(row.Barcode);
-        Assert.Equal(("GFT", 25m, 25m), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value));
+        // The code comes from the vouchers' counter, which the Web API's vouchers take too.
+        Assert.Equal(("GFT", 25m, 25m, counter + 1), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value, Progressive(check, "Vouchers").Counter));
     }
 
     [Fact]

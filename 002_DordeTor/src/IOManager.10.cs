@@ -333,7 +333,7 @@ namespace DordeTor
         private Vouchers GenerateVoucher(decimal discontValue, UnitOfWork transactionUnitOfWork, UnitOfWork unitOfWork,
         VoucherGenerators voucherGenerators, Currencies currencyPayment, SecuritySystemUser adminUser, Contacts contact, Stores store)
         {
-            var code = ProgressivesHelper.GenerateNewCardBarcodeEAN13(transactionUnitOfWork, "Voucher", voucherGenerators.Prefix);
+            var code = ProgressivesHelper.GenerateNewCardBarcodeEAN13(transactionUnitOfWork, "Vouchers", voucherGenerators.Prefix);
 
             // The next number is the current maximum plus one. Two callers running at once can
             // read the same maximum and get the same number.
