@@ -41,6 +41,8 @@ namespace IposCore.Tests
             Assert.Equal((code, "Occhiale", subfamily, (int?)lineId, "PZ", (decimal?)25m, (DateTime?)t), (p.Code, p.Name, p.ProductSubfamilyCode, p.ProducerLineId, p.UnitOfMeasureCode, p.WeightInGrams, p.UpdateTime));
             var s = Assert.Single(p.Styles);
             Assert.Equal(("Nero", "52", barcode), (s.Color, s.Size, s.Barcode));
+            // A window holds what changed at its start, where the window before it ends.
+            Assert.Equal(code, Assert.Single(await WebApi.Client().GetFromJsonAsync<List<ProductDTO>>($"/api/Products?fromData={Q(t)}&toDate={Q(t.AddSeconds(1))}")).Code);
         }
 
         [Fact]
@@ -109,6 +111,7 @@ namespace IposCore.Tests
             Assert.Equal((guid, orderId, supplierCode, t.Date.AddDays(7), t.AddDays(-1)), (o.PurchaseOrderID, o.OrderNumber, o.SupplierCode, o.OrderDate, o.CreateDate));
             var r = Assert.Single(o.PurchaseOrdersRows);
             Assert.Equal((rowId, productCode, barcode, 12m), (r.RowIndex, r.ProductCode, r.Barcode, r.Quantity));
+            Assert.Equal(guid, Assert.Single(await WebApi.Client().GetFromJsonAsync<List<PurchaseOrder>>($"/api/PurchaseOrders?updatedAfter={Q(t)}&updatedBefore={Q(t.AddSeconds(1))}")).PurchaseOrderID);
         }
 
         [Fact]
@@ -143,6 +146,7 @@ namespace IposCore.Tests
             var d = Assert.Single(first.ProductContainerDetails);
             Assert.Equal(((int?)3, productCode, barcode, 2m), (d.RowNumber, d.ProductCode, d.Barcode, d.Quantity));
             Assert.Empty(lists.Single(x => x.ProductContainerName == "PAL").ProductContainerDetails);
+            Assert.Equal(2, (await WebApi.Client().GetFromJsonAsync<List<ProductContainer>>($"/api/PickingLists?afterTime={Q(t)}&beforeTime={Q(t.AddSeconds(1))}")).Count);
         }
     }
 }

@@ -62,14 +62,14 @@ namespace IposCore.Tests
         {
             var (sizeClass, uom) = Registries();
             string p1 = Hqr.Unique("P"), p2 = Hqr.Unique("P"), p3 = Hqr.Unique("P"), color = Hqr.Unique("C")[..6];
-            string season = Hqr.Unique("S"), line = Hqr.Unique("L"), subfamily = Hqr.Unique("F"), bc1 = Hqr.Unique("8"), bc2 = Hqr.Unique("8");
+            string season = Hqr.Unique("S"), line = Hqr.Unique("L"), subfamily = Hqr.Unique("F"), attribute2 = Hqr.Unique("A"), bc1 = Hqr.Unique("8"), bc2 = Hqr.Unique("8");
             var dir = DordeTorRun.Folder("sap");
             File.WriteAllLines(Path.Combine(dir, "S2_PRPCD.txt"), new[] {
                 "01" + season.PadRight(10) + "Spring 24", "02" + "L".PadRight(10) + "Producer L",
-                "03" + line.PadRight(10) + "Line one", "04" + subfamily.PadRight(10) + "Shirts" });
+                "03" + line.PadRight(10) + "Line one", "04" + subfamily.PadRight(10) + "Shirts", "09" + attribute2.PadRight(10) + "Polarized" });
             File.WriteAllLines(Path.Combine(dir, "S2_PROVA.txt"), new[] { Line(PROVA, "100", p1, color, "Deep blue", "") });
             File.WriteAllLines(Path.Combine(dir, "S2_PRODO.txt"), new[] { Product(p1, "Shirt", sizeClass, uom), Product(p2, "Skirt", sizeClass, uom), Product(p3, "No barcode", sizeClass, uom) });
-            File.WriteAllLines(Path.Combine(dir, "S2_PROPA.txt"), new[] { Line(PROPA, "100", p1, "01", season), Line(PROPA, "100", p1, "03", line), Line(PROPA, "100", p1, "04", subfamily) });
+            File.WriteAllLines(Path.Combine(dir, "S2_PROPA.txt"), new[] { Line(PROPA, "100", p1, "01", season), Line(PROPA, "100", p1, "03", line), Line(PROPA, "100", p1, "04", subfamily), Line(PROPA, "100", p1, "09", attribute2) });
             File.WriteAllLines(Path.Combine(dir, "S2_PROBA.txt"), new[] { Line(PROBA, "100", p1, color, "M", bc1), Line(PROBA, "100", p2, "", "L", bc2) });
             File.WriteAllLines(Path.Combine(dir, "S2_PROPR.txt"), new[] { Price(p1, "A", "000000005000"), Price(p1, "V", "000000000000"), Price(p1, "V", "000000001990"), Price(p1, "V", "000000002990") });
 
@@ -80,6 +80,7 @@ namespace IposCore.Tests
             Assert.Equal(("Shirt", p1, season, line, subfamily, sizeClass, uom, false),
                 (product.Name, product.ExternalCode, product.SeasonId.Code, product.ProducerLineId.Code, product.ProductSubfamilyId.Code, product.SizeClassId.Code, product.UnitOfMeasureId.Code, product.IsPriceChangeRequired));
             Assert.Equal("Producer L", product.ProducerLineId.ProducerId.Name);
+            Assert.Equal("Polarized", product.Attribute2Id?.Name);
             Assert.Equal("-", product.ProductSubfamilyId.ProductFamilyId.Code);
             var style = Assert.Single(product.StylesCollection);
             Assert.Equal(($"{p1}|{color}|M", color, "Deep blue", "M", sizeClass), (style.Code, style.ColorId.Code, style.ColorId.Name, style.SizeId.Name, style.SizeId.SizeClassId.Code));

@@ -24,16 +24,15 @@ public partial class IOManager {
 
 
 	/// <summary>
-	/// Returns orders whose ModifyTime lies strictly between the two bounds; an order modified
-	/// exactly at either bound is not included, so consecutive windows should share their boundary
-	/// value.
+	/// Returns orders whose ModifyTime lies from updateAfter (included) up to updateBefore (left
+	/// out), so consecutive windows should share their boundary value.
 	/// </summary>
 	public List<PurchaseOrder> GetPurchaseOrders(DateTime updateAfter, DateTime updateBefore)
 	{
 	    List<PurchaseOrder> purchaseOrders = new List<PurchaseOrder>();
 
 	    foreach (HQR.PurchaseOrders def in new XPQuery<HQR.PurchaseOrders>(unitOfWork)
-				 .Where(x => x.ModifyTime > updateAfter && x.ModifyTime < updateBefore))
+				 .Where(x => x.ModifyTime >= updateAfter && x.ModifyTime < updateBefore))
 	    {
 
 
@@ -225,37 +224,41 @@ public partial class IOManager {
 			    }
 		    }
 		    
+		    HQR.ProductAttributes2 productAttribute2 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute2ExternalId))
 		    {
-			    productAttributes2.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute2ExternalId);
-			    if (productAttributes2 == null)
+			    productAttribute2 = productAttributes2.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute2ExternalId);
+			    if (productAttribute2 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes2", apiProduct.ProductAttribute2ExternalId);
 			    }
 		    }
 		    
+		    HQR.ProductAttributes3 productAttribute3 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute3ExternalId))
 		    {
-			    productAttributes3.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute3ExternalId);
-			    if (productAttributes3 == null)
+			    productAttribute3 = productAttributes3.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute3ExternalId);
+			    if (productAttribute3 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes3", apiProduct.ProductAttribute3ExternalId);
 			    }
 		    }
 		    
+		    HQR.ProductAttributes4 productAttribute4 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute4ExternalId))
 		    {
-			    productAttributes4.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute4ExternalId);
-			    if (productAttributes4 == null)
+			    productAttribute4 = productAttributes4.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute4ExternalId);
+			    if (productAttribute4 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes4", apiProduct.ProductAttribute4ExternalId);
 			    }
 		    }
 		    
+		    HQR.ProductAttributes5 productAttribute5 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute5ExternalId))
 		    {
-			    productAttributes5.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute5ExternalId);
-			    if (productAttributes5 == null)
+			    productAttribute5 = productAttributes5.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute5ExternalId);
+			    if (productAttribute5 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes5", apiProduct.ProductAttribute5ExternalId);
 			    }
@@ -271,28 +274,31 @@ public partial class IOManager {
 			    }
 		    }
 		    
+		    HQR.ProductAttributes7 productAttribute7 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute7ExternalId))
 		    {
-			    productAttributes7.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute7ExternalId);
-			    if (productAttributes7 == null)
+			    productAttribute7 = productAttributes7.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute7ExternalId);
+			    if (productAttribute7 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes7", apiProduct.ProductAttribute7ExternalId);
 			    }
 		    }
 		    
+		    HQR.ProductAttributes8 productAttribute8 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute8ExternalId))
 		    {
-			    productAttributes8.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute8ExternalId);
-			    if (productAttributes8 == null)
+			    productAttribute8 = productAttributes8.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute8ExternalId);
+			    if (productAttribute8 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes8", apiProduct.ProductAttribute8ExternalId);
 			    }
 		    }
 		    
+		    HQR.ProductAttributes9 productAttribute9 = null;
 		    if (!string.IsNullOrEmpty(apiProduct.ProductAttribute9ExternalId))
 		    {
-			    productAttributes9.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute9ExternalId);
-			    if (productAttributes9 == null)
+			    productAttribute9 = productAttributes9.FirstOrDefault(x => x.Code ==  apiProduct.ProductAttribute9ExternalId);
+			    if (productAttribute9 == null)
 			    {
 				    RaiseEntityNotExists("ProductAttributes9", apiProduct.ProductAttribute9ExternalId);
 			    }
@@ -376,9 +382,44 @@ public partial class IOManager {
                 product.Attribute1Id = productAttribute1;
             }
             
+            if (productAttribute2 != null)
+            {
+                product.Attribute2Id = productAttribute2;
+            }
+            
+            if (productAttribute3 != null)
+            {
+                product.Attribute3Id = productAttribute3;
+            }
+            
+            if (productAttribute4 != null)
+            {
+                product.Attribute4Id = productAttribute4;
+            }
+            
+            if (productAttribute5 != null)
+            {
+                product.Attribute5Id = productAttribute5;
+            }
+            
             if (productAttribute6 != null)
             {
                 product.Attribute6Id = productAttribute6;
+            }
+            
+            if (productAttribute7 != null)
+            {
+                product.Attribute7Id = productAttribute7;
+            }
+            
+            if (productAttribute8 != null)
+            {
+                product.Attribute8Id = productAttribute8;
+            }
+            
+            if (productAttribute9 != null)
+            {
+                product.Attribute9Id = productAttribute9;
             }
             
             if (unitOfMeasure != null)
@@ -548,8 +589,7 @@ public partial class IOManager {
 		
 		#region unit of measure
 		/// <summary>
-		/// Units are matched on ExternalId against the stored Code, then Code is set from the
-		/// request's Code.
+		/// Units are matched and stored on ExternalId in Code, the code products look a unit up by.
 		/// </summary>
 		public virtual void SaveUnitsOfMeasureInDb(IList<UnitOfMeasure> apiUnitsOfMeasures)
 		{
@@ -564,7 +604,7 @@ public partial class IOManager {
 					hqrUnitOfMeasure = new HQR.UnitsOfMeasure(unitOfWork);
 				}
 			
-				hqrUnitOfMeasure.Code = apiUnitOfMeasure.Code;
+				hqrUnitOfMeasure.Code = apiUnitOfMeasure.ExternalId;
 				hqrUnitOfMeasure.Name = apiUnitOfMeasure.Name;
 			}
 

@@ -250,7 +250,7 @@ namespace DordeTor
                 }
 
                 //update main fields
-                LEproductFamily.Code = apiProductFamily.Code;
+                LEproductFamily.Code = apiProductFamily.ExternalId;
                 LEproductFamily.Name = apiProductFamily.Name;
                 LEproductFamily.IsEnabled = true;
                 LEproductFamily.IsInventoriable = true;
@@ -433,9 +433,10 @@ namespace DordeTor
             var pcQuery = new XPQuery<ProductContainers>(unitOfWork);
             var detailQuery = new XPQuery<ProductContainerDetails>(unitOfWork);
 
-            // Both bounds are exclusive, so rows stamped exactly at fromDate or toDate are left
-            // out. The type codes are compared case-insensitively through ToUpper.
-            foreach (ProductContainers pc in pcQuery.Where(x => ((x.ModifyTime > fromDate && x.ModifyTime < toDate) && (x.ProductContainerTypeId.Code.ToUpper() == "PIL" || x.ProductContainerTypeId.Code.ToUpper() == "PAL"))))
+            // fromDate is included and toDate left out, so consecutive windows that share their
+            // boundary read each row once. The type codes are compared case-insensitively through
+            // ToUpper.
+            foreach (ProductContainers pc in pcQuery.Where(x => ((x.ModifyTime >= fromDate && x.ModifyTime < toDate) && (x.ProductContainerTypeId.Code.ToUpper() == "PIL" || x.ProductContainerTypeId.Code.ToUpper() == "PAL"))))
             {
                 var pickingList = new Models.ProductContainer()
                 {
@@ -517,9 +518,10 @@ namespace DordeTor
             List<ProductDTO> Products = new List<ProductDTO>();
 
 
-            // Both bounds are exclusive. The argument order here is (after, before), which is the
-            // reverse of GetPrices.
-            foreach (IposCoreXPO.HQR.Products p in unitOfWork.Query<IposCoreXPO.HQR.Products>().Where(x => x.ModifyTime > updateAfter && x.ModifyTime < updateBefore))
+            // The lower bound is included and the upper one left out, so consecutive windows that
+            // share their boundary read each product once. The argument order here is (after,
+            // before), which is the reverse of GetPrices.
+            foreach (IposCoreXPO.HQR.Products p in unitOfWork.Query<IposCoreXPO.HQR.Products>().Where(x => x.ModifyTime >= updateAfter && x.ModifyTime < updateBefore))
             {
                 ProductDTO product = new ProductDTO() { 
                     ProductId = p.ProductId,

@@ -22,7 +22,14 @@ namespace IposCoreXPO.HQR
         public ProductTypes ProductTypeId { get; set; }
         public ProductGroups ProductGroupId { get; set; }
         public ProductAttributes1 Attribute1Id { get; set; }
+        public ProductAttributes2 Attribute2Id { get; set; }
+        public ProductAttributes3 Attribute3Id { get; set; }
+        public ProductAttributes4 Attribute4Id { get; set; }
+        public ProductAttributes5 Attribute5Id { get; set; }
         public ProductAttributes6 Attribute6Id { get; set; }
+        public ProductAttributes7 Attribute7Id { get; set; }
+        public ProductAttributes8 Attribute8Id { get; set; }
+        public ProductAttributes9 Attribute9Id { get; set; }
         public UnitsOfMeasure UnitOfMeasureId { get; set; }
         public double? WeightInGrams { get; set; }
         public double? VolumeInCm3 { get; set; }
