@@ -136,7 +136,7 @@ namespace IposCore.Tests
         public void Export_customers_sends_changed_persons_and_their_card_with_the_points_balance()
         {
             SetTimestamp("CustomersOut", Now());
-            Guid contactId, legalId;
+            Guid contactId, legalId, nowhereId;
             using (var uow = Hqr.UnitOfWork())
             {
                 var store = NewStore(uow);
@@ -144,12 +144,14 @@ namespace IposCore.Tests
                 contact.EIDestinationCode = "pec@example.test";
                 var legal = NewContact(uow, Now(), "Ditta");
                 legal.IsLegalPerson = true;
+                var nowhere = NewContact(uow, Now(), "Nora");
+                nowhere.CountryId = null;
                 new FidelityCards(uow) { ContactId = contact, CardBarcode = Hqr.Unique("B"), ActivationStoreId = store, ActivationTime = new DateTime(2024, 5, 6), IsEnabled = true };
                 uow.CommitChanges();
                 foreach (var (gained, used, sign) in new[] { (10, 0, 1), (4, 3, -1) })
                     new Receipts(uow) { StoreId = store, Day = DateTime.Today, ReceiptType = 'S', FidelityCardId = contact.ContactId, GainedPoints = gained, UsedPoints = used, TransactionSign = sign, CreateTime = new DateTime(2024, 1, 1), ReceivedTime = new DateTime(2024, 1, 1) };
                 uow.CommitChanges();
-                (contactId, legalId) = (contact.ContactId, legal.ContactId);
+                (contactId, legalId, nowhereId) = (contact.ContactId, legal.ContactId, nowhere.ContactId);
             }
 
             Assert.Equal(0, Run("EXPORT-CUSTOMERS"));
@@ -157,6 +159,7 @@ namespace IposCore.Tests
             var account = Record("Account", "BELTELOR_ContactId__c", contactId, "FirstName,LastName,PersonEmail,ShippingCountry,BELTELOR_PEC__c");
             Assert.Equal(("Anna", "Bianchi", "anna@example.test", "ITA", "pec@example.test"), ((string)account["FirstName"], (string)account["LastName"], (string)account["PersonEmail"], (string)account["ShippingCountry"], (string)account["BELTELOR_PEC__c"]));
             Assert.Empty(Records("Account", "BELTELOR_ContactId__c", legalId));
+            Assert.Equal("Nora", (string)Record("Account", "BELTELOR_ContactId__c", nowhereId, "FirstName")["FirstName"]);
             var card = Record("Fidelity__c", "BELTELOR_FidelityCardId__c", contactId, "BELTELOR_PointsBalance__c,BELTELOR_ContactId__c");
             Assert.Equal(10 - 0 - 4 - 3, (int)card["BELTELOR_PointsBalance__c"]);
         }

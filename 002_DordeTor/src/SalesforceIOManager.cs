@@ -698,7 +698,7 @@ namespace DordeTor
                         ShippingPostalCode = c.PostalCode,
                         ShippingCity = c.City,
                         ShippingState = c.RegionCode,
-                        ShippingCountry = c.CountryId.CodeISO3,
+                        ShippingCountry = c.CountryId?.CodeISO3,
                         BELTELOR_RestrictedTrafficZone__c = c.RestrictedTrafficZone,
                         BELTELOR_Lift__c = c.Lift,
                         BELTELOR_RegisteredDate__c = c.CreateTime,
