@@ -91,10 +91,8 @@ namespace DordeTor
                 Guid ContactId = Guid.Empty;
                 if (apiCustomer.CustomerId != null)
                 {
-                    if (Guid.TryParse(apiCustomer.ExternalId, out ContactId))
-                    { 
-                        contact = unitOfWork.GetObjectByKey<Contacts>(ContactId);
-                    }
+                    ContactId = apiCustomer.CustomerId.Value;
+                    contact = unitOfWork.GetObjectByKey<Contacts>(ContactId);
                 }
                 else if (!string.IsNullOrEmpty(apiCustomer.ExternalId))
                 {
@@ -111,7 +109,7 @@ namespace DordeTor
 
                 if (contact == null)
                 {
-                    if (!string.IsNullOrEmpty(apiCustomer.FiscalCode) && apiCustomer.CountryCodeISO.StartsWith("IT"))
+                    if (!string.IsNullOrEmpty(apiCustomer.FiscalCode) && (apiCustomer.CountryCodeISO ?? "IT").StartsWith("IT"))
                     {
                         Contacts anotherContact = unitOfWork.FindObject<Contacts>(CriteriaOperator.Parse("FiscalCode=? and IsLegalPerson = ?", apiCustomer.FiscalCode, apiCustomer.IsLegalPerson));
                         if (anotherContact != null)
@@ -367,7 +365,7 @@ namespace DordeTor
                     if (contact == null)
                         throw new Exception($"ContactId: '{apiContactClusterDetail.ContactId}' not found in IPOS!");
 
-                    ContactClusterDetails contactClusterDetail = contactClusterDetails.Where(x => x.ContactId.ContactId == contact.ContactId).FirstOrDefault();
+                    ContactClusterDetails contactClusterDetail = contactClusterDetails.Where(x => x.ContactId.ContactId == contact.ContactId && x.ContactClusterId == contactCluster).FirstOrDefault();
 
                     if (contactClusterDetail == null)
                     {
@@ -388,6 +386,8 @@ namespace DordeTor
         public int GetFidelityCardPoints(string cardBarcode)
         {
             FidelityCards fidelityCard = unitOfWork.FindObject<FidelityCards>(CriteriaOperator.Parse("CardBarcode = ?", cardBarcode));
+            if (fidelityCard == null)
+                RaiseEntityNotExists("FidelityCard", cardBarcode);
 
             SprocParameter spFidelityCardId = new SprocParameter
             {

@@ -22,6 +22,7 @@ namespace DordeTor
             // The barcode only selects a style, so stock is computed for the whole style: every
             // barcode of the same style returns the same quantities.
             StyleBarcodes style = ((Session) unitOfWork).FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode=?", barcode));
+            if (style == null) return st_response;
 
             if (storeCode == null)
             {
@@ -353,7 +354,7 @@ namespace DordeTor
                     if (theContact == null)
                     {
                         //Check for Codice Fiscale e Persona Fisica/Giuridica Only Italy
-                        if (!string.IsNullOrEmpty(apiCustomer.FiscalCode) && apiCustomer.CountryCodeISO.StartsWith("IT"))
+                        if (!string.IsNullOrEmpty(apiCustomer.FiscalCode) && (apiCustomer.CountryCodeISO ?? "IT").StartsWith("IT"))
                         {
                             // The duplicate check runs only when creating a contact, and only
                             // against contacts with the same fiscal code and the same person type.
