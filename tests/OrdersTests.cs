@@ -108,6 +108,10 @@ namespace IposCore.Tests
         [InlineData("discounts", "OrderDetail.RowDiscountValue must be equal with sum(orderDetail.OrderDetailDiscounts")]
         [InlineData("discountCause", "detailDiscount.DiscountCauseCode: 'NOWHERE' not found in IPOS!")]
         [InlineData("vatRateFound", null)]
+        [InlineData("noPayments", null)]
+        [InlineData("nullPayments", null)]
+        [InlineData("noDiscountList", null)]
+        [InlineData("refundUnshipped", null)]
         public async Task An_order_failing_a_check_is_refused_with_its_error_and_nothing_is_saved(string fault, string error)
         {
             var order = Order(shared.Value, new DateTime(2024, 6, 2));
@@ -127,6 +131,10 @@ namespace IposCore.Tests
                 case "rowValue": row.NetRowValueVatIncluded = 19.99m; break;
                 case "discounts": row.OrderDetailDiscounts[0].DiscountValue = 4; break;
                 case "discountCause": row.OrderDetailDiscounts[0].DiscountCauseCode = "NOWHERE"; break;
+                case "noPayments": order.OrderPayments.Clear(); break;
+                case "nullPayments": order.OrderPayments = null; break;
+                case "noDiscountList": row.OrderDetailDiscounts = null; break;
+                case "refundUnshipped": order.RefundsDto = new() { new RefundsDTO { Id = "REF-1", RefundOrderDetails = new() { row } } }; order.FulfillmentsDto = null; break;
             }
 
             var response = await WebApi.Client().PostAsJsonAsync("/api/Orders/SaveOrder", order);
@@ -141,6 +149,32 @@ namespace IposCore.Tests
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Contains(error, await response.Content.ReadAsStringAsync());
             Assert.Empty(saved);
+        }
+
+        [Fact]
+        public async Task A_discount_over_12_percent_halves_the_points_and_orders_without_action_or_shipment_id_are_read_back()
+        {
+            var rows = NewRows();
+            var uow = Hqr.UnitOfWork();
+            var contact = uow.Query<HQR.Contacts>().Single(c => c.Email == rows.Email);
+            new HQR.FidelityCards(uow) { ContactId = contact, CardBarcode = Hqr.Unique("29"), ActivationTime = DateTime.Now, IsEnabled = true };
+            new HQR.Orders(uow) { OrderNumber = ++number, CreateStoreId = uow.Query<HQR.Stores>().Single(s => s.Code == rows.Store), CreateContactId = contact, CreateTime = DateTime.Now };
+            uow.CommitChanges();
+            var order = Order(rows, new DateTime(2024, 6, 4));
+            order.OrderDetails[0] = Row(rows, 2, 10, 40);
+            (order.DiscountValue, order.NetValueVatIncluded, order.OrderPayments[0].Amount, order.FulfillmentsDto[0].Id) = (10, 40, 40, null);
+            var client = WebApi.Client();
+            var from = DateTime.Now.AddMinutes(-1);
+            var response = await client.PostAsJsonAsync("/api/Orders/SaveOrder", order);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var orderId = (await response.Content.ReadFromJsonAsync<OrderDTO>()).OrderId;
+
+            var receipt = Assert.Single(Hqr.UnitOfWork().Query<HQR.Receipts>().Where(r => r.OrderId == orderId));
+            Assert.Equal((20m, 10), (receipt.TotalAmount, receipt.GainedPoints));
+            var read = await client.GetFromJsonAsync<List<OrderDTO>>($"/api/Orders/GetOrder?fromTime={from:s}&toTime={DateTime.Now.AddMinutes(1):s}&storeCode={rows.Store}");
+            Assert.Equal(2, read.Count);
+            Assert.Null(Assert.Single(read.Single(o => o.OrderId == orderId).FulfillmentsDto).Id);
+            Assert.Empty(read.Single(o => o.OrderId != orderId).OrderPayments);
         }
 
         [Fact]

@@ -126,15 +126,18 @@ namespace DordeTor
             }
 
         // Only the first order action found for the order becomes the payment entry. Any further
-        // actions for the same order are not reported.
+        // actions for the same order are not reported, and an order without actions has no payment.
         var orderAction =  unitOfWork.Query<OrderActions>().Where(x => x.OrderId.OrderId == order.OrderId).FirstOrDefault();
 
-            var paymentDTO = new PaymentDTO
+            if (orderAction != null)
             {
-                Amount = (decimal)orderAction.Amount,
-                PaymentTypeCode = orderAction.PaymentTypeCode
-            };
-            orderDTO.OrderPayments.Add(paymentDTO);
+                var paymentDTO = new PaymentDTO
+                {
+                    Amount = (decimal)orderAction.Amount,
+                    PaymentTypeCode = orderAction.PaymentTypeCode
+                };
+                orderDTO.OrderPayments.Add(paymentDTO);
+            }
 
             orderDTO.FulfillmentsDto = new List<FulfillmentDto>();
             // Fulfilments are the receipts with TransactionSign 1, and refunds below are those
@@ -146,7 +149,7 @@ namespace DordeTor
                 var fullfilmentOrder = new FulfillmentDto
                 {
                     CreateTime = receipt.CreateTime,
-                    Id = receipt.Notes.ToString(),
+                    Id = receipt.Notes,
                     FulfillementOrderDetails = new List<OrderDetailDTO>(),
                 };
 
@@ -278,14 +281,13 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// The order is looked up by its primary id. FirstOrDefault yields null when no order
-        /// matches, and that null is passed straight to the conversion.
+        /// The order is looked up by its primary id. When no order matches, null is returned.
         /// </summary>
         public OrderDTO GetOrderById(Guid id)
         {
             var order = unitOfWork.Query<Orders>().Where(x => x.OrderId == id).FirstOrDefault();
 
-            OrderDTO orderDTO = ConvertOrderToOrderDTO(order);
+            OrderDTO orderDTO = order == null ? null : ConvertOrderToOrderDTO(order);
 
             return orderDTO;
         }

@@ -182,13 +182,13 @@ namespace DordeTor
             }
 
             // At most one payment is accepted.
-            if (orderDto.OrderPayments.Count > 1)
+            if (orderDto.OrderPayments?.Count > 1)
             {
                 throw new AppException(errorCode: "ERR_MAX_ONE_PAYMENT_ALLOWED", message: $"Orders.OrderPayments can't contain more than one Payment!");
             }
             // For RVS the payment code must exist in PosPaymentTypes and for RFA in PaymentTypes.
             // Other action types skip the payment code check.
-            if (orderDto.OrderPayments != null && orderDto.ActionType == "RVS")
+            if (orderDto.OrderPayments?.Count > 0 && orderDto.ActionType == "RVS")
             {
                 var posPayment = this.unitOfWork.FindObject<PosPaymentTypes>(CriteriaOperator.Parse("Code= ?", orderDto.OrderPayments[0].PaymentTypeCode));
                 if (posPayment == null)
@@ -196,7 +196,7 @@ namespace DordeTor
                     throw new AppException(errorCode: "ERR_ORD_CODE_MANDATORY", message: $"Payment code: '{orderDto.OrderPayments[0].PaymentTypeCode}' not found!");
                 }
             }
-            else if (orderDto.OrderPayments != null && orderDto.ActionType == "RFA")
+            else if (orderDto.OrderPayments?.Count > 0 && orderDto.ActionType == "RFA")
             {
                 var payment = this.unitOfWork.FindObject<PaymentTypes>(CriteriaOperator.Parse("Code= ?", orderDto.OrderPayments[0].PaymentTypeCode));
                 if (payment == null)
@@ -205,15 +205,15 @@ namespace DordeTor
                 }
             }
 
-            if (orderDto.OrderPayments != null)
+            if (orderDto.OrderPayments?.Count > 0)
             {
                 decimal sumPayments = 0;
                 foreach (PaymentDTO p in orderDto.OrderPayments)
                 {
                     sumPayments += p.Amount;
                 }
-                // The payment amount must match NetValueVatIncluded exactly, with no rounding
-                // tolerance.
+                // A given payment's amount must match NetValueVatIncluded exactly, with no rounding
+                // tolerance; an order without payments skips this check.
                 if (sumPayments != orderDto.NetValueVatIncluded)
                 {
                     throw new AppException(errorCode: "ERR_PAYMENTS_VALUE_NOTVALID", message: $"Orders.OrderPayments value must be equal with the value of the order!");
@@ -274,7 +274,7 @@ namespace DordeTor
                     // A refund receipt is written only when at least one of its row numbers also
                     // appears in a fulfillment of this order. A refund whose rows were never
                     // shipped produces no receipt.
-                    if (refundDTO.RefundOrderDetails.Any(rod => orderDto.FulfillmentsDto.Any(f => f.FulfillementOrderDetails.Any(fod => fod.RowNumber == rod.RowNumber))))
+                    if (orderDto.FulfillmentsDto != null && refundDTO.RefundOrderDetails.Any(rod => orderDto.FulfillmentsDto.Any(f => f.FulfillementOrderDetails.Any(fod => fod.RowNumber == rod.RowNumber))))
                     {
                         SaveOrderDtoAsReceipt(orderDto, createStore, deliveryStore, orderType_, invoiceContact, deliveryCountry, adminUser, currency_, -1, refundDTO.Id, refundDTO.CreateTime, refundDTO.RefundOrderDetails);
                     }
@@ -375,7 +375,7 @@ namespace DordeTor
                 // The discount sum is only checked when the row has a non-zero discount and at
                 // least one discount entry. A row with entries but a zero row discount skips the
                 // sum check, though each discount cause code is still verified below.
-                if (orderDetailDto.RowDiscountValue != 0 && orderDetailDto.OrderDetailDiscounts.Count > 0)
+                if (orderDetailDto.RowDiscountValue != 0 && orderDetailDto.OrderDetailDiscounts?.Count > 0)
                 {
                     decimal sumDiscountValue = 0;
                     foreach (OrderDetailDiscountsDTO detailDiscount in orderDetailDto.OrderDetailDiscounts)
@@ -453,7 +453,7 @@ namespace DordeTor
                 fidelityCard = contact.FidelityCardsCollection[0];
                 receipt.FidelityCardId = fidelityCard.ContactId.ContactId;
                 decimal gainedpointsFactor = 1;
-                if (orderDto.DiscountValue / orderDto.GrossValueVatIncluded > addValue)
+                if (orderDto.DiscountValue / orderDto.GrossValueVatIncluded > addValue / 100m)
                 {
                     gainedpointsFactor = 0.5m;
                 }
@@ -504,7 +504,7 @@ namespace DordeTor
                 }
             }
 
-            IEnumerable<ReceiptPayments> receiptPayments = orderDto.OrderPayments.Select(op =>
+            IEnumerable<ReceiptPayments> receiptPayments = (orderDto.OrderPayments ?? new List<PaymentDTO>()).Select(op =>
             {
                 ReceiptPayments payment = new ReceiptPayments(this.unitOfWork);
                 payment.ReceiptId = receipt;
