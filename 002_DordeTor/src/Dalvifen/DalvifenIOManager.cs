@@ -202,8 +202,8 @@ namespace DordeTor.Dalvifen
                 var movDisc1 = movdisc.FirstOrDefault(x => x.RowNumber == 1);
                 if (movDisc1 != null) {
                     // The promotion is looked up again by id to reach the voucher generator code;
-                    // a blank is written when that code is null.
-                    var promotion = unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc1.PromotionId.PromotionId)!.TriggerVoucherGeneratorId.Code;
+                    // a blank is written for a discount without promotion or generator, or a null code.
+                    var promotion = movDisc1.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc1.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
                     line.CD_PROMOCIÓN = promotion != null ? promotion : " ";
                     line.IMPDESCUENTO_A = movDisc1.DiscountValue;
                     // The percentage is taken against the pre-discount amount, discount plus
@@ -220,7 +220,7 @@ namespace DordeTor.Dalvifen
                 var movDisc2 = movdisc.FirstOrDefault(x => x.RowNumber == 2);
                 if (movDisc2 != null)
                 {
-                    var promotion = unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc2.PromotionId.PromotionId)!.TriggerVoucherGeneratorId.Code;
+                    var promotion = movDisc2.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc2.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
                     line.CD_PROMOCIÓN_2 = promotion != null ? promotion : " ";
                     line.IMPDESCUENTO2_A = movDisc2.DiscountValue;
                     line.PERC_DESCUENTO2_A = (line.IMPDESCUENTO2_A / (line.IMPDESCUENTO2_A + line.IMPBRUTO_A)) * 100;
@@ -235,7 +235,7 @@ namespace DordeTor.Dalvifen
                 var movDisc3 = movdisc.FirstOrDefault(x => x.RowNumber == 3);
                 if (movDisc3 != null)
                 {
-                    var promotion = unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc3.PromotionId.PromotionId)!.TriggerVoucherGeneratorId.Code;
+                    var promotion = movDisc3.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc3.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
                     line.CD_PROMOCIÓN_3 = promotion != null ? promotion : " ";
                     line.IMPDESCUENTO3_A = movDisc3.DiscountValue;
                     line.PERC_DESCUENTO3_A = (line.IMPDESCUENTO3_A / (line.IMPDESCUENTO3_A + line.IMPBRUTO_A)) * 100;
@@ -293,9 +293,8 @@ namespace DordeTor.Dalvifen
                 lineapago.ID_REGISTRO_P = recpaym.RowNumber + 700;
                 lineapago.TIPO_PAGO = recpaym.PosPaymentTypeId;
                 // For payment type 7 the customer code is the first two characters of the
-                // operating carrier from the boarding pass, so this path requires a boarding pass
-                // on the receipt.
-                lineapago.CD_CLIENTE = recpaym.PosPaymentTypeId == 7 ? flightInfo.OperatingCarrierDesignator.Substring(0, 2) : " ";
+                // operating carrier from the boarding pass; without a boarding pass it is blank.
+                lineapago.CD_CLIENTE = recpaym.PosPaymentTypeId == 7 && flightInfo != null ? flightInfo.OperatingCarrierDesignator.Substring(0, 2) : " ";
                 lineapago.ID_TICKET_DESCUENTO = recpaym.PosPaymentTypeId == 8 ? 1111 : 0;
                 lineapago.IMPBRUTO_P = recpaym.Amount;
 
@@ -367,9 +366,9 @@ namespace DordeTor.Dalvifen
             cuerpoPrincipal.NL_IMPUESTO = movVats.Count();
             cuerpoPrincipal.NL_FORMAPAGO = rec.ReceiptPaymentsCollection.Count();
             cuerpoPrincipal.N_ARTICULOS = N_ARTICULOS;
-            cuerpoPrincipal.CODNACIONALIDAD = rec.ContactId?.CountryId.CodeISO2 != null ? rec.ContactId.CountryId.CodeISO2 : " ";
+            cuerpoPrincipal.CODNACIONALIDAD = rec.ContactId?.CountryId?.CodeISO2 != null ? rec.ContactId.CountryId.CodeISO2 : " ";
             // Metadata is split on '|' and its first two tokens feed COD_AENACLI and COD_CLIE_PAX,
-            // so the metadata must hold at least two tokens.
+            // so the metadata must hold at least two tokens; without metadata both are blank.
             cuerpoPrincipal.COD_AENACLI = DeserializeMetaData(rec.Metadata)[0];
             // The boarding pass is written only as an MD5 hex digest of its ASCII bytes, not as
             // raw text.
@@ -520,7 +519,7 @@ namespace DordeTor.Dalvifen
 
         public string[] DeserializeMetaData(string? metaData)
         {
-            string[] tokens = metaData.Split('|');
+            string[] tokens = metaData != null ? metaData.Split('|') : new[] { " ", " " };
             return tokens;
         }
     }
