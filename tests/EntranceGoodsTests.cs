@@ -51,10 +51,30 @@ namespace IposCore.Tests
             Assert.Equal((1, style.StyleId, 6m, 6m, "EUR"), (row.RowNumber, row.StyleId.StyleId, row.DocumentQuantity, row.RevealedQuantity, row.OrderCurrencyId.CurrencyId));
             Assert.Equal((style.StyleId, 6m), (row.PurchaseOrderStyleId.StyleId.StyleId, row.PurchaseOrderStyleId.Quantity));
 
-            response = await client.PostAsJsonAsync("/api/EntranceGoods", new[] { Entrance(store, "F-17", date, "E2", barcode, 6) });
+            response = await client.PostAsJsonAsync("/api/EntranceGoods", new[] { Entrance(store, "F-17", date, "E2", barcode, 7) });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             entrance = Assert.Single(Entrances(store.StoreId));
             Assert.Equal("E2", entrance.EntranceNumber);
+            // The row sent again updates the stored one.
+            var resent = Assert.Single(entrance.EntranceGoodsOrderDetailsCollection);
+            Assert.Equal((row.EntranceGoodsOrderDetailId, 7m), (resent.EntranceGoodsOrderDetailId, resent.DocumentQuantity));
+        }
+
+        [Fact]
+        public async Task A_row_whose_barcode_matches_no_style_is_saved_without_style()
+        {
+            HQR.Stores store; string barcode;
+            using (var uow = Hqr.UnitOfWork()) (store, _, barcode) = NewStoreAndStyle(uow);
+            var entrance = Entrance(store, "F-18", new DateTime(2024, 3, 4), "E1", barcode, 2);
+            entrance.EntranceGoodsOrderDetails.Add(new EntranceGoodsOrderDetail { RowIndex = 2, Barcode = Hqr.Unique("89"), ArrivedQuantity = 1 });
+
+            var response = await WebApi.Client().PostAsJsonAsync("/api/EntranceGoods", new[] { entrance });
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var rows = Assert.Single(Entrances(store.StoreId)).EntranceGoodsOrderDetailsCollection.OrderBy(r => r.RowNumber).ToList();
+            Assert.Equal(new[] { (1, true, 2m), (2, false, 1m) }, rows.Select(r => (r.RowNumber, r.StyleId != null, r.PurchaseOrderStyleId.Quantity)));
+            Assert.Null(rows[1].PurchaseOrderStyleId.StyleId);
+            Assert.Equal("EUR", rows[1].OrderCurrencyId.CurrencyId);
         }
 
         [Fact]

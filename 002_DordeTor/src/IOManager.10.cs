@@ -95,14 +95,14 @@ namespace DordeTor
                 entranceGoodsEntity.StoreId = store;
                 foreach (var egod in eg.EntranceGoodsOrderDetails)
                 {
-                    // Detail lookup searches only rows created during this call. Detail rows
-                    // already stored in the database are never matched, so every incoming row
-                    // creates a new detail.
-                    var entranceGoodsOrderEntity = listEGOD.FirstOrDefault(x => x.EntranceGoodsOrderDetailId == egod.EntranceGoodsOrderDetailId);
+                    // A detail is matched by its row number among the receipt's details, stored or
+                    // created during this call, so a resent row updates its detail.
+                    var entranceGoodsOrderEntity = entranceGoodsEntity.EntranceGoodsOrderDetailsCollection.FirstOrDefault(x => x.RowNumber == egod.RowIndex);
 
                     if (entranceGoodsOrderEntity == null)
                     {
                         entranceGoodsOrderEntity = new IposCoreXPO.HQR.EntranceGoodsOrderDetails(unitOfWork);
+                        entranceGoodsOrderEntity.EntranceGoodsOrderDetailId = Guid.NewGuid();
                         listEGOD.Add(entranceGoodsOrderEntity);
                     }
 
@@ -122,7 +122,6 @@ namespace DordeTor
                     }
 
                     entranceGoodsOrderEntity.EntranceGoodsId = entranceGoodsEntity;
-                    entranceGoodsOrderEntity.EntranceGoodsOrderDetailId = Guid.NewGuid();
                     entranceGoodsOrderEntity.RowNumber = egod.RowIndex;
                     entranceGoodsOrderEntity.RevealedQuantity = egod.ArrivedQuantity;
                     entranceGoodsOrderEntity.DocumentQuantity = egod.ArrivedQuantity;
@@ -130,12 +129,11 @@ namespace DordeTor
                     // stay saved even if a later row throws.
                     unitOfWork.CommitChanges();
                     entranceGoodsOrderEntity.OrderCurrencyId = unitOfWork.FindObject<Currencies>(CriteriaOperator.Parse("CurrencyId=?", "EUR"));
-                    // This dereferences style, so an unknown barcode throws here even though the
-                    // style assignment above allows a null style.
+                    // An unknown barcode leaves the purchase order style without a style too.
                     entranceGoodsOrderEntity.PurchaseOrderStyleId = new PurchaseOrderStyles(unitOfWork)
                     {
                         PurchaseOrderStyleGuid = Guid.NewGuid(),
-                        StyleId = style.StyleId,
+                        StyleId = style?.StyleId,
                         Quantity = egod.ArrivedQuantity
                     };
                     entranceGoodsEntity.EntranceGoodsOrderDetailsCollection.Add(entranceGoodsOrderEntity);
