@@ -286,23 +286,34 @@ namespace DordeTor
         {
             using (UnitOfWork uow = new UnitOfWork(ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] sd, ConnectionString)))
             {
-                uow.ExplicitBeginTransaction();
+                try
+                {
+                    uow.ExplicitBeginTransaction();
 
-                // Both lookups use the shared unitOfWork, not the transaction uow. The admin user
-                // is found by the fixed user name Admin.
-                var voucherGenerator = unitOfWork.FindObject<VoucherGenerators>(CriteriaOperator.Parse("VoucherGeneratorId = ?", voucherGeneratorId));
-                var adminUser = unitOfWork.FindObject<SecuritySystemUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
+                    // Both lookups use the shared unitOfWork, not the transaction uow. The admin user
+                    // is found by the fixed user name Admin.
+                    var voucherGenerator = unitOfWork.FindObject<VoucherGenerators>(CriteriaOperator.Parse("VoucherGeneratorId = ?", voucherGeneratorId));
+                    var adminUser = unitOfWork.FindObject<SecuritySystemUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
 
-                // The voucher is given a current time and this store, so GetModifiedVouchers with
-                // an earlier timestamp will return it.
-                var voucher = GenerateVoucher(discoutValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
+                    // The voucher is given a current time and this store, so GetModifiedVouchers with
+                    // an earlier timestamp will return it.
+                    var voucher = GenerateVoucher(discoutValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
 
-                // The opening movement carries the whole discount value of the voucher.
-                GenerateVoucherMovements(voucher, unitOfWork, voucher.DiscountValue);
+                    // The opening movement carries the whole discount value of the voucher.
+                    GenerateVoucherMovements(voucher, unitOfWork, voucher.DiscountValue);
 
-                uow.ExplicitCommitTransaction();
+                    uow.ExplicitCommitTransaction();
 
-                return voucher;
+                    return voucher;
+                }
+                finally
+                {
+                    // The data layer's connections are released once the code is drawn.
+                    foreach (IDisposable disposable in sd)
+                    {
+                        disposable.Dispose();
+                    }
+                }
             }
         }
 
