@@ -70,17 +70,22 @@ namespace IposCore.Tests
             await client.PostAsJsonAsync("/api/DeliveryDocuments", first);
             var again = Document(warehouse.Code, store.Code, barcode, cause.ExternalCode, number: "4712");
             again.ExternalId = first.ExternalId;
+            // Without an external id, a document is known by its stores and number.
+            var unnamed = Document(warehouse.Code, store.Code, barcode, cause.ExternalCode, number: "4713");
+            var unnamedAgain = Document(warehouse.Code, store.Code, barcode, cause.ExternalCode, number: "4713");
+            unnamed.ExternalId = unnamedAgain.ExternalId = null;
             var rejected = new[] {
                 Document("NOWHERE", store.Code, barcode, cause.ExternalCode),
                 Document(shop.Code, store.Code, shopBarcode, cause.ExternalCode),
                 Document(warehouse.Code, "NOWHERE", barcode, cause.ExternalCode) };
 
-            foreach (var document in rejected.Append(again))
+            foreach (var document in rejected.Append(again).Append(unnamed).Append(unnamedAgain))
                 Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/DeliveryDocuments", document)).StatusCode);
 
             var uow = Hqr.UnitOfWork();
             Assert.All(rejected, d => Assert.Empty(Saved(uow, d.ExternalId)));
             Assert.Equal(4711, Assert.Single(Saved(uow, first.ExternalId)).DocumentNumber);
+            Assert.Single(uow.Query<HQR.DeliveryDocuments>().Where(d => d.StoreId.StoreId == warehouse.StoreId && d.DocumentNumber == 4713).ToList());
         }
     }
 }

@@ -236,6 +236,8 @@ public partial class IOManager
             catch (Exception ex)
             {
                 LogHelper.LogError("Erorr saving price: " + ex.Message);
+                // Discards the failed row so the next price's commit does not carry it again.
+                unitOfWork.ReloadChangedObjects();
             }
         }
 
@@ -467,7 +469,9 @@ public partial class IOManager
         {
             DeliveryDocumentId = Guid.NewGuid(),
             CertifyTime = null,
-            ExternalCode = ddt.ExternalId,
+            // Without an external id the document number is kept as the external code, the key
+            // ValidateDeliveryDocument looks for to reject a second import.
+            ExternalCode = ddt.ExternalId ?? ddt.DocumentNumber,
             StoreId = sourceStore,
             DestinationStoreId = destStore,
             DocumentTypeId = 1,
