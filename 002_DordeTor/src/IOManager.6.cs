@@ -74,14 +74,16 @@ namespace DordeTor
                     storeDayClosure.MoneyMovements.Add(moneyMovements);
                 }
 
-                // Takes the most recently certified closure before this one. Its time is the lower
+                // Takes the most recently certified closure of the same store and cash register
+                // before this one. Its time, or the earliest time when there is none, is the lower
                 // bound of the receipt window below.
                 StoreDayCloses previousSDC = GetPreviousStoreDayClose(sdc);
+                DateTime previousCertifyTime = previousSDC != null ? previousSDC.CertifyTime : DateTime.MinValue;
 
                 // Receipts belong to this closure when they were created strictly between the
                 // earlier closure and this one, on the same store and cash register. A receipt
                 // stamped exactly at either certify time falls in neither closure.
-                foreach (Receipts receipt in unitOfWork.Query<Receipts>().Where(x => x.CreateTime > previousSDC.CertifyTime && x.CreateTime < sdc.CertifyTime && x.StoreId.StoreId == sdc.StoreId.StoreId &&
+                foreach (Receipts receipt in unitOfWork.Query<Receipts>().Where(x => x.CreateTime > previousCertifyTime && x.CreateTime < sdc.CertifyTime && x.StoreId.StoreId == sdc.StoreId.StoreId &&
                                                                                                              x.CashRegister == sdc.CashRegister))
                 {
 
@@ -213,7 +215,7 @@ namespace DordeTor
 
         private StoreDayCloses GetPreviousStoreDayClose(StoreDayCloses sdc)
         {
-            return unitOfWork.Query<StoreDayCloses>().Where(x => x.CertifyTime < sdc.CertifyTime).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
+            return unitOfWork.Query<StoreDayCloses>().Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
         }
         #endregion
         #region AccountantRegistrations
