@@ -467,9 +467,9 @@ namespace DordeTor {
     public class ventasLiquidacionesLiquidacionLocalesLocalDia {
         
         /// <summary>
-        /// Every daily figure is a byte, so the XML value must be a whole number from 0 to 255; a
-        /// larger, negative or decimal value such as 300 or 12.5 fails deserialization of the whole
-        /// document instead of being clamped.
+        /// The day number and counts are bytes, so the XML value must be a whole number from 0 to
+        /// 255; a larger, negative or decimal value such as 300 or 12.5 fails deserialization of
+        /// the whole document instead of being clamped.
         /// </summary>
         private byte numeroField;
         
@@ -478,14 +478,13 @@ namespace DordeTor {
         private byte numVentasField;
         
         /// <summary>
-        /// Amounts are bytes like the counts, so a gross value of 1234.56 cannot be read back; only
-        /// integer amounts up to 255 round-trip.
+        /// Amounts are decimals, so a gross value of 1234.56 is read back as it is written.
         /// </summary>
-        private byte valBrutoField;
+        private decimal valBrutoField;
         
-        private byte valNetoField;
+        private decimal valNetoField;
         
-        private byte valImpuestoField;
+        private decimal valImpuestoField;
 
         [System.Xml.Serialization.XmlAttributeAttribute()]
         public byte numero {
@@ -518,7 +517,7 @@ namespace DordeTor {
         }
         
         [System.Xml.Serialization.XmlAttributeAttribute()]
-        public byte valBruto {
+        public decimal valBruto {
             get {
                 return this.valBrutoField;
             }
@@ -528,7 +527,7 @@ namespace DordeTor {
         }
         
         [System.Xml.Serialization.XmlAttributeAttribute()]
-        public byte valNeto {
+        public decimal valNeto {
             get {
                 return this.valNetoField;
             }
@@ -538,7 +537,7 @@ namespace DordeTor {
         }
         
         [System.Xml.Serialization.XmlAttributeAttribute()]
-        public byte valImpuesto {
+        public decimal valImpuesto {
             get {
                 return this.valImpuestoField;
             }
@@ -603,8 +602,8 @@ namespace DordeTor {
         private string codFabricanteField;
         
         /// <summary>
-        /// Unlike the daily figures, the top-seller quantity and net value are strings, so decimals
-        /// and large totals survive here even though they would fail in the byte-typed day record.
+        /// Unlike the daily figures, the top-seller quantity and net value are strings, so decimal
+        /// and large quantities survive here, where the day record's byte counts would fail.
         /// </summary>
         private string numArticulosField;
         
