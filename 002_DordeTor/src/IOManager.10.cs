@@ -95,14 +95,14 @@ namespace DordeTor
                 entranceGoodsEntity.StoreId = store;
                 foreach (var egod in eg.EntranceGoodsOrderDetails)
                 {
-                    // Detail lookup searches only rows created during this call. Detail rows
-                    // already stored in the database are never matched, so every incoming row
-                    // creates a new detail.
-                    var entranceGoodsOrderEntity = listEGOD.FirstOrDefault(x => x.EntranceGoodsOrderDetailId == egod.EntranceGoodsOrderDetailId);
+                    // A detail is matched by its row number among the receipt's details, stored or
+                    // created during this call, so a resent row updates its detail.
+                    var entranceGoodsOrderEntity = entranceGoodsEntity.EntranceGoodsOrderDetailsCollection.FirstOrDefault(x => x.RowNumber == egod.RowIndex);
 
                     if (entranceGoodsOrderEntity == null)
                     {
                         entranceGoodsOrderEntity = new IposCoreXPO.HQR.EntranceGoodsOrderDetails(unitOfWork);
+                        entranceGoodsOrderEntity.EntranceGoodsOrderDetailId = Guid.NewGuid();
                         listEGOD.Add(entranceGoodsOrderEntity);
                     }
 
@@ -122,7 +122,6 @@ namespace DordeTor
                     }
 
                     entranceGoodsOrderEntity.EntranceGoodsId = entranceGoodsEntity;
-                    entranceGoodsOrderEntity.EntranceGoodsOrderDetailId = Guid.NewGuid();
                     entranceGoodsOrderEntity.RowNumber = egod.RowIndex;
                     entranceGoodsOrderEntity.RevealedQuantity = egod.ArrivedQuantity;
                     entranceGoodsOrderEntity.DocumentQuantity = egod.ArrivedQuantity;
@@ -130,12 +129,11 @@ namespace DordeTor
                     // stay saved even if a later row throws.
                     unitOfWork.CommitChanges();
                     entranceGoodsOrderEntity.OrderCurrencyId = unitOfWork.FindObject<Currencies>(CriteriaOperator.Parse("CurrencyId=?", "EUR"));
-                    // This dereferences style, so an unknown barcode throws here even though the
-                    // style assignment above allows a null style.
+                    // An unknown barcode leaves the purchase order style without a style too.
                     entranceGoodsOrderEntity.PurchaseOrderStyleId = new PurchaseOrderStyles(unitOfWork)
                     {
                         PurchaseOrderStyleGuid = Guid.NewGuid(),
-                        StyleId = style.StyleId,
+                        StyleId = style?.StyleId,
                         Quantity = egod.ArrivedQuantity
                     };
                     entranceGoodsEntity.EntranceGoodsOrderDetailsCollection.Add(entranceGoodsOrderEntity);
@@ -288,23 +286,34 @@ namespace DordeTor
         {
             using (UnitOfWork uow = new UnitOfWork(ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] sd, ConnectionString)))
             {
-                uow.ExplicitBeginTransaction();
+                try
+                {
+                    uow.ExplicitBeginTransaction();
 
-                // Both lookups use the shared unitOfWork, not the transaction uow. The admin user
-                // is found by the fixed user name Admin.
-                var voucherGenerator = unitOfWork.FindObject<VoucherGenerators>(CriteriaOperator.Parse("VoucherGeneratorId = ?", voucherGeneratorId));
-                var adminUser = unitOfWork.FindObject<SecuritySystemUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
+                    // Both lookups use the shared unitOfWork, not the transaction uow. The admin user
+                    // is found by the fixed user name Admin.
+                    var voucherGenerator = unitOfWork.FindObject<VoucherGenerators>(CriteriaOperator.Parse("VoucherGeneratorId = ?", voucherGeneratorId));
+                    var adminUser = unitOfWork.FindObject<SecuritySystemUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
 
-                // The voucher is given a current time and this store, so GetModifiedVouchers with
-                // an earlier timestamp will return it.
-                var voucher = GenerateVoucher(discoutValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
+                    // The voucher is given a current time and this store, so GetModifiedVouchers with
+                    // an earlier timestamp will return it.
+                    var voucher = GenerateVoucher(discoutValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
 
-                // The opening movement carries the whole discount value of the voucher.
-                GenerateVoucherMovements(voucher, unitOfWork, voucher.DiscountValue);
+                    // The opening movement carries the whole discount value of the voucher.
+                    GenerateVoucherMovements(voucher, unitOfWork, voucher.DiscountValue);
 
-                uow.ExplicitCommitTransaction();
+                    uow.ExplicitCommitTransaction();
 
-                return voucher;
+                    return voucher;
+                }
+                finally
+                {
+                    // The data layer's connections are released once the code is drawn.
+                    foreach (IDisposable disposable in sd)
+                    {
+                        disposable.Dispose();
+                    }
+                }
             }
         }
 
