@@ -1,12 +1,15 @@
 #!/usr/bin/env bash
 # Builds everything and runs all tests, starting what they need: a private HQR database
 # (scripts/hqr-db.sh, folder .run/testdb, port 3317) loaded fresh from IposCoreXPO/hqr.sql, the
-# Salesforce stand-in (port 5393) and the SQS stand-in (port 5394). Arguments go to dotnet test.
+# Salesforce stand-in (port 5393) and the SQS stand-in (port 5394), whose queues pegaso-send and
+# pegaso-result the Web API's lens orders use. Arguments go to dotnet test.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 export HQR_DB_DIR=$root/.run/testdb HQR_DB_PORT=${HQR_TEST_DB_PORT:-3317}
 export SF_PORT=${SF_PORT:-5393} SQS_PORT=${SQS_PORT:-5394}
+export ConnectionStrings__selSendJobURL=http://127.0.0.1:$SQS_PORT/000000000000/pegaso-send.fifo
+export ConnectionStrings__selReadJobResultURL=http://127.0.0.1:$SQS_PORT/000000000000/pegaso-result.fifo
 pids=()
 trap 'kill ${pids[@]+"${pids[@]}"} 2>/dev/null; scripts/hqr-db.sh stop' EXIT
 scripts/hqr-db.sh reset >/dev/null

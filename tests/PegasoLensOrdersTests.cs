@@ -7,17 +7,16 @@ using Xunit;
 
 namespace IposCore.Tests
 {
-    /// <summary>Lens orders through the SQS stand-in that scripts/test.sh starts on SQS_PORT.</summary>
+    /// <summary>Lens orders through the SQS stand-in that scripts/test.sh starts on SQS_PORT, where it points the Web API's queues pegaso-send and pegaso-result.</summary>
     public class PegasoLensOrdersTests
     {
         static string QueueUrl(string name) => $"http://127.0.0.1:{Environment.GetEnvironmentVariable("SQS_PORT")}/000000000000/{name}.fifo";
 
-        static Task<HttpResponseMessage> Post(string queue, string json, string jobId)
+        static Task<HttpResponseMessage> Post(string json, string jobId)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, $"/api/PegasoLensOrders?externalSystemJobId={jobId}") { Content = JsonContent.Create(json) };
             var headers = new Dictionary<string, string>
             {
-                ["sendJobURL"] = QueueUrl(queue + "-send"), ["readJobResultURL"] = QueueUrl(queue + "-result"),
                 ["accessKeyId"] = "key", ["secretAccessKey"] = "secret", ["user"] = "ipos", ["clientSupplierId"] = "C1",
                 ["serialNumber"] = "SN1", ["companyCode"] = "CO", ["supplierId"] = "SU", ["topicId"] = "T1"
             };
@@ -39,7 +38,7 @@ namespace IposCore.Tests
         {
             var jobId = Guid.NewGuid().ToString();
 
-            var response = await Post(Hqr.Unique("pegaso"), "{\"order\":{\"lens\":\"R\"}}", jobId);
+            var response = await Post("{\"order\":{\"lens\":\"R\"}}", jobId);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var result = await response.Content.ReadFromJsonAsync<JobResultDTO>();
@@ -52,17 +51,18 @@ namespace IposCore.Tests
         [Fact]
         public async Task Empty_orders_are_refused_other_jobs_replies_are_stored_and_no_reply_times_out()
         {
-            var queue = Hqr.Unique("pegaso");
+            var queue = "pegaso";
             var emptyId = Guid.NewGuid().ToString();
-            var empty = await Post(queue, "", emptyId);
+            var empty = await Post("", emptyId);
             Assert.Equal(HttpStatusCode.InternalServerError, empty.StatusCode);
             Assert.Contains("The order json is empty", await empty.Content.ReadAsStringAsync());
             Assert.Null(Stored(emptyId));
 
             var otherId = Guid.NewGuid().ToString();
             await Manager(queue, queue).SendJobAsync("{\"order\":2}", otherId);
+            await Manager(queue, queue).SendJobAsync("{\"order\":1}", "order-1"); // its reply's job id is no Guid: not stored
             var jobId = Guid.NewGuid().ToString();
-            var result = await (await Post(queue, "{\"order\":3}", jobId)).Content.ReadFromJsonAsync<JobResultDTO>();
+            var result = await (await Post("{\"order\":3}", jobId)).Content.ReadFromJsonAsync<JobResultDTO>();
             Assert.Equal(Guid.Parse(jobId), result.ExternalSystemJobId);
             var other = Stored(otherId);
             Assert.Equal("OK", other.Status);

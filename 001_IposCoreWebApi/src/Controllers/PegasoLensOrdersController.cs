@@ -21,8 +21,9 @@ namespace IposCoreWebApi.Controllers
             string user = Request.Headers["user"];
             string accessKeyId = Request.Headers["accessKeyId"];
             string secretAccessKey = Request.Headers["secretAccessKey"];
-            string sendJobURL = Request.Headers["sendJobURL"];
-            string readJobResultURL = Request.Headers["readJobResultURL"];
+            // The lab's queues are the server's settings: a caller does not choose where the server sends.
+            string sendJobURL = ConfigurationHelper.Config.GetConnectionString("selSendJobURL");
+            string readJobResultURL = ConfigurationHelper.Config.GetConnectionString("selReadJobResultURL");
             string clientSupplierId = Request.Headers["clientSupplierId"];
             string serialNumber = Request.Headers["serialNumber"];
             string companyCode = Request.Headers["companyCode"];

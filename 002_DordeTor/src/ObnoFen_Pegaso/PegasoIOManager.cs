@@ -204,6 +204,9 @@ namespace DordeTor.ObnoFen_Pegaso
       //Check if response has messages to save
       foreach (var message in response.Messages)
       {
+        // A reply without a job id, or with one that is not a Guid, belongs to no job and is not saved.
+        if (!message.MessageAttributes.TryGetValue("externalSystemJobId", out var jobId) || !Guid.TryParse(jobId.StringValue, out _))
+          continue;
         //Verify if message exists with the same orderID.
         JobResults jobResultFromDB = GetJobResultFromDbByOrderId(message.MessageAttributes["externalSystemJobId"].StringValue);
         //Save if jobResult does not exist.
@@ -225,7 +228,7 @@ namespace DordeTor.ObnoFen_Pegaso
       newJobResult.ElaboratedOn = jobResult.elaboratedOn;
       newJobResult.Status = jobResult.status;
       newJobResult.Error = jobResult.error;
-      // Throws when the attribute is not a valid Guid, and this happens before the commit.
+      // The attribute is a valid Guid: SaveJobResultsInDBAsync skips the replies whose id is not.
       newJobResult.ExternalSystemJobId = new Guid(message.MessageAttributes["externalSystemJobId"].StringValue);
       newJobResult.ReceiptHandle = message.ReceiptHandle;
       return newJobResult;
