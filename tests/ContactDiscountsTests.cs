@@ -84,6 +84,7 @@ public class ContactDiscountsTests
         var id = contact.ContactId;
         foreach (var list in new[] { await List(id, "voucherCode"), await List(id, "voucherCode", "Vouchers") })
             Assert.Equal(expected, list.ToDictionary(x => x.Key, x => (string)x.Value["state"]));
+        Assert.Single((await List(id, "voucherCode")).Values, d => ((string)d["discountTypeName"]).EndsWith(" %")); // the 10 % voucher's
     }
 
     /// <summary>DateTime.Now answers the given time while the object lives.</summary>
@@ -146,6 +147,12 @@ public class ContactDiscountsTests
         var noTrigger = Promotion(uow, type, one);
         var notInStoreOne = Promotion(uow, type, Store(uow), trigger: Generator(uow));
         var over = Promotion(uow, type, one, "REGISTER", Generator(uow, validityDays: 5));
+        var disabled = Promotion(uow, type, one, trigger: Generator(uow));
+        disabled.PromotionStoresCollection.First().IsEnabled = false;
+        var ended = Promotion(uow, type, one, trigger: Generator(uow), end: t.AddDays(-1));
+        var otherCluster = Promotion(uow, type, one, trigger: Generator(uow));
+        otherCluster.ContactClusterId = new ContactClusters(uow) { Code = Hqr.Unique("K") };
+        var otherCardType = Promotion(uow, CardType(uow), one, trigger: Generator(uow));
         uow.CommitChanges();
         var id = contact.ContactId;
         Task<HttpResponseMessage> Generate(object promotion, Guid? contact = null) =>
@@ -163,7 +170,7 @@ public class ContactDiscountsTests
         await Generate(noTrigger).Error(BadRequest, "ERR_CONFIG_PROMOTION");
         await Generate(notInStoreOne).Error(BadRequest, "ERR_CONFIG_PROMOTION_STOREID_NOT_FOUND");
         await Generate(ok, noCard).Error(NotFound, "ERR_NOFIDELITYCARD");
-        await Generate(over).Error(BadRequest, "ERR_PROMO_VALIDITY");
+        foreach (var invalid in new[] { over, disabled, ended, otherCluster, otherCardType }) await Generate(invalid).Error(BadRequest, "ERR_PROMO_VALIDITY");
         RenameAdmins("Admin", "Admin-away");
         try { await Generate(ok).Error(BadRequest, "ERR_CONFIG_USERADMIN"); }
         finally { RenameAdmins("Admin-away", "Admin"); }

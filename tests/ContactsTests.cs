@@ -117,6 +117,8 @@ public class ContactsTests
         {
             var row = read.GetObjectByKey<Contacts>(Guid.Parse(id));
             Assert.Equal((email, "V1", store.StoreId.ToString(), "Rossi"), (row.Email, row.VatCode, row.OlapUserId, row.LastName));
+            row.NumericId = 4711; // its customer number, which the updates below keep
+            read.CommitChanges();
         }
         await Post(email.ToUpperInvariant()).Error(BadRequest, "ERR_EMAIL_ALREADY_EXISTS");
 
@@ -127,13 +129,14 @@ public class ContactsTests
         Assert.Contains((await client.GetAsync($"/api/Contacts?updatedAfter={before.Query()}").Json()).AsArray(), c => (string)c["contactId"] == id);
 
         var upserted = await Post(email, new { firstName = "Lisa" }, "/UpsertByEmail").Json();
-        Assert.Equal((id, "Lisa"), ((string)upserted["contactId"], (string)upserted["firstName"]));
+        Assert.Equal((id, "Lisa", 4711), ((string)upserted["contactId"], (string)upserted["firstName"], (int)upserted["customerNumber"]));
         await Post(email, new { isLegalPerson = true }, "/UpsertByEmail").Error(BadRequest, "ERR_ISLEGALPERSON_CHANGE_NOT_ALLOWED");
         var firm = await Post(Hqr.Unique("srl") + "@ipos.test", new { isLegalPerson = true, companyName = "Rossi Srl", vatCode = "IT1" }, "/UpsertByEmail").Json();
         Assert.Equal(("Rossi Srl", "IT1"), ((string)firm["companyName"], (string)firm["vatCode"]));
         Assert.Null(firm["firstName"]);
 
-        Assert.Equal("333", (string)(await Put(id, email, new { lastName = "Bianchi", mobile = "333" }).Json())["mobile"]);
+        var put = await Put(id, email, new { lastName = "Bianchi", mobile = "333" }).Json();
+        Assert.Equal(("333", 4711), ((string)put["mobile"], (int)put["customerNumber"]));
         using (var read = Hqr.UnitOfWork()) Assert.Equal("Bianchi", read.GetObjectByKey<Contacts>(Guid.Parse(id)).LastName);
         await Put(id, email, new { isLegalPerson = true }).Error(BadRequest, "ERR_ISLEGALPERSON_CHANGE_NOT_ALLOWED");
         await Put(id, (string)firm["email"]).Error(BadRequest, "ERR_EMAIL_ALREADY_EXISTS");

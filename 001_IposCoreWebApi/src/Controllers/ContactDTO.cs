@@ -276,7 +276,7 @@ namespace IposCoreWebApi.Controllers
             if (this.PreferredStoreId.HasValue && preferredStore == null)
                 throw new Exception("The Store does not exist (PreferredStoreId)");
 
-            dbContact.NumericId = 0;
+            dbContact.NumericId ??= 0;
             dbContact.IsLegalPerson = this.IsLegalPerson;
             if (this.IsLegalPerson)
             {

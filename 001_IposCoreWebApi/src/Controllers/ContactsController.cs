@@ -451,6 +451,13 @@ namespace IposCoreWebApi.Controllers
 
             try
             {
+                // La promotion doit etre active aujourd'hui, pour le type de card du contact et son groupe (comme dans GetDiscounts)
+                if (!storePromotion.IsEnabled || DateTime.Now.Date < storePromotion.StartDate || DateTime.Now.Date > storePromotion.EndDate
+                    || promotion.CardTypeId != fidelityCard.FidelityCardTypeId.FidelityCardTypeId
+                    || promotion.ContactClusterId != null && !promotion.ContactClusterId.ContactClusterDetailsCollection.Any(x => x.ContactId == contact && x.IsEnabled))
+                {
+                    throw new Exception("The promotion is not active for the contact's card");
+                }
                 voucherDatePeriod = GetVoucherValidityPeriodFromPromo(storePromotion, fidelityCard);
             }
             catch (Exception)

@@ -29,7 +29,7 @@ namespace IposCoreWebApi.Controllers
         {
             DiscountTypeId = "V" + voucher.VoucherGeneratorId.VoucherGeneratorId;
             DiscountValue = voucher.DiscountPercentage > 0 ? voucher.DiscountPercentage : voucher.DiscountValue;
-            DiscountTypeName = voucher.VoucherGeneratorId.Name + " " + DiscountValue.ToString("N2") + " EUR";
+            DiscountTypeName = voucher.VoucherGeneratorId.Name + " " + DiscountValue.ToString("N2") + (voucher.DiscountPercentage > 0 ? " %" : " EUR");
             if (voucher.VoucherGeneratorId.CategoryCode == "COD" && voucher.DisableTime != null
                 || voucher.VoucherGeneratorId.CategoryCode != "COD" && voucher.DiscountPercentage > 0 && voucher.DisableTime != null
                 || voucher.VoucherGeneratorId.CategoryCode != "COD" && voucher.DiscountValue == 0 && voucher.DiscountPercentage == 0 && voucher.DisableTime != null)
