@@ -50,7 +50,7 @@ namespace IposCoreXPO
             int keyYearLength = 1;
             string counter = progressive.Counter.ToString();
             // create a random number to push the card sequence in order to avoid "last card used" hacks.
-            string newCardSequence = RandomNumberGenerator.GetInt32(99).ToString();
+            string newCardSequence = RandomNumberGenerator.GetInt32(99).ToString("00");
             // lenght for new progressive
             int extraSpaceToPad = 13 - (prefix.Length + newCardSequence.Length + keyYearLength);
             if (extraSpaceToPad < 0 || extraSpaceToPad > 13)

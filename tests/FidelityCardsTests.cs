@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using HarmonyLib;
 using IposCoreXPO;
 using IposCoreXPO.HQR;
 using Xunit;
@@ -54,14 +56,20 @@ public class FidelityCardsTests
         Task<HttpResponseMessage> Create(Guid contact, int cardType, int at) =>
             client.PostAsync($"/api/FidelityCards/CreateVirtualFidelityCard?contactId={contact}&fidelityCardTypeId={cardType}&activationStoreId={at}", null);
 
-        var barcode = (string)(await Create(id, type, store).Json())["cardBarcode"];
+        string barcode;
+        var harmony = new Harmony("ipos.tests.random"); // the random part is one digit, 7
+        harmony.Patch(AccessTools.Method(typeof(RandomNumberGenerator), nameof(RandomNumberGenerator.GetInt32), new[] { typeof(int) }), new HarmonyMethod(typeof(FidelityCardsTests), nameof(Seven)));
+        try { barcode = (string)(await Create(id, type, store).Json())["cardBarcode"]; }
+        finally { harmony.UnpatchAll(harmony.Id); }
         Assert.True(IsEan13(barcode) && barcode.StartsWith("29"), barcode);
-        Assert.True(barcode[2..10] == $"{counter:D8}" || barcode[2..11] == $"{counter:D9}", $"{barcode} for counter {counter}");
+        Assert.Equal($"29{counter:D8}07", barcode[..12]); // the counter keeps its 8 digits, as beside a two-digit random part
         using (var read = Hqr.UnitOfWork())
             Assert.Equal((barcode, counter), (read.GetObjectByKey<FidelityCards>(id).CardBarcode, Progressive(read, "FidelityCards").Counter));
         await Create(id, type, store).Error(Conflict, "ERR_FIDELITYCARD_EXISTS");
         await Create(Guid.NewGuid(), type, store).Error(NotFound, "ERR_NOTFOUND_CONTACT");
     }
+
+    static bool Seven(ref int __result) { __result = 7; return false; }
 
     [Theory]
     [InlineData("400638133393", "4006381333931")]
@@ -106,5 +114,19 @@ public class FidelityCardsTests
             Assert.Equal((5m, tx.ReceiptId), (mov.Value, mov.ReceiptId.Value));
         }
         await Redeem(barcode, 100).Error(BadRequest, "ERR_INSUFFICIENT_BALANCE");
+
+        // Two redemptions at once with points for one: both wait at the Vouchers counter, held as while another voucher is issued.
+        Receipt(uow, s, contact, 'R', 1, 100, null, 3);
+        uow.CommitChanges();
+        using var issuing = Hqr.UnitOfWork();
+        issuing.ExplicitBeginTransaction();
+        ProgressivesHelper.GenerateNewCardBarcodeEAN13(issuing, "Vouchers", null);
+        var both = new[] { Redeem(barcode, 100), Redeem(barcode, 100) };
+        int Waiting() => Convert.ToInt32(issuing.ExecuteQuery("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE INFO LIKE 'UPDATE Progressives%'",
+            new DevExpress.Xpo.DB.QueryParameterCollection(), Array.Empty<string>()).ResultSet[0].Rows[0].Values[0]);
+        for (int i = 0; i < 300 && Waiting() < 2; i++) await Task.Delay(100);
+        issuing.ExplicitRollbackTransaction();
+        Assert.Equal(new[] { OK, BadRequest }, (await Task.WhenAll(both)).Select(r => r.StatusCode).Order());
+        Assert.Equal(50, (int)(await client.GetAsync($"/api/FidelityCards/{barcode}").Json())["fidelityPointsAccount"]["availableBalance"]);
     }
 }

@@ -180,6 +180,13 @@ namespace IposCoreWebApi.Controllers
                     //Generate Voucher Code
                     var prefix = vchGen.Prefix ?? "05";
                     string vchCode = ProgressivesHelper.GenerateNewCardBarcodeEAN13(uow2, nameof(Vouchers), prefix);
+                    // uow2 keeps the counter's row locked until this redemption is saved: a redemption running at the
+                    // same time waits at the counter above, so the balance read here counts the one before it.
+                    availableBalance = GetAvailableBalance(fidelityCard.ContactId.ContactId);
+                    if(availableBalance < fidelityPoints) {
+                        uow2.ExplicitRollbackTransaction();
+                        return BadRequest(new ErrorResult("ERR_INSUFFICIENT_BALANCE", $"Insufficient Balance to redeem. Available Points Balance={availableBalance}"));
+                    }
                     var vch = new Vouchers(uow) {
                         VoucherGeneratorId = vchGen,
                         StoreId = store,
