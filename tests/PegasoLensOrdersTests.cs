@@ -60,6 +60,7 @@ namespace IposCore.Tests
 
             var otherId = Guid.NewGuid().ToString();
             await Manager(queue, queue).SendJobAsync("{\"order\":2}", otherId);
+            await Manager(queue, queue).SendJobAsync("{\"order\":2}", otherId); // sent again: two replies in one read
             await Manager(queue, queue).SendJobAsync("{\"order\":1}", "order-1"); // its reply's job id is no Guid: not stored
             var jobId = Guid.NewGuid().ToString();
             var result = await (await Post("{\"order\":3}", jobId)).Content.ReadFromJsonAsync<JobResultDTO>();

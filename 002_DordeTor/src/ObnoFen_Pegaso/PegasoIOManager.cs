@@ -201,8 +201,8 @@ namespace DordeTor.ObnoFen_Pegaso
 
     private async Task SaveJobResultsInDBAsync(ReceiveMessageResponse response)
     {
-      //Check if response has messages to save
-      foreach (var message in response.Messages)
+      //Check if response has messages to save; a job's reply received twice in one batch is saved once
+      foreach (var message in response.Messages.DistinctBy(m => m.MessageAttributes.GetValueOrDefault("externalSystemJobId")?.StringValue))
       {
         // A reply without a job id, or with one that is not a Guid, belongs to no job and is not saved.
         if (!message.MessageAttributes.TryGetValue("externalSystemJobId", out var jobId) || !Guid.TryParse(jobId.StringValue, out _))
