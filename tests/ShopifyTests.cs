@@ -205,9 +205,15 @@ public class ShopifyTests
     [Fact]
     public void Import_customers_saves_named_customers_with_a_card()
     {
-        long anna = Id(), nameless = Id();
+        long nameless = Id(), anna = Id(), carla = Id();
         string email = Email();
-        string shop = Shop(("customers", $"[{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)}]"),
+        // With 49 more without a last name before them, Anna is on the second page (50 a page).
+        string others = string.Concat(Enumerable.Range(1, 49).Select(i => Customer(i, i + email, last: null) + ","));
+        // Carla has no address.
+        var addressless = JObject.Parse(Customer(carla, "c" + email));
+        addressless.Remove("default_address");
+        addressless.Remove("addresses");
+        string shop = Shop(("customers", $"[{others}{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)},{addressless}]"),
             ("metafields", $"[{Metafield(anna, "birthday", "05/03/1990")}]"));
 
         Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
@@ -219,6 +225,7 @@ public class ShopifyTests
         string card = contact.FidelityCardsCollection.Single().CardBarcode;
         Assert.Equal((card, "0", B.Value.StoreCode), (Meta(shop, anna, "fidelity_card"), Meta(shop, anna, "loyalty_points"), Meta(shop, anna, "store_code")));
         Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
+        Assert.Equal("c" + email, uow.Query<Contacts>().Single(c => c.ExternalCode == carla.ToString()).Email);
         Recent(Stamp("CustomersIn"));
     }
 

@@ -223,8 +223,14 @@ namespace DordeTor
             // zone is.
             var filter = new CustomerSearchListFilter() { Query = "updated_at:>'" + ts.ToString("yyyy-MM-ddTHH:mm:sszzz") + "'" };
             ListResult<ShopifySharp.Customer> result = await service.SearchAsync(filter);
-            // Customers are handled oldest update first.
-            return result.Items.OrderBy(x => x.UpdatedAt);
+            List<ShopifySharp.Customer> customers = result.Items.ToList();
+            // Every page is read, then customers are handled oldest update first.
+            while (result.HasNextPage)
+            {
+                result = await service.SearchAsync(result.GetNextPageFilter());
+                customers.AddRange(result.Items);
+            }
+            return customers.OrderBy(x => x.UpdatedAt);
         }
 
 
@@ -235,7 +241,13 @@ namespace DordeTor
             var filter = new OrderListFilter { CreatedAtMin = ts, Status = "any" };
 
             ListResult<Order> result = (await service.ListAsync(filter));
-            return result.Items.OrderBy(x => x.UpdatedAt);
+            List<Order> orders = result.Items.ToList();
+            while (result.HasNextPage)
+            {
+                result = await service.ListAsync(result.GetNextPageFilter());
+                orders.AddRange(result.Items);
+            }
+            return orders.OrderBy(x => x.UpdatedAt);
         }
         private async Task ProcessCustomer(ShopifySharp.Customer sfCustomer)
         {
@@ -514,12 +526,12 @@ namespace DordeTor
             iposCustomerDto.ExternalId = sfCustomer.Id.ToString();
             iposCustomerDto.FirstName = sfCustomer.FirstName;
             iposCustomerDto.LastName = sfCustomer.LastName;
-            iposCustomerDto.StreetName = sfCustomer.DefaultAddress.Address1;
-            iposCustomerDto.StreetNumber = sfCustomer.DefaultAddress.Address2;
-            iposCustomerDto.City = sfCustomer.DefaultAddress.City;
-            iposCustomerDto.PostalCode = sfCustomer.DefaultAddress.Zip;
-            iposCustomerDto.RegionCode = sfCustomer.DefaultAddress.ProvinceCode;
-            iposCustomerDto.CountryCodeISO = sfCustomer.DefaultAddress.CountryCode;
+            iposCustomerDto.StreetName = sfCustomer.DefaultAddress?.Address1;
+            iposCustomerDto.StreetNumber = sfCustomer.DefaultAddress?.Address2;
+            iposCustomerDto.City = sfCustomer.DefaultAddress?.City;
+            iposCustomerDto.PostalCode = sfCustomer.DefaultAddress?.Zip;
+            iposCustomerDto.RegionCode = sfCustomer.DefaultAddress?.ProvinceCode;
+            iposCustomerDto.CountryCodeISO = sfCustomer.DefaultAddress?.CountryCode;
             iposCustomerDto.Email = sfCustomer.Email;
             iposCustomerDto.MobilePhoneNumber = sfCustomer.Phone;
             // Sensitive-data authorization is always set to true for imported web customers.
