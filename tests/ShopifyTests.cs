@@ -307,9 +307,12 @@ public class ShopifyTests
         int number = Number();
         string email = Email();
         using (var uow = Hqr.UnitOfWork()) MappedStyle(uow, variant);
-        string line = Line(Id(), variant, 1, 30m, 0m);
-        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 30m, 30m, line, line)));
+        string line = Line(Id(), variant, 1, 30m, 0m), orders = Order(order, number, customer, 30m, 30m, line, line);
+        // Its shipping address lacks the street number: not saved, then saved by the run after the address is completed.
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", orders.Replace("\"address2\":\"4\",", "")));
 
+        Assert.Equal(1, Run(shop, "IMPORT-ALL"));
+        File.WriteAllText(Path.Combine(shop, "orders.json"), orders);
         Assert.Equal(0, Run(shop, "IMPORT-ALL"));
 
         using var check = Hqr.UnitOfWork();

@@ -165,7 +165,10 @@ namespace DordeTor
 
 
             // Orders are selected by creation time from the stored timestamp, with any status.
-            // Updates to older orders are not fetched by this query.
+            // Updates to older orders are not fetched by this query. The start time is stored once
+            // every order is saved, so a failed order and orders created during the run are read
+            // again by the next run.
+            DateTime startOfImport = DateTime.Now;
             DateTime ts = GetTimestamp(IOManager.ApiEntity.Orders);
             OrderService orderService = new OrderService(shpapURL, shpapApiKey);
             IEnumerable<Order> sfOrders = await GetOrdersUpdatedAfter(ts);
@@ -174,12 +177,10 @@ namespace DordeTor
             {
 
                 OrderDTO iposOrder = ConvertToOrderDTO(sfOrder);
-                // The timestamp is written as the current time for each order before that order is
-                // saved.
-                SetTimestamp(ApiEntity.Orders, DateTime.Now);
                 SaveOrderInDb(iposOrder);
                 await ProcessCustomer(sfOrder.Customer);
             }
+            SetTimestamp(ApiEntity.Orders, startOfImport);
         }
 
         public async Task ImportCustomer(long shopifyCustomerId)
