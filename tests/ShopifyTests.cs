@@ -335,16 +335,21 @@ public class ShopifyTests
             uow.CommitChanges();
             counter = Progressive(uow, "Vouchers").Counter;
         }
-        string line = Line(Id(), variant, 1, 25m, 0m);
-        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, Number(), customer, 25m, 25m, line, line)));
+        string lines = Line(Id(), variant, 1, 25m, 0m) + "," + Line(Id(), variant, 2, 10m, 0m);
+        // Gift cards are not shipped: the order has no shipping address.
+        var orders = JArray.Parse(Order(order, Number(), customer, 45m, 45m, lines, lines));
+        ((JObject)orders[0]).Remove("shipping_address");
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", orders.ToString()));
 
         Assert.Equal(0, Run(shop, "IMPORT-ALL"));
 
         using var check = Hqr.UnitOfWork();
-        var row = check.Query<OrderDetails>().Single(d => d.OrderId.ExternalCode == order.ToString());
-        var voucher = check.GetObjectByKey<Vouchers>(row.Barcode);
+        var rows = check.Query<OrderDetails>().Where(d => d.OrderId.ExternalCode == order.ToString()).OrderBy(d => d.OrderDetailRowNumber).ToList();
+        var voucher = check.GetObjectByKey<Vouchers>(rows[0].Barcode);
         // The code comes from the vouchers' counter, which the Web API's vouchers take too.
-        Assert.Equal(("GFT", 25m, 25m, counter + 1), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value, Progressive(check, "Vouchers").Counter));
+        Assert.Equal(("GFT", 25m, 25m, counter + 3), (rows[0].RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value, Progressive(check, "Vouchers").Counter));
+        // Two cards of 10 for the line of two.
+        Assert.Equal(new[] { 10m, 10m }, rows[1].Barcode.Split('|').Select(code => check.GetObjectByKey<Vouchers>(code).DiscountValue));
     }
 
     [Fact]

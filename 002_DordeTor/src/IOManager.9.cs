@@ -106,12 +106,12 @@ namespace DordeTor
                 if (orderDetail.RowType == "GFT")
                 {
                     var barcodeVoucherList = new List<String>();
-                    // One voucher is created per whole unit of quantity, each worth the full net
-                    // row value. A quantity of 2.5 yields two vouchers (i = 1, 2), and a quantity
-                    // below 1 yields none.
+                    // One voucher is created per whole unit of quantity, each worth the net row
+                    // value of one unit. A quantity of 2.5 yields two vouchers (i = 1, 2), and a
+                    // quantity below 1 yields none.
                     for (int i = 1; i <= orderDetailDto.Quantity; i++)
                     {
-                        var voucher = CreateVoucher(orderDetailDto.NetRowValueVatIncluded, currency, contact, createStore, 1);
+                        var voucher = CreateVoucher(Math.Round(orderDetailDto.NetRowValueVatIncluded / orderDetailDto.Quantity, 2), currency, contact, createStore, 1);
                         barcodeVoucherList.Add(voucher.VoucherCode);
                     }
                     // The joined value set here is overwritten by both branches below.

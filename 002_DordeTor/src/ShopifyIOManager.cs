@@ -682,9 +682,9 @@ namespace DordeTor
             orderDto.VouhcerGeneratorId = shpapVoucherGeneratorId;
 
             orderDto.InvoiceContactEmail = sfOrder.Customer.Email;
-            // The DTO is newly created, so this branch always runs. It requires a shipping address
-            // on the order.
-            if (orderDto.DeliveryAddress == null)
+            // The DTO is newly created, so this branch runs for every order with a shipping address;
+            // an order without one (picked up, or a gift card) gets no delivery address.
+            if (orderDto.DeliveryAddress == null && sfOrder.ShippingAddress != null)
             {
                 orderDto.DeliveryAddress = new DeliveryAddressDTO();
                 orderDto.DeliveryAddress.Name = null;
