@@ -446,12 +446,20 @@ public class ShopifyTests
     [Fact]
     public void Map_styles_maps_the_gift_card_past_a_variant_without_barcode()
     {
-        long variant = Id();
-        string shop = Shop(("products", $$"""[{"id":{{Id()}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
+        long variant = Id(), product = Id();
+        string shop = Shop(("products", $$"""[{"id":{{product}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
 
         Assert.Equal(0, Run(shop, "MAP-STYLES"));
 
         Assert.Equal(new[] { B.Value.GiftCard.ToString(), B.Value.GiftCard.ToString() }, new[] { "SHPAP-GiftCard", "SHPAP-Styles" }.Select(t => Key(t, exportKey: (variant + 1).ToString())));
+
+        // A gift card style without a barcode is no variant's, not even of one without a barcode;
+        // MAP-PRODUCTS passes over the product whose first variant has no barcode.
+        var settings = Settings(shop);
+        using (var uow = Hqr.UnitOfWork()) { var bare = new Styles(uow) { Code = Hqr.Unique("S") }; uow.CommitChanges(); settings["shpapGiftCard"] = bare.StyleId.ToString(); }
+        Assert.Equal(0, DordeTorRun.Main(settings, "SHPAP", "MAP-STYLES"));
+        Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
+        Assert.Null(Key("SHPAP-Products", exportKey: product.ToString()));
     }
 
     [Fact]

@@ -1046,7 +1046,7 @@ namespace DordeTor
                         #region Maps Styles
                         // A variant whose barcode equals the configured gift card style's barcode
                         // is also mapped under GiftCard, in addition to the normal Styles map.
-                        if (pv.Barcode == GetBarcodeFromStyle(shpapGiftCard))
+                        if (style != null && pv.Barcode == GetBarcodeFromStyle(shpapGiftCard))
                         {
                             MapKeys(ApiEntity.GiftCard, style.StyleId.ToString(), pv.Id.ToString(), false);
                         }
@@ -1095,13 +1095,14 @@ namespace DordeTor
                     ProductVariant productVariant = p.Variants.FirstOrDefault();
                     string barcode = productVariant.Barcode;
 
-                    string productId = GetStyleFromBarcode(barcode).ProductId.ProductId;
+                    string productId = GetStyleFromBarcode(barcode)?.ProductId.ProductId;
 
                     #region Maps products selecting variant 0 barcode 
 
                     // Products already present in the SHPAP-Products export map are left
-                    // unchanged, so an existing mapping is never overwritten.
-                    if (unitOfWork.Query<ExportData>().Where(x => x.ExportType.ToString() == "SHPAP-Products" && x.InternalKey == productId).FirstOrDefault() == null)
+                    // unchanged, so an existing mapping is never overwritten. A barcode unknown
+                    // in IPOS maps nothing.
+                    if (productId != null && unitOfWork.Query<ExportData>().Where(x => x.ExportType.ToString() == "SHPAP-Products" && x.InternalKey == productId).FirstOrDefault() == null)
                     {
 
                         MapKeys(ApiEntity.Products, productId, p.Id.ToString(), false);
