@@ -393,14 +393,21 @@ public class ShopifyTests
         // The points were last stamped 62 minutes ago: older than 5 minutes, so stamped again.
         string stamped = DateTime.Now.AddMinutes(-62).ToString(CultureInfo.InvariantCulture);
         string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("metafields", $"[{Metafield(customer, "loyalty_points_updated_at_time", stamped)}]"));
+        // On a server whose culture writes dates day first, with dots.
+        int German(string operation)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return Run(shop, operation); } finally { CultureInfo.CurrentCulture = culture; }
+        }
 
-        Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+        Assert.Equal(0, German("EXPORT-CUSTOMERS"));
 
         Assert.Equal(new[] { "05/03/1990", "24/12/2015", "False", "True", "True", "True", "02/03/2024 04:05:06", B.Value.StoreCode, card },
             new[] { "birthday", "birth_date_child1", "auth_marketing_analysis", "auth_third_parties", "auth_marketing_notification_email", "auth_marketing_notification_sms", "auth_updated_at_time", "store_code", "fidelity_card" }.Select(k => Meta(shop, customer, k)));
         Recent(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture));
 
-        Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+        Assert.Equal(0, German("IMPORT-CUSTOMERS"));
 
         using var check = Hqr.UnitOfWork();
         var back = check.Query<Contacts>().Single(c => c.ExternalCode == customer.ToString());

@@ -369,33 +369,33 @@ namespace DordeTor
                 // Dates are written as dd/MM/yyyy, the same format GetMetafieldValueAsDate parses
                 // on import. For example, the 5th of March is stored as 05/03 followed by the
                 // year. Keep both sides on one format or the round trip breaks.
-                if (contact.BirthDate != null && (!metafields.Items.Where(mf => mf.Key == META_birthday && mf.Value.ToString() == (contact.BirthDate)?.ToString("dd/MM/yyyy")).Any()))
+                if (contact.BirthDate != null && (!metafields.Items.Where(mf => mf.Key == META_birthday && mf.Value.ToString() == (contact.BirthDate)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any()))
                 {
                     await UpdateDateMetaFields(
-                       contact.BirthDate?.ToString("dd/MM/yyyy"),
+                       contact.BirthDate?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
                        customerId, metaFieldService, META_birthday);
                     LogHelper.LogDebug($"Birth date  '" + contact.BirthDate?.ToString() + "' update ");
                 }
 
-                if (contact.BirthDateChild1 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child1 && mf.Value.ToString() == (contact.BirthDateChild1)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild1 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child1 && mf.Value.ToString() == (contact.BirthDateChild1)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
                     await UpdateDateMetaFields(
-                       contact.BirthDateChild1?.ToString("dd/MM/yyyy"),
+                       contact.BirthDateChild1?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
                        customerId, metaFieldService, META_birth_date_child1);
                     LogHelper.LogDebug($"Birth date child 1 '" + contact.BirthDateChild1?.ToString() + "' update ");
                 }
 
 
-                if (contact.BirthDateChild2 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child2 && mf.Value.ToString() == (contact.BirthDateChild2)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild2 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child2 && mf.Value.ToString() == (contact.BirthDateChild2)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.BirthDateChild2?.ToString("dd/MM/yyyy"), customerId, metaFieldService, META_birth_date_child2);
+                    await UpdateDateMetaFields(contact.BirthDateChild2?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_birth_date_child2);
                     LogHelper.LogDebug($"Birth date child 2 '" + contact.BirthDateChild2?.ToString() + "' update ");
                 }
 
 
-                if (contact.BirthDateChild3 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child3 && mf.Value.ToString() == (contact.BirthDateChild3)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild3 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child3 && mf.Value.ToString() == (contact.BirthDateChild3)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.BirthDateChild3?.ToString("dd/MM/yyyy"), customerId, metaFieldService, META_birth_date_child3);
+                    await UpdateDateMetaFields(contact.BirthDateChild3?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_birth_date_child3);
                     LogHelper.LogDebug($"Birth date child 3 '" + contact.BirthDateChild3?.ToString() + "' update ");
                 }
 
@@ -416,9 +416,9 @@ namespace DordeTor
                     await UpdateDateMetaFields(contact.AuthThirdPartiesAnalysis.ToString(), customerId, metaFieldService, META_auth_third_parties);
                     LogHelper.LogDebug($"Authorization for  third parties analysis '" + contact.AuthThirdPartiesAnalysis.ToString() + "' update ");
                 }
-                if (contact.PrivacySignTime != null && !metafields.Items.Where(mf => mf.Key == META_privacy_signed_time && mf.Value.ToString() == contact.PrivacySignTime.ToString()).Any())
+                if (contact.PrivacySignTime != null && !metafields.Items.Where(mf => mf.Key == META_privacy_signed_time && mf.Value.ToString() == contact.PrivacySignTime?.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.PrivacySignTime.ToString(), customerId, metaFieldService, META_privacy_signed_time);
+                    await UpdateDateMetaFields(contact.PrivacySignTime?.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_privacy_signed_time);
                     LogHelper.LogDebug($"Authorization for  third parties analysis '" + DateTime.Now.ToString() + "' update ");
 
                 }
