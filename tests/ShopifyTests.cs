@@ -580,6 +580,9 @@ public class ShopifyTests
         string shop = VoucherShop.Value;
         int number = Number();
         string[] codes;
+        // Fifty cards made first: the cards below are on the shop's second page (50 a page).
+        using (var uow = Hqr.UnitOfWork()) { for (int i = 0; i < 50; i++) Voucher(uow, 5m); uow.CommitChanges(); }
+        Assert.Equal(0, SyncVouchers());
         using (var uow = Hqr.UnitOfWork())
         {
             // The last two spent in stores, under the same movement number.

@@ -1534,6 +1534,12 @@ namespace DordeTor
             await SyncVouchersToShopify(giftCardService, giftCardAdjustmentService, iposVouchersList);
             ListResult<GiftCard> shopifyGiftCards = await GetModifiedGiftCards(giftCardService, ts);
             await SyncGiftCardToIpos(giftCardAdjustmentService, shopifyGiftCards);
+            // Every page of changed cards is read back.
+            while (shopifyGiftCards.HasNextPage)
+            {
+                shopifyGiftCards = await giftCardService.SearchAsync(shopifyGiftCards.GetNextPageFilter());
+                await SyncGiftCardToIpos(giftCardAdjustmentService, shopifyGiftCards);
+            }
 
             SetTimestamp(IOManager.ApiEntity.Vouchers, start);
         }
