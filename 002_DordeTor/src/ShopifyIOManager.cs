@@ -60,6 +60,7 @@ namespace DordeTor
             shpapStoreId = Program.Config.GetConnectionString("shpapStoreId");
             shpapFidelityCardTypeId = Program.Config.GetConnectionString("shpapFidelityCardTypeId");
             shpapGiftCard = Convert.ToInt32(Program.Config.GetConnectionString("shpapGiftCard"));
+            shpapVoucherGeneratorId = Convert.ToInt32(voucherGeneratorId);
             // The retry policy applies to every ShopifySharp service created afterwards, in this
             // class and elsewhere in the process.
             ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true)); //this is a shopity wrapper configuring it to retry on 429 requests;
