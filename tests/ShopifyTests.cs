@@ -205,9 +205,15 @@ public class ShopifyTests
     [Fact]
     public void Import_customers_saves_named_customers_with_a_card()
     {
-        long anna = Id(), nameless = Id();
+        long nameless = Id(), anna = Id(), carla = Id();
         string email = Email();
-        string shop = Shop(("customers", $"[{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)}]"),
+        // With 49 more without a last name before them, Anna is on the second page (50 a page).
+        string others = string.Concat(Enumerable.Range(1, 49).Select(i => Customer(i, i + email, last: null) + ","));
+        // Carla has no address.
+        var addressless = JObject.Parse(Customer(carla, "c" + email));
+        addressless.Remove("default_address");
+        addressless.Remove("addresses");
+        string shop = Shop(("customers", $"[{others}{Customer(anna, email)},{Customer(nameless, "x" + email, last: null)},{addressless}]"),
             ("metafields", $"[{Metafield(anna, "birthday", "05/03/1990")}]"));
 
         Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
@@ -219,6 +225,7 @@ public class ShopifyTests
         string card = contact.FidelityCardsCollection.Single().CardBarcode;
         Assert.Equal((card, "0", B.Value.StoreCode), (Meta(shop, anna, "fidelity_card"), Meta(shop, anna, "loyalty_points"), Meta(shop, anna, "store_code")));
         Assert.False(uow.Query<Contacts>().Any(c => c.ExternalCode == nameless.ToString()));
+        Assert.Equal("c" + email, uow.Query<Contacts>().Single(c => c.ExternalCode == carla.ToString()).Email);
         Recent(Stamp("CustomersIn"));
     }
 
@@ -300,9 +307,12 @@ public class ShopifyTests
         int number = Number();
         string email = Email();
         using (var uow = Hqr.UnitOfWork()) MappedStyle(uow, variant);
-        string line = Line(Id(), variant, 1, 30m, 0m);
-        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, number, customer, 30m, 30m, line, line)));
+        string line = Line(Id(), variant, 1, 30m, 0m), orders = Order(order, number, customer, 30m, 30m, line, line);
+        // Its shipping address lacks the street number: not saved, then saved by the run after the address is completed.
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", orders.Replace("\"address2\":\"4\",", "")));
 
+        Assert.Equal(1, Run(shop, "IMPORT-ALL"));
+        File.WriteAllText(Path.Combine(shop, "orders.json"), orders);
         Assert.Equal(0, Run(shop, "IMPORT-ALL"));
 
         using var check = Hqr.UnitOfWork();
@@ -325,16 +335,21 @@ public class ShopifyTests
             uow.CommitChanges();
             counter = Progressive(uow, "Vouchers").Counter;
         }
-        string line = Line(Id(), variant, 1, 25m, 0m);
-        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", Order(order, Number(), customer, 25m, 25m, line, line)));
+        string lines = Line(Id(), variant, 1, 25m, 0m) + "," + Line(Id(), variant, 2, 10m, 0m);
+        // Gift cards are not shipped: the order has no shipping address.
+        var orders = JArray.Parse(Order(order, Number(), customer, 45m, 45m, lines, lines));
+        ((JObject)orders[0]).Remove("shipping_address");
+        string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("orders", orders.ToString()));
 
         Assert.Equal(0, Run(shop, "IMPORT-ALL"));
 
         using var check = Hqr.UnitOfWork();
-        var row = check.Query<OrderDetails>().Single(d => d.OrderId.ExternalCode == order.ToString());
-        var voucher = check.GetObjectByKey<Vouchers>(row.Barcode);
+        var rows = check.Query<OrderDetails>().Where(d => d.OrderId.ExternalCode == order.ToString()).OrderBy(d => d.OrderDetailRowNumber).ToList();
+        var voucher = check.GetObjectByKey<Vouchers>(rows[0].Barcode);
         // The code comes from the vouchers' counter, which the Web API's vouchers take too.
-        Assert.Equal(("GFT", 25m, 25m, counter + 1), (row.RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value, Progressive(check, "Vouchers").Counter));
+        Assert.Equal(("GFT", 25m, 25m, counter + 3), (rows[0].RowType, voucher.DiscountValue, voucher.VoucherMovementsCollection.Single().Value, Progressive(check, "Vouchers").Counter));
+        // Two cards of 10 for the line of two.
+        Assert.Equal(new[] { 10m, 10m }, rows[1].Barcode.Split('|').Select(code => check.GetObjectByKey<Vouchers>(code).DiscountValue));
     }
 
     [Fact]
@@ -378,14 +393,21 @@ public class ShopifyTests
         // The points were last stamped 62 minutes ago: older than 5 minutes, so stamped again.
         string stamped = DateTime.Now.AddMinutes(-62).ToString(CultureInfo.InvariantCulture);
         string shop = Shop(("customers", $"[{Customer(customer, email)}]"), ("metafields", $"[{Metafield(customer, "loyalty_points_updated_at_time", stamped)}]"));
+        // On a server whose culture writes dates day first, with dots.
+        int German(string operation)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return Run(shop, operation); } finally { CultureInfo.CurrentCulture = culture; }
+        }
 
-        Assert.Equal(0, Run(shop, "EXPORT-CUSTOMERS"));
+        Assert.Equal(0, German("EXPORT-CUSTOMERS"));
 
         Assert.Equal(new[] { "05/03/1990", "24/12/2015", "False", "True", "True", "True", "02/03/2024 04:05:06", B.Value.StoreCode, card },
             new[] { "birthday", "birth_date_child1", "auth_marketing_analysis", "auth_third_parties", "auth_marketing_notification_email", "auth_marketing_notification_sms", "auth_updated_at_time", "store_code", "fidelity_card" }.Select(k => Meta(shop, customer, k)));
         Recent(DateTime.Parse(Meta(shop, customer, "loyalty_points_updated_at_time"), CultureInfo.InvariantCulture));
 
-        Assert.Equal(0, Run(shop, "IMPORT-CUSTOMERS"));
+        Assert.Equal(0, German("IMPORT-CUSTOMERS"));
 
         using var check = Hqr.UnitOfWork();
         var back = check.Query<Contacts>().Single(c => c.ExternalCode == customer.ToString());
@@ -431,12 +453,20 @@ public class ShopifyTests
     [Fact]
     public void Map_styles_maps_the_gift_card_past_a_variant_without_barcode()
     {
-        long variant = Id();
-        string shop = Shop(("products", $$"""[{"id":{{Id()}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
+        long variant = Id(), product = Id();
+        string shop = Shop(("products", $$"""[{"id":{{product}},"status":"active","variants":[{"id":{{variant}}},{"id":{{variant + 1}},"barcode":"{{B.Value.GiftCardBarcode}}"}]}]"""));
 
         Assert.Equal(0, Run(shop, "MAP-STYLES"));
 
         Assert.Equal(new[] { B.Value.GiftCard.ToString(), B.Value.GiftCard.ToString() }, new[] { "SHPAP-GiftCard", "SHPAP-Styles" }.Select(t => Key(t, exportKey: (variant + 1).ToString())));
+
+        // A gift card style without a barcode is no variant's, not even of one without a barcode;
+        // MAP-PRODUCTS passes over the product whose first variant has no barcode.
+        var settings = Settings(shop);
+        using (var uow = Hqr.UnitOfWork()) { var bare = new Styles(uow) { Code = Hqr.Unique("S") }; uow.CommitChanges(); settings["shpapGiftCard"] = bare.StyleId.ToString(); }
+        Assert.Equal(0, DordeTorRun.Main(settings, "SHPAP", "MAP-STYLES"));
+        Assert.Equal(0, Run(shop, "MAP-PRODUCTS"));
+        Assert.Null(Key("SHPAP-Products", exportKey: product.ToString()));
     }
 
     [Fact]
@@ -550,6 +580,9 @@ public class ShopifyTests
         string shop = VoucherShop.Value;
         int number = Number();
         string[] codes;
+        // Fifty cards made first: the cards below are on the shop's second page (50 a page).
+        using (var uow = Hqr.UnitOfWork()) { for (int i = 0; i < 50; i++) Voucher(uow, 5m); uow.CommitChanges(); }
+        Assert.Equal(0, SyncVouchers());
         using (var uow = Hqr.UnitOfWork())
         {
             // The last two spent in stores, under the same movement number.

@@ -60,6 +60,7 @@ namespace DordeTor
             shpapStoreId = Program.Config.GetConnectionString("shpapStoreId");
             shpapFidelityCardTypeId = Program.Config.GetConnectionString("shpapFidelityCardTypeId");
             shpapGiftCard = Convert.ToInt32(Program.Config.GetConnectionString("shpapGiftCard"));
+            shpapVoucherGeneratorId = Convert.ToInt32(voucherGeneratorId);
             // The retry policy applies to every ShopifySharp service created afterwards, in this
             // class and elsewhere in the process.
             ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true)); //this is a shopity wrapper configuring it to retry on 429 requests;
@@ -165,7 +166,10 @@ namespace DordeTor
 
 
             // Orders are selected by creation time from the stored timestamp, with any status.
-            // Updates to older orders are not fetched by this query.
+            // Updates to older orders are not fetched by this query. The start time is stored once
+            // every order is saved, so a failed order and orders created during the run are read
+            // again by the next run.
+            DateTime startOfImport = DateTime.Now;
             DateTime ts = GetTimestamp(IOManager.ApiEntity.Orders);
             OrderService orderService = new OrderService(shpapURL, shpapApiKey);
             IEnumerable<Order> sfOrders = await GetOrdersUpdatedAfter(ts);
@@ -174,12 +178,10 @@ namespace DordeTor
             {
 
                 OrderDTO iposOrder = ConvertToOrderDTO(sfOrder);
-                // The timestamp is written as the current time for each order before that order is
-                // saved.
-                SetTimestamp(ApiEntity.Orders, DateTime.Now);
                 SaveOrderInDb(iposOrder);
                 await ProcessCustomer(sfOrder.Customer);
             }
+            SetTimestamp(ApiEntity.Orders, startOfImport);
         }
 
         public async Task ImportCustomer(long shopifyCustomerId)
@@ -223,8 +225,14 @@ namespace DordeTor
             // zone is.
             var filter = new CustomerSearchListFilter() { Query = "updated_at:>'" + ts.ToString("yyyy-MM-ddTHH:mm:sszzz") + "'" };
             ListResult<ShopifySharp.Customer> result = await service.SearchAsync(filter);
-            // Customers are handled oldest update first.
-            return result.Items.OrderBy(x => x.UpdatedAt);
+            List<ShopifySharp.Customer> customers = result.Items.ToList();
+            // Every page is read, then customers are handled oldest update first.
+            while (result.HasNextPage)
+            {
+                result = await service.SearchAsync(result.GetNextPageFilter());
+                customers.AddRange(result.Items);
+            }
+            return customers.OrderBy(x => x.UpdatedAt);
         }
 
 
@@ -235,7 +243,13 @@ namespace DordeTor
             var filter = new OrderListFilter { CreatedAtMin = ts, Status = "any" };
 
             ListResult<Order> result = (await service.ListAsync(filter));
-            return result.Items.OrderBy(x => x.UpdatedAt);
+            List<Order> orders = result.Items.ToList();
+            while (result.HasNextPage)
+            {
+                result = await service.ListAsync(result.GetNextPageFilter());
+                orders.AddRange(result.Items);
+            }
+            return orders.OrderBy(x => x.UpdatedAt);
         }
         private async Task ProcessCustomer(ShopifySharp.Customer sfCustomer)
         {
@@ -356,33 +370,33 @@ namespace DordeTor
                 // Dates are written as dd/MM/yyyy, the same format GetMetafieldValueAsDate parses
                 // on import. For example, the 5th of March is stored as 05/03 followed by the
                 // year. Keep both sides on one format or the round trip breaks.
-                if (contact.BirthDate != null && (!metafields.Items.Where(mf => mf.Key == META_birthday && mf.Value.ToString() == (contact.BirthDate)?.ToString("dd/MM/yyyy")).Any()))
+                if (contact.BirthDate != null && (!metafields.Items.Where(mf => mf.Key == META_birthday && mf.Value.ToString() == (contact.BirthDate)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any()))
                 {
                     await UpdateDateMetaFields(
-                       contact.BirthDate?.ToString("dd/MM/yyyy"),
+                       contact.BirthDate?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
                        customerId, metaFieldService, META_birthday);
                     LogHelper.LogDebug($"Birth date  '" + contact.BirthDate?.ToString() + "' update ");
                 }
 
-                if (contact.BirthDateChild1 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child1 && mf.Value.ToString() == (contact.BirthDateChild1)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild1 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child1 && mf.Value.ToString() == (contact.BirthDateChild1)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
                     await UpdateDateMetaFields(
-                       contact.BirthDateChild1?.ToString("dd/MM/yyyy"),
+                       contact.BirthDateChild1?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
                        customerId, metaFieldService, META_birth_date_child1);
                     LogHelper.LogDebug($"Birth date child 1 '" + contact.BirthDateChild1?.ToString() + "' update ");
                 }
 
 
-                if (contact.BirthDateChild2 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child2 && mf.Value.ToString() == (contact.BirthDateChild2)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild2 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child2 && mf.Value.ToString() == (contact.BirthDateChild2)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.BirthDateChild2?.ToString("dd/MM/yyyy"), customerId, metaFieldService, META_birth_date_child2);
+                    await UpdateDateMetaFields(contact.BirthDateChild2?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_birth_date_child2);
                     LogHelper.LogDebug($"Birth date child 2 '" + contact.BirthDateChild2?.ToString() + "' update ");
                 }
 
 
-                if (contact.BirthDateChild3 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child3 && mf.Value.ToString() == (contact.BirthDateChild3)?.ToString("dd/MM/yyyy")).Any())
+                if (contact.BirthDateChild3 != null && !metafields.Items.Where(mf => mf.Key == META_birth_date_child3 && mf.Value.ToString() == (contact.BirthDateChild3)?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.BirthDateChild3?.ToString("dd/MM/yyyy"), customerId, metaFieldService, META_birth_date_child3);
+                    await UpdateDateMetaFields(contact.BirthDateChild3?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_birth_date_child3);
                     LogHelper.LogDebug($"Birth date child 3 '" + contact.BirthDateChild3?.ToString() + "' update ");
                 }
 
@@ -403,9 +417,9 @@ namespace DordeTor
                     await UpdateDateMetaFields(contact.AuthThirdPartiesAnalysis.ToString(), customerId, metaFieldService, META_auth_third_parties);
                     LogHelper.LogDebug($"Authorization for  third parties analysis '" + contact.AuthThirdPartiesAnalysis.ToString() + "' update ");
                 }
-                if (contact.PrivacySignTime != null && !metafields.Items.Where(mf => mf.Key == META_privacy_signed_time && mf.Value.ToString() == contact.PrivacySignTime.ToString()).Any())
+                if (contact.PrivacySignTime != null && !metafields.Items.Where(mf => mf.Key == META_privacy_signed_time && mf.Value.ToString() == contact.PrivacySignTime?.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)).Any())
                 {
-                    await UpdateDateMetaFields(contact.PrivacySignTime.ToString(), customerId, metaFieldService, META_privacy_signed_time);
+                    await UpdateDateMetaFields(contact.PrivacySignTime?.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), customerId, metaFieldService, META_privacy_signed_time);
                     LogHelper.LogDebug($"Authorization for  third parties analysis '" + DateTime.Now.ToString() + "' update ");
 
                 }
@@ -514,12 +528,12 @@ namespace DordeTor
             iposCustomerDto.ExternalId = sfCustomer.Id.ToString();
             iposCustomerDto.FirstName = sfCustomer.FirstName;
             iposCustomerDto.LastName = sfCustomer.LastName;
-            iposCustomerDto.StreetName = sfCustomer.DefaultAddress.Address1;
-            iposCustomerDto.StreetNumber = sfCustomer.DefaultAddress.Address2;
-            iposCustomerDto.City = sfCustomer.DefaultAddress.City;
-            iposCustomerDto.PostalCode = sfCustomer.DefaultAddress.Zip;
-            iposCustomerDto.RegionCode = sfCustomer.DefaultAddress.ProvinceCode;
-            iposCustomerDto.CountryCodeISO = sfCustomer.DefaultAddress.CountryCode;
+            iposCustomerDto.StreetName = sfCustomer.DefaultAddress?.Address1;
+            iposCustomerDto.StreetNumber = sfCustomer.DefaultAddress?.Address2;
+            iposCustomerDto.City = sfCustomer.DefaultAddress?.City;
+            iposCustomerDto.PostalCode = sfCustomer.DefaultAddress?.Zip;
+            iposCustomerDto.RegionCode = sfCustomer.DefaultAddress?.ProvinceCode;
+            iposCustomerDto.CountryCodeISO = sfCustomer.DefaultAddress?.CountryCode;
             iposCustomerDto.Email = sfCustomer.Email;
             iposCustomerDto.MobilePhoneNumber = sfCustomer.Phone;
             // Sensitive-data authorization is always set to true for imported web customers.
@@ -669,9 +683,9 @@ namespace DordeTor
             orderDto.VouhcerGeneratorId = shpapVoucherGeneratorId;
 
             orderDto.InvoiceContactEmail = sfOrder.Customer.Email;
-            // The DTO is newly created, so this branch always runs. It requires a shipping address
-            // on the order.
-            if (orderDto.DeliveryAddress == null)
+            // The DTO is newly created, so this branch runs for every order with a shipping address;
+            // an order without one (picked up, or a gift card) gets no delivery address.
+            if (orderDto.DeliveryAddress == null && sfOrder.ShippingAddress != null)
             {
                 orderDto.DeliveryAddress = new DeliveryAddressDTO();
                 orderDto.DeliveryAddress.Name = null;
@@ -1033,7 +1047,7 @@ namespace DordeTor
                         #region Maps Styles
                         // A variant whose barcode equals the configured gift card style's barcode
                         // is also mapped under GiftCard, in addition to the normal Styles map.
-                        if (pv.Barcode == GetBarcodeFromStyle(shpapGiftCard))
+                        if (style != null && pv.Barcode == GetBarcodeFromStyle(shpapGiftCard))
                         {
                             MapKeys(ApiEntity.GiftCard, style.StyleId.ToString(), pv.Id.ToString(), false);
                         }
@@ -1082,13 +1096,14 @@ namespace DordeTor
                     ProductVariant productVariant = p.Variants.FirstOrDefault();
                     string barcode = productVariant.Barcode;
 
-                    string productId = GetStyleFromBarcode(barcode).ProductId.ProductId;
+                    string productId = GetStyleFromBarcode(barcode)?.ProductId.ProductId;
 
                     #region Maps products selecting variant 0 barcode 
 
                     // Products already present in the SHPAP-Products export map are left
-                    // unchanged, so an existing mapping is never overwritten.
-                    if (unitOfWork.Query<ExportData>().Where(x => x.ExportType.ToString() == "SHPAP-Products" && x.InternalKey == productId).FirstOrDefault() == null)
+                    // unchanged, so an existing mapping is never overwritten. A barcode unknown
+                    // in IPOS maps nothing.
+                    if (productId != null && unitOfWork.Query<ExportData>().Where(x => x.ExportType.ToString() == "SHPAP-Products" && x.InternalKey == productId).FirstOrDefault() == null)
                     {
 
                         MapKeys(ApiEntity.Products, productId, p.Id.ToString(), false);
@@ -1520,6 +1535,12 @@ namespace DordeTor
             await SyncVouchersToShopify(giftCardService, giftCardAdjustmentService, iposVouchersList);
             ListResult<GiftCard> shopifyGiftCards = await GetModifiedGiftCards(giftCardService, ts);
             await SyncGiftCardToIpos(giftCardAdjustmentService, shopifyGiftCards);
+            // Every page of changed cards is read back.
+            while (shopifyGiftCards.HasNextPage)
+            {
+                shopifyGiftCards = await giftCardService.SearchAsync(shopifyGiftCards.GetNextPageFilter());
+                await SyncGiftCardToIpos(giftCardAdjustmentService, shopifyGiftCards);
+            }
 
             SetTimestamp(IOManager.ApiEntity.Vouchers, start);
         }
