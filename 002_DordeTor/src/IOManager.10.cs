@@ -67,7 +67,6 @@ namespace DordeTor
         public void CreateEntranceGoodsFromSupplier(List<EntranceGoods> entranceGoods)
         {
             var list = new List<IposCoreXPO.HQR.EntranceGoods>();
-            var listEGOD = new List<IposCoreXPO.HQR.EntranceGoodsOrderDetails>();
 
             foreach (var eg in entranceGoods)
             {
@@ -103,7 +102,6 @@ namespace DordeTor
                     {
                         entranceGoodsOrderEntity = new IposCoreXPO.HQR.EntranceGoodsOrderDetails(unitOfWork);
                         entranceGoodsOrderEntity.EntranceGoodsOrderDetailId = Guid.NewGuid();
-                        listEGOD.Add(entranceGoodsOrderEntity);
                     }
 
                     // Style and season are looked up by barcode and lot number. When either is not
