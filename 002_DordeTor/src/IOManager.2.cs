@@ -99,6 +99,7 @@ public partial class IOManager {
 				if(hqrColor == null)
 				{
 					hqrColor = new HQR.Colors(unitOfWork);
+					colors.Add(hqrColor);
 				}
 			
 	            hqrColor.Code = apiColor.Code;

@@ -525,8 +525,8 @@ public partial class IOManager
             else
             {
                 style = unitOfWork?.FindObject<Styles>(CriteriaOperator.Parse("ProductId = ? AND SizeId = ? AND ColorId = ?", product.ProductId, defaultSize, defaultColor));
-                // Throws if the product has no styles at all, since index 0 does not exist.
-                if (style == null) style = product.StylesCollection[0];
+                // A product with no styles at all leaves style null, which fails below.
+                if (style == null) style = product.StylesCollection.FirstOrDefault();
             }
 
             if (style == null)

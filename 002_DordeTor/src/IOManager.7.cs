@@ -256,8 +256,7 @@ namespace DordeTor
 
 
         /// <summary>
-        /// Both period bounds are inclusive here. GetOrderStatuses excludes both bounds, so an
-        /// order modified exactly at fromData or toDate is listed here but gets no status there.
+        /// Both period bounds are inclusive here, as in GetOrderStatuses.
         /// </summary>
         public List<OrderDTO> GetOrders(DateTime fromData, DateTime toDate, string storeCode = null)
         {
@@ -294,7 +293,7 @@ namespace DordeTor
 
         /// <summary>
         /// Reports each order in the period as DELIVERED or ORDERED, keyed by its external code.
-        /// Both period bounds are exclusive.
+        /// Both period bounds are inclusive.
         /// </summary>
         public List<OrderStatus> GetOrderStatuses(DateTime fromData, DateTime toDate, string storeCode)
         {
@@ -304,11 +303,11 @@ namespace DordeTor
 
             if (storeCode == null)
             {
-                 orders = query.Where(x => x.ModifyTime > fromData && x.ModifyTime < toDate).ToList();
+                 orders = query.Where(x => x.ModifyTime >= fromData && x.ModifyTime <= toDate).ToList();
             }
             else
             {
-                 orders = query.Where(x => x.ModifyTime > fromData && x.ModifyTime < toDate && x.CreateStoreId.Code == storeCode).ToList();
+                 orders = query.Where(x => x.ModifyTime >= fromData && x.ModifyTime <= toDate && x.CreateStoreId.Code == storeCode).ToList();
             }
 
 

@@ -355,7 +355,7 @@ namespace DordeTor
 
                 if (!string.IsNullOrEmpty(orderDetailDto.VatCode))
                 {
-                    var vatFromVatCode = this.unitOfWork.FindObject<CountryVats>(CriteriaOperator.Parse("Code = ?", orderDetailDto.VatCode));
+                    var vatFromVatCode = this.unitOfWork.FindObject<CountryVats>(CriteriaOperator.Parse("Code = ? AND CountryId = ?", orderDetailDto.VatCode, createStore.CompanyId.CountryId));
                     if (vatFromVatCode == null)
                     {
                         throw new AppException(errorCode: "ERR_ORD_VATCODE_NOTFOUND", message: $"OrderDetail.VatCode: '{orderDetailDto.VatCode}' not found in IPOS in CountryVats");

@@ -254,7 +254,7 @@ namespace DordeTor
             }
             if (style == null && orderDetailDto.ProductCode != null)
             {
-                style = unitOfWork.FindObject<Products>(CriteriaOperator.Parse("Code = ?", orderDetailDto.ProductCode)).StylesCollection[0];
+                style = unitOfWork.FindObject<Products>(CriteriaOperator.Parse("Code = ?", orderDetailDto.ProductCode))?.StylesCollection.FirstOrDefault();
             }
             return style;
         }

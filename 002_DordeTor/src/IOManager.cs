@@ -117,7 +117,9 @@ namespace DordeTor
             catch (Exception ex)
             {
                 // A bad or missing logger section is only logged, so construction still continues.
+                // A configuration that could not be built is thrown on.
                 LogHelper.LogError("Error reading logger configuration", ex);
+                if (Program.Config == null) throw;
             }
         }
 
@@ -244,9 +246,10 @@ namespace DordeTor
                 //If not found, is a new productFamily. Must be created
                 if (LEproductFamily == null)
                 {
-                    // The new family is not added to LEproductFamilies, so a duplicate ExternalId
-                    // later in the same input creates a second row.
+                    // The new family is added to LEproductFamilies, so a duplicate ExternalId
+                    // later in the same input updates it instead of creating a second row.
                     LEproductFamily = new ProductFamilies(unitOfWork);
+                    LEproductFamilies.Add(LEproductFamily);
                 }
 
                 //update main fields
@@ -266,6 +269,7 @@ namespace DordeTor
                         if (LEproductSubfamily == null)
                         {
                             LEproductSubfamily = new ProductSubfamilies(unitOfWork);
+                            LEproductSubfamilies.Add(LEproductSubfamily);
                         }
                         LEproductSubfamily.Code = apiProductSubfamily.ExternalId;
                         LEproductSubfamily.Name = apiProductSubfamily.Name;

@@ -253,7 +253,7 @@ namespace DordeTor
 
             // A separate Session is used, so each Save writes that contact on its own, and
             // contacts saved before a failure stay saved.
-            var uow = new Session();
+            using var uow = new Session();
             bool stopOnFirstError = true;
             int errorcount = 0;
 
@@ -451,7 +451,7 @@ namespace DordeTor
                     // Each failed customer is counted and logged with its ExternalId and name.
                     errorcount++;
                     LogHelper.LogError($"Could not import Customer {apiCustomer.ExternalId} {apiCustomer.FirstName} {apiCustomer.LastName}", ex);
-                    if (!stopOnFirstError)
+                    if (stopOnFirstError)
                     {
                         LogHelper.LogError("Stopped on first error, job canceled. Any contacts processed until now have been saved.", ex);
                         throw ex;

@@ -239,7 +239,7 @@ namespace DordeTor
                           ProductCode = g.Key.ProductCode,
                           ColorCode = g.Key.ColorCode,
                           SizeCode = g.Key.SizeCode,
-                          RowNumber = dd.DeliveryDocumentDetails.Where(x => x.ProductCode == g.Key.ProductCode).Min(x => x.RowNumber),
+                          RowNumber = g.Min(ddd => ddd.RowNumber),
                           Quantity = g.Sum(ddd => ddd.Quantity),
                           Barcode = g.Min(ddd => ddd.Barcode),
                           GrossUnitValueVatExcluded = g.Min(ddd => ddd.GrossUnitValueVatExcluded),
@@ -2190,6 +2190,7 @@ namespace DordeTor
             SaveProductAttributes2InDb(fileProductAttribute2);
             SaveProductAttributes3InDb(fileProductAttribute3);
             SaveProductAttributes4InDb(fileProductAttribute4);
+            SaveProductAttributes5(fileProductAttribute5);
         }
     }
 }

@@ -104,6 +104,18 @@ namespace DordeTor
             var content = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response.StatusCode} Content: {content}");
             var clusterList = JsonConvert.DeserializeObject<ContactClusterList>(content);
+            // Later pages of clusters are read as the details' pages below, so a detail can refer to any of them.
+            var page = clusterList;
+            while (!page.done)
+            {
+                using var pageRequest = new HttpRequestMessage(HttpMethod.Get, mirodorServiceRootURL + "/query/" + page.nextRecordsUrl.Substring(page.nextRecordsUrl.LastIndexOf("/") + 1));
+                pageRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
+                var pageResponse = httpClient.SendAsync(pageRequest).Result;
+                var pageContent = pageResponse.Content.ReadAsStringAsync().Result;
+                if (!pageResponse.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {pageResponse.StatusCode} Content: {pageContent}");
+                page = JsonConvert.DeserializeObject<ContactClusterList>(pageContent);
+                clusterList.records.AddRange(page.records);
+            }
 
             foreach (var beltelorCluster in clusterList.records)
             {
@@ -592,15 +604,15 @@ namespace DordeTor
                     // because the timestamp still advances after the batches.
                     if (p.Code == null) continue; // We cannot export a product without Code, as it would be considered a record creation by Salesforce
                     // An empty name becomes a non-breaking space. Trim removes that as whitespace,
-                    // so such names are then sent as "-".
-                    if (String.IsNullOrEmpty(p.Name)) p.Name = "\u00A0";
+                    // so such names are then sent as "-". The product itself keeps its name.
+                    var name = String.IsNullOrEmpty(p.Name) ? "\u00A0" : p.Name;
 
                     var row = new ProductRecord
                     {
                         attributes = new ProductAttributes(),
                         BELTELOR_ProductId__c = p.ProductId,
                         BELTELOR_ProdCode__c = p.Code,
-                        Name = (p.Name.Trim() == "") ? "-" : p.Name,
+                        Name = (name.Trim() == "") ? "-" : name,
                         Description = p.Description,
                         BELTELOR_ProductFamilyId__c = p.ProductSubfamilyId.ProductFamilyId.ProductFamilyId,
                         BELTELOR_ProductSubfamilyId__c = p.ProductSubfamilyId.ProductSubfamilyId,

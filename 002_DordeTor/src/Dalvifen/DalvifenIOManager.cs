@@ -94,7 +94,7 @@ namespace DordeTor.Dalvifen
                 invprod.idArticulo = prod.Code;
                 invprod.desCorta = prod.Name;
                 invprod.desLarga = prod.Description;
-                invprod.idGS1 = prod.StylesCollection.First().StyleBarcodesCollection.FirstOrDefault()?.Barcode;
+                invprod.idGS1 = prod.StylesCollection.FirstOrDefault()?.StyleBarcodesCollection.FirstOrDefault()?.Barcode;
 
                 string? ProductSubfamilyKey = exportDataSubfamilies.FirstOrDefault(ed => ed.InternalKey == prod.ProductSubfamilyId.ProductSubfamilyId.ToString())?.ExportKey;
                 if (ProductSubfamilyKey == null) { throw new Exception($"ProductSubfamilyId {prod.ProductSubfamilyId.ProductSubfamilyId} not present in the mapping table. Add a row with InternalKey={prod.ProductSubfamilyId.ProductSubfamilyId} and ExternalKey=<DALVIFEN Subfamily Id>"); }
@@ -145,7 +145,7 @@ namespace DordeTor.Dalvifen
             // The catalogue file name is client id, year and two-digit month, so a second export
             // in the same month overwrites the first.
             string name = $"{idCliente}{DateTime.Now.Year}{DateTime.Now.Month.ToString().PadLeft(2, '0')}DeclaraArticulos.xml";
-            using FileStream file = new FileStream(name, FileMode.Create);
+            using FileStream file = new FileStream(Path.Combine(DalvifenExportDir, name), FileMode.Create);
             Serializer.Serialize(file, articulos);
         }
 

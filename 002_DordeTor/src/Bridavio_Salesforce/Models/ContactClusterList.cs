@@ -8,6 +8,8 @@ namespace DordeTor.Bridavio_Salesforce.Models
     /// </summary>
     public class ContactClusterList
     {
+        public bool done { get; set; }
+        public string nextRecordsUrl { get; set; }
         public List<ContactClusterRecord> records { get; set; }
     }
 
