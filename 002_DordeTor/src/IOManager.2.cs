@@ -603,6 +603,7 @@ public partial class IOManager {
 				if(hqrUnitOfMeasure == null)
 				{
 					hqrUnitOfMeasure = new HQR.UnitsOfMeasure(unitOfWork);
+					unitsOfMeasure.Add(hqrUnitOfMeasure);
 				}
 			
 				hqrUnitOfMeasure.Code = apiUnitOfMeasure.ExternalId;

@@ -300,6 +300,7 @@ namespace DordeTor
                 if (dbStore == null)
                 {
                     dbStore = new Stores(unitOfWork);                    
+                    dbStores.Add(dbStore);
                 }
 
                 dbStore.Code = apiStore.Code;
@@ -381,6 +382,7 @@ namespace DordeTor
                 if (dbVat == null)
                 {
                     dbVat = new Vats(unitOfWork);
+                    dbVats.Add(dbVat);
                 }
 
                 dbVat.Code = apiVat.Code;
@@ -393,6 +395,7 @@ namespace DordeTor
                 if (dbCountryVat == null)
                 {
                     dbCountryVat = new CountryVats(unitOfWork);
+                    dbCountryVats.Add(dbCountryVat);
 
                     // The fiscal printer department is set to 0 only on creation, so existing
                     // values survive later syncs.
