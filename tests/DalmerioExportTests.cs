@@ -12,7 +12,7 @@ namespace IposCore.Tests
         /// 45.00 net after a 5.00 discount), a manual movement of -2, an inventory, a VAT line (100 + 22) and a money movement of 122.</summary>
         record Day(string Store, string External, string Product, string Uom, int UserCode, string DiscountCause, string Promotion, string Vat, DateTime Date);
 
-        static Day MakeDay()
+        static Day MakeDay(bool promotion = true)
         {
             using var uow = Hqr.UnitOfWork();
             var company = DalmerioImportTests.Company1(uow);
@@ -33,12 +33,12 @@ namespace IposCore.Tests
             var receipt = new Receipts(uow) { StoreId = store, CashRegister = 6, Day = day, ReceiptNumber = 1323, ReceiptType = 'S', CreateTime = at10 };
             var sale = new Movements(uow) { StoreId = store, CashRegister = 6, Year = (short)day.Year, MovementTime = at10, SystemTime = at10, CauseId = cause, CSO = 'S', StyleId = style,
                 Quantity = 1, CurrencyId = eur, NetRowValueVatIncluded = 45, RowDiscountValue = 5, CashierUserId = user, ReceiptId = receipt, ReceiptRowIndex = 225 };
-            var discount = new MovementDiscounts(uow) { MovementId = sale, DiscountCauseId = new DiscountCauses(uow) { Code = "SC10" }, PromotionId = new Promotions(uow) { Code = Hqr.Unique("PR"), StartDate = day, EndDate = day, LastUpdateTime = day } };
+            var discount = new MovementDiscounts(uow) { MovementId = sale, DiscountCauseId = new DiscountCauses(uow) { Code = "SC10" }, PromotionId = promotion ? new Promotions(uow) { Code = Hqr.Unique("PR"), StartDate = day, EndDate = day, LastUpdateTime = day } : null };
             new Movements(uow) { StoreId = store, Year = (short)day.Year, MovementTime = at10, SystemTime = at10, CauseId = cause, CSO = 'S', StyleId = style, Quantity = -2, CurrencyId = eur };
             new Movements(uow) { StoreId = store, MovementTime = at10, SystemTime = at10, CauseId = cause, StyleId = style, Quantity = 4,
                 InventoryId = new Inventories(uow) { StoreId = store, InventoryNumber = 9, CertifyTime = day.AddHours(18) } };
             uow.CommitChanges();
-            return new Day(store.Code, store.ExternalCode, product.Code, uom.Code, user.UserCode, "SC10", discount.PromotionId.Code, vat.Code, day);
+            return new Day(store.Code, store.ExternalCode, product.Code, uom.Code, user.UserCode, "SC10", discount.PromotionId?.Code ?? "", vat.Code, day);
         }
 
         /// <summary>Marks what other tests left in HQR as exported, so that only this test's day is pending.</summary>
@@ -66,11 +66,13 @@ namespace IposCore.Tests
 
         static string At(string line, int start, int length) => line.Substring(start, length).Trim();
 
-        [Fact]
-        public void Export_ven_writes_one_sales_line_per_receipt_movement_of_the_close_once()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Export_ven_writes_one_sales_line_per_receipt_movement_of_the_close_once(bool promotion)
         {
             OthersExported();
-            var day = MakeDay();
+            var day = MakeDay(promotion);
             var dir = DordeTorRun.Folder("sapout");
 
             Assert.Equal(0, DordeTorRun.Main(Settings(dir), "DALMERIO", "EXPORT-VEN"));

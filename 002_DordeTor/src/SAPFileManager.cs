@@ -389,7 +389,8 @@ namespace DordeTor
             foreach (var movement in movements)
             {
                 // The discount cause code and promotion code come from the first discount on the
-                // movement. Both are null when the movement has no discounts.
+                // movement. Each is null when the movement has no discounts, or when its first
+                // discount has no cause or no promotion.
                 var BSTCD = GetDiscountCauseCode(movement);
                 var AKTNR = GetPromotionCode(movement);
 
@@ -1201,7 +1202,7 @@ namespace DordeTor
             }
 
             //Discount cause code of the first discount of the movement
-            return movement.MovementDiscountsCollection.FirstOrDefault().DiscountCauseId.Code;
+            return movement.MovementDiscountsCollection.FirstOrDefault().DiscountCauseId?.Code;
         }
 
         private string GetPromotionCode(Movements movement)
@@ -1212,7 +1213,7 @@ namespace DordeTor
             }
 
             //Promotion code of the first discount of the movement
-            return movement.MovementDiscountsCollection.FirstOrDefault().PromotionId.Code;
+            return movement.MovementDiscountsCollection.FirstOrDefault().PromotionId?.Code;
         }
 
 
