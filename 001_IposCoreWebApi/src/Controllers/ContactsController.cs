@@ -328,13 +328,13 @@ namespace IposCoreWebApi.Controllers
                 }
 
                 // CONTACT BIRTHDAY
-                var currentBirthday = GetCurrentBirthdayWithTolerance(contact.BirthDate.Value, 5);
+                var currentBirthday = GetCurrentBirthdayWithTolerance(contact.BirthDate.Value, DiscountDTO.PROMO_BIRTHDAY_OFFSET_DAYS);
                 if (currentBirthday == null)
                 {
                     throw new Exception($"Now it's not the contact's birthday!");
                 }
-                result.StartDate = currentBirthday.Value.AddDays(-5);
-                result.EndDate = currentBirthday.Value.AddDays(5);
+                result.StartDate = currentBirthday.Value.AddDays(-DiscountDTO.PROMO_BIRTHDAY_OFFSET_DAYS);
+                result.EndDate = currentBirthday.Value.AddDays(DiscountDTO.PROMO_BIRTHDAY_OFFSET_DAYS);
             }
             else
             {
