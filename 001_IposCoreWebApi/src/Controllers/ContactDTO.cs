@@ -239,7 +239,7 @@ namespace IposCoreWebApi.Controllers
             this.Mobile = model.Mobile;
             this.Fax = model.Fax;
             this.VatCode = this.IsLegalPerson ? model.VatCode : null;
-            this.BirthDate = this.IsLegalPerson ? (DateTime?)null : model.BirthDate;
+            this.BirthDate = this.IsLegalPerson ? null : model.BirthDate;
             this.BirthCity = !this.IsLegalPerson ? model.BirthCity : null;
             this.Gender = !this.IsLegalPerson ? model.Gender : null;
             this.EIDestinationCode = model.EIDestinationCode;

@@ -24,7 +24,7 @@ namespace IposCoreWebApi.Controllers
         [HttpGet]
         public IEnumerable<ContactDTO> Get(DateTime? updatedAfter = null, DateTime? updatedBefore = null)
         {
-            IQueryable<Contacts> query = uow.Query<Contacts>().AsQueryable();
+            IQueryable<Contacts> query = uow.Query<Contacts>();
             if(updatedAfter != null)
             {
                 query = query.Where(c => c.LastUpdateTime > updatedAfter); // si c'est un null on verra pas dans la requete.

@@ -22,7 +22,7 @@ namespace IposCoreWebApi.Controllers
         [HttpPost]
         public void Post(DeliveryDocument deliveryDocuments)
         {
-            IOManager iom = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", (UnitOfWork)null);
+            IOManager iom = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
             List<DeliveryDocument> list = new List<DeliveryDocument>();
             list.Add(deliveryDocuments);
             iom.SaveDeliveryDocumentsInDb(list);

@@ -147,7 +147,7 @@ namespace IposCoreWebApi.Controllers
                             VatCode = mov.VatId.Code,
                             VatRate = mov.VatRate,
                             Notes = mov.Notes
-                        }).ToList<ReceiptRow>();
+                        }).ToList();
 
                     foreach(var row in recToAdd.Rows)
                     {

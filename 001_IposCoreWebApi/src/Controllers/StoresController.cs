@@ -19,7 +19,7 @@ namespace IposCoreWebApi.Controllers
         [HttpGet]
         public IEnumerable<StoreDTO> Get()
         {
-            return  uow.Query<IposCoreXPO.HQR.Stores>().Select(i => new StoreDTO(uow,i)).ToList<StoreDTO>();
+            return  uow.Query<IposCoreXPO.HQR.Stores>().Select(i => new StoreDTO(uow,i)).ToList();
         }
 
 

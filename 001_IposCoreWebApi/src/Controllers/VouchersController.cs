@@ -29,7 +29,7 @@ namespace IposCoreWebApi.Controllers
             if (updatedBefore is null)
                 updatedBefore = DateTime.Now;
 
-            var vouchers = uow.Query<Vouchers>().Where(x=> x.ContactId != null).AsQueryable();
+            var vouchers = uow.Query<Vouchers>().Where(x=> x.ContactId != null);
 
             vouchers = vouchers.Where(x=> (x.ActivationTime > updatedAfter && x.ActivationTime < updatedBefore) ||
             (x.DisableTime > updatedAfter && x.DisableTime < updatedBefore && x.DisableTime < DateTime.Now.Date.AddDays(1))||
