@@ -22,9 +22,7 @@ namespace IposCoreWebApi.Controllers
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
 
             //Run rerieval logic
-            List<OrderStatus> statuses = m.GetOrderStatuses(fromTime, toTime, storeCode);
-
-            return statuses;
+            return m.GetOrderStatuses(fromTime, toTime, storeCode);
         }
 
         [Route("GetByExternalCode")]
@@ -34,9 +32,7 @@ namespace IposCoreWebApi.Controllers
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
 
             //Run rerieval logic
-            List<OrderStatus> statuses = m.GetOrderStatusByExternalCode(externalCode);
-
-            return statuses;
+            return m.GetOrderStatusByExternalCode(externalCode);
         }
     }
 }

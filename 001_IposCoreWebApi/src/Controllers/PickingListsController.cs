@@ -22,8 +22,7 @@ namespace IposCoreWebApi.Controllers
         public List<ProductContainer> Get(DateTime afterTime, DateTime beforeTime)
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
-            List<ProductContainer> productContainers = m.GetPickingListsFromDB(afterTime, beforeTime);
-            return productContainers;
+            return m.GetPickingListsFromDB(afterTime, beforeTime);
         }
     }
 }

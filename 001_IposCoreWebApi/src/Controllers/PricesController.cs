@@ -23,8 +23,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m=new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", null);
 
-            List<PriceOut> prices=m.GetPrices(storeCode, beforeTime, afterTime);
-            return prices;
+            return m.GetPrices(storeCode, beforeTime, afterTime);
         }
     }
 }

@@ -22,9 +22,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
 
-            List<Producer> producers = m.GetProducersFromDb();
-
-            return producers;
+            return m.GetProducersFromDb();
         }
     }
 }

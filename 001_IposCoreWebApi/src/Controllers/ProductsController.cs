@@ -23,8 +23,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
 
-            List<ProductDTO> products = m.GetProducts(fromData,toDate);
-            return products;
+            return m.GetProducts(fromData,toDate);
         }
     }
 }

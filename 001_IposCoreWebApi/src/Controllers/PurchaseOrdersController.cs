@@ -23,8 +23,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
 
-            List<PurchaseOrder> purchaseOrders = m.GetPurchaseOrders(updatedAfter, updatedBefore);
-            return purchaseOrders;
+            return m.GetPurchaseOrders(updatedAfter, updatedBefore);
         }
     }
 }

@@ -26,8 +26,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
 
-            List<Stock> stocks = m.GetStockbyBarcode(barcode, storeCode);
-            return stocks;
+            return m.GetStockbyBarcode(barcode, storeCode);
         }
 
         [Route("GetByTimeStamp")]
@@ -36,9 +35,7 @@ namespace IposCoreWebApi.Controllers
         {
             IOManager m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
 
-            List<Stock> stocks = m.GetStockByModifyTime(fromDate, toDate, storeCode);
-
-            return stocks;
+            return m.GetStockByModifyTime(fromDate, toDate, storeCode);
         }
     }
 }

@@ -20,8 +20,7 @@ namespace IposCoreWebApi.Controllers
         public IEnumerable<Supplier> Get()
         {
             var m = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", this.uow);
-            var res = m.GetSuppliersFromDB();
-            return res;
+            return m.GetSuppliersFromDB();
         }
     }
 }
