@@ -259,8 +259,7 @@ namespace IposCoreWebApi.Controllers
 
             if (model.FidelityCardsCollection.Count > 0)
             {
-                FidelityCards fid = model.FidelityCardsCollection[0];
-                this.FidelityCardBarcode = fid.CardBarcode;
+                this.FidelityCardBarcode = model.FidelityCardsCollection[0].CardBarcode;
             }
         }
 

@@ -197,8 +197,7 @@ namespace IposCoreWebApi.Controllers
             }
             contactsDTO.UpdateModel(uow, contact);
             uow.CommitChanges();  // confirmes les modif
-            contactsDTO = new ContactDTO(contact);
-            return Ok(contactsDTO);
+            return Ok(new ContactDTO(contact));
         }
 
         /// <summary>
@@ -217,12 +216,10 @@ namespace IposCoreWebApi.Controllers
                 return NotFound(new ErrorResult("ERR_NOTFOUND", $"The contact {contactId} was not found"));
 			}
 
-            List<VoucherDTO> result = uow.Query<Vouchers>()
+            return Ok(uow.Query<Vouchers>()
                 .Where(v => v.ContactId == contactId )
                 .Select(i => new VoucherDTO(uow, i))
-				.ToList();
-
-            return Ok(result);
+				.ToList());
         }
 
 
@@ -282,8 +279,7 @@ namespace IposCoreWebApi.Controllers
                 catch {
                 }
             }
-            var retour = specificVouchers.Concat(fidelityPromoDiscounts);
-            return Ok(retour);
+            return Ok(specificVouchers.Concat(fidelityPromoDiscounts));
         }
 
         /// <summary>

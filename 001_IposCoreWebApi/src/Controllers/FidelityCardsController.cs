@@ -225,13 +225,12 @@ namespace IposCoreWebApi.Controllers
 
                     var newBalance = GetAvailableBalance(fidelityCard.ContactId.ContactId);
 
-                    var ret = new TransactionResult { 
+                    return Ok(new TransactionResult { 
                         FidelityTransactionId = tx.ReceiptId, 
                         GeneratedVoucherCode = vchCode,    
                         OldBalance = availableBalance, 
                         NewBalance = newBalance,
-                    };
-                    return Ok(ret);
+                    });
                 }
                 catch {
                     uow2.ExplicitRollbackTransaction();
@@ -247,9 +246,8 @@ namespace IposCoreWebApi.Controllers
         }
 
         private int? GetAvailableBalance(Guid fidelityCardId) {
-            var q = uow.Query<Receipts>().Where(r => r.FidelityCardId == fidelityCardId)
+            return uow.Query<Receipts>().Where(r => r.FidelityCardId == fidelityCardId)
                             .Sum(r => (r.GainedPoints ?? 0) * r.TransactionSign - (r.UsedPoints ?? 0)); 
-            return q;
         }
 
     }
@@ -287,9 +285,8 @@ namespace IposCoreWebApi.Controllers
         public FidelityCardDTO(){}
         
         private int? GetAvailableBalance(UnitOfWork uow, Guid fidelityCardId) {
-            var q = uow.Query<Receipts>().Where(r => r.FidelityCardId == fidelityCardId)
+            return uow.Query<Receipts>().Where(r => r.FidelityCardId == fidelityCardId)
                             .Sum(r => (r.GainedPoints ?? 0) * r.TransactionSign - (r.UsedPoints ?? 0)); 
-            return q;
         }
 
         public FidelityCardDTO(UnitOfWork uow, FidelityCards model) {

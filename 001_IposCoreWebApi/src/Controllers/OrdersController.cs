@@ -19,8 +19,7 @@ namespace IposCoreWebApi.Controllers {
         public ActionResult<OrderDTO> Post(OrderDTO order) {
             try {
                 IOManager iOManager = new IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
-                order = iOManager.SaveOrderInDb(order);
-                return Ok(order);
+                return Ok(iOManager.SaveOrderInDb(order));
             }
             catch (Exception ex) {
                 return BadRequest(ex.Message);

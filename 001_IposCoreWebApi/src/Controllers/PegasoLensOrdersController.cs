@@ -39,7 +39,7 @@ namespace IposCoreWebApi.Controllers
             if (res == null)
                 return null;
 
-            JobResultDTO result = new JobResultDTO
+            return new JobResultDTO
             {
                 PegasoOrderNumber = res.PegasoOrderNumber,
                 ElaboratedOn = res.ElaboratedOn,
@@ -48,8 +48,6 @@ namespace IposCoreWebApi.Controllers
                 ExternalSystemJobId = res.ExternalSystemJobId,
                 ReceiptHandle = res.ReceiptHandle
             };
-
-            return result;
         }
     }
     public class JobResultDTO

@@ -23,9 +23,7 @@ namespace IposCoreWebApi.Controllers
         [HttpGet]
         public List<StoreDayClosure> Get(DateTime fromDate, DateTime toDate, int? storeId)
         {
-            List<StoreDayClosure> storedayClosures = GetStoreDayClosures(fromDate, toDate, storeId);
-
-            return storedayClosures;
+            return GetStoreDayClosures(fromDate, toDate, storeId);
         }
 
         private List<StoreDayClosure> GetStoreDayClosures(DateTime fromDate, DateTime toDate, int? storeId = default)
@@ -225,9 +223,7 @@ namespace IposCoreWebApi.Controllers
         {
             XPQuery<IposCoreXPO.HQR.StoreDayCloses> _Query = new XPQuery<IposCoreXPO.HQR.StoreDayCloses>(unitOfWork);
 
-            var sdcs = _Query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1);
-
-            return sdcs.FirstOrDefault();
+            return _Query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
         }
     }
 }

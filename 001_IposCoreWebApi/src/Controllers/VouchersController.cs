@@ -37,9 +37,8 @@ namespace IposCoreWebApi.Controllers
                                   && x.ExpireDate.Value.Date.AddDays(1) < updatedBefore 
                                   && x.ExpireDate.Value.Date.AddDays(1) < DateTime.Now.Date.AddDays(1)));
 
-            var res = vouchers.OrderByDescending(x => x.ActivationTime)
+            return vouchers.OrderByDescending(x => x.ActivationTime)
                .Select(i => new VoucherDTO(uow,i)).ToList();
-            return res;
         }
 
         [HttpGet("{voucherCode}")]
