@@ -21,8 +21,7 @@ namespace IposCoreXPO
             dictionaryXpo.GetDataStoreSchema(typeof(Contacts).Assembly);
 
             // IUnitOfWork
-            IDataLayer dataLayerXpo = DevExpress.Xpo.XpoDefault.GetDataLayer(connectionString, dictionaryXpo, DevExpress.Xpo.DB.AutoCreateOption.SchemaAlreadyExists, out objectsToDisposeOnDisconnect);
-            return dataLayerXpo;
+            return DevExpress.Xpo.XpoDefault.GetDataLayer(connectionString, dictionaryXpo, DevExpress.Xpo.DB.AutoCreateOption.SchemaAlreadyExists, out objectsToDisposeOnDisconnect);
         }
 
         public static string GenerateNewCardBarcodeEAN13(UnitOfWork transactionUnitOfWork, string keyTable, string prefix)
@@ -59,8 +58,7 @@ namespace IposCoreXPO
             }
             string barCode = prefix + counter.PadLeft(extraSpaceToPad, '0') + newCardSequence;
 
-            string barCodeCalculated = CalculateEan13(barCode);
-            return barCodeCalculated;
+            return CalculateEan13(barCode);
         }
 
         /// <summary>
@@ -70,12 +68,10 @@ namespace IposCoreXPO
         /// <returns></returns>
         public static string CalculateEan13(string input12char)
         {
-            string input = input12char;
             int sum = 0;
-            int checkDigit;
-            for (int i = input.Length; i >= 1; i--)
+            for (int i = input12char.Length; i >= 1; i--)
             {
-                int temp = Convert.ToInt32(input.Substring(i - 1, 1));
+                int temp = Convert.ToInt32(input12char.Substring(i - 1, 1));
                 if (i % 2 == 0)
                 {
                     sum = sum + temp * 3;
@@ -85,9 +81,8 @@ namespace IposCoreXPO
                     sum = sum + temp;
                 }
             }
-            checkDigit = (10 - (sum % 10)) % 10;
-            string calculatedResult = $"{input}{checkDigit}";
-            return calculatedResult;
+            int checkDigit = (10 - (sum % 10)) % 10;
+            return $"{input12char}{checkDigit}";
         }
     }
 }
