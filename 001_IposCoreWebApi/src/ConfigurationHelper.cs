@@ -5,9 +5,9 @@ namespace IposCoreWebApi
         public static string? HQRConnectionString => Config.GetConnectionString("HQR");
         public static IConfiguration Config { get; private set; }
 
-        public static void Initialize(IConfiguration Configuration)
+        public static void Initialize(IConfiguration configuration)
         {
-            Config = Configuration;
+            Config = configuration;
         }
     }
 }

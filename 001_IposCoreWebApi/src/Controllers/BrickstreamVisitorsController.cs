@@ -24,8 +24,8 @@ namespace IposCoreWebApi.Controllers
             using (StreamReader reader = new StreamReader(Request.Body))
             {
                 string body = await reader.ReadToEndAsync();
-                DordeTor.IOManager mag = new DordeTor.IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
-                mag.ConvertXMLToStoreVisitorTimeSlot(body);
+                DordeTor.IOManager ioManager = new DordeTor.IOManager(ConfigurationHelper.HQRConnectionString, "IPOS", uow);
+                ioManager.ConvertXMLToStoreVisitorTimeSlot(body);
             }
         }
     }

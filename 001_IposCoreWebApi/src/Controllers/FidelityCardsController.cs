@@ -109,8 +109,8 @@ namespace IposCoreWebApi.Controllers
                 }
                 finally { 
                     if(disposableObjects != null)
-                        foreach(var deepObj in disposableObjects) 
-                            deepObj.Dispose();
+                        foreach(var disposable in disposableObjects) 
+                            disposable.Dispose();
                 }
             }
 
@@ -157,7 +157,7 @@ namespace IposCoreWebApi.Controllers
             }
 
             //Create Transaction
-            byte CashRegister = 0;
+            byte cashRegister = 0;
             var ds = ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects, ConfigurationHelper.HQRConnectionString);
             using(var uow2 = new UnitOfWork(ds)) {
                 try {
@@ -190,7 +190,7 @@ namespace IposCoreWebApi.Controllers
                     var vch = new Vouchers(uow) {
                         VoucherGeneratorId = vchGen,
                         StoreId = store,
-                        CashRegister = CashRegister,
+                        CashRegister = cashRegister,
                         VoucherNumber = 1,
                         DiscountValue = redemptionStep.RedemptionValue,
                         DiscountPercentage = 0,
@@ -212,7 +212,7 @@ namespace IposCoreWebApi.Controllers
                     var mov = new VoucherMovements(uow) {
                         VoucherCode = vch,
                         StoreId = store,
-                        CashRegister = CashRegister,
+                        CashRegister = cashRegister,
                         MovementNumber = 0,
                         ReceiptId = tx.ReceiptId,
                         ReceiptDay = tx.Day,
@@ -238,8 +238,8 @@ namespace IposCoreWebApi.Controllers
                 }
                 finally { 
                     if(disposableObjects != null)
-                        foreach(var deepObj in disposableObjects) 
-                            deepObj.Dispose();
+                        foreach(var disposable in disposableObjects) 
+                            disposable.Dispose();
 
                 }
             }

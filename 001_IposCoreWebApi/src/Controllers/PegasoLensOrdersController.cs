@@ -30,23 +30,23 @@ namespace IposCoreWebApi.Controllers
             string supplierId = Request.Headers["supplierId"];
             string topicId = Request.Headers["topicId"];
 
-            PegasoIOManager x = new PegasoIOManager(ConfigurationHelper.HQRConnectionString,
+            PegasoIOManager pegasoManager = new PegasoIOManager(ConfigurationHelper.HQRConnectionString,
                 user, accessKeyId, secretAccessKey, sendJobURL, readJobResultURL, clientSupplierId,
                 serialNumber, companyCode, supplierId, topicId);
-            await x.SendJobAsync(json, externalSystemJobId);
-            JobResults res = await x.ReadJobResultWithWaitAsync(externalSystemJobId, 180);
+            await pegasoManager.SendJobAsync(json, externalSystemJobId);
+            JobResults jobResult = await pegasoManager.ReadJobResultWithWaitAsync(externalSystemJobId, 180);
             
-            if (res == null)
+            if (jobResult == null)
                 return null;
 
             return new JobResultDTO
             {
-                PegasoOrderNumber = res.PegasoOrderNumber,
-                ElaboratedOn = res.ElaboratedOn,
-                Status = res.Status,
-                Error = res.Error,
-                ExternalSystemJobId = res.ExternalSystemJobId,
-                ReceiptHandle = res.ReceiptHandle
+                PegasoOrderNumber = jobResult.PegasoOrderNumber,
+                ElaboratedOn = jobResult.ElaboratedOn,
+                Status = jobResult.Status,
+                Error = jobResult.Error,
+                ExternalSystemJobId = jobResult.ExternalSystemJobId,
+                ReceiptHandle = jobResult.ReceiptHandle
             };
         }
     }

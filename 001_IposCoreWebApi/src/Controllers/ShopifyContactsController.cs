@@ -11,7 +11,7 @@ namespace IposCoreWebApi.Controllers
     [ApiController]
     public class ShopifyContactsController : ControllerBase
     {
-        private static object mylock = new object();
+        private static object importLock = new object();
         private UnitOfWork uow;
 
         public ShopifyContactsController(UnitOfWork uow)
@@ -25,7 +25,7 @@ namespace IposCoreWebApi.Controllers
             if (shopifyCustomer == null)
                 throw new Exception("Did not receive a valid Customer object");
 
-            lock (mylock)
+            lock (importLock)
             {
                 ShopifyIOManager m = new ShopifyIOManager(uow, ConfigurationHelper.HQRConnectionString);
                 m.ImportCustomer(shopifyCustomer.id).Wait();

@@ -11,7 +11,7 @@ namespace IposCoreWebApi.Controllers
     [ApiController]
     public class ShopifyOrdersController : ControllerBase
     {
-        private static object mylock = new object();
+        private static object importLock = new object();
         private UnitOfWork uow;
 
         public ShopifyOrdersController(UnitOfWork uow)
@@ -25,7 +25,7 @@ namespace IposCoreWebApi.Controllers
             if (shopifyOrder == null)
                 throw new Exception("Did not receive a valid order object");
 
-            lock (mylock)
+            lock (importLock)
             {
                 ShopifyIOManager m = new ShopifyIOManager(uow, ConfigurationHelper.HQRConnectionString);
                 m.ImportOrder(shopifyOrder.id).Wait();

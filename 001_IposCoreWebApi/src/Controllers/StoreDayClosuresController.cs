@@ -221,9 +221,9 @@ namespace IposCoreWebApi.Controllers
 
         private IposCoreXPO.HQR.StoreDayCloses GetPreviousStoreDayClose(IposCoreXPO.HQR.StoreDayCloses sdc)
         {
-            XPQuery<IposCoreXPO.HQR.StoreDayCloses> _Query = new XPQuery<IposCoreXPO.HQR.StoreDayCloses>(unitOfWork);
+            XPQuery<IposCoreXPO.HQR.StoreDayCloses> query = new XPQuery<IposCoreXPO.HQR.StoreDayCloses>(unitOfWork);
 
-            return _Query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
+            return query.Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
         }
     }
 }
