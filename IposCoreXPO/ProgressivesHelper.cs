@@ -49,14 +49,14 @@ namespace IposCoreXPO
             int keyYearLength = 1;
             string counter = progressive.Counter.ToString();
             // create a random number to push the card sequence in order to avoid "last card used" hacks.
-            string newCardSequence = RandomNumberGenerator.GetInt32(99).ToString("00");
+            string randomSuffix = RandomNumberGenerator.GetInt32(99).ToString("00");
             // lenght for new progressive
-            int extraSpaceToPad = 13 - (prefix.Length + newCardSequence.Length + keyYearLength);
+            int extraSpaceToPad = 13 - (prefix.Length + randomSuffix.Length + keyYearLength);
             if (extraSpaceToPad < 0 || extraSpaceToPad > 13)
             {
                 throw new Exception("The calculate barcode lenght is invalid. Check the barcode prefix for FidelityCard/Voucher");
             }
-            string barCode = prefix + counter.PadLeft(extraSpaceToPad, '0') + newCardSequence;
+            string barCode = prefix + counter.PadLeft(extraSpaceToPad, '0') + randomSuffix;
 
             return CalculateEan13(barCode);
         }
@@ -71,14 +71,14 @@ namespace IposCoreXPO
             int sum = 0;
             for (int i = input12char.Length; i >= 1; i--)
             {
-                int temp = Convert.ToInt32(input12char.Substring(i - 1, 1));
+                int digit = Convert.ToInt32(input12char.Substring(i - 1, 1));
                 if (i % 2 == 0)
                 {
-                    sum = sum + temp * 3;
+                    sum = sum + digit * 3;
                 }
                 else
                 {
-                    sum = sum + temp;
+                    sum = sum + digit;
                 }
             }
             int checkDigit = (10 - (sum % 10)) % 10;
