@@ -12,8 +12,8 @@ public class FidelityCardsTests
 {
     static readonly HttpClient client = WebApi.Client();
 
-    static void Receipt(DevExpress.Xpo.UnitOfWork uow, Stores store, Contacts card, char type, int sign, int? gained, int? used, int day) =>
-        new Receipts(uow) { StoreId = store, Day = new DateTime(2026, 1, day), ReceiptType = type, TransactionSign = sign, GainedPoints = gained, UsedPoints = used, FidelityCardId = card.ContactId, TotalAmount = 10 * day };
+    static void Receipt(DevExpress.Xpo.UnitOfWork uow, Stores store, Contacts cardContact, char type, int sign, int? gained, int? used, int day) =>
+        new Receipts(uow) { StoreId = store, Day = new DateTime(2026, 1, day), ReceiptType = type, TransactionSign = sign, GainedPoints = gained, UsedPoints = used, FidelityCardId = cardContact.ContactId, TotalAmount = 10 * day };
 
     [Fact]
     public async Task Cards_are_listed_and_read_with_their_points_balance_and_transactions()
@@ -53,8 +53,8 @@ public class FidelityCardsTests
         var counter = Progressive(uow, "FidelityCards").Counter + 1;
         uow.CommitChanges();
         var (id, store) = (contact.ContactId, s.StoreId);
-        Task<HttpResponseMessage> Create(Guid contact, int cardType, int at) =>
-            client.PostAsync($"/api/FidelityCards/CreateVirtualFidelityCard?contactId={contact}&fidelityCardTypeId={cardType}&activationStoreId={at}", null);
+        Task<HttpResponseMessage> Create(Guid contact, int cardType, int storeId) =>
+            client.PostAsync($"/api/FidelityCards/CreateVirtualFidelityCard?contactId={contact}&fidelityCardTypeId={cardType}&activationStoreId={storeId}", null);
 
         string barcode;
         var harmony = new Harmony("ipos.tests.random"); // the random part is one digit, 7
