@@ -34,12 +34,8 @@ namespace IposCoreWebApi.Controllers
 
             if (storeId.HasValue)
                 queryStoreDayCloses = queryStoreDayCloses.Where(x => x.StoreId.StoreId == storeId);
-            using var storeDayClosures = queryStoreDayCloses.GetEnumerator();
-
-            while (storeDayClosures.MoveNext())
+            foreach (var sdc in queryStoreDayCloses)
             {
-                var sdc = storeDayClosures.Current;
-
                 var sdcToAdd = new StoreDayClosure
                 {
                     StoreDayCloseId = sdc.StoreDayCloseId,
@@ -89,12 +85,8 @@ namespace IposCoreWebApi.Controllers
 
                 var receipts = unitOfWork.Query<IposCoreXPO.HQR.Receipts>().Where(x => x.CreateTime > previousCertifyTime && x.CreateTime < sdc.CertifyTime && x.StoreId.StoreId==sdc.StoreId.StoreId && x.CashRegister==sdc.CashRegister);
 
-                using var re = receipts.GetEnumerator();
-
-                while (re.MoveNext())
+                foreach (var receipt in receipts)
                 {
-                    var receipt = re.Current;
-
                     var recToAdd = new Receipt()
                     {
                         ReceiptId = receipt.ReceiptId,
