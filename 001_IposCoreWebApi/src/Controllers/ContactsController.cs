@@ -53,7 +53,7 @@ namespace IposCoreWebApi.Controllers
         /// <summary>
         /// Get destination contact by ID.
         /// </summary>
-        /// <param name="ContactId">Selected destination contact ID.</param>
+        /// <param name="contactId">Selected destination contact ID.</param>
         /// <returns>Returns the selected destination contact.</returns>
         [HttpGet("{contactId}")]
         [ProducesResponseType(200)]
@@ -100,7 +100,7 @@ namespace IposCoreWebApi.Controllers
         /// <summary>
         /// Create or update a destination contactModel object, matched by email, with passed JSON object.
         /// </summary>
-        /// <param name="contactsDTO">Set the destination contactModel object in JSON format.</param>
+        /// <param name="contactDTO">Set the destination contactModel object in JSON format.</param>
         /// <returns>Returns an object that has been created or updated.</returns>
         [Route("UpsertByEmail")]
         [HttpPost]
@@ -162,7 +162,7 @@ namespace IposCoreWebApi.Controllers
         /// <summary>
         /// Update the destination contactModel object with the selected ID and passed JSON object.
         /// </summary>
-        /// <param name="ContactId">Selected contactModel model ID.</param>
+        /// <param name="contactId">Selected contactModel model ID.</param>
         /// <param name="contactsDTO">Set the destination contactModel model object in JSON format.</param>
         /// <returns>Returns the object that has been changed.</returns>
 		[HttpPut("{contactId}")]
@@ -203,7 +203,7 @@ namespace IposCoreWebApi.Controllers
         /// <summary>
         /// Retrieves vouchers of specific contact
         /// </summary>
-        /// <param name="contactId">Contact Id (to edit)</param>
+        /// <param name="contactId">Contact Id</param>
         /// <returns>List of contact vouchers</returns>
         [HttpGet("{contactId}/Vouchers")]
         [ProducesResponseType(200)]

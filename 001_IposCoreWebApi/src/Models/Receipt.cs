@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace IposCoreWebApi.Models
 {
     /// <summary>
-    /// POST: api/Receipts
+    /// A receipt of a store day closure (GET api/StoreDayClosures)
     /// </summary>
     public class Receipt
     {

@@ -63,7 +63,7 @@ namespace IposCoreWebApi.Models
         public decimal NetRowValueVatIncluded { get; set; }
 
         /// <summary>
-        /// Vat Rate
+        /// Vat Code
         /// </summary>
         public string? VatCode { get; set; }
 
@@ -73,7 +73,7 @@ namespace IposCoreWebApi.Models
         public float VatRate { get; set; }
 
         /// <summary>
-        /// Row value Vat Excluded
+        /// Net unit value Vat excluded
         /// </summary>
         public decimal NetUnitValueVatExcluded { get; set; }
 

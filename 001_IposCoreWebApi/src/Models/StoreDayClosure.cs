@@ -54,7 +54,7 @@ namespace IposCoreWebApi.Models
         public List<MoneyMovements> MoneyMovements { get; set; }
 
         /// <summary>
-        /// Pay only Visa/Master/VisaMaster (to compare Payment Gateway report)
+        /// Receipts of the cash register since the previous closure
         /// </summary>
         public List<Receipt> Receipts { get; set; }
 
