@@ -58,7 +58,6 @@ namespace IposCoreWebApi.Controllers
             DiscountValue = promotion.EffectValueStep1 > 0 ? promotion.EffectValueStep1.Value : 0;
             this.StartDate = startDate;
             this.EndDate = endDate;
-            FidelityCards fid = contact.FidelityCardsCollection.FirstOrDefault();
             if (promotion.TriggerVoucherGeneratorId == null)
                 State = DiscountStates.Active;
             else if (uow.Query<Vouchers>().FirstOrDefault(x => x.PromotionId.PromotionId == promotion.PromotionId && x.ContactId == contact.ContactId) is Vouchers voucher)

@@ -12,7 +12,6 @@ namespace IposCoreWebApi.Controllers
     [ApiController]
     public class StockController : ControllerBase
     {
-        private static object mylock = new object();
         private UnitOfWork uow;
 
         public StockController(UnitOfWork uow)
