@@ -62,10 +62,8 @@ namespace IposCoreXPO
         }
 
         /// <summary>
-        /// Special EAN13 barCode
+        /// Appends the EAN-13 check digit to a 12-digit body.
         /// </summary>
-        /// <param name="input12char"></param>
-        /// <returns></returns>
         public static string CalculateEan13(string input12char)
         {
             int sum = 0;
