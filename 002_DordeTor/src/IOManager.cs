@@ -316,10 +316,10 @@ namespace DordeTor
             var LEproducers = new XPCollection<Producers>(unitOfWork);
             var LEproducerLines = new XPCollection<ProducerLines>(unitOfWork);
 
-            foreach (var fromProducer in apiProducers)
+            foreach (var apiProducer in apiProducers)
             {
                 // search the producer in LE db
-                var LEproducer = LEproducers.FirstOrDefault(x => x.Code == fromProducer.ExternalId);
+                var LEproducer = LEproducers.FirstOrDefault(x => x.Code == apiProducer.ExternalId);
                 // if not found create it new
                 if (LEproducer == null)
                 {
@@ -327,13 +327,13 @@ namespace DordeTor
                     LEproducers.Add(LEproducer);
                 }
                 // update data
-                LEproducer.Code = fromProducer.ExternalId;
-                LEproducer.Name = fromProducer.Name;
+                LEproducer.Code = apiProducer.ExternalId;
+                LEproducer.Name = apiProducer.Name;
 
-                if (fromProducer.ProducerLines != null)
-                    foreach (var fromProducerLines in fromProducer.ProducerLines)
+                if (apiProducer.ProducerLines != null)
+                    foreach (var apiProducerLine in apiProducer.ProducerLines)
                     {
-                        var LEproducerLine = LEproducerLines.FirstOrDefault(x => x.Code == fromProducerLines.ExternalId);
+                        var LEproducerLine = LEproducerLines.FirstOrDefault(x => x.Code == apiProducerLine.ExternalId);
                         if (LEproducerLine == null)
                         {
                             LEproducerLine = new ProducerLines(unitOfWork);
@@ -341,8 +341,8 @@ namespace DordeTor
                         }
                         // An existing line is reassigned to whichever producer lists it.
                         LEproducerLine.ProducerId = LEproducer;
-                        LEproducerLine.Code = fromProducerLines.ExternalId;
-                        LEproducerLine.Name = fromProducerLines.Name;
+                        LEproducerLine.Code = apiProducerLine.ExternalId;
+                        LEproducerLine.Name = apiProducerLine.Name;
 
                     }
             }
@@ -432,7 +432,7 @@ namespace DordeTor
         /// <returns>list of headers and details of available picking lists</returns>
         public List<ProductContainer> GetPickingListsFromDB(DateTime fromDate, DateTime toDate)
         {
-            List<ProductContainer> movWMSToExport = new();
+            List<ProductContainer> pickingLists = new();
 
             var pcQuery = new XPQuery<ProductContainers>(unitOfWork);
             var detailQuery = new XPQuery<ProductContainerDetails>(unitOfWork);
@@ -458,7 +458,7 @@ namespace DordeTor
                     // There is one query per detail row. If a style has several barcodes,
                     // whichever one FindObject returns is used, and the barcode stays null when
                     // there is none.
-                    var style = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("StyleId=?", pcd.StyleId));
+                    var styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("StyleId=?", pcd.StyleId));
                     var detail = new Models.ProductContainerDetail()
                     {
                         ProductCode = pcd.StyleId.ProductId.Code,
@@ -466,18 +466,18 @@ namespace DordeTor
                         RowNumber = pcd.RowId,
 
                     };
-                    if (style != null)
+                    if (styleBarcode != null)
                     {
-                        detail.Barcode = style.Barcode;
+                        detail.Barcode = styleBarcode.Barcode;
                     }
                     pickingList.ProductContainerDetails.Add(detail);
                 }
 
-                movWMSToExport.Add(pickingList);
+                pickingLists.Add(pickingList);
             }
 
 
-            return movWMSToExport;
+            return pickingLists;
         }
 
         
@@ -519,7 +519,7 @@ namespace DordeTor
         public List<ProductDTO> GetProducts(DateTime updateAfter, DateTime updateBefore)
         {
 
-            List<ProductDTO> Products = new List<ProductDTO>();
+            List<ProductDTO> products = new List<ProductDTO>();
 
 
             // The lower bound is included and the upper one left out, so consecutive windows that
@@ -548,24 +548,24 @@ namespace DordeTor
 
                 foreach (Styles s in p.StylesCollection)
                 {
-                    var prod = new StylesOut() { 
+                    var styleOut = new StylesOut() { 
                         StyleId = s.StyleId,
                         Color = s.ColorId.Name,
                         Size = s.SizeId.Code,
                     };
                     // Only the default barcode is exported. A style without one has a null
                     // Barcode.
-                    var item1 = s.StyleBarcodesCollection.FirstOrDefault(x => x.IsDefault == true);
-                    if (item1 != null)
+                    var defaultBarcode = s.StyleBarcodesCollection.FirstOrDefault(x => x.IsDefault == true);
+                    if (defaultBarcode != null)
                     {
-                        prod.Barcode = item1.Barcode;
+                        styleOut.Barcode = defaultBarcode.Barcode;
                     }
-                    product.Styles.Add(prod);
+                    product.Styles.Add(styleOut);
                 }
-                Products.Add(product);
+                products.Add(product);
             }
 
-            return Products;
+            return products;
         }
     }
 }
