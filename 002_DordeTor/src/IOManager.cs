@@ -393,7 +393,6 @@ namespace DordeTor
         {
 
             XPCollection<Producers> producers = new(unitOfWork);
-            XPCollection<ProducerLines> producerLines = new(unitOfWork);
             List<Producer> outputProducers = new List<Producer>();
             foreach (Producers producer in producers)
             {
@@ -405,8 +404,6 @@ namespace DordeTor
                     ProducerLines = new List<ProducerLine>()
                 };
 
-                // The producerLines collection above is not used. Lines come from each producer's
-                // own collection.
                 foreach (ProducerLines pl in producer.ProducerLinesCollection)
                 {
                     p.ProducerLines.Add(new ProducerLine()
@@ -435,7 +432,6 @@ namespace DordeTor
             List<ProductContainer> pickingLists = new();
 
             var pcQuery = new XPQuery<ProductContainers>(unitOfWork);
-            var detailQuery = new XPQuery<ProductContainerDetails>(unitOfWork);
 
             // fromDate is included and toDate left out, so consecutive windows that share their
             // boundary read each row once. The type codes are compared case-insensitively through
