@@ -185,11 +185,11 @@ namespace DordeTor
             defaultStore = unitOfWork.GetObjectByKey<Stores>(1);
 
 
-            #region Default PriceListsm
+            #region Default PriceLists
             defaultB2CPriceList = unitOfWork.FindObject<PriceLists>(CriteriaOperator.Parse("Code='B2C'"));
 
             defaultACQPriceList = unitOfWork.FindObject<PriceLists>(CriteriaOperator.Parse("Code='ACQ'"));
-            #endregion Default PriceListsm
+            #endregion Default PriceLists
         }
 
         public static B2CPriceLists GetB2CPriceList(UnitOfWork unitOfWork, int storeId)
@@ -265,7 +265,7 @@ namespace DordeTor
                     {
                         //Search in LE
                         var LEproductSubfamily = LEproductSubfamilies.FirstOrDefault(x => x.Code == apiProductSubfamily.ExternalId);
-                        //If not found, is a new productFamily. Must be created
+                        //If not found, is a new productSubfamily. Must be created
                         if (LEproductSubfamily == null)
                         {
                             LEproductSubfamily = new ProductSubfamilies(unitOfWork);
@@ -424,7 +424,7 @@ namespace DordeTor
         /// Return the list of available picking lists. A picking list is characterised by the external document as starting reference. 
         /// Each external document produces two picking lists: 
         /// 1. movements requested to exit the merch (of type PIL).
-        /// 2. movements registered as inventory movement charged to a third partner that sends the merch (DAT). 
+        /// 2. movements registered as inventory movement charged to a third partner that sends the merch (PAL). 
         /// </summary>
         /// <returns>list of headers and details of available picking lists</returns>
         public List<ProductContainer> GetPickingListsFromDB(DateTime fromDate, DateTime toDate)
@@ -488,9 +488,8 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// Save list of ProductDTOs
+        /// Saves a list of CreateUpdateProductDTOs
         /// </summary>
-        /// <param name="apiProducts"></param>
         public virtual void SaveProductsInDb(IList<Models.CreateUpdateProductDTO> apiProducts)
         {
             // Progress is printed every 100 products and after the last one. For example, with 250
