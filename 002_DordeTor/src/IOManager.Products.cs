@@ -31,7 +31,7 @@ public partial class IOManager {
 	{
 	    List<PurchaseOrder> purchaseOrders = new List<PurchaseOrder>();
 
-	    foreach (HQR.PurchaseOrders def in new XPQuery<HQR.PurchaseOrders>(unitOfWork)
+	    foreach (HQR.PurchaseOrders hqrPurchaseOrder in new XPQuery<HQR.PurchaseOrders>(unitOfWork)
 				 .Where(x => x.ModifyTime >= updateAfter && x.ModifyTime < updateBefore))
 	    {
 
@@ -40,15 +40,15 @@ public partial class IOManager {
 		// date throws InvalidOperationException and aborts the whole read.
 		PurchaseOrder purchaseOrder = new PurchaseOrder()
 		{
-		    PurchaseOrderID = def.PurchaseOrderGuid,
-		    OrderDate = def.DeliveryStartDate.Value,
-		    CreateDate = def.CreateTime,
-		    OrderNumber = def.PurchaseOrderId,
-		    SupplierCode = def.SupplierId.Code,
+		    PurchaseOrderID = hqrPurchaseOrder.PurchaseOrderGuid,
+		    OrderDate = hqrPurchaseOrder.DeliveryStartDate.Value,
+		    CreateDate = hqrPurchaseOrder.CreateTime,
+		    OrderNumber = hqrPurchaseOrder.PurchaseOrderId,
+		    SupplierCode = hqrPurchaseOrder.SupplierId.Code,
 		    PurchaseOrdersRows = new List<PurchaseOrderRows>()
 		};
 			 
-		foreach (HQR.PurchaseOrderProducts line in def.PurchaseOrderProductsCollection)
+		foreach (HQR.PurchaseOrderProducts line in hqrPurchaseOrder.PurchaseOrderProductsCollection)
 		{
 		    PurchaseOrderRows row = new PurchaseOrderRows()
 		    {
@@ -472,10 +472,10 @@ public partial class IOManager {
             // price list, with one detail row per product.
             if (apiProduct.ACQPrice != null)
             {
-                HQR.PriceListsDetails pricelist = unitOfWork.FindObject<HQR.PriceListsDetails>(CriteriaOperator.Parse("PriceListId=? AND ProductId=?", defaultACQPriceList, product));
-                if (pricelist == null)
+                HQR.PriceListsDetails acqPriceListDetail = unitOfWork.FindObject<HQR.PriceListsDetails>(CriteriaOperator.Parse("PriceListId=? AND ProductId=?", defaultACQPriceList, product));
+                if (acqPriceListDetail == null)
                 {
-                    pricelist = new HQR.PriceListsDetails(unitOfWork)
+                    acqPriceListDetail = new HQR.PriceListsDetails(unitOfWork)
                     {
                         ProductId = product,
                         PriceListId = defaultACQPriceList
@@ -483,9 +483,9 @@ public partial class IOManager {
                 }
                 // Math.Round on decimal rounds half to even, so 12.345 becomes 12.34 and 12.355
                 // becomes 12.36.
-                pricelist.Price = Math.Round((decimal)apiProduct.ACQPrice, 2);
+                acqPriceListDetail.Price = Math.Round((decimal)apiProduct.ACQPrice, 2);
                 // Any discount already on the detail row is cleared on every update.
-                pricelist.Discount = 0.00m;
+                acqPriceListDetail.Discount = 0.00m;
             }
         }
 
@@ -533,20 +533,20 @@ public partial class IOManager {
 		
 		private string GenerateProductId()
 		{
-			SprocParameter productId = new SprocParameter { Direction = SprocParameterDirection.Output };
-			productId.ParameterName = "@ProductId";
-			productId.DbType = DBColumnType.String;
+			SprocParameter productIdParam = new SprocParameter { Direction = SprocParameterDirection.Output };
+			productIdParam.ParameterName = "@ProductId";
+			productIdParam.DbType = DBColumnType.String;
 			// The output parameter is declared as a string of size 4.
-			productId.Size = 4;
+			productIdParam.Size = 4;
 			// The id is read from the second result set, first row, second column, not from the
 			// output parameter's value. A procedure change that reorders its result sets breaks
 			// this line.
-			string value = (string)unitOfWork.ExecuteSprocParametrized("HQRProductsGetNextProductId", productId).ResultSet[1].Rows[0].Values[1];
-			if (value == null)
+			string productId = (string)unitOfWork.ExecuteSprocParametrized("HQRProductsGetNextProductId", productIdParam).ResultSet[1].Rows[0].Values[1];
+			if (productId == null)
 			{
                 throw new Exception("Cannot generate ProductId");
             }
-            return value;
+            return productId;
         }
 		
 		
