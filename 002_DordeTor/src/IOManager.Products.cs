@@ -106,7 +106,7 @@ public partial class IOManager {
 	            hqrColor.Name = apiColor.Name;
 
 	            // An unknown group code leaves ColorGroupId null rather than failing.
-	            hqrColor.ColorGroupId = unitOfWork.FindObject<HQR.ColorGroups>(CriteriaOperator.Parse(("Code = ?"), apiColor.ColorGrupCode));
+	            hqrColor.ColorGroupId = unitOfWork.FindObject<HQR.ColorGroups>(CriteriaOperator.Parse("Code = ?", apiColor.ColorGrupCode));
             }
 
             unitOfWork.CommitChanges();
@@ -583,8 +583,7 @@ public partial class IOManager {
 
             // The number comes from the second result set, first row, first column; an empty
             // result set throws here.
-            var result = unitOfWork.ExecuteSprocParametrized("GetNextProgressiveAndIncrement", storeIdParam,cashRegisterParam, tableNameParam, yearParam, nextProgrParam).ResultSet[1].Rows[0].Values[0];
-            return result.ToString();
+            return unitOfWork.ExecuteSprocParametrized("GetNextProgressiveAndIncrement", storeIdParam,cashRegisterParam, tableNameParam, yearParam, nextProgrParam).ResultSet[1].Rows[0].Values[0].ToString();
         }
 		#endregion
 		
