@@ -280,42 +280,42 @@ public partial class IOManager
 
     private void CertifyDeliveryDocument(DeliveryDocuments deliveryDocument)
     {
-        SprocParameter dd = new SprocParameter()
+        SprocParameter deliveryDocumentIdParam = new SprocParameter()
         {
             ParameterName = "@DeliveryDocumentId",
             DbType = DBColumnType.Guid,
             Direction = SprocParameterDirection.Input,
             Value = deliveryDocument.DeliveryDocumentId
         };
-        SprocParameter paramOldNumber = new SprocParameter()
+        SprocParameter explicitDocumentNumberParam = new SprocParameter()
         {
             ParameterName = "@ExplicitDocumentNumber",
             DbType = DBColumnType.String,
             Direction = SprocParameterDirection.Input,
             Value = deliveryDocument.DocumentNumber
         };
-        SprocParameter paramOldTime = new SprocParameter()
+        SprocParameter explicitDocumentDateParam = new SprocParameter()
         {
             ParameterName = "@ExplicitDocumentDate",
             DbType = DBColumnType.DateTime,
             Direction = SprocParameterDirection.Input,
             Value = deliveryDocument.CreateTime
         };
-        unitOfWork.ExecuteSprocParametrized("DeliveryDocumentsCertify_1_13", dd, paramOldNumber, paramOldTime);
+        unitOfWork.ExecuteSprocParametrized("DeliveryDocumentsCertify_1_13", deliveryDocumentIdParam, explicitDocumentNumberParam, explicitDocumentDateParam);
         // The fiscal stock movement sproc runs only when the destination store's company id is not
         // 1, matching the pricing branch in CreateDeliveryDocumentDetail; both checks must change
         // together.
         if (deliveryDocument.DestinationStoreId.CompanyId.CompanyId != 1)
         {
-            unitOfWork.ExecuteSprocParametrized("DeliveryDocumentsCreateFictiveSupplierPurchaseMovements", dd);
+            unitOfWork.ExecuteSprocParametrized("DeliveryDocumentsCreateFictiveSupplierPurchaseMovements", deliveryDocumentIdParam);
         }
     }
 
     private void CreateDeliveryDocumentDetails(DeliveryDocument ddt, Stores sourceStore, DeliveryDocuments deliveryDocument)
     {
-        foreach(var pbDDTDetail in ddt.DeliveryDocumentDetails)
+        foreach(var apiDDTDetail in ddt.DeliveryDocumentDetails)
         {
-            Styles style = GetStyle(pbDDTDetail.Barcode, pbDDTDetail.ProductCode, pbDDTDetail.ColorCode, pbDDTDetail.SizeCode);
+            Styles style = GetStyle(apiDDTDetail.Barcode, apiDDTDetail.ProductCode, apiDDTDetail.ColorCode, apiDDTDetail.SizeCode);
             // The purchase price list supplies the cost of each line; when the product has no
             // entry there, the values already on the incoming DTO are kept.
             PriceListsDetails ACQPriceListDetail = unitOfWork.FindObject<PriceListsDetails>(
@@ -325,11 +325,11 @@ public partial class IOManager
             {
                 // Net and gross are set to the same list price, so no line discount is carried
                 // from the purchase list.
-                pbDDTDetail.NetUnitValueVatExcluded = ACQPriceListDetail.Price;
-                pbDDTDetail.GrossUnitValueVatExcluded = ACQPriceListDetail.Price;
+                apiDDTDetail.NetUnitValueVatExcluded = ACQPriceListDetail.Price;
+                apiDDTDetail.GrossUnitValueVatExcluded = ACQPriceListDetail.Price;
             }
 
-            CreateDeliveryDocumentDetail(sourceStore, deliveryDocument, pbDDTDetail, style);
+            CreateDeliveryDocumentDetail(sourceStore, deliveryDocument, apiDDTDetail, style);
         }
     }
 
@@ -338,20 +338,20 @@ public partial class IOManager
         DeliveryDocumentValidationResult result = new DeliveryDocumentValidationResult();
         try
         {
-            Stores pos = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code=?", ddt.SourceStoreCode));
-            if (pos == null)
+            Stores sourceStore = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code=?", ddt.SourceStoreCode));
+            if (sourceStore == null)
             {
                 throw new Exception("IMPORT DDT: SourceStore: " + ddt.SourceStoreCode + " non present in IPOS");
             }
             // Only warehouses may be the source of a delivery document; store-to-store transfers
             // are rejected.
-            if (pos.IsWarehouse == false)
+            if (sourceStore.IsWarehouse == false)
             {
-                throw new Exception($"IMPORT DDT: Source Store: {pos} is not a Warehouse. Skip this document");
+                throw new Exception($"IMPORT DDT: Source Store: {sourceStore} is not a Warehouse. Skip this document");
             }
 
-            Stores posTo = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code=?", ddt.DestinationStoreCode));
-            if (posTo == null)
+            Stores destinationStore = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code=?", ddt.DestinationStoreCode));
+            if (destinationStore == null)
             {
                 throw new Exception("IMPORT DDT: DestinationStore: " + ddt.DestinationStoreCode + " non present in IPOS");
             }
@@ -364,15 +364,15 @@ public partial class IOManager
             }
             else
             {
-                deliveryDocument = unitOfWork.FindObject<DeliveryDocuments>(CriteriaOperator.Parse("StoreId = ? AND DestinationStoreId = ? and ExternalCode = ?", pos.StoreId, posTo.StoreId, ddt.DocumentNumber));
+                deliveryDocument = unitOfWork.FindObject<DeliveryDocuments>(CriteriaOperator.Parse("StoreId = ? AND DestinationStoreId = ? and ExternalCode = ?", sourceStore.StoreId, destinationStore.StoreId, ddt.DocumentNumber));
             }
             if (deliveryDocument != null)
             {
                 throw new Exception($"Skipping document number: {deliveryDocument.ExternalCode}. Document number: {deliveryDocument.ExternalCode}, Id: {deliveryDocument.DeliveryDocumentId} already exists in IPOS!");
             }
 
-            result.SourceStore = pos;
-            result.DestinationStore = posTo;
+            result.SourceStore = sourceStore;
+            result.DestinationStore = destinationStore;
             result.IsDocumentValid = true;
         }
         catch (Exception ex)
@@ -383,7 +383,7 @@ public partial class IOManager
         return result;
     }
 
-    private void CreateDeliveryDocumentDetail(Stores sourceStore, DeliveryDocuments deliveryDocument, DeliveryDocumentDetail pbDDTDetail, Styles style)
+    private void CreateDeliveryDocumentDetail(Stores sourceStore, DeliveryDocuments deliveryDocument, DeliveryDocumentDetail apiDDTDetail, Styles style)
     {
         // All country VAT rows are loaded per detail line; the collection is filtered in memory
         // below.
@@ -399,15 +399,15 @@ public partial class IOManager
         DeliveryDocumentDetails ddtDetail = new DeliveryDocumentDetails(unitOfWork)
         {
             DeliveryDocumentId = deliveryDocument,
-            DeliveryDocumentDetailsId = pbDDTDetail.ExternalId,
+            DeliveryDocumentDetailsId = apiDDTDetail.ExternalId,
             StyleId = style
         };
         // A missing quantity is stored as zero for both the document and the revealed quantity
         // rather than skipping the line.
-        if (pbDDTDetail.Quantity.HasValue)
+        if (apiDDTDetail.Quantity.HasValue)
         {
-            ddtDetail.Quantity = pbDDTDetail.Quantity.Value;
-            ddtDetail.WorkRevealedQuantity = pbDDTDetail.Quantity.Value;
+            ddtDetail.Quantity = apiDDTDetail.Quantity.Value;
+            ddtDetail.WorkRevealedQuantity = apiDDTDetail.Quantity.Value;
         }
         else
         {
@@ -415,14 +415,14 @@ public partial class IOManager
             ddtDetail.WorkRevealedQuantity = decimal.Zero;
         }
 
-        if (pbDDTDetail.RowNumber != null)
+        if (apiDDTDetail.RowNumber != null)
         {
-            ddtDetail.RowId = pbDDTDetail.RowNumber.Value;
+            ddtDetail.RowId = apiDDTDetail.RowNumber.Value;
         }
 
-        if (pbDDTDetail.SeasonCode != null)
+        if (apiDDTDetail.SeasonCode != null)
         {
-            Seasons? season = unitOfWork.FindObject<Seasons>(CriteriaOperator.Parse("Code=?", pbDDTDetail.SeasonCode));
+            Seasons? season = unitOfWork.FindObject<Seasons>(CriteriaOperator.Parse("Code=?", apiDDTDetail.SeasonCode));
             ddtDetail.SeasonId = season?.SeasonId;
         }
 
@@ -446,8 +446,8 @@ public partial class IOManager
         // * 1.22, 2) = 12.20.
         if (ddtDetail.DeliveryDocumentId.DestinationStoreId.CompanyId.CompanyId != 1)
         {
-            ddtDetail.GrossUnitValueVatExcluded = pbDDTDetail.GrossUnitValueVatExcluded.Value;
-            ddtDetail.Price = Math.Round(pbDDTDetail.NetUnitValueVatExcluded.Value * (1m + VATRate), 2); 
+            ddtDetail.GrossUnitValueVatExcluded = apiDDTDetail.GrossUnitValueVatExcluded.Value;
+            ddtDetail.Price = Math.Round(apiDDTDetail.NetUnitValueVatExcluded.Value * (1m + VATRate), 2); 
         }
     }
 
@@ -455,13 +455,13 @@ public partial class IOManager
     {
         // Fallback cause when the sales system's cause code is unknown; it depends on whether the
         // destination belongs to company id 1.
-        Causes InternalCauseHQ = destStore.CompanyId.CompanyId == 1
+        Causes fallbackCause = destStore.CompanyId.CompanyId == 1
             ? unitOfWork.GetObjectByKey<Causes>(8)
             : unitOfWork.GetObjectByKey<Causes>(4);
-        Causes PBCauseId = unitOfWork.FindObject<Causes>(CriteriaOperator.Parse("ExternalCode = ?", ddt.CauseExternalId));
-        if (PBCauseId == null)
+        Causes cause = unitOfWork.FindObject<Causes>(CriteriaOperator.Parse("ExternalCode = ?", ddt.CauseExternalId));
+        if (cause == null)
         {
-            PBCauseId = InternalCauseHQ;
+            cause = fallbackCause;
         }
 
 
@@ -475,7 +475,7 @@ public partial class IOManager
             StoreId = sourceStore,
             DestinationStoreId = destStore,
             DocumentTypeId = 1,
-            CauseId = PBCauseId,
+            CauseId = cause,
             PackageCount = ddt.PackageCount,
             CreateTime = ddt.DocumentDate,
             Discount = ddt.Discount,
@@ -536,9 +536,9 @@ public partial class IOManager
         return style;
     }
 
-    public async Task<List<StyleStock>> GetStyleStocks(int storeId, DateTime ts) 
+    public async Task<List<StyleStock>> GetStyleStocks(int storeId, DateTime modifiedAfter) 
     {
-        // Only rows of the current calendar year changed after ts are returned, so callers pass
+        // Only rows of the current calendar year changed after modifiedAfter are returned, so callers pass
         // the last sync time to get a delta.
         string query = @"select 
 	                StyleId, 
@@ -552,7 +552,7 @@ public partial class IOManager
 	                AND ModifyTime > @p1";
 
         // The three columns fill StyleStockRow's fields by position (StyleStock has StoreCode third).
-        var stocks = await unitOfWork.GetObjectsFromQueryAsync<StyleStockRow>(query, new object[] { storeId, ts });
+        var stocks = await unitOfWork.GetObjectsFromQueryAsync<StyleStockRow>(query, new object[] { storeId, modifiedAfter });
         
         return stocks.Select(s => new StyleStock(unitOfWork) { StyleId = s.StyleId, StoreId = s.StoreId, AvailableStockQuantity = s.AvailableStockQuantity }).ToList();
     }
