@@ -426,7 +426,6 @@ public partial class IOManager
             ddtDetail.SeasonId = season?.SeasonId;
         }
 
-        Products product = unitOfWork.FindObject<Products>(CriteriaOperator.Parse("Code=?", style.ProductId.Code));
         // VAT is looked up by the product's VAT class and the source store company's country, so
         // the same product can carry different rates per country.
         CountryVats? vat = countryVats.FirstOrDefault(x => (x.VatId == style.ProductId.VatId && x.CountryId == sourceStore.CompanyId.CountryId));
@@ -508,23 +507,23 @@ public partial class IOManager
         // Search by ( Product, Color, Size )
         if (style == null)
         {
-            Products? product = unitOfWork?.FindObject<Products>(CriteriaOperator.Parse("Code=?", productCode));
+            Products? product = unitOfWork.FindObject<Products>(CriteriaOperator.Parse("Code=?", productCode));
             if (product == null) RaiseEntityNotExists("Product", productCode);
 
             // Color and size are both needed to pick a specific style; with either missing, the
             // default size and color style is tried, then the product's first style.
             if (colorCode != null && sizeCode != null)
             {
-                Sizes? size = unitOfWork?.FindObject<Sizes>(CriteriaOperator.Parse("Code=?", sizeCode));
+                Sizes? size = unitOfWork.FindObject<Sizes>(CriteriaOperator.Parse("Code=?", sizeCode));
                 if (size == null) RaiseEntityNotExists("Size", sizeCode);
 
-                Colors? color = unitOfWork?.FindObject<Colors>(CriteriaOperator.Parse("Code=?", colorCode));
+                Colors? color = unitOfWork.FindObject<Colors>(CriteriaOperator.Parse("Code=?", colorCode));
                 if (color == null) RaiseEntityNotExists("Color", colorCode);
-                style = unitOfWork?.FindObject<Styles>(CriteriaOperator.Parse("ProductId = ? AND SizeId = ? AND ColorId = ?", product.ProductId, size.SizeId, color.ColorId));
+                style = unitOfWork.FindObject<Styles>(CriteriaOperator.Parse("ProductId = ? AND SizeId = ? AND ColorId = ?", product.ProductId, size.SizeId, color.ColorId));
             }
             else
             {
-                style = unitOfWork?.FindObject<Styles>(CriteriaOperator.Parse("ProductId = ? AND SizeId = ? AND ColorId = ?", product.ProductId, defaultSize, defaultColor));
+                style = unitOfWork.FindObject<Styles>(CriteriaOperator.Parse("ProductId = ? AND SizeId = ? AND ColorId = ?", product.ProductId, defaultSize, defaultColor));
                 // A product with no styles at all leaves style null, which fails below.
                 if (style == null) style = product.StylesCollection.FirstOrDefault();
             }
