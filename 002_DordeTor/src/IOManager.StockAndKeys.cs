@@ -13,29 +13,29 @@ namespace DordeTor
     {
         public List<Models.Stock> GetStockbyBarcode(string barcode, string storeCode)
         {
-            List<Models.Stock> st_response = new List<Models.Stock>();
+            List<Models.Stock> stocks = new List<Models.Stock>();
 
-            XPQuery<MovementAggregates> myQueryResult = unitOfWork.Query<MovementAggregates>();
+            XPQuery<MovementAggregates> movementAggregates = unitOfWork.Query<MovementAggregates>();
 
             List<MovementAggregates> list = new List<MovementAggregates>();
 
             // The barcode only selects a style, so stock is computed for the whole style: every
             // barcode of the same style returns the same quantities.
-            StyleBarcodes style = ((Session) unitOfWork).FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode=?", barcode));
-            if (style == null) return st_response;
+            StyleBarcodes styleBarcode = ((Session) unitOfWork).FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode=?", barcode));
+            if (styleBarcode == null) return stocks;
 
             if (storeCode == null)
             {
                 // Grouping by store and taking the first row only lists the stores that have rows
                 // this year; the ModifyTime reported comes from whichever aggregate row is first
                 // in each group.
-                list = myQueryResult.Where(x => x.StyleId.StyleId == style.StyleId.StyleId && x.Year == DateTime.Now.Year)
+                list = movementAggregates.Where(x => x.StyleId.StyleId == styleBarcode.StyleId.StyleId && x.Year == DateTime.Now.Year)
                     .GroupBy(item => item.StoreId)
                     .Select(group => group.First()).ToList();
             }
             else
             {
-                list = myQueryResult.Where(x => x.StyleId.StyleId == style.StyleId.StyleId && x.StoreId.Code == storeCode && x.Year == DateTime.Now.Year)
+                list = movementAggregates.Where(x => x.StyleId.StyleId == styleBarcode.StyleId.StyleId && x.StoreId.Code == storeCode && x.Year == DateTime.Now.Year)
                     .GroupBy(item => item.StoreId)
                     .Select(group => group.First()).ToList();
             }
@@ -45,7 +45,7 @@ namespace DordeTor
                 Models.Stock stock = new Models.Stock
                 {
                     StoreCode = item.StoreId.Code,
-                    Barcode = style.Barcode,
+                    Barcode = styleBarcode.Barcode,
                     ModifyTime = item.ModifyTime,
                 };
 
@@ -54,25 +54,25 @@ namespace DordeTor
                     // Available quantity is the sum of Quantity times the cause group's
                     // AvailableStockSign over the current calendar year, e.g. a receipt of 10 with
                     // sign +1 and a sale of 3 with sign -1 give 7.
-                    stock.AvailableQuantity = myQueryResult.Where(x => x.StyleId.StyleId == style.StyleId.StyleId && x.StoreId.Code == item.StoreId.Code && x.Year == DateTime.Now.Year).Sum(x => x.Quantity * x.CauseGroupId.AvailableStockSign);
+                    stock.AvailableQuantity = movementAggregates.Where(x => x.StyleId.StyleId == styleBarcode.StyleId.StyleId && x.StoreId.Code == item.StoreId.Code && x.Year == DateTime.Now.Year).Sum(x => x.Quantity * x.CauseGroupId.AvailableStockSign);
                 }
                 else
                 {
                     // With a store code the list holds at most that one store, so summing by
                     // storeCode gives the same total as summing by the item's store.
-                    stock.AvailableQuantity = myQueryResult.Where(x => x.StyleId.StyleId == style.StyleId.StyleId && x.StoreId.Code == storeCode && x.Year == DateTime.Now.Year).Sum(x => x.Quantity * x.CauseGroupId.AvailableStockSign);
+                    stock.AvailableQuantity = movementAggregates.Where(x => x.StyleId.StyleId == styleBarcode.StyleId.StyleId && x.StoreId.Code == storeCode && x.Year == DateTime.Now.Year).Sum(x => x.Quantity * x.CauseGroupId.AvailableStockSign);
 
                 }
-                st_response.Add(stock);
+                stocks.Add(stock);
             }
 
 
-            return st_response;
+            return stocks;
         }
 
         public List<Models.Stock> GetStockByModifyTime(DateTime fromDate, DateTime toDate, string? storeCode)
         {
-            List<Models.Stock> st_response = new List<Models.Stock>();
+            List<Models.Stock> stocks = new List<Models.Stock>();
 
             // A null @p0 returns every store. BETWEEN includes both ends of the range, and the
             // year comes from the database server clock rather than the application clock.
@@ -115,23 +115,23 @@ namespace DordeTor
                         stock.Barcode = barcode.Barcode;
                     }
 
-                    st_response.Add(stock);
+                    stocks.Add(stock);
                 }
             }
                 
 
 
-            return st_response;
+            return stocks;
         }
 
-        public async Task<List<Products>> GetModifiedProducts(DateTime ts)
+        public async Task<List<Products>> GetModifiedProducts(DateTime modifiedAfter)
         {
             var query = unitOfWork.Query<Products>();
 
             // The comparison is strictly greater, so passing the last seen ModifyTime does not
             // return that product again.
             return await query
-                .Where(x => x.ModifyTime > ts && x.IsEcommerceEnabled == true)
+                .Where(x => x.ModifyTime > modifiedAfter && x.IsEcommerceEnabled == true)
                 .ToListAsync();
         }
 
@@ -163,34 +163,34 @@ namespace DordeTor
             return res.Barcode;
         }
 
-        public T GetExternalKey<T>(string internalKey, string objectType)
+        public T GetExternalKey<T>(string internalKey, string exportType)
         {
             LogHelper.LogDebug($"Get export Key for internal key {internalKey} from table ExportData");
-            var stRes = unitOfWork.Query<ExportData>()
+            var mapping = unitOfWork.Query<ExportData>()
                                 .Where(x => x.InternalKey == internalKey)
-                                .Where(x => x.ExportType == objectType)
+                                .Where(x => x.ExportType == exportType)
                                 .FirstOrDefault();
 
-            if (stRes == null)
+            if (mapping == null)
             {
-                LogHelper.LogError($"No mapping found in ExportData for ExportType={objectType} and InternalKey={internalKey}");
-                throw new Exception($"No mapping found in ExportData for ExportType={objectType} and InternalKey={internalKey}");
+                LogHelper.LogError($"No mapping found in ExportData for ExportType={exportType} and InternalKey={internalKey}");
+                throw new Exception($"No mapping found in ExportData for ExportType={exportType} and InternalKey={internalKey}");
             }
 
-            LogHelper.LogDebug($"{internalKey}  => {stRes.ExportKey}");
+            LogHelper.LogDebug($"{internalKey}  => {mapping.ExportKey}");
 
             // The stored key is text converted to T; a value that does not convert makes
             // Convert.ChangeType throw, just as a missing mapping does.
-            return (T)Convert.ChangeType(stRes.ExportKey, typeof(T));
+            return (T)Convert.ChangeType(mapping.ExportKey, typeof(T));
         }
 
-        public bool TryGetExternalKey<T>(string internalKey, string objectType, out T result)
+        public bool TryGetExternalKey<T>(string internalKey, string exportType, out T result)
         {
             try
             {
                 // Any exception, whether no mapping, a failed conversion or a query error, ends up
                 // as false with result set to default.
-                result = GetExternalKey<T>(internalKey, objectType);
+                result = GetExternalKey<T>(internalKey, exportType);
             }
             catch
             {
@@ -201,11 +201,11 @@ namespace DordeTor
             return true;
         }
 
-        public bool TryGetInternalKey<T>(string externalKey, string objectType, out T result)
+        public bool TryGetInternalKey<T>(string externalKey, string exportType, out T result)
         {
             try
             {
-                result = GetInternalKey<T>(externalKey, objectType);
+                result = GetInternalKey<T>(externalKey, exportType);
             }
             catch
             {
@@ -219,30 +219,30 @@ namespace DordeTor
         public T GetInternalKey<T>(string externalKey, string exportType)
         {
             LogHelper.LogDebug($"Get InternalKey for ExportKey {externalKey} from table ExportData");
-            var stRes = unitOfWork.Query<ExportData>()
+            var mapping = unitOfWork.Query<ExportData>()
                                 .Where(x => x.ExportKey == externalKey)
                                 .Where(x => x.ExportType == exportType)
                                 .FirstOrDefault();
 
-            if (stRes == null)
+            if (mapping == null)
             {
                 LogHelper.LogError($"No mapping found in ExportData for ExportType={exportType} and ExportKey={externalKey}");
                 throw new Exception($"No mapping found in ExportData for ExportType={exportType} and ExportKey={externalKey}");
             }
 
-            LogHelper.LogDebug($"{externalKey}  => {stRes.InternalKey}");
+            LogHelper.LogDebug($"{externalKey}  => {mapping.InternalKey}");
 
-            return (T)Convert.ChangeType(stRes.InternalKey, typeof(T));
+            return (T)Convert.ChangeType(mapping.InternalKey, typeof(T));
         }
 
         /// <summary>
-        /// The line item id is matched against DocumentNumber, and only the first match for the
+        /// The document number is matched against DocumentNumber, and only the first match for the
         /// export type is returned.
         /// </summary>
-        public ExportData? GetDocumentNumber(string lineItemId, string exportType)
+        public ExportData? GetExportDataByDocumentNumber(string documentNumber, string exportType)
         {
             return unitOfWork.Query<ExportData>()
-                .Where(x => x.DocumentNumber == lineItemId)
+                .Where(x => x.DocumentNumber == documentNumber)
                 .Where(x => x.ExportType == exportType)
                 .FirstOrDefault();
         }
@@ -253,18 +253,18 @@ namespace DordeTor
 
             // A separate Session is used, so each Save writes that contact on its own, and
             // contacts saved before a failure stay saved.
-            using var uow = new Session();
+            using var session = new Session();
             bool stopOnFirstError = true;
             int errorcount = 0;
 
             // Store key 1 and the country with ISO2 code IT are the fallbacks when a customer
             // gives no store or country.
-            Stores storeDefault = uow.GetObjectByKey<Stores>(1);
-            Countries countryDefault = uow.FindObject<Countries>(CriteriaOperator.Parse("CodeISO2='IT'"));
+            Stores storeDefault = session.GetObjectByKey<Stores>(1);
+            Countries countryDefault = session.FindObject<Countries>(CriteriaOperator.Parse("CodeISO2='IT'"));
 
             // Stores and countries are loaded once and searched in memory for every customer.
-            var stores = new XPCollection<Stores>(uow);
-            var countries = new XPCollection<Countries>(uow);
+            var stores = new XPCollection<Stores>(session);
+            var countries = new XPCollection<Countries>(session);
 
             foreach (var apiCustomer in apiCustomers)
             {
@@ -281,14 +281,14 @@ namespace DordeTor
                         }
                     }
 
-                    Stores? storeCreated = null;
+                    Stores? createStore = null;
                     if (!string.IsNullOrEmpty(apiCustomer.StoreCode))
                     {
-                        storeCreated = stores
+                        createStore = stores
                                        .Where(x => x.Code == apiCustomer.StoreCode)
                                        .FirstOrDefault();
 
-                        if (storeCreated == null)
+                        if (createStore == null)
                         {
                             RaiseEntityNotExists("Customer.StoreCode", apiCustomer.StoreCode);
                         }
@@ -339,16 +339,16 @@ namespace DordeTor
 
                     Contacts theContact;
 
-                    Guid raw_guid = Guid.Empty;
+                    Guid contactGuid;
                     // An ExternalId that parses as a GUID is looked up as the contact's primary
                     // key; otherwise it is matched on ExternalCode.
-                    if (Guid.TryParse(apiCustomer.ExternalId, out raw_guid))
+                    if (Guid.TryParse(apiCustomer.ExternalId, out contactGuid))
                     {
-                        theContact = uow.GetObjectByKey<Contacts>(raw_guid);
+                        theContact = session.GetObjectByKey<Contacts>(contactGuid);
                     }
                     else
                     {
-                        theContact = uow.FindObject<Contacts>(CriteriaOperator.Parse("ExternalCode=?", apiCustomer.ExternalId));
+                        theContact = session.FindObject<Contacts>(CriteriaOperator.Parse("ExternalCode=?", apiCustomer.ExternalId));
                     }
 
                     if (theContact == null)
@@ -358,7 +358,7 @@ namespace DordeTor
                         {
                             // The duplicate check runs only when creating a contact, and only
                             // against contacts with the same fiscal code and the same person type.
-                            Contacts? sameFiscalCode = uow.FindObject<Contacts>(CriteriaOperator
+                            Contacts? sameFiscalCode = session.FindObject<Contacts>(CriteriaOperator
                                 .Parse(
                                     "FiscalCode=? and IsLegalPerson = ?",
                                     apiCustomer.FiscalCode,
@@ -370,14 +370,14 @@ namespace DordeTor
                                 throw new Exception($"Error creating new contact, The Fiscal Code {apiCustomer.FiscalCode} already exists in IPOS for the contact {sameFiscalCode.ContactId} {sameFiscalCode.FirstName} {sameFiscalCode.LastName}");
                             }
                         }
-                        theContact = new Contacts(uow);
+                        theContact = new Contacts(session);
                         // CreateTime is set only for new contacts; updates keep the stored value.
                         theContact.CreateTime = apiCustomer.CreateTime ?? DateTime.Now;
-                        if (raw_guid != Guid.Empty)
+                        if (contactGuid != Guid.Empty)
                         {
                             // A new contact takes the GUID from ExternalId as its key, so later
                             // imports find it by key.
-                            theContact.ContactId = raw_guid;
+                            theContact.ContactId = contactGuid;
                         }
                     }
 
@@ -424,7 +424,7 @@ namespace DordeTor
                     theContact.Mobile = apiCustomer.MobilePhoneNumber;
                     theContact.Email = apiCustomer.Email;
                     theContact.Notes = apiCustomer.Notes;
-                    theContact.CreateStoreId = storeCreated ?? storeDefault;
+                    theContact.CreateStoreId = createStore ?? storeDefault;
                     theContact.PublicAdministrationCode = apiCustomer.PublicAdministrationCode;
                     theContact.PublicAdministrationActivationDate = apiCustomer.PublicAdministrationActivationDate;
                     // The certified email takes precedence over the destination code when both are
