@@ -17,11 +17,11 @@ namespace DordeTor
 
             XPQuery<MovementAggregates> movementAggregates = unitOfWork.Query<MovementAggregates>();
 
-            List<MovementAggregates> list = new List<MovementAggregates>();
+            List<MovementAggregates> list;
 
             // The barcode only selects a style, so stock is computed for the whole style: every
             // barcode of the same style returns the same quantities.
-            StyleBarcodes styleBarcode = ((Session) unitOfWork).FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode=?", barcode));
+            StyleBarcodes styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode=?", barcode));
             if (styleBarcode == null) return stocks;
 
             if (storeCode == null)
@@ -92,31 +92,27 @@ namespace DordeTor
 
             // Parameters bind by position, so storeCode, fromDate, toDate must stay in the order
             // @p0, @p1, @p2.
-            using (IEnumerator<StyleStock> enu = ((Session) unitOfWork).GetObjectsFromQuery<StyleStock>(sqlQuery, storeCode, fromDate, toDate).GetEnumerator())
+            foreach (StyleStock item in unitOfWork.GetObjectsFromQuery<StyleStock>(sqlQuery, storeCode, fromDate, toDate))
             {
-                while (enu.MoveNext())
+                Models.Stock stock = new Models.Stock
                 {
-                    StyleStock item = enu.Current;
-                    Models.Stock stock = new Models.Stock
-                    {
-                        AvailableQuantity = (int) item.AvailableStockQuantity,
-                        StoreCode = item.StoreCode,
-                        ModifyTime = item.ModifyTime
-                    };
+                    AvailableQuantity = (int) item.AvailableStockQuantity,
+                    StoreCode = item.StoreCode,
+                    ModifyTime = item.ModifyTime
+                };
 
-                    // This runs one extra query per stock row and takes any one barcode of the
-                    // style; when the style has no barcode, Barcode is left unset.
-                    StyleBarcodes? barcode = unitOfWork.Query<StyleBarcodes>()
-                        .Where(x => x.StyleId.StyleId == item.StyleId)
-                        .FirstOrDefault();
+                // This runs one extra query per stock row and takes any one barcode of the
+                // style; when the style has no barcode, Barcode is left unset.
+                StyleBarcodes? barcode = unitOfWork.Query<StyleBarcodes>()
+                    .Where(x => x.StyleId.StyleId == item.StyleId)
+                    .FirstOrDefault();
 
-                    if (barcode != null)
-                    {
-                        stock.Barcode = barcode.Barcode;
-                    }
-
-                    stocks.Add(stock);
+                if (barcode != null)
+                {
+                    stock.Barcode = barcode.Barcode;
                 }
+
+                stocks.Add(stock);
             }
                 
 
@@ -126,41 +122,25 @@ namespace DordeTor
 
         public async Task<List<Products>> GetModifiedProducts(DateTime modifiedAfter)
         {
-            var query = unitOfWork.Query<Products>();
-
             // The comparison is strictly greater, so passing the last seen ModifyTime does not
             // return that product again.
-            return await query
+            return await unitOfWork.Query<Products>()
                 .Where(x => x.ModifyTime > modifiedAfter && x.IsEcommerceEnabled == true)
                 .ToListAsync();
         }
 
         public Styles? GetStyleFromBarcode(string barcode)
         {
-            var res = unitOfWork.Query<StyleBarcodes>()
+            return unitOfWork.Query<StyleBarcodes>()
                 .Where(x => x.Barcode == barcode)
-                .FirstOrDefault();
-
-            if (res?.StyleId == null)
-            {
-                return null;
-            }
-
-            return res.StyleId;
+                .FirstOrDefault()?.StyleId;
         }
 
         public string? GetBarcodeFromStyle(int styleId)
         {
-            var res = unitOfWork.Query<StyleBarcodes>()
+            return unitOfWork.Query<StyleBarcodes>()
                 .Where(x => x.StyleId.StyleId == styleId)
-                .FirstOrDefault();
-
-            if (res?.Barcode == null)
-            {
-                return null;
-            }
-
-            return res.Barcode;
+                .FirstOrDefault()?.Barcode;
         }
 
         public T GetExternalKey<T>(string internalKey, string exportType)
@@ -324,7 +304,7 @@ namespace DordeTor
                     {
                         if (string.IsNullOrEmpty(apiCustomer.LegalPersonName))
                         {
-                            throw new Exception($"LegalEntityName is mandatory for legal persons");
+                            throw new Exception("LegalEntityName is mandatory for legal persons");
                         }
                     }
                     else
