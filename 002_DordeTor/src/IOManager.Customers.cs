@@ -74,12 +74,12 @@ namespace DordeTor
                         throw new Exception("FirstName and LastName are mandatory for individual persons");
                 }
 
-                FidelityCardTypes apiCardType = null;
+                FidelityCardTypes fidelityCardType = null;
                 Stores activationStore = null;
                 if (apiCustomer.FidelityCard != null)
                 {
-                    apiCardType = unitOfWork.GetObjectByKey<FidelityCardTypes>(apiCustomer.FidelityCard.FidelityCardTypeId);
-                    if (apiCardType == null)
+                    fidelityCardType = unitOfWork.GetObjectByKey<FidelityCardTypes>(apiCustomer.FidelityCard.FidelityCardTypeId);
+                    if (fidelityCardType == null)
                         RaiseEntityNotExists("FidelityCard.FidelityCardTypeId", $"The FidelityCardType '{apiCustomer.FidelityCard.FidelityCardTypeId}' does not exist ");
 
                     activationStore = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code=?", apiCustomer.FidelityCard.ActivationStoreCode));
@@ -88,11 +88,11 @@ namespace DordeTor
 
                 Contacts contact = null;
 
-                Guid ContactId = Guid.Empty;
+                Guid contactId = Guid.Empty;
                 if (apiCustomer.CustomerId != null)
                 {
-                    ContactId = apiCustomer.CustomerId.Value;
-                    contact = unitOfWork.GetObjectByKey<Contacts>(ContactId);
+                    contactId = apiCustomer.CustomerId.Value;
+                    contact = unitOfWork.GetObjectByKey<Contacts>(contactId);
                 }
                 else if (!string.IsNullOrEmpty(apiCustomer.ExternalId))
                 {
@@ -118,7 +118,7 @@ namespace DordeTor
 
                     contact = new Contacts(unitOfWork);
                     contact.CreateTime = apiCustomer.CreateTime ?? DateTime.Now;
-                    if (ContactId != Guid.Empty) contact.ContactId = ContactId;
+                    if (contactId != Guid.Empty) contact.ContactId = contactId;
                     contact.CreateStoreId = createStore ?? firstStore;
                     contact.CountryId = country ?? italy;
                 }
@@ -251,7 +251,7 @@ namespace DordeTor
                     {
                         if (apiCustomer.FidelityCard.CardBarcode == null)
                         {
-                            fidelityCard = CreateVirtualFidelityCard(unitOfWork, contact, apiCardType, activationStore, apiCustomer.FidelityCard.ActivationTime);
+                            fidelityCard = CreateVirtualFidelityCard(unitOfWork, contact, fidelityCardType, activationStore, apiCustomer.FidelityCard.ActivationTime);
                         }
                         else
                         {
@@ -266,7 +266,7 @@ namespace DordeTor
                                 CardBarcode = apiCustomer.FidelityCard.CardBarcode,
                                 ActivationStoreId = activationStore,
                                 ActivationTime = apiCustomer.FidelityCard.ActivationTime,
-                                FidelityCardTypeId = apiCardType,
+                                FidelityCardTypeId = fidelityCardType,
                                 IsEnabled = true
                             };
                         }
@@ -343,23 +343,23 @@ namespace DordeTor
             XPCollection<ContactClusters> contactClusters = new XPCollection<ContactClusters>(unitOfWork);
             XPCollection<ContactClusterDetails> contactClusterDetails = new XPCollection<ContactClusterDetails>(unitOfWork);
 
-            foreach (ContactClusters apiContactCluseter in apiContactClusters)
+            foreach (ContactClusters apiContactCluster in apiContactClusters)
             {
-                if (string.IsNullOrEmpty(apiContactCluseter.Code))
+                if (string.IsNullOrEmpty(apiContactCluster.Code))
                     throw new Exception("Cluster Code is mandatory");
 
-                ContactClusters contactCluster = contactClusters.Where(x => x.Code == apiContactCluseter.Code).FirstOrDefault();
+                ContactClusters contactCluster = contactClusters.Where(x => x.Code == apiContactCluster.Code).FirstOrDefault();
 
                 if (contactCluster == null)
                 {
                     contactCluster = new ContactClusters(unitOfWork);
-                    contactCluster.Code = apiContactCluseter.Code;
+                    contactCluster.Code = apiContactCluster.Code;
                 }
-                contactCluster.Name = apiContactCluseter.Name;
-                contactCluster.Notes = apiContactCluseter.ExternalId;
-                contactCluster.IsActive = apiContactCluseter.IsActive;
+                contactCluster.Name = apiContactCluster.Name;
+                contactCluster.Notes = apiContactCluster.ExternalId;
+                contactCluster.IsActive = apiContactCluster.IsActive;
 
-                foreach (ContactClusterDetails apiContactClusterDetail in apiContactCluseter.ContactClusterDetails)
+                foreach (ContactClusterDetails apiContactClusterDetail in apiContactCluster.ContactClusterDetails)
                 {
                     Contacts contact = unitOfWork.GetObjectByKey<Contacts>(apiContactClusterDetail.ContactId);
                     if (contact == null)
@@ -512,13 +512,13 @@ namespace DordeTor
             }
         }
 
-        public List<FidelityCards> GetFidelityCards(DateTime ts)
+        public List<FidelityCards> GetFidelityCards(DateTime contactsUpdatedAfter)
         {
 
 
             List<FidelityCards> fidelityCards =
                 unitOfWork.Query<FidelityCards>()
-                .Where(fc => fc.ContactId.LastUpdateTime > ts).ToList();
+                .Where(fc => fc.ContactId.LastUpdateTime > contactsUpdatedAfter).ToList();
 
             return fidelityCards;
         }
