@@ -397,15 +397,13 @@ namespace DordeTor
                 DbType = DBColumnType.Guid
             };
 
-            var query = unitOfWork.ExecuteSproc("FidelityCardGetPoints", spFidelityCardId);
-
-            return (int)query.ResultSet[0].Rows[0].Values[0];
+            return (int)unitOfWork.ExecuteSproc("FidelityCardGetPoints", spFidelityCardId).ResultSet[0].Rows[0].Values[0];
         }
 
         public virtual IList<Customer> GetCustomers(DateTime? fromDate = null, string storeCode = null, Guid? contactId = null)
         {
             IList<Customer> customers = new List<Customer>();
-            IQueryable<Contacts> query = null;
+            IQueryable<Contacts> query;
 
             if (contactId != null)
             {
@@ -494,33 +492,20 @@ namespace DordeTor
 
         public Contacts GetContactByEmail(string email)
         {
-            Contacts customer = unitOfWork.FindObject<Contacts>(CriteriaOperator.Parse("Email= ?", email));
-
-            return customer;
+            return unitOfWork.FindObject<Contacts>(CriteriaOperator.Parse("Email= ?", email));
         }
 
         public Contacts GetContactByFidelityCardBarcode(string fidelityCardBarcode)
         {
-            Contacts customer = unitOfWork.Query<Contacts>().FirstOrDefault(x => x.FidelityCardsCollection.Any(card => card.CardBarcode == fidelityCardBarcode));
-            if (customer == null)
-            {
-                return null;
-            }
-            else
-            {
-                return customer;
-            }
+            return unitOfWork.Query<Contacts>().FirstOrDefault(x => x.FidelityCardsCollection.Any(card => card.CardBarcode == fidelityCardBarcode));
         }
 
         public List<FidelityCards> GetFidelityCards(DateTime contactsUpdatedAfter)
         {
 
 
-            List<FidelityCards> fidelityCards =
-                unitOfWork.Query<FidelityCards>()
+            return unitOfWork.Query<FidelityCards>()
                 .Where(fc => fc.ContactId.LastUpdateTime > contactsUpdatedAfter).ToList();
-
-            return fidelityCards;
         }
 
         protected bool IsValidEmailAddress(string email)
