@@ -23,9 +23,9 @@ namespace DordeTor
             // left out.
             var storeDayClosures = (unitOfWork.Query<StoreDayCloses>().Where(x => x.CertifyTime > fromDate && x.CertifyTime < toDate));
 
+            // Without a store id, closures from every store are returned.
             if (storeId != null)
             {
-                // Without a store id, closures from every store are returned.
                 storeDayClosures = storeDayClosures.Where(x => x.StoreId.StoreId == storeId);
             }
 
