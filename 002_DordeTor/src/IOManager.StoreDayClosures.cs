@@ -215,7 +215,7 @@ namespace DordeTor
 
         private StoreDayCloses GetPreviousStoreDayClose(StoreDayCloses sdc)
         {
-            return unitOfWork.Query<StoreDayCloses>().Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).Take(1).FirstOrDefault();
+            return unitOfWork.Query<StoreDayCloses>().Where(x => x.CertifyTime < sdc.CertifyTime && x.StoreId == sdc.StoreId && x.CashRegister == sdc.CashRegister).OrderByDescending(x => x.CertifyTime).FirstOrDefault();
         }
         #endregion
         #region AccountantRegistrations
@@ -290,26 +290,23 @@ namespace DordeTor
         public void DeleteTransactionForCancelOrders(OrderDTO order)
         {
             Stores store = unitOfWork.FindObject<Stores>(CriteriaOperator.Parse("Code= ?", order.CreateStoreCode));
-            Receipts receipt = unitOfWork!.FindObject<Receipts>
+            Receipts receipt = unitOfWork.FindObject<Receipts>
            (CriteriaOperator.Parse("ReceiptFiscalNumber = ? AND Day = ? AND StoreId = ?", order.OrderNumber, order.CreateTime.Date, store));
             // If no receipt matches, nothing is deleted, but pending changes in the unit of work
             // are still committed.
             if (receipt != null)
             {
-                // Reloads the receipt by key in the same unit of work so its child collections are
-                // loaded from it.
-                Receipts rec = unitOfWork.GetObjectByKey<Receipts>(receipt.ReceiptId);
                 // Payments, movement discounts and movements are deleted before the receipt
                 // itself, so no child rows are left pointing at a removed receipt.
-                unitOfWork.Delete(rec.ReceiptPaymentsCollection);
-                foreach (var movement in rec.MovementsCollection)
+                unitOfWork.Delete(receipt.ReceiptPaymentsCollection);
+                foreach (var movement in receipt.MovementsCollection)
                 {
                     // Each movement's discounts are deleted first, because they reference the
                     // movement.
                     unitOfWork.Delete(movement.MovementDiscountsCollection);
                 }
-                unitOfWork.Delete(rec.MovementsCollection);
-                unitOfWork.Delete(rec);
+                unitOfWork.Delete(receipt.MovementsCollection);
+                unitOfWork.Delete(receipt);
             }
             // Commits in a single step, so all these deletions are saved together.
             unitOfWork.CommitChanges();
@@ -333,8 +330,6 @@ namespace DordeTor
         /// </summary>
         private void SaveMovementsReservationForOrders(OrderDTO orderDto, Currencies currency, Stores store)
         {
-            // Cause 111 is the same cause the reservation cleanup above filters on.
-            Causes cause = unitOfWork.GetObjectByKey<Causes>(111);
             foreach (OrderDetailDTO orderDetail in orderDto.OrderDetails)
             {
                 decimal fulfilled = 0;
