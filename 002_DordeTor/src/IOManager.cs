@@ -185,11 +185,11 @@ namespace DordeTor
             defaultStore = unitOfWork.GetObjectByKey<Stores>(1);
 
 
-            #region Default PriceListsm
+            #region Default PriceLists
             defaultB2CPriceList = unitOfWork.FindObject<PriceLists>(CriteriaOperator.Parse("Code='B2C'"));
 
             defaultACQPriceList = unitOfWork.FindObject<PriceLists>(CriteriaOperator.Parse("Code='ACQ'"));
-            #endregion Default PriceListsm
+            #endregion Default PriceLists
         }
 
         public static B2CPriceLists GetB2CPriceList(UnitOfWork unitOfWork, int storeId)
@@ -265,7 +265,7 @@ namespace DordeTor
                     {
                         //Search in LE
                         var LEproductSubfamily = LEproductSubfamilies.FirstOrDefault(x => x.Code == apiProductSubfamily.ExternalId);
-                        //If not found, is a new productFamily. Must be created
+                        //If not found, is a new productSubfamily. Must be created
                         if (LEproductSubfamily == null)
                         {
                             LEproductSubfamily = new ProductSubfamilies(unitOfWork);
@@ -316,10 +316,10 @@ namespace DordeTor
             var LEproducers = new XPCollection<Producers>(unitOfWork);
             var LEproducerLines = new XPCollection<ProducerLines>(unitOfWork);
 
-            foreach (var fromProducer in apiProducers)
+            foreach (var apiProducer in apiProducers)
             {
                 // search the producer in LE db
-                var LEproducer = LEproducers.FirstOrDefault(x => x.Code == fromProducer.ExternalId);
+                var LEproducer = LEproducers.FirstOrDefault(x => x.Code == apiProducer.ExternalId);
                 // if not found create it new
                 if (LEproducer == null)
                 {
@@ -327,13 +327,13 @@ namespace DordeTor
                     LEproducers.Add(LEproducer);
                 }
                 // update data
-                LEproducer.Code = fromProducer.ExternalId;
-                LEproducer.Name = fromProducer.Name;
+                LEproducer.Code = apiProducer.ExternalId;
+                LEproducer.Name = apiProducer.Name;
 
-                if (fromProducer.ProducerLines != null)
-                    foreach (var fromProducerLines in fromProducer.ProducerLines)
+                if (apiProducer.ProducerLines != null)
+                    foreach (var apiProducerLine in apiProducer.ProducerLines)
                     {
-                        var LEproducerLine = LEproducerLines.FirstOrDefault(x => x.Code == fromProducerLines.ExternalId);
+                        var LEproducerLine = LEproducerLines.FirstOrDefault(x => x.Code == apiProducerLine.ExternalId);
                         if (LEproducerLine == null)
                         {
                             LEproducerLine = new ProducerLines(unitOfWork);
@@ -341,8 +341,8 @@ namespace DordeTor
                         }
                         // An existing line is reassigned to whichever producer lists it.
                         LEproducerLine.ProducerId = LEproducer;
-                        LEproducerLine.Code = fromProducerLines.ExternalId;
-                        LEproducerLine.Name = fromProducerLines.Name;
+                        LEproducerLine.Code = apiProducerLine.ExternalId;
+                        LEproducerLine.Name = apiProducerLine.Name;
 
                     }
             }
@@ -393,7 +393,6 @@ namespace DordeTor
         {
 
             XPCollection<Producers> producers = new(unitOfWork);
-            XPCollection<ProducerLines> producerLines = new(unitOfWork);
             List<Producer> outputProducers = new List<Producer>();
             foreach (Producers producer in producers)
             {
@@ -405,8 +404,6 @@ namespace DordeTor
                     ProducerLines = new List<ProducerLine>()
                 };
 
-                // The producerLines collection above is not used. Lines come from each producer's
-                // own collection.
                 foreach (ProducerLines pl in producer.ProducerLinesCollection)
                 {
                     p.ProducerLines.Add(new ProducerLine()
@@ -427,15 +424,14 @@ namespace DordeTor
         /// Return the list of available picking lists. A picking list is characterised by the external document as starting reference. 
         /// Each external document produces two picking lists: 
         /// 1. movements requested to exit the merch (of type PIL).
-        /// 2. movements registered as inventory movement charged to a third partner that sends the merch (DAT). 
+        /// 2. movements registered as inventory movement charged to a third partner that sends the merch (PAL). 
         /// </summary>
         /// <returns>list of headers and details of available picking lists</returns>
         public List<ProductContainer> GetPickingListsFromDB(DateTime fromDate, DateTime toDate)
         {
-            List<ProductContainer> movWMSToExport = new();
+            List<ProductContainer> pickingLists = new();
 
             var pcQuery = new XPQuery<ProductContainers>(unitOfWork);
-            var detailQuery = new XPQuery<ProductContainerDetails>(unitOfWork);
 
             // fromDate is included and toDate left out, so consecutive windows that share their
             // boundary read each row once. The type codes are compared case-insensitively through
@@ -458,7 +454,7 @@ namespace DordeTor
                     // There is one query per detail row. If a style has several barcodes,
                     // whichever one FindObject returns is used, and the barcode stays null when
                     // there is none.
-                    var style = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("StyleId=?", pcd.StyleId));
+                    var styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("StyleId=?", pcd.StyleId));
                     var detail = new Models.ProductContainerDetail()
                     {
                         ProductCode = pcd.StyleId.ProductId.Code,
@@ -466,18 +462,18 @@ namespace DordeTor
                         RowNumber = pcd.RowId,
 
                     };
-                    if (style != null)
+                    if (styleBarcode != null)
                     {
-                        detail.Barcode = style.Barcode;
+                        detail.Barcode = styleBarcode.Barcode;
                     }
                     pickingList.ProductContainerDetails.Add(detail);
                 }
 
-                movWMSToExport.Add(pickingList);
+                pickingLists.Add(pickingList);
             }
 
 
-            return movWMSToExport;
+            return pickingLists;
         }
 
         
@@ -492,9 +488,8 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// Save list of ProductDTOs
+        /// Saves a list of CreateUpdateProductDTOs
         /// </summary>
-        /// <param name="apiProducts"></param>
         public virtual void SaveProductsInDb(IList<Models.CreateUpdateProductDTO> apiProducts)
         {
             // Progress is printed every 100 products and after the last one. For example, with 250
@@ -519,7 +514,7 @@ namespace DordeTor
         public List<ProductDTO> GetProducts(DateTime updateAfter, DateTime updateBefore)
         {
 
-            List<ProductDTO> Products = new List<ProductDTO>();
+            List<ProductDTO> products = new List<ProductDTO>();
 
 
             // The lower bound is included and the upper one left out, so consecutive windows that
@@ -548,24 +543,24 @@ namespace DordeTor
 
                 foreach (Styles s in p.StylesCollection)
                 {
-                    var prod = new StylesOut() { 
+                    var styleOut = new StylesOut() { 
                         StyleId = s.StyleId,
                         Color = s.ColorId.Name,
                         Size = s.SizeId.Code,
                     };
                     // Only the default barcode is exported. A style without one has a null
                     // Barcode.
-                    var item1 = s.StyleBarcodesCollection.FirstOrDefault(x => x.IsDefault == true);
-                    if (item1 != null)
+                    var defaultBarcode = s.StyleBarcodesCollection.FirstOrDefault(x => x.IsDefault == true);
+                    if (defaultBarcode != null)
                     {
-                        prod.Barcode = item1.Barcode;
+                        styleOut.Barcode = defaultBarcode.Barcode;
                     }
-                    product.Styles.Add(prod);
+                    product.Styles.Add(styleOut);
                 }
-                Products.Add(product);
+                products.Add(product);
             }
 
-            return Products;
+            return products;
         }
     }
 }
