@@ -94,21 +94,21 @@ namespace DordeTor
                 {
 
                     Barcode = detail.Barcode,
-                    GrossUnitValueVatIncluded = (decimal)detail.GrossUnitValueVatIncluded,
-                    NetRowValueVatIncluded = (decimal)detail.NetRowValueVatIncluded,
-                    HasGiftCard = detail.RowType == "GFT" ? true : false,
-                    RowNumber = (int)detail.OrderDetailRowNumber,
+                    GrossUnitValueVatIncluded = detail.GrossUnitValueVatIncluded,
+                    NetRowValueVatIncluded = detail.NetRowValueVatIncluded,
+                    HasGiftCard = detail.RowType == "GFT",
+                    RowNumber = detail.OrderDetailRowNumber,
                     Notes = detail.Notes,
                     ProductCode = detail.StyleId.ProductId.Code,
                     ProductName = detail.StyleId.ProductId.Name,
                     Quantity = detail.OrderedQuantity,
                     StyleId = detail.StyleId.StyleId,
                     StyleCode = detail.StyleId.Code,
-                    RowDiscountValue = (decimal)detail.DiscountValue,
+                    RowDiscountValue = detail.DiscountValue,
                     RowType = detail.RowType,
                     VatCode = detail.VatId?.Code,
-                    VatRate = (decimal)detail.VatRate,
-                    VatValue = (decimal)detail.VatRate * (decimal)detail.NetRowValueVatIncluded,
+                    VatRate = detail.VatRate,
+                    VatValue = detail.VatRate * detail.NetRowValueVatIncluded,
                     OrderDetailDiscounts = new List<OrderDetailDiscountsDTO>()
                 };
 
@@ -161,19 +161,19 @@ namespace DordeTor
                     var orderDetailFullfilmentDTO = new OrderDetailDTO
                     {
                         Barcode = movement.Barcode,
-                        GrossUnitValueVatIncluded = (decimal)movement.GrossUnitValueVatIncluded,
-                        NetRowValueVatIncluded = (decimal)movement.NetRowValueVatIncluded,
-                        RowNumber = (int)movement.ReceiptRowIndex,
+                        GrossUnitValueVatIncluded = movement.GrossUnitValueVatIncluded,
+                        NetRowValueVatIncluded = movement.NetRowValueVatIncluded,
+                        RowNumber = movement.ReceiptRowIndex,
                         Notes = movement.Notes,
                         ProductCode = movement.StyleId.ProductId.Code,
                         ProductName = movement.StyleId.ProductId.Name,
                         Quantity = movement.Quantity,
                         StyleId = movement.StyleId.StyleId,
                         StyleCode = movement.StyleId.Code,
-                        RowDiscountValue = (decimal)movement.RowDiscountValue,
+                        RowDiscountValue = movement.RowDiscountValue,
                         VatCode = movement.VatId.Code,
                         VatRate = (decimal)movement.VatRate / 100,
-                        VatValue = ((decimal)movement.VatRate / 100) * (decimal)movement.NetRowValueVatIncluded,
+                        VatValue = ((decimal)movement.VatRate / 100) * movement.NetRowValueVatIncluded,
                         OrderDetailDiscounts = new List<OrderDetailDiscountsDTO>()
                     };
 
@@ -217,19 +217,19 @@ namespace DordeTor
                     var orderDetailRefundDTO = new OrderDetailDTO()
                     {
                         Barcode = movement.Barcode,
-                        GrossUnitValueVatIncluded = (decimal)movement.GrossUnitValueVatIncluded,
-                        NetRowValueVatIncluded = (decimal)movement.NetRowValueVatIncluded,
-                        RowNumber = (int)movement.ReceiptRowIndex,
+                        GrossUnitValueVatIncluded = movement.GrossUnitValueVatIncluded,
+                        NetRowValueVatIncluded = movement.NetRowValueVatIncluded,
+                        RowNumber = movement.ReceiptRowIndex,
                         Notes = movement.Notes,
                         ProductCode = movement.StyleId.ProductId.Code,
                         ProductName = movement.StyleId.ProductId.Name,
                         Quantity = movement.Quantity,
                         StyleId = movement.StyleId.StyleId,
                         StyleCode = movement.StyleId.Code,
-                        RowDiscountValue = (decimal)movement.RowDiscountValue,
+                        RowDiscountValue = movement.RowDiscountValue,
                         VatCode = movement.VatId.Code,
                         VatRate = (decimal)movement.VatRate / 100,
-                        VatValue = ((decimal)movement.VatRate / 100) * (decimal)movement.NetRowValueVatIncluded,
+                        VatValue = ((decimal)movement.VatRate / 100) * movement.NetRowValueVatIncluded,
                         OrderDetailDiscounts = new List<OrderDetailDiscountsDTO>()
                     };
 
@@ -286,9 +286,7 @@ namespace DordeTor
         {
             var order = unitOfWork.Query<Orders>().Where(x => x.OrderId == id).FirstOrDefault();
 
-            OrderDTO orderDTO = order == null ? null : ConvertOrderToOrderDTO(order);
-
-            return orderDTO;
+            return order == null ? null : ConvertOrderToOrderDTO(order);
         }
 
         /// <summary>
@@ -299,7 +297,7 @@ namespace DordeTor
         {
             var query = new XPQuery<Orders>(unitOfWork);
            var ordersStatuses = new List<OrderStatus>();
-            List<Orders> orders = new List<Orders>();
+            List<Orders> orders;
 
             if (storeCode == null)
             {
@@ -347,9 +345,7 @@ namespace DordeTor
         {
             var query = new XPQuery<Orders>(unitOfWork);
             var ordersStatuses = new List<OrderStatus>();
-            var orders = new List<Orders>();
-
-            orders = query.Where(o => o.ExternalCode == externalCode).ToList();
+            var orders = query.Where(o => o.ExternalCode == externalCode).ToList();
 
 
             foreach (Orders order in orders)
