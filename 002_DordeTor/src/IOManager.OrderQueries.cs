@@ -142,11 +142,11 @@ namespace DordeTor
             orderDTO.FulfillmentsDto = new List<FulfillmentDto>();
             // Fulfilments are the receipts with TransactionSign 1, and refunds below are those
             // with -1. A receipt with any other sign appears in neither list.
-            var receipts = unitOfWork.Query<Receipts>().Where(x => x.OrderId == order.OrderId && x.TransactionSign == 1).ToList();
+            var fulfillmentReceipts = unitOfWork.Query<Receipts>().Where(x => x.OrderId == order.OrderId && x.TransactionSign == 1).ToList();
 
-            foreach (var receipt in receipts)
+            foreach (var receipt in fulfillmentReceipts)
             {
-                var fullfilmentOrder = new FulfillmentDto
+                var fulfillment = new FulfillmentDto
                 {
                     CreateTime = receipt.CreateTime,
                     Id = receipt.Notes,
@@ -158,7 +158,7 @@ namespace DordeTor
                 var movements = receipt.MovementsCollection.Where(x => x.Quantity > 0).ToList();
                 foreach (var movement in movements)
                 {
-                    var orderDetailFullfilmentDTO = new OrderDetailDTO
+                    var orderDetailFulfillmentDTO = new OrderDetailDTO
                     {
                         Barcode = movement.Barcode,
                         GrossUnitValueVatIncluded = movement.GrossUnitValueVatIncluded,
@@ -177,7 +177,7 @@ namespace DordeTor
                         OrderDetailDiscounts = new List<OrderDetailDiscountsDTO>()
                     };
 
-                    fullfilmentOrder.FulfillementOrderDetails.Add(orderDetailFullfilmentDTO);
+                    fulfillment.FulfillementOrderDetails.Add(orderDetailFulfillmentDTO);
 
                     foreach (var discount in movement.MovementDiscountsCollection)
                     {
@@ -186,21 +186,21 @@ namespace DordeTor
                             DiscountValue = discount.DiscountValue,
                             DiscountCauseCode = discount.DiscountCauseId.Code,
                         };
-                        orderDetailFullfilmentDTO.OrderDetailDiscounts.Add(orderDetailDiscountDTO);
+                        orderDetailFulfillmentDTO.OrderDetailDiscounts.Add(orderDetailDiscountDTO);
                     }
 
 
                 }
 
-                orderDTO.FulfillmentsDto.Add(fullfilmentOrder);
+                orderDTO.FulfillmentsDto.Add(fulfillment);
             }
 
             orderDTO.RefundsDto = new List<RefundsDTO>();
             // Refund receipts are matched on the same order id as the fulfilments, but with sign
             // -1.
-            var receipts2 = unitOfWork.Query<Receipts>().Where(x => x.OrderId == order.OrderId && x.TransactionSign == -1).ToList();
+            var refundReceipts = unitOfWork.Query<Receipts>().Where(x => x.OrderId == order.OrderId && x.TransactionSign == -1).ToList();
 
-            foreach (var receipt in receipts2)
+            foreach (var receipt in refundReceipts)
             {
                 var refundOrder = new RefundsDTO
                 {
@@ -258,9 +258,9 @@ namespace DordeTor
         /// <summary>
         /// Both period bounds are inclusive here, as in GetOrderStatuses.
         /// </summary>
-        public List<OrderDTO> GetOrders(DateTime fromData, DateTime toDate, string storeCode = null)
+        public List<OrderDTO> GetOrders(DateTime fromDate, DateTime toDate, string storeCode = null)
         {
-            var orders = unitOfWork.Query<Orders>().Where(x => x.ModifyTime >= fromData && x.ModifyTime <= toDate);
+            var orders = unitOfWork.Query<Orders>().Where(x => x.ModifyTime >= fromDate && x.ModifyTime <= toDate);
             // A null store code means orders from all stores are returned. Otherwise the filter is
             // on the store that created the order, not the delivery store.
             if (storeCode != null)
@@ -293,7 +293,7 @@ namespace DordeTor
         /// Reports each order in the period as DELIVERED or ORDERED, keyed by its external code.
         /// Both period bounds are inclusive.
         /// </summary>
-        public List<OrderStatus> GetOrderStatuses(DateTime fromData, DateTime toDate, string storeCode)
+        public List<OrderStatus> GetOrderStatuses(DateTime fromDate, DateTime toDate, string storeCode)
         {
             var query = new XPQuery<Orders>(unitOfWork);
            var ordersStatuses = new List<OrderStatus>();
@@ -301,11 +301,11 @@ namespace DordeTor
 
             if (storeCode == null)
             {
-                 orders = query.Where(x => x.ModifyTime >= fromData && x.ModifyTime <= toDate).ToList();
+                 orders = query.Where(x => x.ModifyTime >= fromDate && x.ModifyTime <= toDate).ToList();
             }
             else
             {
-                 orders = query.Where(x => x.ModifyTime >= fromData && x.ModifyTime <= toDate && x.CreateStoreId.Code == storeCode).ToList();
+                 orders = query.Where(x => x.ModifyTime >= fromDate && x.ModifyTime <= toDate && x.CreateStoreId.Code == storeCode).ToList();
             }
 
 
