@@ -54,7 +54,7 @@ namespace DordeTor
                 orderDto.ActionType = "RVS";
             }
 
-            if (Convert.ToInt32(orderDto.OrderNumber) == 0)
+            if (orderDto.OrderNumber == 0)
             {
                 throw new AppException(errorCode: "ERR_ORD_ORDNUMBER_INVALID", message: $"Orders.OrderNumber is invalid");
             }
@@ -77,15 +77,10 @@ namespace DordeTor
             Contacts invoiceContact = null;
 
             // The invoice contact is found by the first identifier supplied, in this order: id,
-            // email, then external id. An id that is not a valid Guid leaves the contact null and
-            // fails at the not-found check below.
+            // email, then external id.
             if (orderDto.InvoiceContactId != null)
             {
-                Guid invoiceContactId = Guid.Empty;
-                if (Guid.TryParse($"{orderDto.InvoiceContactId}", out invoiceContactId))
-                {
-                    invoiceContact = unitOfWork.GetObjectByKey<Contacts>(invoiceContactId);
-                }
+                invoiceContact = unitOfWork.GetObjectByKey<Contacts>(orderDto.InvoiceContactId.Value);
             }
             else if (!string.IsNullOrEmpty(orderDto.InvoiceContactEmail))
             {
@@ -498,7 +493,6 @@ namespace DordeTor
                         var movementDiscounts = new MovementDiscounts(this.unitOfWork);
                         movementDiscounts.MovementId = salesMovement;
                         movementDiscounts.DiscountCauseId = this.unitOfWork.FindObject<DiscountCauses>(CriteriaOperator.Parse("Code = ?", orderDetailDiscountDTO.DiscountCauseCode));
-                        movementDiscounts.DiscountValue = 0;
                         movementDiscounts.DiscountValue = orderDetailDiscountDTO.DiscountValue;
                     }
                 }
@@ -549,7 +543,7 @@ namespace DordeTor
                 VatId = countryVat.VatId,
                 CashierUserId = receipt.CashierUserId,
                 ReceiptId = receipt,
-                ReceiptNumber = (int) ((short)(orderNumber % 32767)),
+                ReceiptNumber = (short)(orderNumber % 32767),
                 ReceiptRowIndex = orderDetailsDTO.RowNumber,
                 Barcode = orderDetailsDTO.Barcode
             };
