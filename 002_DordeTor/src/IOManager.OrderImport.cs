@@ -22,8 +22,8 @@ namespace DordeTor
         /// <summary>
         /// Validates an incoming web order, stores it once per order number and create store, and
         /// writes one receipt per fulfillment or refund, with sale movements, discounts, points,
-        /// payments and stock reservations. It returns the DTO, replaced by the saved version when
-        /// the order is new.
+        /// payments and stock reservations. It returns the same DTO, with its defaults, OrderId
+        /// and SaleState filled in.
         /// </summary>
         public OrderDTO SaveOrderInDb(OrderDTO orderDto)
         {
@@ -293,9 +293,9 @@ namespace DordeTor
         #region Private methods
 
         /// <summary>
-        /// Checks each order row before anything is written. The product is identified by the first
-        /// field present, in this order: style id, style code, enabled barcode, then product code.
-        /// A row with none of these gets no product check here.
+        /// Checks each fulfillment or refund row before anything is written. The product is
+        /// identified by the first field present, in this order: style id, style code, enabled
+        /// barcode, then product code. A row with none of these gets no product check here.
         /// </summary>
         private void CheckOrderDetails(List<OrderDetailDTO> orderDetailsDTO, Stores createStore)
         {

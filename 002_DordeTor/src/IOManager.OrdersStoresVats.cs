@@ -229,8 +229,7 @@ namespace DordeTor
         /// <summary>
         /// Tries each source in turn, stopping at the first match: style key, style code, an
         /// enabled barcode, then the first style of the product with that code. Returns null if
-        /// none match, except that the product step expects the product to exist and have at least
-        /// one style.
+        /// none match, including when no product has that code or the product has no style.
         /// </summary>
         private Styles GetStyleFromOrderDetailsDTO(OrderDetailDTO orderDetailDto)
         {
