@@ -72,7 +72,7 @@ namespace DordeTor
                 throw new AppException(errorCode: "ERR_ORD_DEL_STORECODE_MANDATORY", message: $"Orders.DeliveryStoreCode {orderDto.DeliveryStoreCode} not found in IPOS!");
             }
 
-            var orderType_ = unitOfWork.FindObject<OrderTypes>(CriteriaOperator.Parse("Code = ?", orderDto.OrderType));
+            var orderType = unitOfWork.FindObject<OrderTypes>(CriteriaOperator.Parse("Code = ?", orderDto.OrderType));
             
             Contacts invoiceContact = null;
 
@@ -235,7 +235,7 @@ namespace DordeTor
             #region Convert ordersDTO as DataBase entities
             // The Admin user is recorded as cashier on every receipt created here.
             var adminUser = this.unitOfWork.FindObject<SecuritySystemUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
-            var currency_ = this.unitOfWork.FindObject<Currencies>(CriteriaOperator.Parse("CurrencyId = ?", orderDto.CurrencyCode));
+            var orderCurrency = this.unitOfWork.FindObject<Currencies>(CriteriaOperator.Parse("CurrencyId = ?", orderDto.CurrencyCode));
 
             // The order row is only created the first time an order number arrives for a create
             // store. Later calls do not update it; they only add receipts for new fulfillments or
@@ -243,7 +243,7 @@ namespace DordeTor
             Orders localOrder = this.unitOfWork.FindObject<Orders>(CriteriaOperator.Parse("OrderNumber = ? AND CreateStoreId = ?", orderDto.OrderNumber, createStore.StoreId));
             if (localOrder == null)
             {
-                orderDto = this.SaveOrderDtoAsOrder(orderDto, createStore, deliveryStore, orderType_, invoiceContact, deliveryCountry, adminUser, currency_);
+                orderDto = this.SaveOrderDtoAsOrder(orderDto, createStore, deliveryStore, orderType, invoiceContact, deliveryCountry, adminUser, orderCurrency);
             }
             else orderDto.OrderId = localOrder.OrderId;
 
@@ -257,7 +257,7 @@ namespace DordeTor
                 {
                     // Fulfillments are written with transaction sign 1 and refunds with -1. The
                     // sign decides the cause and the quantity sign of each sale movement.
-                    SaveOrderDtoAsReceipt(orderDto, createStore, deliveryStore, orderType_, invoiceContact, deliveryCountry, adminUser, currency_, 1, fulfillmentDTO.Id, fulfillmentDTO.CreateTime,fulfillmentDTO.FulfillementOrderDetails);
+                    SaveOrderDtoAsReceipt(orderDto, createStore, deliveryStore, orderType, invoiceContact, deliveryCountry, adminUser, orderCurrency, 1, fulfillmentDTO.Id, fulfillmentDTO.CreateTime,fulfillmentDTO.FulfillementOrderDetails);
                 }
                 orderDto.SaleState = SaleState.Fulfilled;
             }
@@ -271,14 +271,14 @@ namespace DordeTor
                     // shipped produces no receipt.
                     if (orderDto.FulfillmentsDto != null && refundDTO.RefundOrderDetails.Any(rod => orderDto.FulfillmentsDto.Any(f => f.FulfillementOrderDetails.Any(fod => fod.RowNumber == rod.RowNumber))))
                     {
-                        SaveOrderDtoAsReceipt(orderDto, createStore, deliveryStore, orderType_, invoiceContact, deliveryCountry, adminUser, currency_, -1, refundDTO.Id, refundDTO.CreateTime, refundDTO.RefundOrderDetails);
+                        SaveOrderDtoAsReceipt(orderDto, createStore, deliveryStore, orderType, invoiceContact, deliveryCountry, adminUser, orderCurrency, -1, refundDTO.Id, refundDTO.CreateTime, refundDTO.RefundOrderDetails);
                     }
                 }
             }
 
             if (orderDto.FulfillmentsDto != null || orderDto.RefundsDto != null)
             {
-                SaveMovementsReservationForOrders(orderDto, currency_, createStore); 
+                SaveMovementsReservationForOrders(orderDto, orderCurrency, createStore); 
             }
             #endregion
 
@@ -402,9 +402,9 @@ namespace DordeTor
         /// register 0 and receipt type 'E'. Its total is the sum of the net row values of the rows
         /// passed in, not the order total.
         /// </summary>
-        private void SaveOrderDtoAsReceipt(OrderDTO orderDto, Stores createStore, Stores deliveryStore, OrderTypes orderType, Contacts contact, Countries deliveryCountry, SecuritySystemUser adminUser, Currencies currency, int transactionSing, string fulfillmentId, DateTime actionTime, List<OrderDetailDTO> orderDetails)
+        private void SaveOrderDtoAsReceipt(OrderDTO orderDto, Stores createStore, Stores deliveryStore, OrderTypes orderType, Contacts contact, Countries deliveryCountry, SecuritySystemUser adminUser, Currencies currency, int transactionSign, string fulfillmentId, DateTime actionTime, List<OrderDetailDTO> orderDetails)
         {
-            int addValue = 12;
+            int maxFullPointsDiscountPercent = 12;
             // A receipt counts as already written when one exists for the create store on cash
             // register 0 with the same fiscal number and with Notes equal to the fulfillment or
             // refund id. Returning early here lets the same order be sent again without
@@ -420,7 +420,7 @@ namespace DordeTor
                 StoreId = createStore,
                 CashRegister = 0,
                 ContactId = contact,
-                TransactionSign = transactionSing,
+                TransactionSign = transactionSign,
                 OrderId = orderDto.OrderId,
                 CreateTime = actionTime,
                 Day = actionTime.Date,
@@ -447,14 +447,14 @@ namespace DordeTor
             {
                 fidelityCard = contact.FidelityCardsCollection[0];
                 receipt.FidelityCardId = fidelityCard.ContactId.ContactId;
-                decimal gainedpointsFactor = 1;
-                if (orderDto.DiscountValue / orderDto.GrossValueVatIncluded > addValue / 100m)
+                decimal gainedPointsFactor = 1;
+                if (orderDto.DiscountValue / orderDto.GrossValueVatIncluded > maxFullPointsDiscountPercent / 100m)
                 {
-                    gainedpointsFactor = 0.5m;
+                    gainedPointsFactor = 0.5m;
                 }
                 // Points are the receipt total times the factor, truncated toward zero. For
                 // example, a total of 123.75 gives 123 points, and with factor 0.5 gives 61.
-                receipt.GainedPoints = (int) (receipt.TotalAmount * gainedpointsFactor);
+                receipt.GainedPoints = (int) (receipt.TotalAmount * gainedPointsFactor);
                 receipt.UsedPoints = null;  //pana se introduc plati in lei ramane null
             }
 
@@ -479,7 +479,7 @@ namespace DordeTor
                 Movements salesMovement = this.CreateSalesMovement(currency, receipt, fidelityCard, saleCause, countryVat, orderDetailDTO, orderDto.OrderNumber);
                 // Refund rows use cause 11 and a negated quantity, so a refunded quantity of 2 is
                 // stored as -2 against the same style.
-                if (transactionSing < 0)
+                if (transactionSign < 0)
                 {
                     Causes cause = unitOfWork.GetObjectByKey<Causes>(11); //Cause type reservation return
                     salesMovement.CauseId = cause;
@@ -518,7 +518,7 @@ namespace DordeTor
         /// Builds one sale movement for a receipt row. Store, cash register, time, cashier and
         /// client are copied from the receipt so the movement and receipt stay consistent.
         /// </summary>
-        private Movements CreateSalesMovement(Currencies currency, Receipts receipt, FidelityCards fidelityCard, Causes saleCause, CountryVats countryVat, OrderDetailDTO orderDetailsDTO, int orderNumber)
+        private Movements CreateSalesMovement(Currencies currency, Receipts receipt, FidelityCards fidelityCard, Causes saleCause, CountryVats countryVat, OrderDetailDTO orderDetailDTO, int orderNumber)
         {
             var movement = new Movements(this.unitOfWork)
             {
@@ -529,23 +529,23 @@ namespace DordeTor
                 MovementTime = receipt.CreateTime,
                 SystemTime = DateTime.Now,
                 CauseId = saleCause,
-                StyleId = GetStyleFromOrderDetailsDTO(orderDetailsDTO),
-                Quantity = orderDetailsDTO.Quantity,
+                StyleId = GetStyleFromOrderDetailDTO(orderDetailDTO),
+                Quantity = orderDetailDTO.Quantity,
                 CurrencyId = currency,
                 CSO = 'C',
                 RelatedClientId = receipt.ContactId,
                 FidelityCardId = fidelityCard,
-                GrossUnitValueVatIncluded = orderDetailsDTO.GrossUnitValueVatIncluded,
-                NetUnitValueVatIncluded = Math.Round(orderDetailsDTO.NetRowValueVatIncluded / orderDetailsDTO.Quantity, 2),
-                NetRowValueVatIncluded = orderDetailsDTO.NetRowValueVatIncluded,
-                RowDiscountValue = orderDetailsDTO.RowDiscountValue,
-                VatRate = Convert.ToSingle(orderDetailsDTO.VatRate * 100),
+                GrossUnitValueVatIncluded = orderDetailDTO.GrossUnitValueVatIncluded,
+                NetUnitValueVatIncluded = Math.Round(orderDetailDTO.NetRowValueVatIncluded / orderDetailDTO.Quantity, 2),
+                NetRowValueVatIncluded = orderDetailDTO.NetRowValueVatIncluded,
+                RowDiscountValue = orderDetailDTO.RowDiscountValue,
+                VatRate = Convert.ToSingle(orderDetailDTO.VatRate * 100),
                 VatId = countryVat.VatId,
                 CashierUserId = receipt.CashierUserId,
                 ReceiptId = receipt,
                 ReceiptNumber = (short)(orderNumber % 32767),
-                ReceiptRowIndex = orderDetailsDTO.RowNumber,
-                Barcode = orderDetailsDTO.Barcode
+                ReceiptRowIndex = orderDetailDTO.RowNumber,
+                Barcode = orderDetailDTO.Barcode
             };
             return movement;
         }
@@ -557,18 +557,18 @@ namespace DordeTor
         private Movements CreateReservationMovement(OrderDetailDTO orderDetailDTO, decimal quantity, OrderDTO orderDTO, Stores store, Currencies currency)
         {
             // The movement year comes from the order's creation date, not from the current time.
-            DateTime timeNow = orderDTO.CreateTime.Date;
+            DateTime orderCreateDate = orderDTO.CreateTime.Date;
             
             var movement = new Movements(unitOfWork)
             {
                 MovementNumber = 0,
                 StoreId =  store,
                 CashRegister = 0,
-                Year = (short)timeNow.Year,
+                Year = (short)orderCreateDate.Year,
                 MovementTime = orderDTO.CreateTime,
                 SystemTime = DateTime.Now,
                 CauseId =  unitOfWork.GetObjectByKey<Causes>(111),
-                StyleId = GetStyleFromOrderDetailsDTO(orderDetailDTO),
+                StyleId = GetStyleFromOrderDetailDTO(orderDetailDTO),
                 Quantity = quantity,
                 CurrencyId = currency,
                 CSO = 'C',

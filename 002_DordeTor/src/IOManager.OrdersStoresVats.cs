@@ -94,7 +94,7 @@ namespace DordeTor
 
                 
                 //we try to get the style from multiple sources
-                var style = GetStyleFromOrderDetailsDTO(orderDetailDto);
+                var style = GetStyleFromOrderDetailDTO(orderDetailDto);
                 if (style == null)
                 {
                     throw new Exception("Could not identify the exportData for the order detail with row number " + orderDetailDto.RowNumber);
@@ -231,7 +231,7 @@ namespace DordeTor
         /// enabled barcode, then the first style of the product with that code. Returns null if
         /// none match, including when no product has that code or the product has no style.
         /// </summary>
-        private Styles GetStyleFromOrderDetailsDTO(OrderDetailDTO orderDetailDto)
+        private Styles GetStyleFromOrderDetailDTO(OrderDetailDTO orderDetailDto)
         {
             Styles style = null;
             if (orderDetailDto.StyleId.HasValue)
