@@ -114,9 +114,7 @@ namespace DordeTor
                         var voucher = CreateVoucher(Math.Round(orderDetailDto.NetRowValueVatIncluded / orderDetailDto.Quantity, 2), currency, contact, createStore, 1);
                         barcodeVoucherList.Add(voucher.VoucherCode);
                     }
-                    // The joined value set here is overwritten by both branches below.
                     var barcodes = String.Join("|", barcodeVoucherList);
-                    orderDetail.Barcode = barcodes;
                     // A single voucher code is stored bare, while several are joined with "|",
                     // e.g. "A|B|C". The same string is written back to the DTO so the caller sees
                     // the generated codes.
@@ -488,7 +486,7 @@ namespace DordeTor
                         if (p.EffectCategory == "PNP")
                         {
                             resultPromotionDetail.DiscountedPrice = pDetail.Price;
-                            promoPrice = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice; ;
+                            promoPrice = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice;
                             if (resultPromotionDetail.UnitPrice != 0)
                             {
                                 // The percentage is rounded to a whole number. For a unit price of
