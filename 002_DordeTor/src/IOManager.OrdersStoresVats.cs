@@ -242,11 +242,11 @@ namespace DordeTor
             }
             if (style == null && orderDetailDto.Barcode != null)
             {
-                var barcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ? AND IsEnabled = 1", orderDetailDto.Barcode));
+                var styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ? AND IsEnabled = 1", orderDetailDto.Barcode));
 
-                if (barcode != null)
+                if (styleBarcode != null)
                 {  
-                    style = barcode.StyleId;
+                    style = styleBarcode.StyleId;
                 }
             }
             if (style == null && orderDetailDto.ProductCode != null)
@@ -453,7 +453,7 @@ namespace DordeTor
             var result = new List<Promotion>();
            
             var promotions = new XPQuery<Promotions>(unitOfWork).Where(x => x.LastUpdateTime > fromDate && x.PromotionTypeId.Code == "VLT");            
-            var promotionDetails = new XPCollection<PriceListsDetails>(unitOfWork, CriteriaOperator.Parse("PriceListId = 1"));
+            var priceListDetails = new XPCollection<PriceListsDetails>(unitOfWork, CriteriaOperator.Parse("PriceListId = 1"));
             
             foreach (var p in promotions)
             {
@@ -468,12 +468,12 @@ namespace DordeTor
                 };
 
                 resultPromotion.PromotionDetails = new List<PromotionDetail>();
-                decimal promoPrice = 0;
+                decimal discountAmount = 0;
                 foreach (var pDetail in p.PromotionDetailsCollection)
                 {
                     if (pDetail.ProductId != null)
                     {
-                        var catalog = promotionDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
+                        var catalog = priceListDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
                         decimal catalogPrice = catalog != null ? catalog.Price : 0;
                         var resultPromotionDetail = new PromotionDetail
                         {
@@ -486,12 +486,12 @@ namespace DordeTor
                         if (p.EffectCategory == "PNP")
                         {
                             resultPromotionDetail.DiscountedPrice = pDetail.Price;
-                            promoPrice = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice;
+                            discountAmount = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice;
                             if (resultPromotionDetail.UnitPrice != 0)
                             {
                                 // The percentage is rounded to a whole number. For a unit price of
                                 // 10 and a promo price of 7.5, (10 - 7.5) / 10 * 100 = 25.
-                                resultPromotionDetail.DiscountPercentage = Convert.ToInt32((promoPrice / resultPromotionDetail.UnitPrice) * 100);
+                                resultPromotionDetail.DiscountPercentage = Convert.ToInt32((discountAmount / resultPromotionDetail.UnitPrice) * 100);
                             }
                             else
                             {
