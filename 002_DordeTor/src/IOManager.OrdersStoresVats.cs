@@ -473,8 +473,8 @@ namespace DordeTor
                 {
                     if (pDetail.ProductId != null)
                     {
-                        var catalog = priceListDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
-                        decimal catalogPrice = catalog != null ? catalog.Price : 0;
+                        var priceListDetail = priceListDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
+                        decimal catalogPrice = priceListDetail != null ? priceListDetail.Price : 0;
                         var resultPromotionDetail = new PromotionDetail
                         {
                             InternalId = pDetail.PromotionDetailGuid,
