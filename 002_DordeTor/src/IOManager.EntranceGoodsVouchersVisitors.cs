@@ -66,8 +66,6 @@ namespace DordeTor
         /// </summary>
         public void CreateEntranceGoodsFromSupplier(List<EntranceGoods> entranceGoods)
         {
-            var list = new List<IposCoreXPO.HQR.EntranceGoods>();
-
             foreach (var eg in entranceGoods)
             {
                 // The match uses the numeric StoreId from the request, while the store assigned
@@ -79,7 +77,6 @@ namespace DordeTor
                 {
                     entranceGoodsEntity = new IposCoreXPO.HQR.EntranceGoods(unitOfWork);
                     entranceGoodsEntity.EntranceGoodsId = Guid.NewGuid();
-                    list.Add(entranceGoodsEntity);
                 }
 
                 entranceGoodsEntity.DocumentNumber = eg.DocumentNumber;
