@@ -103,11 +103,11 @@ namespace DordeTor
 
                     // Style and season are looked up by barcode and lot number. When either is not
                     // found, that field stays unset on the detail.
-                    var style = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ?", egod.Barcode));
+                    var styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ?", egod.Barcode));
 
-                    if (style != null)
+                    if (styleBarcode != null)
                     {
-                        entranceGoodsOrderEntity.StyleId = style.StyleId;
+                        entranceGoodsOrderEntity.StyleId = styleBarcode.StyleId;
                     }
 
                     var season = unitOfWork.FindObject<Seasons>(CriteriaOperator.Parse("Code = ?", egod.LotNumber));
@@ -128,7 +128,7 @@ namespace DordeTor
                     entranceGoodsOrderEntity.PurchaseOrderStyleId = new PurchaseOrderStyles(unitOfWork)
                     {
                         PurchaseOrderStyleGuid = Guid.NewGuid(),
-                        StyleId = style?.StyleId,
+                        StyleId = styleBarcode?.StyleId,
                         Quantity = egod.ArrivedQuantity
                     };
                     entranceGoodsEntity.EntranceGoodsOrderDetailsCollection.Add(entranceGoodsOrderEntity);
@@ -141,9 +141,9 @@ namespace DordeTor
 
         /// <summary>
         /// Lists receipts with a delivery document whose receive time lies strictly between the two
-        /// bounds. Despite the names, beforeDate is the lower bound and afterDate the upper one.
+        /// bounds.
         /// </summary>
-        public List<EntranceGoods> GetEntranceGoodsFromHQ(DateTime beforeDate, DateTime afterDate)
+        public List<EntranceGoods> GetEntranceGoodsFromHQ(DateTime fromDate, DateTime toDate)
         {
             var result = new List<EntranceGoods>();
 
@@ -151,7 +151,7 @@ namespace DordeTor
 
             // ReceiveTime is null-checked below even though rows with a null ReceiveTime fail both
             // comparisons here.
-            foreach (var item in entrances.Where(x => x.ReceiveTime > beforeDate && x.ReceiveTime < afterDate && x.DeliveryDocumentId != null))
+            foreach (var item in entrances.Where(x => x.ReceiveTime > fromDate && x.ReceiveTime < toDate && x.DeliveryDocumentId != null))
             {
                 var eg = new EntranceGoods
                 {
@@ -277,9 +277,9 @@ namespace DordeTor
         /// voucher and its movement are created in the shared unitOfWork and are not committed
         /// here, so the caller must commit that unit of work.
         /// </summary>
-        public Vouchers CreateVoucher(decimal discoutValue, Currencies currency, Contacts contact, Stores store, int voucherGeneratorId)
+        public Vouchers CreateVoucher(decimal discountValue, Currencies currency, Contacts contact, Stores store, int voucherGeneratorId)
         {
-            using (UnitOfWork uow = new UnitOfWork(ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] sd, ConnectionString)))
+            using (UnitOfWork uow = new UnitOfWork(ProgressivesHelper.CreateSimpleDataLayer(out IDisposable[] disposableObjects, ConnectionString)))
             {
                 try
                 {
@@ -292,7 +292,7 @@ namespace DordeTor
 
                     // The voucher is given a current time and this store, so GetModifiedVouchers with
                     // an earlier timestamp will return it.
-                    var voucher = GenerateVoucher(discoutValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
+                    var voucher = GenerateVoucher(discountValue, uow, unitOfWork, voucherGenerator, currency, adminUser, contact, store);
 
                     // The opening movement carries the whole discount value of the voucher.
                     GenerateVoucherMovements(voucher, unitOfWork, voucher.DiscountValue);
@@ -304,7 +304,7 @@ namespace DordeTor
                 finally
                 {
                     // The data layer's connections are released once the code is drawn.
-                    foreach (IDisposable disposable in sd)
+                    foreach (IDisposable disposable in disposableObjects)
                     {
                         disposable.Dispose();
                     }
@@ -334,10 +334,10 @@ namespace DordeTor
             return mov;
         }
 
-        private Vouchers GenerateVoucher(decimal discontValue, UnitOfWork transactionUnitOfWork, UnitOfWork unitOfWork,
-        VoucherGenerators voucherGenerators, Currencies currencyPayment, SecuritySystemUser adminUser, Contacts contact, Stores store)
+        private Vouchers GenerateVoucher(decimal discountValue, UnitOfWork transactionUnitOfWork, UnitOfWork unitOfWork,
+        VoucherGenerators voucherGenerator, Currencies currencyPayment, SecuritySystemUser adminUser, Contacts contact, Stores store)
         {
-            var code = ProgressivesHelper.GenerateNewCardBarcodeEAN13(transactionUnitOfWork, "Vouchers", voucherGenerators.Prefix);
+            var code = ProgressivesHelper.GenerateNewCardBarcodeEAN13(transactionUnitOfWork, "Vouchers", voucherGenerator.Prefix);
 
             // The next number is the current maximum plus one. Two callers running at once can
             // read the same maximum and get the same number.
@@ -346,11 +346,11 @@ namespace DordeTor
             var voucher = new Vouchers(unitOfWork)
             {
                 VoucherCode = code,
-                VoucherGeneratorId = voucherGenerators,
-                DiscountValue = discontValue,
+                VoucherGeneratorId = voucherGenerator,
+                DiscountValue = discountValue,
                 DiscountPercentage = 0,
                 ActivationTime = DateTime.Now,
-                ExpireDate = DateTime.Now.AddDays((double)voucherGenerators.ValidityDays),
+                ExpireDate = DateTime.Now.AddDays((double)voucherGenerator.ValidityDays),
                 ContactId = contact.ContactId,
                 CurrencyId = currencyPayment,
                 CreateUserId = adminUser,
@@ -364,14 +364,14 @@ namespace DordeTor
             return voucher;
         }
 
-        public Vouchers GetVoucherByVoucherCode(string VoucherCode)
+        public Vouchers GetVoucherByVoucherCode(string voucherCode)
         {
-            return unitOfWork.FindObject<Vouchers>(CriteriaOperator.Parse("VoucherCode=?", VoucherCode));
+            return unitOfWork.FindObject<Vouchers>(CriteriaOperator.Parse("VoucherCode=?", voucherCode));
         }
 
         #endregion
 
-        #region MAtrics
+        #region Metrics
         /// <summary>
         /// Sums all count intervals in the people counter report into one slot. The slot is stamped
         /// with the report date plus the time of day of the first interval's start.
@@ -380,24 +380,24 @@ namespace DordeTor
         {
             XmlSerializer serializer = new XmlSerializer(typeof(Metrics));
             StringReader reader = new StringReader(xml);
-            Metrics matrics = (Metrics)serializer.Deserialize(reader);
+            Metrics metrics = (Metrics)serializer.Deserialize(reader);
 
-            Stores iposStore = new XPQuery<Stores>(unitOfWork).FirstOrDefault(x => x.Code == matrics.SiteId);
+            Stores iposStore = new XPQuery<Stores>(unitOfWork).FirstOrDefault(x => x.Code == metrics.SiteId);
 
             if (iposStore == null)
             {
-                throw new Exception("SiteId " + matrics.SiteId + " is incorrectly configured on the people counter. Cannot find a store with StoreCode=" + matrics.SiteId);
+                throw new Exception("SiteId " + metrics.SiteId + " is incorrectly configured on the people counter. Cannot find a store with StoreCode=" + metrics.SiteId);
             }
 
             // Throws when the report holds no count intervals.
-            var bussinesBeginTime = matrics.ReportData.Report.Object.Count.FirstOrDefault().StartTime;
-            DateTime datetime = matrics.ReportData.Report.Date + bussinesBeginTime.TimeOfDay;
+            var firstIntervalStart = metrics.ReportData.Report.Object.Count.FirstOrDefault().StartTime;
+            DateTime datetime = metrics.ReportData.Report.Date + firstIntervalStart.TimeOfDay;
 
             StoreVisitorTimeSlot visitorTimeSlot = new StoreVisitorTimeSlot();
             visitorTimeSlot.StoreCode = iposStore.Code;
             visitorTimeSlot.VisitorDate = datetime;
 
-            foreach (var item in matrics.ReportData.Report.Object.Count)
+            foreach (var item in metrics.ReportData.Report.Object.Count)
             {
                 // Convert.ToInt16 throws on values above 32767.
                 visitorTimeSlot.CountIn += Convert.ToInt16(item.Enters);
