@@ -391,11 +391,11 @@ namespace DordeTor
 
             // Throws when the report holds no count intervals.
             var firstIntervalStart = metrics.ReportData.Report.Object.Count.FirstOrDefault().StartTime;
-            DateTime datetime = metrics.ReportData.Report.Date + firstIntervalStart.TimeOfDay;
+            DateTime slotTime = metrics.ReportData.Report.Date + firstIntervalStart.TimeOfDay;
 
             StoreVisitorTimeSlot visitorTimeSlot = new StoreVisitorTimeSlot();
             visitorTimeSlot.StoreCode = iposStore.Code;
-            visitorTimeSlot.VisitorDate = datetime;
+            visitorTimeSlot.VisitorDate = slotTime;
 
             foreach (var item in metrics.ReportData.Report.Object.Count)
             {
