@@ -152,7 +152,7 @@ namespace DordeTor.Dalvifen
         public void ExportReceipt(Guid receiptId)
         {
             string receipt = GetReceipt(receiptId);
-            SaveFileToDisc(receipt, "11004");
+            SaveFileToDisc(receipt, cabeceraTransaccion.COD_TRANSACC.ToString());
         }
 
         public string GetReceipt(Guid receiptId)
@@ -160,8 +160,6 @@ namespace DordeTor.Dalvifen
             venta venda = new venta();
 
             var rec = unitOfWork.Query<Receipts>().FirstOrDefault(x => x.ReceiptId == receiptId);
-
-            List<ExportData> exportDataSubfamilies = GetExportDataSubfamilies();
 
             List<lineasDeArticulos> lineasDeArticulos = new List<lineasDeArticulos>();
             List<lineasDeImpuestos> lineasDeImpuestos = new List<lineasDeImpuestos>();
@@ -175,13 +173,13 @@ namespace DordeTor.Dalvifen
             foreach (Movements mov in rec.MovementsCollection.OrderBy(x => x.ReceiptRowIndex))
             {
                 lineasDeArticulos line = new lineasDeArticulos();
-                line.ID_REGISTRO_A = (int)mov.ReceiptRowIndex + 500;
+                line.ID_REGISTRO_A = mov.ReceiptRowIndex + 500;
                 line.CD_ARTICULO = mov.StyleId.ProductId.Code;
                 line.DESC_CORTA = mov.StyleId.ProductId.Name;
 
-                string ProductSubfamilyKey = GetExternalKey<string>(mov.StyleId.ProductId.ProductSubfamilyId.ProductSubfamilyId.ToString(), "DALVIFEN-ProductSubfamilies")!;
+                string ProductSubfamilyKey = GetExternalKey<string>(mov.StyleId.ProductId.ProductSubfamilyId.ProductSubfamilyId.ToString(), "DALVIFEN-ProductSubfamilies");
                 if (ProductSubfamilyKey.Trim().Length < 3) { throw new Exception($"ProductSubfamilyId {mov.StyleId.ProductId.ProductSubfamilyId.ProductSubfamilyId} mapping incorrect. SubfamilyId must be at least 3 chars"); }
-                line.TIPO_SUBFAMILIA = ProductSubfamilyKey!;
+                line.TIPO_SUBFAMILIA = ProductSubfamilyKey;
                 // Same derivation as in the catalogue export: subfamily "4507" gives family "45".
                 line.TIPO_FAMILIA = ProductSubfamilyKey.Remove(line.TIPO_SUBFAMILIA.Length - 2, 2);
 
@@ -315,7 +313,7 @@ namespace DordeTor.Dalvifen
             }
             // A fidelity card maps its card type to the operator's client type; without a card, a
             // receipt with a contact is type 2 and an anonymous one type 1.
-            cuerpoPrincipal.TIPO_CLIENTE = tipcliente != null ? (int)GetExternalKey<int>(tipcliente.ToString(), "DALVIFEN-FidelityCardTypes")! : (tipcliente == null && rec.ContactId != null ? 2 : 1);
+            cuerpoPrincipal.TIPO_CLIENTE = tipcliente != null ? GetExternalKey<int>(tipcliente, "DALVIFEN-FidelityCardTypes") : (rec.ContactId != null ? 2 : 1);
             cuerpoPrincipal.ORIGEN = flightInfo?.FromCity != null ? flightInfo.FromCity : " ";
             cuerpoPrincipal.DESTINO = flightInfo?.ToCity != null ? flightInfo.ToCity : " ";
             cuerpoPrincipal.NUMVUELO = flightInfo?.FlightNumber != null ? flightInfo.FlightNumber : " ";
@@ -395,13 +393,12 @@ namespace DordeTor.Dalvifen
 
         public void ExportDailySummeryTransaction(Guid storeDayCloseId) {
             string closingSale = GetDailySummeryTransaction(storeDayCloseId);
-            SaveFileToDisc(closingSale, "11008");
+            SaveFileToDisc(closingSale, cabeceraTransaccionResumen.COD_TRANSACC.ToString());
         }
 
         public string GetDailySummeryTransaction(Guid storeDayCloseId)
         {
             resumenCierre resumenCierre = new resumenCierre();
-            List<ExportData> exportDataSubfamilies = GetExportDataSubfamilies();
 
             IposCoreXPO.HQR.StoreDayCloses storeDayClose = unitOfWork.Query<StoreDayCloses>().Where(sdc => sdc.StoreDayCloseId == storeDayCloseId).FirstOrDefault()!;
             // The closing window runs from the previous close of the same store and cash register,
@@ -497,10 +494,10 @@ namespace DordeTor.Dalvifen
         {
             // The progressive number is shared by receipt and daily summary files and keyed by the
             // current year.
-            string? nextfile = GetNextProgressiveAndIncrement($"ExportReceipt", DateTime.Now.Year, 1, 1);
+            string? nextfile = GetNextProgressiveAndIncrement("ExportReceipt", DateTime.Now.Year, 1, 1);
             // File names are timestamp, four-digit progressive and transaction code, e.g.
             // 20240102153000000711004.txt for progressive 7 on a receipt.
-            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + nextfile.ToString().PadLeft(4, '0') + transcationCode + ".txt";
+            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + nextfile.PadLeft(4, '0') + transcationCode + ".txt";
             File.WriteAllText(Path.Combine(DalvifenExportDir, filename), fileContent);
         }
 
