@@ -42,13 +42,13 @@ namespace DordeTor.Dalvifen
                         throw new Exception("Expecting parameter 'objectId' which was not supplied");
                     }
 
-                    Guid gReceiptId;
-                    if (!Guid.TryParse(objectId, out gReceiptId))
+                    Guid receiptId;
+                    if (!Guid.TryParse(objectId, out receiptId))
                     {
                         throw new Exception("The ReceiptId supplied is not a valid Guid");
                     }
 
-                    ExportReceipt(gReceiptId);
+                    ExportReceipt(receiptId);
                     break;
 
                 case "EXPORT-DAILYSUMMERYTRANS" :
@@ -57,13 +57,13 @@ namespace DordeTor.Dalvifen
                         throw new Exception("Expecting parameter 'objectId' which was not supplied");
                     }
 
-                    Guid gDailyId;
-                    if (!Guid.TryParse(objectId, out gDailyId))
+                    Guid storeDayCloseId;
+                    if (!Guid.TryParse(objectId, out storeDayCloseId))
                     {
                         throw new Exception("The StoreDayCloseId supplied is not a valid Guid");
                     }
 
-                    ExportDailySummeryTransaction(gDailyId);
+                    ExportDailySummaryTransaction(storeDayCloseId);
                     break;
             }
         }
@@ -86,9 +86,9 @@ namespace DordeTor.Dalvifen
         public articulos GetAllProducts()
         {
             List<ExportData> exportDataSubfamilies = GetExportDataSubfamilies();
-            var produtos = unitOfWork.Query<Products>();
+            var products = unitOfWork.Query<Products>();
             List<articulosInventariosInventarioArticulo> inventarios = new List<articulosInventariosInventarioArticulo>();
-            foreach (Products prod in produtos)
+            foreach (Products prod in products)
             {
                 articulosInventariosInventarioArticulo invprod = new articulosInventariosInventarioArticulo();
                 invprod.idArticulo = prod.Code;
@@ -201,8 +201,8 @@ namespace DordeTor.Dalvifen
                 if (movDisc1 != null) {
                     // The promotion is looked up again by id to reach the voucher generator code;
                     // a blank is written for a discount without promotion or generator, or a null code.
-                    var promotion = movDisc1.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc1.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
-                    line.CD_PROMOCIÓN = promotion != null ? promotion : " ";
+                    var promotionCode = movDisc1.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc1.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
+                    line.CD_PROMOCIÓN = promotionCode != null ? promotionCode : " ";
                     line.IMPDESCUENTO_A = movDisc1.DiscountValue;
                     // The percentage is taken against the pre-discount amount, discount plus
                     // gross: a 5.00 discount on a 45.00 gross line gives 5 / 50 * 100 = 10.
@@ -218,8 +218,8 @@ namespace DordeTor.Dalvifen
                 var movDisc2 = movdisc.FirstOrDefault(x => x.RowNumber == 2);
                 if (movDisc2 != null)
                 {
-                    var promotion = movDisc2.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc2.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
-                    line.CD_PROMOCIÓN_2 = promotion != null ? promotion : " ";
+                    var promotionCode = movDisc2.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc2.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
+                    line.CD_PROMOCIÓN_2 = promotionCode != null ? promotionCode : " ";
                     line.IMPDESCUENTO2_A = movDisc2.DiscountValue;
                     line.PERC_DESCUENTO2_A = (line.IMPDESCUENTO2_A / (line.IMPDESCUENTO2_A + line.IMPBRUTO_A)) * 100;
                 }
@@ -233,8 +233,8 @@ namespace DordeTor.Dalvifen
                 var movDisc3 = movdisc.FirstOrDefault(x => x.RowNumber == 3);
                 if (movDisc3 != null)
                 {
-                    var promotion = movDisc3.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc3.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
-                    line.CD_PROMOCIÓN_3 = promotion != null ? promotion : " ";
+                    var promotionCode = movDisc3.PromotionId != null ? unitOfWork.Query<Promotions>().FirstOrDefault(x => x.PromotionId == movDisc3.PromotionId.PromotionId)!.TriggerVoucherGeneratorId?.Code : null;
+                    line.CD_PROMOCIÓN_3 = promotionCode != null ? promotionCode : " ";
                     line.IMPDESCUENTO3_A = movDisc3.DiscountValue;
                     line.PERC_DESCUENTO3_A = (line.IMPDESCUENTO3_A / (line.IMPDESCUENTO3_A + line.IMPBRUTO_A)) * 100;
                 }
@@ -306,14 +306,14 @@ namespace DordeTor.Dalvifen
             // Sign 1 is a sale (type 1); any other sign is reported as a return (type 2).
             cuerpoPrincipal.TIPO_VENTA = rec.TransactionSign == 1 ? 1 : 2;
 
-            string? tipcliente = null;
+            string? fidelityCardTypeId = null;
             if (rec.FidelityCardId != null)
             {
-                tipcliente = unitOfWork.GetObjectByKey<FidelityCards>(rec.FidelityCardId).FidelityCardTypeId.FidelityCardTypeId.ToString();
+                fidelityCardTypeId = unitOfWork.GetObjectByKey<FidelityCards>(rec.FidelityCardId).FidelityCardTypeId.FidelityCardTypeId.ToString();
             }
             // A fidelity card maps its card type to the operator's client type; without a card, a
             // receipt with a contact is type 2 and an anonymous one type 1.
-            cuerpoPrincipal.TIPO_CLIENTE = tipcliente != null ? GetExternalKey<int>(tipcliente, "DALVIFEN-FidelityCardTypes") : (rec.ContactId != null ? 2 : 1);
+            cuerpoPrincipal.TIPO_CLIENTE = fidelityCardTypeId != null ? GetExternalKey<int>(fidelityCardTypeId, "DALVIFEN-FidelityCardTypes") : (rec.ContactId != null ? 2 : 1);
             cuerpoPrincipal.ORIGEN = flightInfo?.FromCity != null ? flightInfo.FromCity : " ";
             cuerpoPrincipal.DESTINO = flightInfo?.ToCity != null ? flightInfo.ToCity : " ";
             cuerpoPrincipal.NUMVUELO = flightInfo?.FlightNumber != null ? flightInfo.FlightNumber : " ";
@@ -391,12 +391,12 @@ namespace DordeTor.Dalvifen
             return venda.ToString();
         }
 
-        public void ExportDailySummeryTransaction(Guid storeDayCloseId) {
-            string closingSale = GetDailySummeryTransaction(storeDayCloseId);
+        public void ExportDailySummaryTransaction(Guid storeDayCloseId) {
+            string closingSale = GetDailySummaryTransaction(storeDayCloseId);
             SaveFileToDisc(closingSale, cabeceraTransaccionResumen.COD_TRANSACC.ToString());
         }
 
-        public string GetDailySummeryTransaction(Guid storeDayCloseId)
+        public string GetDailySummaryTransaction(Guid storeDayCloseId)
         {
             resumenCierre resumenCierre = new resumenCierre();
 
@@ -416,33 +416,33 @@ namespace DordeTor.Dalvifen
             var lineasDeAgregacion = movs.GroupBy(x => new { x.StyleId.ProductId.ProductSubfamilyId, x.VatId }).ToList().Select((g, index) => new { RowNumber = index + 1, ProductSubfamilyId = GetExternalKey<string>(g.Key.ProductSubfamilyId.ProductSubfamilyId.ToString(), "DALVIFEN-ProductSubfamilies"), VatRate = g.Select(m => m.VatRate).FirstOrDefault(), nrArticlesRec = g.Where(m => m.ReceiptId.TransactionSign > 0).Count(), nrArticlesRet = g.Where(m => m.ReceiptId.TransactionSign < 0).Count(), grossValueRec = g.Sum(m => m.ReceiptId.TransactionSign > 0 ? m.NetRowValueVatIncluded * m.ReceiptId.TransactionSign : 0), grossValueRet = g.Sum(m => m.ReceiptId.TransactionSign < 0 ? m.NetRowValueVatIncluded * m.ReceiptId.TransactionSign : 0), netValueRec = g.Sum(m => m.ReceiptId.TransactionSign > 0 ? Math.Round(m.NetUnitValueVatExcluded * m.Quantity, 2) * m.ReceiptId.TransactionSign : 0), netValueRet = g.Sum(m => m.ReceiptId.TransactionSign < 0 ? Math.Round(m.NetUnitValueVatExcluded * m.Quantity, 2) * m.ReceiptId.TransactionSign : 0), discountValueRec = g.Sum(m => m.ReceiptId.TransactionSign > 0 ? m.MovementDiscountsCollection.Sum(md => md.DiscountValue) : 0), discountValueRet = g.Sum(m => m.ReceiptId.TransactionSign < 0 ? m.MovementDiscountsCollection.Sum(md => md.DiscountValue) : 0)  }).OrderBy(x => x.RowNumber);
             foreach (var line in lineasDeAgregacion)
             {
-                lineasDeAgregacion mylinha = new lineasDeAgregacion();
-                mylinha.ID_REGISTRO = line.RowNumber;
+                lineasDeAgregacion aggregationLine = new lineasDeAgregacion();
+                aggregationLine.ID_REGISTRO = line.RowNumber;
 
                 // Same three-character rule as the other exports, since the family code drops the
                 // last two characters.
                 if (line.ProductSubfamilyId.Trim().Length < 3) { throw new Exception($"ProductSubfamilyId {line.ProductSubfamilyId} mapping incorrect. SubfamilyId must be at least 3 chars"); }
-                mylinha.TIPO_SUBFAMILIA = line.ProductSubfamilyId;
-                mylinha.TIPO_FAMILIA = line.ProductSubfamilyId.Remove(mylinha.TIPO_SUBFAMILIA.Length - 2, 2);
-                mylinha.TIPO_FISCAL = line.VatRate == 0 ? 1 : 2;
-                mylinha.ARTICULOS_V = line.nrArticlesRec;
-                mylinha.IMPBRUTO_VSFZ = line.grossValueRec;
-                mylinha.IMPNETO_VSFZ = line.netValueRec;
-                mylinha.IMPDESCUENTO_VSFZ = line.discountValueRec;
-                mylinha.ARTICULOS_D = line.nrArticlesRet;
-                mylinha.IMPBRUTO_DSFZ = line.grossValueRet;
-                mylinha.IMPNETO_DSFZ = line.netValueRet;
-                mylinha.IMPDESCUENTO_DSFZ = line.discountValueRet;
-                mylinha.ARTICULOS_A = 0;
-                mylinha.IMPBRUTO_ASFZ = 0;
-                mylinha.IMPNETO_ASFZ = 0;
-                mylinha.IMPDESCUENTO_ASFZ = 0;
-                mylinha.ARTICULOS_AD = 0;
-                mylinha.IMPBRUTO_ADSFZ = 0;
-                mylinha.IMPNETO_ADSFZ = 0;
-                mylinha.IMPDESCUENTO_ADSFZ = 0;
+                aggregationLine.TIPO_SUBFAMILIA = line.ProductSubfamilyId;
+                aggregationLine.TIPO_FAMILIA = line.ProductSubfamilyId.Remove(aggregationLine.TIPO_SUBFAMILIA.Length - 2, 2);
+                aggregationLine.TIPO_FISCAL = line.VatRate == 0 ? 1 : 2;
+                aggregationLine.ARTICULOS_V = line.nrArticlesRec;
+                aggregationLine.IMPBRUTO_VSFZ = line.grossValueRec;
+                aggregationLine.IMPNETO_VSFZ = line.netValueRec;
+                aggregationLine.IMPDESCUENTO_VSFZ = line.discountValueRec;
+                aggregationLine.ARTICULOS_D = line.nrArticlesRet;
+                aggregationLine.IMPBRUTO_DSFZ = line.grossValueRet;
+                aggregationLine.IMPNETO_DSFZ = line.netValueRet;
+                aggregationLine.IMPDESCUENTO_DSFZ = line.discountValueRet;
+                aggregationLine.ARTICULOS_A = 0;
+                aggregationLine.IMPBRUTO_ASFZ = 0;
+                aggregationLine.IMPNETO_ASFZ = 0;
+                aggregationLine.IMPDESCUENTO_ASFZ = 0;
+                aggregationLine.ARTICULOS_AD = 0;
+                aggregationLine.IMPBRUTO_ADSFZ = 0;
+                aggregationLine.IMPNETO_ADSFZ = 0;
+                aggregationLine.IMPDESCUENTO_ADSFZ = 0;
 
-                agregaciones.Add(mylinha);//adiciono à lista das lineas a linha
+                agregaciones.Add(aggregationLine);//adiciono à lista das lineas a linha
             }
 
             cuerpoPrincipalResumen cuerpoPrincipalResumen = new cuerpoPrincipalResumen();
@@ -490,14 +490,14 @@ namespace DordeTor.Dalvifen
             return previousStoreDayClose != null ? previousStoreDayClose.CertifyTime : storeDayClose.CertifyTime.Date;
         }
 
-        private void SaveFileToDisc(string fileContent, string transcationCode)
+        private void SaveFileToDisc(string fileContent, string transactionCode)
         {
             // The progressive number is shared by receipt and daily summary files and keyed by the
             // current year.
-            string? nextfile = GetNextProgressiveAndIncrement("ExportReceipt", DateTime.Now.Year, 1, 1);
+            string? progressive = GetNextProgressiveAndIncrement("ExportReceipt", DateTime.Now.Year, 1, 1);
             // File names are timestamp, four-digit progressive and transaction code, e.g.
             // 20240102153000000711004.txt for progressive 7 on a receipt.
-            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + nextfile.PadLeft(4, '0') + transcationCode + ".txt";
+            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + progressive.PadLeft(4, '0') + transactionCode + ".txt";
             File.WriteAllText(Path.Combine(DalvifenExportDir, filename), fileContent);
         }
 
