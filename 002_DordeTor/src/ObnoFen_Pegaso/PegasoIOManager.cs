@@ -59,7 +59,7 @@ namespace DordeTor.ObnoFen_Pegaso
     }
 
     //This dictionary will send data to the SQS Message
-    private Dictionary<string, MessageAttributeValue> GetMessageAttributes(string orderId, string user, string accessKeyId, string secretAccessKey, 
+    private Dictionary<string, MessageAttributeValue> GetMessageAttributes(string externalSystemJobId, string user, string accessKeyId, string secretAccessKey, 
       string sendJobURL, string readJobResultURL, string clientSupplierId, string serialNumber, string companyCode,
       string supplierId, string topicId)
     {
@@ -71,7 +71,7 @@ namespace DordeTor.ObnoFen_Pegaso
             { "supplier_id", new MessageAttributeValue { DataType = "String", StringValue = supplierId } },
             { "topicId", new MessageAttributeValue { DataType = "String", StringValue = topicId } },
             { "user", new MessageAttributeValue { DataType = "String", StringValue = user } },
-            { "externalSystemJobId", new MessageAttributeValue { DataType = "String", StringValue = orderId } }
+            { "externalSystemJobId", new MessageAttributeValue { DataType = "String", StringValue = externalSystemJobId } }
         };
 
       return messageAttributes;
@@ -153,7 +153,7 @@ namespace DordeTor.ObnoFen_Pegaso
 
       // The result is null when no stored reply matches, and the wait loop treats null as "not
       // arrived yet".
-      return GetJobResultFromDbByOrderId(externalSystemJobId);
+      return GetJobResultFromDbByExternalSystemJobId(externalSystemJobId);
     }
 
     private async Task DeleteMessagesFromResponse(AmazonSQSClient sqsClient, ReceiveMessageResponse response)
@@ -192,7 +192,7 @@ namespace DordeTor.ObnoFen_Pegaso
       WaitTimeSeconds = waitTimeSeconds
     };
 
-    private JobResults GetJobResultFromDbByOrderId(string externalSystemJobId)
+    private JobResults GetJobResultFromDbByExternalSystemJobId(string externalSystemJobId)
     {
       // Converts the stored Guid to text for the comparison, so the id passed in must use the same
       // Guid text format to match.
@@ -207,8 +207,8 @@ namespace DordeTor.ObnoFen_Pegaso
         // A reply without a job id, or with one that is not a Guid, belongs to no job and is not saved.
         if (!message.MessageAttributes.TryGetValue("externalSystemJobId", out var jobId) || !Guid.TryParse(jobId.StringValue, out _))
           continue;
-        //Verify if message exists with the same orderID.
-        JobResults jobResultFromDB = GetJobResultFromDbByOrderId(message.MessageAttributes["externalSystemJobId"].StringValue);
+        //Verify if message exists with the same externalSystemJobId.
+        JobResults jobResultFromDB = GetJobResultFromDbByExternalSystemJobId(message.MessageAttributes["externalSystemJobId"].StringValue);
         //Save if jobResult does not exist.
         if (jobResultFromDB == null)
         {
