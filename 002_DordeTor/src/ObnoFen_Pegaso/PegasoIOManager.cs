@@ -178,8 +178,7 @@ namespace DordeTor.ObnoFen_Pegaso
         ServiceURL = new Uri(readJobResultURL).GetLeftPart(UriPartial.Authority)
       };
 
-      var sqsClient = new AmazonSQSClient(accessKeyId, secretAccessKey, sqsConfig);
-      return sqsClient;
+      return new AmazonSQSClient(accessKeyId, secretAccessKey, sqsConfig);
     }
 
     private ReceiveMessageRequest CreateSQSRequest(int waitTimeSeconds, int visibilityTimeout) => new ReceiveMessageRequest
