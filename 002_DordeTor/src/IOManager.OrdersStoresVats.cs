@@ -94,7 +94,7 @@ namespace DordeTor
 
                 
                 //we try to get the style from multiple sources
-                var style = GetStyleFromOrderDetailsDTO(orderDetailDto);
+                var style = GetStyleFromOrderDetailDTO(orderDetailDto);
                 if (style == null)
                 {
                     throw new Exception("Could not identify the exportData for the order detail with row number " + orderDetailDto.RowNumber);
@@ -114,9 +114,7 @@ namespace DordeTor
                         var voucher = CreateVoucher(Math.Round(orderDetailDto.NetRowValueVatIncluded / orderDetailDto.Quantity, 2), currency, contact, createStore, 1);
                         barcodeVoucherList.Add(voucher.VoucherCode);
                     }
-                    // The joined value set here is overwritten by both branches below.
                     var barcodes = String.Join("|", barcodeVoucherList);
-                    orderDetail.Barcode = barcodes;
                     // A single voucher code is stored bare, while several are joined with "|",
                     // e.g. "A|B|C". The same string is written back to the DTO so the caller sees
                     // the generated codes.
@@ -229,10 +227,9 @@ namespace DordeTor
         /// <summary>
         /// Tries each source in turn, stopping at the first match: style key, style code, an
         /// enabled barcode, then the first style of the product with that code. Returns null if
-        /// none match, except that the product step expects the product to exist and have at least
-        /// one style.
+        /// none match, including when no product has that code or the product has no style.
         /// </summary>
-        private Styles GetStyleFromOrderDetailsDTO(OrderDetailDTO orderDetailDto)
+        private Styles GetStyleFromOrderDetailDTO(OrderDetailDTO orderDetailDto)
         {
             Styles style = null;
             if (orderDetailDto.StyleId.HasValue)
@@ -245,11 +242,11 @@ namespace DordeTor
             }
             if (style == null && orderDetailDto.Barcode != null)
             {
-                var barcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ? AND IsEnabled = 1", orderDetailDto.Barcode));
+                var styleBarcode = unitOfWork.FindObject<StyleBarcodes>(CriteriaOperator.Parse("Barcode = ? AND IsEnabled = 1", orderDetailDto.Barcode));
 
-                if (barcode != null)
+                if (styleBarcode != null)
                 {  
-                    style = barcode.StyleId;
+                    style = styleBarcode.StyleId;
                 }
             }
             if (style == null && orderDetailDto.ProductCode != null)
@@ -456,7 +453,7 @@ namespace DordeTor
             var result = new List<Promotion>();
            
             var promotions = new XPQuery<Promotions>(unitOfWork).Where(x => x.LastUpdateTime > fromDate && x.PromotionTypeId.Code == "VLT");            
-            var promotionDetails = new XPCollection<PriceListsDetails>(unitOfWork, CriteriaOperator.Parse("PriceListId = 1"));
+            var priceListDetails = new XPCollection<PriceListsDetails>(unitOfWork, CriteriaOperator.Parse("PriceListId = 1"));
             
             foreach (var p in promotions)
             {
@@ -471,13 +468,13 @@ namespace DordeTor
                 };
 
                 resultPromotion.PromotionDetails = new List<PromotionDetail>();
-                decimal promoPrice = 0;
+                decimal discountAmount = 0;
                 foreach (var pDetail in p.PromotionDetailsCollection)
                 {
                     if (pDetail.ProductId != null)
                     {
-                        var catalog = promotionDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
-                        decimal catalogPrice = catalog != null ? catalog.Price : 0;
+                        var priceListDetail = priceListDetails.FirstOrDefault(x => x.ProductId == pDetail.ProductId);
+                        decimal catalogPrice = priceListDetail != null ? priceListDetail.Price : 0;
                         var resultPromotionDetail = new PromotionDetail
                         {
                             InternalId = pDetail.PromotionDetailGuid,
@@ -489,12 +486,12 @@ namespace DordeTor
                         if (p.EffectCategory == "PNP")
                         {
                             resultPromotionDetail.DiscountedPrice = pDetail.Price;
-                            promoPrice = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice; ;
+                            discountAmount = resultPromotionDetail.UnitPrice - resultPromotionDetail.DiscountedPrice;
                             if (resultPromotionDetail.UnitPrice != 0)
                             {
                                 // The percentage is rounded to a whole number. For a unit price of
                                 // 10 and a promo price of 7.5, (10 - 7.5) / 10 * 100 = 25.
-                                resultPromotionDetail.DiscountPercentage = Convert.ToInt32((promoPrice / resultPromotionDetail.UnitPrice) * 100);
+                                resultPromotionDetail.DiscountPercentage = Convert.ToInt32((discountAmount / resultPromotionDetail.UnitPrice) * 100);
                             }
                             else
                             {
