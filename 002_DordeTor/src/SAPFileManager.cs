@@ -92,12 +92,12 @@ namespace DordeTor
                         List<Price> prices = CreatePricesFromFile(SAPProductPriceFilePath);
                         // Products with no valid price row in the price file are flagged as
                         // needing a price change.
-                        SetIsPriceChangedRequiredAttribute(products, prices);
+                        SetIsPriceChangeRequired(products, prices);
 
                         LogHelper.LogInfo("Start saving attributes!");
                         // Attributes and colours are saved before products so that the external
                         // ids products refer to already exist.
-                        SaveProductAttributesTodb(productAttributes);
+                        SaveProductAttributesToDb(productAttributes);
 
                         LogHelper.LogInfo("Start saving colors!");
                         SaveColorsInDB(colors);
@@ -258,7 +258,7 @@ namespace DordeTor
         /// IsPriceChangeRequired is true exactly when the price list holds no entry for the
         /// product's code.
         /// </summary>
-        private void SetIsPriceChangedRequiredAttribute(List<CreateUpdateProductDTO> apiProducts, List<Price> apiProductPrices)
+        private void SetIsPriceChangeRequired(List<CreateUpdateProductDTO> apiProducts, List<Price> apiProductPrices)
         {
             foreach (var apiProduct in apiProducts)
             {
@@ -312,7 +312,7 @@ namespace DordeTor
         /// Creates the export folder if it does not exist. A failure is only logged, and the file
         /// write that follows will then throw.
         /// </summary>
-        private void CheckDirExists(string dir)
+        private void CreateDirIfMissing(string dir)
         {
             try
             {
@@ -341,7 +341,7 @@ namespace DordeTor
         /// </summary>
         private void ExportSalesToSAP()
         {
-            CheckDirExists(SapExportDir_VEN);
+            CreateDirIfMissing(SapExportDir_VEN);
 
             var stores = GetStores();
             // This counter is shared across all stores in the run. The file name also contains the
@@ -476,7 +476,7 @@ namespace DordeTor
         /// </summary>
         private void ExportMovementsToSAP()
         {
-            CheckDirExists(SapExportDir_MOV);
+            CreateDirIfMissing(SapExportDir_MOV);
 
             var stores = GetStores();
             foreach (var store in stores)
@@ -615,7 +615,7 @@ namespace DordeTor
 
             foreach (var row in sapMovementHeader.Rows)
             {
-                var lineToSerialize = GetLinesForMOVFile(row);
+                var lineToSerialize = GetMOVFileLine(row);
                 serializedMovement.AppendLine(lineToSerialize);
             }
 
@@ -753,7 +753,7 @@ namespace DordeTor
 
             foreach (var row in sapAccountantRegistrationHeader.Rows)
             {
-                var lineToSerialize = GetLinesForINCandCORFile(row);
+                var lineToSerialize = GetINCandCORFileLine(row);
                 serializedAccountRegistration.AppendLine(lineToSerialize);
             }
 
@@ -955,7 +955,7 @@ namespace DordeTor
         /// quantities get "H". The quantity itself is written with its sign in invariant culture,
         /// for example -2.5 becomes "-2.5".
         /// </summary>
-        private string GetLinesForMOVFile(SapMovementRow row)
+        private string GetMOVFileLine(SapMovementRow row)
         {
             if (String.IsNullOrEmpty(row.CauseCode))
             {
@@ -1117,7 +1117,7 @@ namespace DordeTor
         /// Builds one E2FISEG row. A DebitCreditSign of 'A' gives posting key 50, side "H" and the
         /// Credit amount. Any other sign gives key 40, side "S" and the Debit amount.
         /// </summary>
-        private string GetLinesForINCandCORFile(SapAccountantRegistrationRow row)
+        private string GetINCandCORFileLine(SapAccountantRegistrationRow row)
         {
             string fieldSpace = "";
 
@@ -1496,7 +1496,7 @@ namespace DordeTor
         /// </summary>
         private void ExportCORRegistration(List<AccountantRegistration> accountantRegistrations, int progressiveNumber)
         {
-            CheckDirExists(SapExportDir_COR);
+            CreateDirIfMissing(SapExportDir_COR);
 
             var registrationsToExport = accountantRegistrations.Where(x => x.CompanyId == 1 && (x.RegistrationType == 'E' || x.RegistrationType == 'G' || x.RegistrationType == 'V'));
 
@@ -1549,7 +1549,7 @@ namespace DordeTor
         /// </summary>
         private void ExportINCRegistration(List<AccountantRegistration> accountantRegistrations, int progressiveNumber)
         {
-            CheckDirExists(SapExportDir_INC);
+            CreateDirIfMissing(SapExportDir_INC);
 
             var registrationsToExport = accountantRegistrations.Where(x => x.RegistrationType == 'F' || x.RegistrationType == 'H');
 
@@ -2116,7 +2116,7 @@ namespace DordeTor
         /// Sorts attributes by type, then saves each kind. Producers are saved together with the
         /// producer lines attached while reading.
         /// </summary>
-        public void SaveProductAttributesTodb(List<IProductAttribute> productAttributesList)
+        public void SaveProductAttributesToDb(List<IProductAttribute> productAttributesList)
         {
             var fileSeasons = new List<Season>();
             var fileProducers = new List<Producer>();
