@@ -202,18 +202,18 @@ namespace DordeTor
             var result = new List<DeliveryDocument>();
             foreach (var deliveryDocument in deliveryDocuments)
             {
-                var ddOtherDetails = $"Doc. {deliveryDocument.DocumentNumber} {deliveryDocument.CreateTime.Date:dd/MM/yyyy} " +
+                var documentDescription = $"Doc. {deliveryDocument.DocumentNumber} {deliveryDocument.CreateTime.Date:dd/MM/yyyy} " +
                     $"Src. {deliveryDocument.SourceStoreCode} Dest. {deliveryDocument.DestinationStoreCode}";
 
                 if (!openStores.Any(s => s.Code == deliveryDocument.DestinationStoreCode))
                 {
-                    LogHelper.LogInfo($"Skipping document for CLOSED STORE {deliveryDocument.DestinationStoreCode}: {ddOtherDetails}!");
+                    LogHelper.LogInfo($"Skipping document for CLOSED STORE {deliveryDocument.DestinationStoreCode}: {documentDescription}!");
                     continue;
                 }
                 // CauseExternalId is set only when the header's cause field was non-blank.
                 if (string.IsNullOrEmpty(deliveryDocument.CauseExternalId))
                 {
-                    LogHelper.LogInfo($"Skipping document with NO CAUSE: {ddOtherDetails}!");
+                    LogHelper.LogInfo($"Skipping document with NO CAUSE: {documentDescription}!");
                     continue;
                 }
                 result.Add(deliveryDocument);
@@ -239,13 +239,13 @@ namespace DordeTor
                           ProductCode = g.Key.ProductCode,
                           ColorCode = g.Key.ColorCode,
                           SizeCode = g.Key.SizeCode,
-                          RowNumber = g.Min(ddd => ddd.RowNumber),
-                          Quantity = g.Sum(ddd => ddd.Quantity),
-                          Barcode = g.Min(ddd => ddd.Barcode),
-                          GrossUnitValueVatExcluded = g.Min(ddd => ddd.GrossUnitValueVatExcluded),
-                          NetUnitValueVatExcluded = g.Min(ddd => ddd.NetUnitValueVatExcluded),
-                          SeasonCode = g.Min(ddd => ddd.SeasonCode),
-                          ShipmentDate = g.Min(ddd => ddd.ShipmentDate),
+                          RowNumber = g.Min(d => d.RowNumber),
+                          Quantity = g.Sum(d => d.Quantity),
+                          Barcode = g.Min(d => d.Barcode),
+                          GrossUnitValueVatExcluded = g.Min(d => d.GrossUnitValueVatExcluded),
+                          NetUnitValueVatExcluded = g.Min(d => d.NetUnitValueVatExcluded),
+                          SeasonCode = g.Min(d => d.SeasonCode),
+                          ShipmentDate = g.Min(d => d.ShipmentDate),
                       }
                     ).ToList();
                 // The grouped list replaces the original one, so the per-row cost data before
@@ -278,21 +278,21 @@ namespace DordeTor
         /// files that were read. Subfolders, including DONE, are not touched because GetFiles is
         /// not recursive.
         /// </summary>
-        static void MoveFilesToDoneDir(string importFilePathSAP)
+        static void MoveFilesToDoneDir(string importDir)
         {
             try
             {
                 // The DONE folder is created on demand. If the import folder itself is missing,
                 // this creates it along with DONE.
-                var destinationDir = Path.Combine(importFilePathSAP, "DONE");
+                var destinationDir = Path.Combine(importDir, "DONE");
                 if (!Directory.Exists(destinationDir)) { Directory.CreateDirectory(destinationDir); }
 
-                if (Directory.Exists(importFilePathSAP))
+                if (Directory.Exists(importDir))
                 {
-                    foreach (var file in Directory.GetFiles(importFilePathSAP))
+                    foreach (var file in Directory.GetFiles(importDir))
                     {
                         var fileName = Path.GetFileName(file);
-                        var sourcePath = Path.Combine(importFilePathSAP, fileName);
+                        var sourcePath = Path.Combine(importDir, fileName);
                         // The yyyyMMdd_HHmmss prefix keeps files from different runs apart, even
                         // though the import file names are fixed.
                         var destPath = Path.Combine(destinationDir, DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + fileName);
@@ -360,9 +360,9 @@ namespace DordeTor
                     foreach (var storeDayClose in storeDayClosesToExport)
                     {
                         progressiveNumber++;
-                        var previousStoredDayCloseDate = GetPreviousStoreDayCloseDate(storeDayClose);
+                        var previousStoreDayCloseDate = GetPreviousStoreDayCloseDate(storeDayClose);
 
-                        var movements = GetSalesForStoreDayClose(storeDayClose, previousStoredDayCloseDate);
+                        var movements = GetSalesForStoreDayClose(storeDayClose, previousStoreDayCloseDate);
 
                         // A close with no sales is not marked as exported, so it is checked again
                         // on every later run.
@@ -515,13 +515,13 @@ namespace DordeTor
                     RegistrationDate = System.Convert.ToDateTime(document.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
                 };
-                foreach (var mdd in document.DeliveryDocumentDetailsCollection)
+                foreach (var detail in document.DeliveryDocumentDetailsCollection)
                 {
                     // Details without movements add no rows. A document with no movements at all
                     // still produces a file that has only a header.
-                    if (mdd.MovementsCollection1.Count != 0)
+                    if (detail.MovementsCollection1.Count != 0)
                     {
-                        foreach (var movement in mdd.MovementsCollection1)
+                        foreach (var movement in detail.MovementsCollection1)
                         {
                             var row = new SapMovementRow
                             {
@@ -633,7 +633,7 @@ namespace DordeTor
             serializedAccountRegistration.AppendLine($"EDI_DC40_U                         2   FIDCCP02                                                    FIDCC2                                           IDOCIN    US  FILEIN                                                                                               SAPAF{SAPTestParameter}    LS  AF{SAPTestParameter}CLNT{SAPClientCode}");
             string E2FIKPF = "E2FIKPF".PadRight(63);
             string BUKRS = "B001".PadRight(6);
-            string f3 = "".PadRight(10);
+            string filler1 = "".PadRight(10);
             // The fiscal year and month come from the document date. MONAT is zero-padded, so
             // March becomes "03".
             string GJAHR = sapAccountantRegistrationHeader.DocumentDate.Year.ToString().PadRight(4);
@@ -642,20 +642,20 @@ namespace DordeTor
             string BUDAT = sapAccountantRegistrationHeader.DocumentDate.Date.ToString("yyyyMMdd").PadRight(8);
             string MONAT = sapAccountantRegistrationHeader.DocumentDate.Month.ToString().PadLeft(2, '0');
             string WWERT = sapAccountantRegistrationHeader.DocumentDate.Date.ToString("yyyyMMdd").PadRight(8);
-            string f1 = "".PadRight(12);
+            string filler2 = "".PadRight(12);
             string BLART = "FB01".PadRight(4);
             string LIFNR = "".PadRight(16);
             string XBILK = "".PadRight(16);
-            string f2 = "".PadRight(25);
+            string filler3 = "".PadRight(25);
             string WAERS = sapAccountantRegistrationHeader.CurrencyId.PadRight(5);
             string KURSS = "".PadRight(11);
             string GLVOR = "RFBU".PadRight(4);
             string BKTXT1 = "BKPF".PadRight(5);
-            string f5 = "".PadRight(10);
+            string filler4 = "".PadRight(10);
             string usnam = "".PadRight(10);
             string BSTAT1 = "AF01".PadRight(4);
             string WAERS1 = sapAccountantRegistrationHeader.CurrencyId.PadRight(5);
-            string f6 = "".PadRight(5);
+            string filler5 = "".PadRight(5);
             string TCURR = "".PadRight(5);
             string UMRSS = "".PadRight(11);
             string KURSS1 = "".PadRight(11);
@@ -697,27 +697,27 @@ namespace DordeTor
             serializedAccountRegistration.AppendLine(
                 E2FIKPF +
                 BUKRS +
-                f3 +
+                filler1 +
                 GJAHR +
                 BELNR +
                 BLDAT +
                 BUDAT +
                 MONAT +
                 WWERT +
-                f1 +
+                filler2 +
                 BLART +
                 LIFNR +
                 XBILK +
-                f2 +
+                filler3 +
                 WAERS +
                 KURSS +
                 GLVOR +
                 BKTXT1 +
-                f5 +
+                filler4 +
                 usnam +
                 BSTAT1 +
                 WAERS1 +
-                f6 +
+                filler5 +
                 TCURR +
                 UMRSS +
                 KURSS1 +
@@ -780,9 +780,9 @@ namespace DordeTor
                 // An entrance with no order details is skipped and never marked as exported, but
                 // the counter has already moved on.
                 if (entranceGood.EntranceGoodsOrderDetailsCollection.Count == 0) { continue; }
-                foreach (var egod in entranceGood.EntranceGoodsOrderDetailsCollection)
+                foreach (var orderDetail in entranceGood.EntranceGoodsOrderDetailsCollection)
                 {
-                    foreach (var movement in egod.MovementsCollection)
+                    foreach (var movement in orderDetail.MovementsCollection)
                     {
                         var row = new SapMovementRow
                         {
@@ -818,7 +818,7 @@ namespace DordeTor
             foreach (var entranceGood in entranceGoodsForProcessing)
             {
                 if (entranceGood.DeliveryDocumentId == null) { continue; }
-                var movementsForEGMovementCausesLogic = GetMovementsForEntranceGoodDeliveryDetails(entranceGood);
+                var deliveryMovements = GetMovementsForEntranceGoodDeliveryDetails(entranceGood);
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
                 {
@@ -827,7 +827,7 @@ namespace DordeTor
                     RegistrationDate = System.Convert.ToDateTime(entranceGood.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
                 };
-                foreach (var movement in movementsForEGMovementCausesLogic)
+                foreach (var movement in deliveryMovements)
                 {
                     var row = new SapMovementRow
                     {
@@ -1395,61 +1395,61 @@ namespace DordeTor
                 // and credit totals are taken per group.
                 var accountantRegistrationsGroupedByStoreDay = GetAccountantRegistrations(fromDate, null)
                     .GroupBy(ar => new { ar.StoreId, ar.StoreCode, ar.CompanyId, ar.DocumentDate })
-                    .Select(gar => new StoreDayRegistration
+                    .Select(storeDayGroup => new StoreDayRegistration
                     {
-                        StoreId = gar.Key.StoreId,
-                        StoreCode = gar.Key.StoreCode,
-                        CompanyId = gar.Key.CompanyId,
-                        DocumentDate = gar.Key.DocumentDate,
-                        AccountantRegistrations = gar.ToList(),
-                        CreditSum = gar.Sum(x => x.Credit),
-                        DebitSum = gar.Sum(x => x.Debit),
+                        StoreId = storeDayGroup.Key.StoreId,
+                        StoreCode = storeDayGroup.Key.StoreCode,
+                        CompanyId = storeDayGroup.Key.CompanyId,
+                        DocumentDate = storeDayGroup.Key.DocumentDate,
+                        AccountantRegistrations = storeDayGroup.ToList(),
+                        CreditSum = storeDayGroup.Sum(x => x.Credit),
+                        DebitSum = storeDayGroup.Sum(x => x.Debit),
                     });
 
                 LogHelper.LogInfo($"{accountantRegistrationsGroupedByStoreDay.Count()} new Store-Days (from AccountantRegistrations) to export, starting from {fromDate}");
                 if (accountantRegistrationsGroupedByStoreDay.Count() == 0) { return; }
 
-                var errorSum = 0;
+                var errorCount = 0;
                 var storeDaysTotal = accountantRegistrationsGroupedByStoreDay.Count();
                 var storeDayCount = 0;
 
-                foreach (var ar in accountantRegistrationsGroupedByStoreDay)
+                foreach (var storeDay in accountantRegistrationsGroupedByStoreDay)
                 {
                     try
                     {
                         // Only company 1 is exported, and skipped groups do not advance the
                         // counter.
-                        if (ar.CompanyId != 1) { continue; }
+                        if (storeDay.CompanyId != 1) { continue; }
 
                         storeDayCount++;
 
-                        LogHelper.LogDebug($"[{storeDayCount}/{storeDaysTotal}] Day {ar.DocumentDate} Store {ar.StoreCode} Company {ar.CompanyId}");
+                        LogHelper.LogDebug($"[{storeDayCount}/{storeDaysTotal}] Day {storeDay.DocumentDate} Store {storeDay.StoreCode} Company {storeDay.CompanyId}");
                         // A day whose debit and credit totals differ is logged and skipped. Other
                         // days continue, and the skipped day is tried again on later runs while it
                         // stays inside the 30-day window.
-                        if (ar.DebitSum != ar.CreditSum) { throw new Exception($"Unbalanced registration, debit={ar.DebitSum} credit={ar.CreditSum}"); }
+                        if (storeDay.DebitSum != storeDay.CreditSum) { throw new Exception($"Unbalanced registration, debit={storeDay.DebitSum} credit={storeDay.CreditSum}"); }
 
                         // COR and INC are checked separately, so a day where only one of them
                         // succeeded will write only the other one on a later run.
-                        if (!IsDocumentExported("COR", ar.StoreId, "", ar.DocumentDate))
+                        if (!IsDocumentExported("COR", storeDay.StoreId, "", storeDay.DocumentDate))
                         {
-                            ExportCORRegistration(ar.AccountantRegistrations, storeDayCount);
+                            ExportCORRegistration(storeDay.AccountantRegistrations, storeDayCount);
                         }
-                        if (!IsDocumentExported("INC", ar.StoreId, "", ar.DocumentDate))
+                        if (!IsDocumentExported("INC", storeDay.StoreId, "", storeDay.DocumentDate))
                         {
-                            ExportINCRegistration(ar.AccountantRegistrations, storeDayCount);
+                            ExportINCRegistration(storeDay.AccountantRegistrations, storeDayCount);
                         }
                     }
                     catch (Exception ex)
                     {
-                        errorSum++;
-                        LogHelper.LogError($"Error exporting Accountant registrations for Store {ar.StoreCode} Day {ar.DocumentDate}, skipping this day.", ex);
+                        errorCount++;
+                        LogHelper.LogError($"Error exporting Accountant registrations for Store {storeDay.StoreCode} Day {storeDay.DocumentDate}, skipping this day.", ex);
                         if (ex.InnerException != null)
                             LogHelper.LogError(ex.InnerException.Message);
                     }
                 }
 
-                LogHelper.LogInfo($"AccountantRegistrations export completed. {errorSum} days had errors.");
+                LogHelper.LogInfo($"AccountantRegistrations export completed. {errorCount} days had errors.");
             }
             catch (Exception ex)
             {
@@ -1515,21 +1515,21 @@ namespace DordeTor
 
             };
 
-            foreach (var are in registrationsToExport)
+            foreach (var registration in registrationsToExport)
             {
                 accountantRegistrationHeader.Rows.Add(new SapAccountantRegistrationRow
                 {
-                    RowNumber = are.RowNumber,
-                    DebitCreditSign = are.DebitCreditSign,
-                    Debit = are.Debit,
-                    Credit = are.Credit,
-                    AccountantCode = are.AccountantCode,
-                    DocumentDate = are.DocumentDate,
-                    ValueVatExcluded = are.ValueVatExcluded.Value,
-                    Notes = are.Notes,
-                    StoreExternalCode = are.StoreExternalCode,
-                    VatCode = are.CountryVatCode,
-                    RegistrationType = are.RegistrationType
+                    RowNumber = registration.RowNumber,
+                    DebitCreditSign = registration.DebitCreditSign,
+                    Debit = registration.Debit,
+                    Credit = registration.Credit,
+                    AccountantCode = registration.AccountantCode,
+                    DocumentDate = registration.DocumentDate,
+                    ValueVatExcluded = registration.ValueVatExcluded.Value,
+                    Notes = registration.Notes,
+                    StoreExternalCode = registration.StoreExternalCode,
+                    VatCode = registration.CountryVatCode,
+                    RegistrationType = registration.RegistrationType
                 });
             }
 
@@ -1567,21 +1567,21 @@ namespace DordeTor
 
             };
 
-            foreach (var are in registrationsToExport)
+            foreach (var registration in registrationsToExport)
             {
                 accountantRegistrationHeader.Rows.Add(new SapAccountantRegistrationRow
                 {
-                    RowNumber = are.RowNumber,
-                    DebitCreditSign = are.DebitCreditSign,
-                    Debit = are.Debit,
-                    Credit = are.Credit,
-                    AccountantCode = are.AccountantCode,
-                    DocumentDate = are.DocumentDate,
-                    ValueVatExcluded = are.ValueVatExcluded.Value,
-                    Notes = are.Notes,
-                    StoreExternalCode = are.StoreExternalCode,
-                    VatCode = are.CountryVatCode,
-                    RegistrationType = are.RegistrationType
+                    RowNumber = registration.RowNumber,
+                    DebitCreditSign = registration.DebitCreditSign,
+                    Debit = registration.Debit,
+                    Credit = registration.Credit,
+                    AccountantCode = registration.AccountantCode,
+                    DocumentDate = registration.DocumentDate,
+                    ValueVatExcluded = registration.ValueVatExcluded.Value,
+                    Notes = registration.Notes,
+                    StoreExternalCode = registration.StoreExternalCode,
+                    VatCode = registration.CountryVatCode,
+                    RegistrationType = registration.RegistrationType
                 });
             }
 
@@ -1652,12 +1652,12 @@ namespace DordeTor
         /// </summary>
         private void AddProductInfoFromMVRIGFile(string rowsFilePath, List<DeliveryDocument> deliveryDocuments)
         {
-            using var headersParser = new Microsoft.VisualBasic.FileIO.TextFieldParser(rowsFilePath);
-            headersParser.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.FixedWidth;
-            headersParser.FieldWidths = new int[] { 3, 4, 2, 3, 8, 5, 1, 3, 20, 10, 4, 4, 12, 3, 5, 12, 12, 12, 8, 12, 10, 3, 4, 3, 8, 5, 2, 4, 5, 1, 10, -1 };
-            while (!headersParser.EndOfData)
+            using var rowsParser = new Microsoft.VisualBasic.FileIO.TextFieldParser(rowsFilePath);
+            rowsParser.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.FixedWidth;
+            rowsParser.FieldWidths = new int[] { 3, 4, 2, 3, 8, 5, 1, 3, 20, 10, 4, 4, 12, 3, 5, 12, 12, 12, 8, 12, 10, 3, 4, 3, 8, 5, 2, 4, 5, 1, 10, -1 };
+            while (!rowsParser.EndOfData)
             {
-                var fields = headersParser.ReadFields();
+                var fields = rowsParser.ReadFields();
 
                 string documentNumber = fields[4];
                 string sourceStoreCode = fields[3];
@@ -1925,8 +1925,8 @@ namespace DordeTor
                     // seen is kept.
                     if (result.Where(x => x.Code == fields[2]).Count() == 0)
                     {
-                        var currentProduct = new Color { Code = fields[2], Name = fields[3], ColorGrupCode = "-" };
-                        result.Add(currentProduct);
+                        var color = new Color { Code = fields[2], Name = fields[3], ColorGrupCode = "-" };
+                        result.Add(color);
                     }
                 }
 
@@ -2080,12 +2080,12 @@ namespace DordeTor
                 {
                     fileLineNumber++;
                     string[] fields = parser.ReadFields();
-                    var valori = fields[1].Trim();
-                    if (valori.Length >= 10)
+                    var codeAndName = fields[1].Trim();
+                    if (codeAndName.Length >= 10)
                     {
                         IProductAttribute productAttribute = ProductAttributeFactory.CreateProductAttribute(fields[0]);
-                        productAttribute.ExternalId = valori.Substring(0, 10).Trim();
-                        productAttribute.Name = valori.Substring(10).Trim();
+                        productAttribute.ExternalId = codeAndName.Substring(0, 10).Trim();
+                        productAttribute.Name = codeAndName.Substring(10).Trim();
                         if (productAttribute is ProducerLine producerLine)
                         {
                             // A producer line belongs to the producer whose external id is the first character of the line's external id
