@@ -428,7 +428,7 @@ namespace DordeTor
                 string TAXKM = "";                                                          //Condition Categ. Activiser;
                 string CASHIER = movement.CashierUserId.UserCode.ToString();                //DESCRIZIONE DELL’OPERATORE
                 // An empty string is written when the movement has no fidelity card.
-                string FIDELITYCARD_BARCODE = movement.FidelityCardId != null ? movement.FidelityCardId?.CardBarcode : "";   //Fidelity Card;
+                string FIDELITYCARD_BARCODE = movement.FidelityCardId != null ? movement.FidelityCardId.CardBarcode : "";   //Fidelity Card;
                 string AKTNR_str = AKTNR == null ? "" : AKTNR;                              //Promotion Code;
                 string VKAUS = "";                                                          //Destination country;
                 string VKGRP = "";                                                          //Product Group;  
@@ -532,7 +532,7 @@ namespace DordeTor
                                 ColorCode = movement.StyleId.ColorId.Code,
                                 SizeCode = movement.StyleId.SizeId.Code,
                                 Quantity = movement.Quantity,
-                                UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                                UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                                 CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
 
                             };
@@ -597,7 +597,7 @@ namespace DordeTor
             string E2MBXYH = "E2MBXYH".PadRight(63);
             string BLDAT = sapMovementHeader.DocumentDate.ToString("yyyyMMdd").PadRight(8);
             string BUDAT = sapMovementHeader.RegistrationDate.ToString("yyyyMMdd").PadRight(8);
-            string XBLNR = sapMovementHeader.DocumentNumber.ToString().PadRight(16);
+            string XBLNR = sapMovementHeader.DocumentNumber.PadRight(16);
             string BKTXT = "".PadRight(25);
             string USNAM = "".PadRight(16);
             string TCODE = "".PadRight(10);
@@ -772,7 +772,7 @@ namespace DordeTor
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
                 {
-                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.ToString().PadLeft(5, '0'),
+                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.PadLeft(5, '0'),
                     DocumentDate = entranceGood.DocumentDate.Date,
                     RegistrationDate = System.Convert.ToDateTime(entranceGood.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
@@ -793,7 +793,7 @@ namespace DordeTor
                             ColorCode = movement.StyleId.ColorId.Code,
                             SizeCode = movement.StyleId.SizeId.Code,
                             Quantity = movement.Quantity,
-                            UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                            UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                             CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
 
                         };
@@ -804,7 +804,7 @@ namespace DordeTor
                 SaveMOVFileToDisc(fileContent, progressiveNumber, store.Code);
                 // The mark uses type MOV-EGO with the EntranceGoodsId. GetEntranceGoods filters on
                 // the same pair.
-                MarkDocumentAsExported("MOV-EGO", store.StoreId, entranceGood.EntranceNumber.ToString(), System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
+                MarkDocumentAsExported("MOV-EGO", store.StoreId, entranceGood.EntranceNumber, System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
             }
         }
 
@@ -822,7 +822,7 @@ namespace DordeTor
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
                 {
-                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.ToString().PadLeft(5, '0'),
+                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.PadLeft(5, '0'),
                     DocumentDate = entranceGood.DocumentDate.Date,
                     RegistrationDate = System.Convert.ToDateTime(entranceGood.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
@@ -838,7 +838,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
 
@@ -856,7 +856,7 @@ namespace DordeTor
                 }
                 var fileContent = SerializeSapMovementIntoEdiFormat(headerDocument);
                 SaveMOVFileToDisc(fileContent, progressiveNumber, store.Code);
-                MarkDocumentAsExported("MOV-EGD", store.StoreId, entranceGood.EntranceNumber.ToString(), System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
+                MarkDocumentAsExported("MOV-EGD", store.StoreId, entranceGood.EntranceNumber, System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
             }
         }
 
@@ -893,7 +893,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
                     // Receipt quantities are written as positive values. Manual movements keep
@@ -939,7 +939,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
                     headerDocument.Rows.Add(row);
