@@ -615,8 +615,7 @@ namespace DordeTor
 
             foreach (var row in sapMovementHeader.Rows)
             {
-                var lineToSerialize = GetMOVFileLine(row);
-                serializedMovement.AppendLine(lineToSerialize);
+                serializedMovement.AppendLine(GetMOVFileLine(row));
             }
 
             return serializedMovement.ToString();
@@ -753,8 +752,7 @@ namespace DordeTor
 
             foreach (var row in sapAccountantRegistrationHeader.Rows)
             {
-                var lineToSerialize = GetINCandCORFileLine(row);
-                serializedAccountRegistration.AppendLine(lineToSerialize);
+                serializedAccountRegistration.AppendLine(GetINCandCORFileLine(row));
             }
 
             return serializedAccountRegistration.ToString();
@@ -963,7 +961,6 @@ namespace DordeTor
                 // does not fail.
                 row.CauseCode = "";
             }
-            CultureInfo decimalCultureInfo = CultureInfo.InvariantCulture;
 
             string fieldSpace = "";
 
@@ -989,7 +986,7 @@ namespace DordeTor
             string KDKAUF = "";
             string KDPOS = "";
             string KDMAT = "";
-            string ERFMG = row.Quantity.ToString(decimalCultureInfo);
+            string ERFMG = row.Quantity.ToString(CultureInfo.InvariantCulture);
             string ERFME = row.UnitOfMeasureCode;
             string ERFMG1 = "";
             string ERFME1 = "";
@@ -1007,7 +1004,7 @@ namespace DordeTor
 
             // Most columns are blank fillers. Only their widths matter, and they set where the
             // colour/size and reference fields fall.
-            var line = "E2J3XYI".PadRight(63) +
+            return "E2J3XYI".PadRight(63) +
             SHKZG.PadRight(1) +
             WEBSP.PadRight(1) +
             AUFNR.PadRight(18) +
@@ -1109,8 +1106,6 @@ namespace DordeTor
             fieldSpace.PadRight(6) +
             ZZANNO.PadRight(8) +
             ZZ_RIF_UNITA.PadRight(16);
-
-            return line;
         }
 
         /// <summary>
@@ -1157,7 +1152,7 @@ namespace DordeTor
             else if (row.RegistrationType == 'V') { ZZCAUSE = "MWS" + row.StoreExternalCode; }
             else if (row.RegistrationType == 'F') { ZZCAUSE = row.AccountantCode.PadRight(5) + row.StoreExternalCode.PadLeft(10, '0'); }
 
-            var line =
+            return
                 E2FISEG.PadRight(63) +
                 BUZEI.PadLeft(3) +
                 fieldSpace.PadRight(27) +
@@ -1190,8 +1185,6 @@ namespace DordeTor
                 fieldSpace.PadRight(43) +
                 ZZCAUSE.PadRight(20) +
                 fieldSpace.PadRight(122);
-
-            return line;
         }
 
         private string GetDiscountCauseCode(Movements movement)
@@ -1266,13 +1259,11 @@ namespace DordeTor
 
             // ExportData is matched on InternalKey as the StoreDayCloseId text plus the export
             // type. VEN and MOV-SDC are therefore tracked separately for the same close.
-            var storeDayClosesToExport = storeDayClosesAll.Where(sdc => !exportDataQuery.Any(x => x.InternalKey == sdc.StoreDayCloseId.ToString() && x.ExportType == type)
+            return storeDayClosesAll.Where(sdc => !exportDataQuery.Any(x => x.InternalKey == sdc.StoreDayCloseId.ToString() && x.ExportType == type)
                                                           && sdc.StoreId.StoreId == storeId
                                                           && (sdc.ReceivedTime != null)
                                                           && (sdc.CashRegister == 1)
                                                           ).ToList();
-
-            return storeDayClosesToExport;
         }
 
         /// <summary>
@@ -1285,13 +1276,11 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var deliveryDocumentsToExport = deliveryDocumentsAll.Where(dd => !exportDataQuery.Any(x => x.InternalKey == dd.DeliveryDocumentId.ToString() && x.ExportType == "MOV-DDT")
+            return deliveryDocumentsAll.Where(dd => !exportDataQuery.Any(x => x.InternalKey == dd.DeliveryDocumentId.ToString() && x.ExportType == "MOV-DDT")
                                                           && dd.StoreId.StoreId == storeId
                                                           && (dd.CertifyTime.HasValue)
                                                           && (dd.ReceiveTime != null)
                                                           ).ToList();
-
-            return deliveryDocumentsToExport;
         }
 
         /// <summary>
@@ -1304,13 +1293,11 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var entranceGoodsToExport = entranceGoodsAll.Where(eg => !exportDataQuery.Any(x => x.InternalKey == eg.EntranceGoodsId.ToString() && x.ExportType == type)
+            return entranceGoodsAll.Where(eg => !exportDataQuery.Any(x => x.InternalKey == eg.EntranceGoodsId.ToString() && x.ExportType == type)
                                                           && eg.StoreId.StoreId == storeId
                                                           && (eg.CertifyTime.HasValue)
                                                           && (eg.ReceiveTime.HasValue)
                                                           ).ToList();
-
-            return entranceGoodsToExport;
         }
 
         private List<Inventories> GetInventories(int storeId)
@@ -1319,12 +1306,10 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var inventoriesToExport = inventoriesAll.Where(inv => !exportDataQuery.Any(x => x.InternalKey == inv.InventoryId.ToString() && x.ExportType == "MOV-INV")
+            return inventoriesAll.Where(inv => !exportDataQuery.Any(x => x.InternalKey == inv.InventoryId.ToString() && x.ExportType == "MOV-INV")
                                                           && inv.StoreId.StoreId == storeId
                                                           && (inv.CertifyTime != null)
                                                           ).ToList();
-
-            return inventoriesToExport;
         }
 
         /// <summary>
@@ -1336,18 +1321,15 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var accountantRegistrationsToExport = accountantRegistrationsAll.Where(ar => !exportDataQuery.Any(x => x.InternalKey == ar.AccountantRegistrationGuid.ToString() && x.ExportType == type)
+            return accountantRegistrationsAll.Where(ar => !exportDataQuery.Any(x => x.InternalKey == ar.AccountantRegistrationGuid.ToString() && x.ExportType == type)
                                                           && ar.StoreId.StoreId == storeId
                                                           ).ToList();
-
-            return accountantRegistrationsToExport;
         }
 
         private List<Movements> GetMovementsForDeliveryDocument(DeliveryDocuments deliveryDocument)
         {
             var deliveryDocumentDetails = unitOfWork.Query<DeliveryDocumentDetails>().Where(x => x.DeliveryDocumentId == deliveryDocument).ToList();
-            var movements = unitOfWork.Query<Movements>().Where(x => deliveryDocumentDetails.Contains(x.DeliveryDocumentDetailsId)).ToList();
-            return movements;
+            return unitOfWork.Query<Movements>().Where(x => deliveryDocumentDetails.Contains(x.DeliveryDocumentDetailsId)).ToList();
         }
 
         private List<Movements> GetMovementsForEntranceGoodOrderDetails(EntranceGoods entranceGood)
@@ -2047,7 +2029,7 @@ namespace DordeTor
         /// </summary>
         private CreateUpdateProductDTO CreateProductFromFileRow(string[] fields)
         {
-            var apiProduct = new CreateUpdateProductDTO()
+            return new CreateUpdateProductDTO()
             {
                 Code = fields[1],
                 ExternalId = fields[1],
@@ -2057,7 +2039,6 @@ namespace DordeTor
                 UnitOfMeasureExternalId = fields[14],
                 CompositionExternalId = fields[8],
             };
-            return apiProduct;
         }
 
         /// <summary>
