@@ -394,7 +394,7 @@ namespace DordeTor
                 var BSTCD = GetDiscountCauseCode(movement);
                 var AKTNR = GetPromotionCode(movement);
 
-                string MANDT = SAPClientCode;                                               //Client code used in SAP system. From AppKeys
+                string MANDT = SAPClientCode;                                               //Client code used in SAP system (setting dalmerioSAPClientCode)
                 string WERKS = movement.StoreId.ExternalCode;                               //External Code - Store Code assigned by SAP. 
                 string VTWEG = "2";                                                         //Distribution Channel - 1: Wholesale | 2: Retail (Never changes for now);
                 string MATNR = movement.StyleId.ProductId.Code;                             //Product Code (Supplier Code at the operator level);
@@ -402,7 +402,7 @@ namespace DordeTor
                 string RANGF = "1";                                                         //Column as defined in attachment Colli and Range Factors V3.xlsx. Now it shows ‘1’ because preprinted barcodes are being used;
                 // Example: cash register 6, receipt 1323, receipt row 225 gives "06" + "01323" +
                 // "225" = "0601323225", which is 10 characters.
-                string KONNF = movement.CashRegister.ToString().PadLeft(2, '0')             //POS from past position 46 (2 characters, left padded with 0), and Receipt Number (5 characters left padded with 0), and Row Number of the Receipt (3 characters, left padded with 0). Example: 06132300225;
+                string KONNF = movement.CashRegister.ToString().PadLeft(2, '0')             //POS from past position 46 (2 characters, left padded with 0), and Receipt Number (5 characters left padded with 0), and Row Number of the Receipt (3 characters, left padded with 0). Example: 0601323225;
                              + movement.ReceiptId.ReceiptNumber.ToString().PadLeft(5, '0')
                              + movement.ReceiptRowIndex.ToString().PadLeft(3, '0');
                 string DATAB = movement.ReceiptId.Day.ToString("ddMMyyyy");                 //Date of Sale (Receipt);
@@ -1241,7 +1241,7 @@ namespace DordeTor
                     && s.CertifyTime < storeDayClose.CertifyTime)
                 .OrderByDescending(s => s.CertifyTime).FirstOrDefault();
 
-            //If there is no previous close day, sould export all movements backdated to midnight
+            //If there is no previous close day, should export all movements backdated to midnight
             if (previousStoreDayClose == null) { return storeDayClose.CertifyTime.Date; }
 
             return previousStoreDayClose.CertifyTime;
@@ -1361,7 +1361,7 @@ namespace DordeTor
 
         /// <summary>
         /// Generates accounting registrations for the last 30 days. It then exports, for each
-        /// store, company and day, one COR file and one INC file if they have not already been
+        /// store day of company 1, one COR file and one INC file if they have not already been
         /// exported.
         /// </summary>
         private void ExportAccountantRegistrationToSAP()
@@ -1455,7 +1455,7 @@ namespace DordeTor
         /// <summary>
         /// Calls AccountantRegisterFiscalDay with a start date 30 days back. For this call only,
         /// the global command timeout is raised to 900 seconds and then restored to its previous
-        /// value.
+        /// value when the procedure succeeds.
         /// </summary>
         private void RegisterFiscalDays()
         {
