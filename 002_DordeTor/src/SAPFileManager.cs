@@ -92,12 +92,12 @@ namespace DordeTor
                         List<Price> prices = CreatePricesFromFile(SAPProductPriceFilePath);
                         // Products with no valid price row in the price file are flagged as
                         // needing a price change.
-                        SetIsPriceChangedRequiredAttribute(products, prices);
+                        SetIsPriceChangeRequired(products, prices);
 
                         LogHelper.LogInfo("Start saving attributes!");
                         // Attributes and colours are saved before products so that the external
                         // ids products refer to already exist.
-                        SaveProductAttributesTodb(productAttributes);
+                        SaveProductAttributesToDb(productAttributes);
 
                         LogHelper.LogInfo("Start saving colors!");
                         SaveColorsInDB(colors);
@@ -202,18 +202,18 @@ namespace DordeTor
             var result = new List<DeliveryDocument>();
             foreach (var deliveryDocument in deliveryDocuments)
             {
-                var ddOtherDetails = $"Doc. {deliveryDocument.DocumentNumber} {deliveryDocument.CreateTime.Date:dd/MM/yyyy} " +
+                var documentDescription = $"Doc. {deliveryDocument.DocumentNumber} {deliveryDocument.CreateTime.Date:dd/MM/yyyy} " +
                     $"Src. {deliveryDocument.SourceStoreCode} Dest. {deliveryDocument.DestinationStoreCode}";
 
                 if (!openStores.Any(s => s.Code == deliveryDocument.DestinationStoreCode))
                 {
-                    LogHelper.LogInfo($"Skipping document for CLOSED STORE {deliveryDocument.DestinationStoreCode}: {ddOtherDetails}!");
+                    LogHelper.LogInfo($"Skipping document for CLOSED STORE {deliveryDocument.DestinationStoreCode}: {documentDescription}!");
                     continue;
                 }
                 // CauseExternalId is set only when the header's cause field was non-blank.
                 if (string.IsNullOrEmpty(deliveryDocument.CauseExternalId))
                 {
-                    LogHelper.LogInfo($"Skipping document with NO CAUSE: {ddOtherDetails}!");
+                    LogHelper.LogInfo($"Skipping document with NO CAUSE: {documentDescription}!");
                     continue;
                 }
                 result.Add(deliveryDocument);
@@ -239,13 +239,13 @@ namespace DordeTor
                           ProductCode = g.Key.ProductCode,
                           ColorCode = g.Key.ColorCode,
                           SizeCode = g.Key.SizeCode,
-                          RowNumber = g.Min(ddd => ddd.RowNumber),
-                          Quantity = g.Sum(ddd => ddd.Quantity),
-                          Barcode = g.Min(ddd => ddd.Barcode),
-                          GrossUnitValueVatExcluded = g.Min(ddd => ddd.GrossUnitValueVatExcluded),
-                          NetUnitValueVatExcluded = g.Min(ddd => ddd.NetUnitValueVatExcluded),
-                          SeasonCode = g.Min(ddd => ddd.SeasonCode),
-                          ShipmentDate = g.Min(ddd => ddd.ShipmentDate),
+                          RowNumber = g.Min(d => d.RowNumber),
+                          Quantity = g.Sum(d => d.Quantity),
+                          Barcode = g.Min(d => d.Barcode),
+                          GrossUnitValueVatExcluded = g.Min(d => d.GrossUnitValueVatExcluded),
+                          NetUnitValueVatExcluded = g.Min(d => d.NetUnitValueVatExcluded),
+                          SeasonCode = g.Min(d => d.SeasonCode),
+                          ShipmentDate = g.Min(d => d.ShipmentDate),
                       }
                     ).ToList();
                 // The grouped list replaces the original one, so the per-row cost data before
@@ -258,7 +258,7 @@ namespace DordeTor
         /// IsPriceChangeRequired is true exactly when the price list holds no entry for the
         /// product's code.
         /// </summary>
-        private void SetIsPriceChangedRequiredAttribute(List<CreateUpdateProductDTO> apiProducts, List<Price> apiProductPrices)
+        private void SetIsPriceChangeRequired(List<CreateUpdateProductDTO> apiProducts, List<Price> apiProductPrices)
         {
             foreach (var apiProduct in apiProducts)
             {
@@ -278,21 +278,21 @@ namespace DordeTor
         /// files that were read. Subfolders, including DONE, are not touched because GetFiles is
         /// not recursive.
         /// </summary>
-        static void MoveFilesToDoneDir(string importFilePathSAP)
+        static void MoveFilesToDoneDir(string importDir)
         {
             try
             {
                 // The DONE folder is created on demand. If the import folder itself is missing,
                 // this creates it along with DONE.
-                var destinationDir = Path.Combine(importFilePathSAP, "DONE");
+                var destinationDir = Path.Combine(importDir, "DONE");
                 if (!Directory.Exists(destinationDir)) { Directory.CreateDirectory(destinationDir); }
 
-                if (Directory.Exists(importFilePathSAP))
+                if (Directory.Exists(importDir))
                 {
-                    foreach (var file in Directory.GetFiles(importFilePathSAP))
+                    foreach (var file in Directory.GetFiles(importDir))
                     {
                         var fileName = Path.GetFileName(file);
-                        var sourcePath = Path.Combine(importFilePathSAP, fileName);
+                        var sourcePath = Path.Combine(importDir, fileName);
                         // The yyyyMMdd_HHmmss prefix keeps files from different runs apart, even
                         // though the import file names are fixed.
                         var destPath = Path.Combine(destinationDir, DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + fileName);
@@ -312,7 +312,7 @@ namespace DordeTor
         /// Creates the export folder if it does not exist. A failure is only logged, and the file
         /// write that follows will then throw.
         /// </summary>
-        private void CheckDirExists(string dir)
+        private void CreateDirIfMissing(string dir)
         {
             try
             {
@@ -341,7 +341,7 @@ namespace DordeTor
         /// </summary>
         private void ExportSalesToSAP()
         {
-            CheckDirExists(SapExportDir_VEN);
+            CreateDirIfMissing(SapExportDir_VEN);
 
             var stores = GetStores();
             // This counter is shared across all stores in the run. The file name also contains the
@@ -360,9 +360,9 @@ namespace DordeTor
                     foreach (var storeDayClose in storeDayClosesToExport)
                     {
                         progressiveNumber++;
-                        var previousStoredDayCloseDate = GetPreviousStoreDayCloseDate(storeDayClose);
+                        var previousStoreDayCloseDate = GetPreviousStoreDayCloseDate(storeDayClose);
 
-                        var movements = GetSalesForStoreDayClose(storeDayClose, previousStoredDayCloseDate);
+                        var movements = GetSalesForStoreDayClose(storeDayClose, previousStoreDayCloseDate);
 
                         // A close with no sales is not marked as exported, so it is checked again
                         // on every later run.
@@ -394,7 +394,7 @@ namespace DordeTor
                 var BSTCD = GetDiscountCauseCode(movement);
                 var AKTNR = GetPromotionCode(movement);
 
-                string MANDT = SAPClientCode;                                               //Client code used in SAP system. From AppKeys
+                string MANDT = SAPClientCode;                                               //Client code used in SAP system (setting dalmerioSAPClientCode)
                 string WERKS = movement.StoreId.ExternalCode;                               //External Code - Store Code assigned by SAP. 
                 string VTWEG = "2";                                                         //Distribution Channel - 1: Wholesale | 2: Retail (Never changes for now);
                 string MATNR = movement.StyleId.ProductId.Code;                             //Product Code (Supplier Code at the operator level);
@@ -402,7 +402,7 @@ namespace DordeTor
                 string RANGF = "1";                                                         //Column as defined in attachment Colli and Range Factors V3.xlsx. Now it shows ‘1’ because preprinted barcodes are being used;
                 // Example: cash register 6, receipt 1323, receipt row 225 gives "06" + "01323" +
                 // "225" = "0601323225", which is 10 characters.
-                string KONNF = movement.CashRegister.ToString().PadLeft(2, '0')             //POS from past position 46 (2 characters, left padded with 0), and Receipt Number (5 characters left padded with 0), and Row Number of the Receipt (3 characters, left padded with 0). Example: 06132300225;
+                string KONNF = movement.CashRegister.ToString().PadLeft(2, '0')             //POS from past position 46 (2 characters, left padded with 0), and Receipt Number (5 characters left padded with 0), and Row Number of the Receipt (3 characters, left padded with 0). Example: 0601323225;
                              + movement.ReceiptId.ReceiptNumber.ToString().PadLeft(5, '0')
                              + movement.ReceiptRowIndex.ToString().PadLeft(3, '0');
                 string DATAB = movement.ReceiptId.Day.ToString("ddMMyyyy");                 //Date of Sale (Receipt);
@@ -428,7 +428,7 @@ namespace DordeTor
                 string TAXKM = "";                                                          //Condition Categ. Activiser;
                 string CASHIER = movement.CashierUserId.UserCode.ToString();                //DESCRIZIONE DELL’OPERATORE
                 // An empty string is written when the movement has no fidelity card.
-                string FIDELITYCARD_BARCODE = movement.FidelityCardId != null ? movement.FidelityCardId?.CardBarcode : "";   //Fidelity Card;
+                string FIDELITYCARD_BARCODE = movement.FidelityCardId != null ? movement.FidelityCardId.CardBarcode : "";   //Fidelity Card;
                 string AKTNR_str = AKTNR == null ? "" : AKTNR;                              //Promotion Code;
                 string VKAUS = "";                                                          //Destination country;
                 string VKGRP = "";                                                          //Product Group;  
@@ -476,7 +476,7 @@ namespace DordeTor
         /// </summary>
         private void ExportMovementsToSAP()
         {
-            CheckDirExists(SapExportDir_MOV);
+            CreateDirIfMissing(SapExportDir_MOV);
 
             var stores = GetStores();
             foreach (var store in stores)
@@ -515,13 +515,13 @@ namespace DordeTor
                     RegistrationDate = System.Convert.ToDateTime(document.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
                 };
-                foreach (var mdd in document.DeliveryDocumentDetailsCollection)
+                foreach (var detail in document.DeliveryDocumentDetailsCollection)
                 {
                     // Details without movements add no rows. A document with no movements at all
                     // still produces a file that has only a header.
-                    if (mdd.MovementsCollection1.Count != 0)
+                    if (detail.MovementsCollection1.Count != 0)
                     {
-                        foreach (var movement in mdd.MovementsCollection1)
+                        foreach (var movement in detail.MovementsCollection1)
                         {
                             var row = new SapMovementRow
                             {
@@ -532,7 +532,7 @@ namespace DordeTor
                                 ColorCode = movement.StyleId.ColorId.Code,
                                 SizeCode = movement.StyleId.SizeId.Code,
                                 Quantity = movement.Quantity,
-                                UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                                UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                                 CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
 
                             };
@@ -597,7 +597,7 @@ namespace DordeTor
             string E2MBXYH = "E2MBXYH".PadRight(63);
             string BLDAT = sapMovementHeader.DocumentDate.ToString("yyyyMMdd").PadRight(8);
             string BUDAT = sapMovementHeader.RegistrationDate.ToString("yyyyMMdd").PadRight(8);
-            string XBLNR = sapMovementHeader.DocumentNumber.ToString().PadRight(16);
+            string XBLNR = sapMovementHeader.DocumentNumber.PadRight(16);
             string BKTXT = "".PadRight(25);
             string USNAM = "".PadRight(16);
             string TCODE = "".PadRight(10);
@@ -615,8 +615,7 @@ namespace DordeTor
 
             foreach (var row in sapMovementHeader.Rows)
             {
-                var lineToSerialize = GetLinesForMOVFile(row);
-                serializedMovement.AppendLine(lineToSerialize);
+                serializedMovement.AppendLine(GetMOVFileLine(row));
             }
 
             return serializedMovement.ToString();
@@ -633,7 +632,7 @@ namespace DordeTor
             serializedAccountRegistration.AppendLine($"EDI_DC40_U                         2   FIDCCP02                                                    FIDCC2                                           IDOCIN    US  FILEIN                                                                                               SAPAF{SAPTestParameter}    LS  AF{SAPTestParameter}CLNT{SAPClientCode}");
             string E2FIKPF = "E2FIKPF".PadRight(63);
             string BUKRS = "B001".PadRight(6);
-            string f3 = "".PadRight(10);
+            string filler1 = "".PadRight(10);
             // The fiscal year and month come from the document date. MONAT is zero-padded, so
             // March becomes "03".
             string GJAHR = sapAccountantRegistrationHeader.DocumentDate.Year.ToString().PadRight(4);
@@ -642,20 +641,20 @@ namespace DordeTor
             string BUDAT = sapAccountantRegistrationHeader.DocumentDate.Date.ToString("yyyyMMdd").PadRight(8);
             string MONAT = sapAccountantRegistrationHeader.DocumentDate.Month.ToString().PadLeft(2, '0');
             string WWERT = sapAccountantRegistrationHeader.DocumentDate.Date.ToString("yyyyMMdd").PadRight(8);
-            string f1 = "".PadRight(12);
+            string filler2 = "".PadRight(12);
             string BLART = "FB01".PadRight(4);
             string LIFNR = "".PadRight(16);
             string XBILK = "".PadRight(16);
-            string f2 = "".PadRight(25);
+            string filler3 = "".PadRight(25);
             string WAERS = sapAccountantRegistrationHeader.CurrencyId.PadRight(5);
             string KURSS = "".PadRight(11);
             string GLVOR = "RFBU".PadRight(4);
             string BKTXT1 = "BKPF".PadRight(5);
-            string f5 = "".PadRight(10);
+            string filler4 = "".PadRight(10);
             string usnam = "".PadRight(10);
             string BSTAT1 = "AF01".PadRight(4);
             string WAERS1 = sapAccountantRegistrationHeader.CurrencyId.PadRight(5);
-            string f6 = "".PadRight(5);
+            string filler5 = "".PadRight(5);
             string TCURR = "".PadRight(5);
             string UMRSS = "".PadRight(11);
             string KURSS1 = "".PadRight(11);
@@ -697,27 +696,27 @@ namespace DordeTor
             serializedAccountRegistration.AppendLine(
                 E2FIKPF +
                 BUKRS +
-                f3 +
+                filler1 +
                 GJAHR +
                 BELNR +
                 BLDAT +
                 BUDAT +
                 MONAT +
                 WWERT +
-                f1 +
+                filler2 +
                 BLART +
                 LIFNR +
                 XBILK +
-                f2 +
+                filler3 +
                 WAERS +
                 KURSS +
                 GLVOR +
                 BKTXT1 +
-                f5 +
+                filler4 +
                 usnam +
                 BSTAT1 +
                 WAERS1 +
-                f6 +
+                filler5 +
                 TCURR +
                 UMRSS +
                 KURSS1 +
@@ -753,8 +752,7 @@ namespace DordeTor
 
             foreach (var row in sapAccountantRegistrationHeader.Rows)
             {
-                var lineToSerialize = GetLinesForINCandCORFile(row);
-                serializedAccountRegistration.AppendLine(lineToSerialize);
+                serializedAccountRegistration.AppendLine(GetINCandCORFileLine(row));
             }
 
             return serializedAccountRegistration.ToString();
@@ -772,7 +770,7 @@ namespace DordeTor
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
                 {
-                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.ToString().PadLeft(5, '0'),
+                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.PadLeft(5, '0'),
                     DocumentDate = entranceGood.DocumentDate.Date,
                     RegistrationDate = System.Convert.ToDateTime(entranceGood.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
@@ -780,9 +778,9 @@ namespace DordeTor
                 // An entrance with no order details is skipped and never marked as exported, but
                 // the counter has already moved on.
                 if (entranceGood.EntranceGoodsOrderDetailsCollection.Count == 0) { continue; }
-                foreach (var egod in entranceGood.EntranceGoodsOrderDetailsCollection)
+                foreach (var orderDetail in entranceGood.EntranceGoodsOrderDetailsCollection)
                 {
-                    foreach (var movement in egod.MovementsCollection)
+                    foreach (var movement in orderDetail.MovementsCollection)
                     {
                         var row = new SapMovementRow
                         {
@@ -793,7 +791,7 @@ namespace DordeTor
                             ColorCode = movement.StyleId.ColorId.Code,
                             SizeCode = movement.StyleId.SizeId.Code,
                             Quantity = movement.Quantity,
-                            UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                            UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                             CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
 
                         };
@@ -804,7 +802,7 @@ namespace DordeTor
                 SaveMOVFileToDisc(fileContent, progressiveNumber, store.Code);
                 // The mark uses type MOV-EGO with the EntranceGoodsId. GetEntranceGoods filters on
                 // the same pair.
-                MarkDocumentAsExported("MOV-EGO", store.StoreId, entranceGood.EntranceNumber.ToString(), System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
+                MarkDocumentAsExported("MOV-EGO", store.StoreId, entranceGood.EntranceNumber, System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
             }
         }
 
@@ -818,16 +816,16 @@ namespace DordeTor
             foreach (var entranceGood in entranceGoodsForProcessing)
             {
                 if (entranceGood.DeliveryDocumentId == null) { continue; }
-                var movementsForEGMovementCausesLogic = GetMovementsForEntranceGoodDeliveryDetails(entranceGood);
+                var deliveryMovements = GetMovementsForEntranceGoodDeliveryDetails(entranceGood);
                 progressiveNumber++;
                 var headerDocument = new SapMovementHeader
                 {
-                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.ToString().PadLeft(5, '0'),
+                    DocumentNumber = System.Convert.ToDateTime(entranceGood.CertifyTime).ToString("yyMMdd") + "-" + entranceGood.StoreId.Code + "-" + entranceGood.EntranceNumber.PadLeft(5, '0'),
                     DocumentDate = entranceGood.DocumentDate.Date,
                     RegistrationDate = System.Convert.ToDateTime(entranceGood.CertifyTime).Date,
                     Rows = new List<SapMovementRow>(),
                 };
-                foreach (var movement in movementsForEGMovementCausesLogic)
+                foreach (var movement in deliveryMovements)
                 {
                     var row = new SapMovementRow
                     {
@@ -838,7 +836,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
 
@@ -856,7 +854,7 @@ namespace DordeTor
                 }
                 var fileContent = SerializeSapMovementIntoEdiFormat(headerDocument);
                 SaveMOVFileToDisc(fileContent, progressiveNumber, store.Code);
-                MarkDocumentAsExported("MOV-EGD", store.StoreId, entranceGood.EntranceNumber.ToString(), System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
+                MarkDocumentAsExported("MOV-EGD", store.StoreId, entranceGood.EntranceNumber, System.Convert.ToDateTime(entranceGood.CertifyTime), entranceGood.EntranceGoodsId.ToString());
             }
         }
 
@@ -893,7 +891,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
                     // Receipt quantities are written as positive values. Manual movements keep
@@ -939,7 +937,7 @@ namespace DordeTor
                         ColorCode = movement.StyleId.ColorId.Code,
                         SizeCode = movement.StyleId.SizeId.Code,
                         Quantity = movement.Quantity,
-                        UnitOfMeasureCode = movement.StyleId.ProductId?.UnitOfMeasureId.Code,
+                        UnitOfMeasureCode = movement.StyleId.ProductId.UnitOfMeasureId.Code,
                         CompanyIsInConsignment = movement.StoreId.CompanyId.IsInConsignment
                     };
                     headerDocument.Rows.Add(row);
@@ -955,7 +953,7 @@ namespace DordeTor
         /// quantities get "H". The quantity itself is written with its sign in invariant culture,
         /// for example -2.5 becomes "-2.5".
         /// </summary>
-        private string GetLinesForMOVFile(SapMovementRow row)
+        private string GetMOVFileLine(SapMovementRow row)
         {
             if (String.IsNullOrEmpty(row.CauseCode))
             {
@@ -963,7 +961,6 @@ namespace DordeTor
                 // does not fail.
                 row.CauseCode = "";
             }
-            CultureInfo decimalCultureInfo = CultureInfo.InvariantCulture;
 
             string fieldSpace = "";
 
@@ -989,7 +986,7 @@ namespace DordeTor
             string KDKAUF = "";
             string KDPOS = "";
             string KDMAT = "";
-            string ERFMG = row.Quantity.ToString(decimalCultureInfo);
+            string ERFMG = row.Quantity.ToString(CultureInfo.InvariantCulture);
             string ERFME = row.UnitOfMeasureCode;
             string ERFMG1 = "";
             string ERFME1 = "";
@@ -1007,7 +1004,7 @@ namespace DordeTor
 
             // Most columns are blank fillers. Only their widths matter, and they set where the
             // colour/size and reference fields fall.
-            var line = "E2J3XYI".PadRight(63) +
+            return "E2J3XYI".PadRight(63) +
             SHKZG.PadRight(1) +
             WEBSP.PadRight(1) +
             AUFNR.PadRight(18) +
@@ -1109,15 +1106,13 @@ namespace DordeTor
             fieldSpace.PadRight(6) +
             ZZANNO.PadRight(8) +
             ZZ_RIF_UNITA.PadRight(16);
-
-            return line;
         }
 
         /// <summary>
         /// Builds one E2FISEG row. A DebitCreditSign of 'A' gives posting key 50, side "H" and the
         /// Credit amount. Any other sign gives key 40, side "S" and the Debit amount.
         /// </summary>
-        private string GetLinesForINCandCORFile(SapAccountantRegistrationRow row)
+        private string GetINCandCORFileLine(SapAccountantRegistrationRow row)
         {
             string fieldSpace = "";
 
@@ -1157,7 +1152,7 @@ namespace DordeTor
             else if (row.RegistrationType == 'V') { ZZCAUSE = "MWS" + row.StoreExternalCode; }
             else if (row.RegistrationType == 'F') { ZZCAUSE = row.AccountantCode.PadRight(5) + row.StoreExternalCode.PadLeft(10, '0'); }
 
-            var line =
+            return
                 E2FISEG.PadRight(63) +
                 BUZEI.PadLeft(3) +
                 fieldSpace.PadRight(27) +
@@ -1190,8 +1185,6 @@ namespace DordeTor
                 fieldSpace.PadRight(43) +
                 ZZCAUSE.PadRight(20) +
                 fieldSpace.PadRight(122);
-
-            return line;
         }
 
         private string GetDiscountCauseCode(Movements movement)
@@ -1248,7 +1241,7 @@ namespace DordeTor
                     && s.CertifyTime < storeDayClose.CertifyTime)
                 .OrderByDescending(s => s.CertifyTime).FirstOrDefault();
 
-            //If there is no previous close day, sould export all movements backdated to midnight
+            //If there is no previous close day, should export all movements backdated to midnight
             if (previousStoreDayClose == null) { return storeDayClose.CertifyTime.Date; }
 
             return previousStoreDayClose.CertifyTime;
@@ -1266,13 +1259,11 @@ namespace DordeTor
 
             // ExportData is matched on InternalKey as the StoreDayCloseId text plus the export
             // type. VEN and MOV-SDC are therefore tracked separately for the same close.
-            var storeDayClosesToExport = storeDayClosesAll.Where(sdc => !exportDataQuery.Any(x => x.InternalKey == sdc.StoreDayCloseId.ToString() && x.ExportType == type)
+            return storeDayClosesAll.Where(sdc => !exportDataQuery.Any(x => x.InternalKey == sdc.StoreDayCloseId.ToString() && x.ExportType == type)
                                                           && sdc.StoreId.StoreId == storeId
                                                           && (sdc.ReceivedTime != null)
                                                           && (sdc.CashRegister == 1)
                                                           ).ToList();
-
-            return storeDayClosesToExport;
         }
 
         /// <summary>
@@ -1285,13 +1276,11 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var deliveryDocumentsToExport = deliveryDocumentsAll.Where(dd => !exportDataQuery.Any(x => x.InternalKey == dd.DeliveryDocumentId.ToString() && x.ExportType == "MOV-DDT")
+            return deliveryDocumentsAll.Where(dd => !exportDataQuery.Any(x => x.InternalKey == dd.DeliveryDocumentId.ToString() && x.ExportType == "MOV-DDT")
                                                           && dd.StoreId.StoreId == storeId
                                                           && (dd.CertifyTime.HasValue)
                                                           && (dd.ReceiveTime != null)
                                                           ).ToList();
-
-            return deliveryDocumentsToExport;
         }
 
         /// <summary>
@@ -1304,13 +1293,11 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var entranceGoodsToExport = entranceGoodsAll.Where(eg => !exportDataQuery.Any(x => x.InternalKey == eg.EntranceGoodsId.ToString() && x.ExportType == type)
+            return entranceGoodsAll.Where(eg => !exportDataQuery.Any(x => x.InternalKey == eg.EntranceGoodsId.ToString() && x.ExportType == type)
                                                           && eg.StoreId.StoreId == storeId
                                                           && (eg.CertifyTime.HasValue)
                                                           && (eg.ReceiveTime.HasValue)
                                                           ).ToList();
-
-            return entranceGoodsToExport;
         }
 
         private List<Inventories> GetInventories(int storeId)
@@ -1319,12 +1306,10 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var inventoriesToExport = inventoriesAll.Where(inv => !exportDataQuery.Any(x => x.InternalKey == inv.InventoryId.ToString() && x.ExportType == "MOV-INV")
+            return inventoriesAll.Where(inv => !exportDataQuery.Any(x => x.InternalKey == inv.InventoryId.ToString() && x.ExportType == "MOV-INV")
                                                           && inv.StoreId.StoreId == storeId
                                                           && (inv.CertifyTime != null)
                                                           ).ToList();
-
-            return inventoriesToExport;
         }
 
         /// <summary>
@@ -1336,18 +1321,15 @@ namespace DordeTor
 
             var exportDataQuery = unitOfWork.Query<ExportData>();
 
-            var accountantRegistrationsToExport = accountantRegistrationsAll.Where(ar => !exportDataQuery.Any(x => x.InternalKey == ar.AccountantRegistrationGuid.ToString() && x.ExportType == type)
+            return accountantRegistrationsAll.Where(ar => !exportDataQuery.Any(x => x.InternalKey == ar.AccountantRegistrationGuid.ToString() && x.ExportType == type)
                                                           && ar.StoreId.StoreId == storeId
                                                           ).ToList();
-
-            return accountantRegistrationsToExport;
         }
 
         private List<Movements> GetMovementsForDeliveryDocument(DeliveryDocuments deliveryDocument)
         {
             var deliveryDocumentDetails = unitOfWork.Query<DeliveryDocumentDetails>().Where(x => x.DeliveryDocumentId == deliveryDocument).ToList();
-            var movements = unitOfWork.Query<Movements>().Where(x => deliveryDocumentDetails.Contains(x.DeliveryDocumentDetailsId)).ToList();
-            return movements;
+            return unitOfWork.Query<Movements>().Where(x => deliveryDocumentDetails.Contains(x.DeliveryDocumentDetailsId)).ToList();
         }
 
         private List<Movements> GetMovementsForEntranceGoodOrderDetails(EntranceGoods entranceGood)
@@ -1379,7 +1361,7 @@ namespace DordeTor
 
         /// <summary>
         /// Generates accounting registrations for the last 30 days. It then exports, for each
-        /// store, company and day, one COR file and one INC file if they have not already been
+        /// store day of company 1, one COR file and one INC file if they have not already been
         /// exported.
         /// </summary>
         private void ExportAccountantRegistrationToSAP()
@@ -1395,61 +1377,61 @@ namespace DordeTor
                 // and credit totals are taken per group.
                 var accountantRegistrationsGroupedByStoreDay = GetAccountantRegistrations(fromDate, null)
                     .GroupBy(ar => new { ar.StoreId, ar.StoreCode, ar.CompanyId, ar.DocumentDate })
-                    .Select(gar => new StoreDayRegistration
+                    .Select(storeDayGroup => new StoreDayRegistration
                     {
-                        StoreId = gar.Key.StoreId,
-                        StoreCode = gar.Key.StoreCode,
-                        CompanyId = gar.Key.CompanyId,
-                        DocumentDate = gar.Key.DocumentDate,
-                        AccountantRegistrations = gar.ToList(),
-                        CreditSum = gar.Sum(x => x.Credit),
-                        DebitSum = gar.Sum(x => x.Debit),
+                        StoreId = storeDayGroup.Key.StoreId,
+                        StoreCode = storeDayGroup.Key.StoreCode,
+                        CompanyId = storeDayGroup.Key.CompanyId,
+                        DocumentDate = storeDayGroup.Key.DocumentDate,
+                        AccountantRegistrations = storeDayGroup.ToList(),
+                        CreditSum = storeDayGroup.Sum(x => x.Credit),
+                        DebitSum = storeDayGroup.Sum(x => x.Debit),
                     });
 
                 LogHelper.LogInfo($"{accountantRegistrationsGroupedByStoreDay.Count()} new Store-Days (from AccountantRegistrations) to export, starting from {fromDate}");
                 if (accountantRegistrationsGroupedByStoreDay.Count() == 0) { return; }
 
-                var errorSum = 0;
+                var errorCount = 0;
                 var storeDaysTotal = accountantRegistrationsGroupedByStoreDay.Count();
                 var storeDayCount = 0;
 
-                foreach (var ar in accountantRegistrationsGroupedByStoreDay)
+                foreach (var storeDay in accountantRegistrationsGroupedByStoreDay)
                 {
                     try
                     {
                         // Only company 1 is exported, and skipped groups do not advance the
                         // counter.
-                        if (ar.CompanyId != 1) { continue; }
+                        if (storeDay.CompanyId != 1) { continue; }
 
                         storeDayCount++;
 
-                        LogHelper.LogDebug($"[{storeDayCount}/{storeDaysTotal}] Day {ar.DocumentDate} Store {ar.StoreCode} Company {ar.CompanyId}");
+                        LogHelper.LogDebug($"[{storeDayCount}/{storeDaysTotal}] Day {storeDay.DocumentDate} Store {storeDay.StoreCode} Company {storeDay.CompanyId}");
                         // A day whose debit and credit totals differ is logged and skipped. Other
                         // days continue, and the skipped day is tried again on later runs while it
                         // stays inside the 30-day window.
-                        if (ar.DebitSum != ar.CreditSum) { throw new Exception($"Unbalanced registration, debit={ar.DebitSum} credit={ar.CreditSum}"); }
+                        if (storeDay.DebitSum != storeDay.CreditSum) { throw new Exception($"Unbalanced registration, debit={storeDay.DebitSum} credit={storeDay.CreditSum}"); }
 
                         // COR and INC are checked separately, so a day where only one of them
                         // succeeded will write only the other one on a later run.
-                        if (!IsDocumentExported("COR", ar.StoreId, "", ar.DocumentDate))
+                        if (!IsDocumentExported("COR", storeDay.StoreId, "", storeDay.DocumentDate))
                         {
-                            ExportCORRegistration(ar.AccountantRegistrations, storeDayCount);
+                            ExportCORRegistration(storeDay.AccountantRegistrations, storeDayCount);
                         }
-                        if (!IsDocumentExported("INC", ar.StoreId, "", ar.DocumentDate))
+                        if (!IsDocumentExported("INC", storeDay.StoreId, "", storeDay.DocumentDate))
                         {
-                            ExportINCRegistration(ar.AccountantRegistrations, storeDayCount);
+                            ExportINCRegistration(storeDay.AccountantRegistrations, storeDayCount);
                         }
                     }
                     catch (Exception ex)
                     {
-                        errorSum++;
-                        LogHelper.LogError($"Error exporting Accountant registrations for Store {ar.StoreCode} Day {ar.DocumentDate}, skipping this day.", ex);
+                        errorCount++;
+                        LogHelper.LogError($"Error exporting Accountant registrations for Store {storeDay.StoreCode} Day {storeDay.DocumentDate}, skipping this day.", ex);
                         if (ex.InnerException != null)
                             LogHelper.LogError(ex.InnerException.Message);
                     }
                 }
 
-                LogHelper.LogInfo($"AccountantRegistrations export completed. {errorSum} days had errors.");
+                LogHelper.LogInfo($"AccountantRegistrations export completed. {errorCount} days had errors.");
             }
             catch (Exception ex)
             {
@@ -1473,7 +1455,7 @@ namespace DordeTor
         /// <summary>
         /// Calls AccountantRegisterFiscalDay with a start date 30 days back. For this call only,
         /// the global command timeout is raised to 900 seconds and then restored to its previous
-        /// value.
+        /// value when the procedure succeeds.
         /// </summary>
         private void RegisterFiscalDays()
         {
@@ -1496,7 +1478,7 @@ namespace DordeTor
         /// </summary>
         private void ExportCORRegistration(List<AccountantRegistration> accountantRegistrations, int progressiveNumber)
         {
-            CheckDirExists(SapExportDir_COR);
+            CreateDirIfMissing(SapExportDir_COR);
 
             var registrationsToExport = accountantRegistrations.Where(x => x.CompanyId == 1 && (x.RegistrationType == 'E' || x.RegistrationType == 'G' || x.RegistrationType == 'V'));
 
@@ -1515,21 +1497,21 @@ namespace DordeTor
 
             };
 
-            foreach (var are in registrationsToExport)
+            foreach (var registration in registrationsToExport)
             {
                 accountantRegistrationHeader.Rows.Add(new SapAccountantRegistrationRow
                 {
-                    RowNumber = are.RowNumber,
-                    DebitCreditSign = are.DebitCreditSign,
-                    Debit = are.Debit,
-                    Credit = are.Credit,
-                    AccountantCode = are.AccountantCode,
-                    DocumentDate = are.DocumentDate,
-                    ValueVatExcluded = are.ValueVatExcluded.Value,
-                    Notes = are.Notes,
-                    StoreExternalCode = are.StoreExternalCode,
-                    VatCode = are.CountryVatCode,
-                    RegistrationType = are.RegistrationType
+                    RowNumber = registration.RowNumber,
+                    DebitCreditSign = registration.DebitCreditSign,
+                    Debit = registration.Debit,
+                    Credit = registration.Credit,
+                    AccountantCode = registration.AccountantCode,
+                    DocumentDate = registration.DocumentDate,
+                    ValueVatExcluded = registration.ValueVatExcluded.Value,
+                    Notes = registration.Notes,
+                    StoreExternalCode = registration.StoreExternalCode,
+                    VatCode = registration.CountryVatCode,
+                    RegistrationType = registration.RegistrationType
                 });
             }
 
@@ -1549,7 +1531,7 @@ namespace DordeTor
         /// </summary>
         private void ExportINCRegistration(List<AccountantRegistration> accountantRegistrations, int progressiveNumber)
         {
-            CheckDirExists(SapExportDir_INC);
+            CreateDirIfMissing(SapExportDir_INC);
 
             var registrationsToExport = accountantRegistrations.Where(x => x.RegistrationType == 'F' || x.RegistrationType == 'H');
 
@@ -1567,21 +1549,21 @@ namespace DordeTor
 
             };
 
-            foreach (var are in registrationsToExport)
+            foreach (var registration in registrationsToExport)
             {
                 accountantRegistrationHeader.Rows.Add(new SapAccountantRegistrationRow
                 {
-                    RowNumber = are.RowNumber,
-                    DebitCreditSign = are.DebitCreditSign,
-                    Debit = are.Debit,
-                    Credit = are.Credit,
-                    AccountantCode = are.AccountantCode,
-                    DocumentDate = are.DocumentDate,
-                    ValueVatExcluded = are.ValueVatExcluded.Value,
-                    Notes = are.Notes,
-                    StoreExternalCode = are.StoreExternalCode,
-                    VatCode = are.CountryVatCode,
-                    RegistrationType = are.RegistrationType
+                    RowNumber = registration.RowNumber,
+                    DebitCreditSign = registration.DebitCreditSign,
+                    Debit = registration.Debit,
+                    Credit = registration.Credit,
+                    AccountantCode = registration.AccountantCode,
+                    DocumentDate = registration.DocumentDate,
+                    ValueVatExcluded = registration.ValueVatExcluded.Value,
+                    Notes = registration.Notes,
+                    StoreExternalCode = registration.StoreExternalCode,
+                    VatCode = registration.CountryVatCode,
+                    RegistrationType = registration.RegistrationType
                 });
             }
 
@@ -1652,12 +1634,12 @@ namespace DordeTor
         /// </summary>
         private void AddProductInfoFromMVRIGFile(string rowsFilePath, List<DeliveryDocument> deliveryDocuments)
         {
-            using var headersParser = new Microsoft.VisualBasic.FileIO.TextFieldParser(rowsFilePath);
-            headersParser.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.FixedWidth;
-            headersParser.FieldWidths = new int[] { 3, 4, 2, 3, 8, 5, 1, 3, 20, 10, 4, 4, 12, 3, 5, 12, 12, 12, 8, 12, 10, 3, 4, 3, 8, 5, 2, 4, 5, 1, 10, -1 };
-            while (!headersParser.EndOfData)
+            using var rowsParser = new Microsoft.VisualBasic.FileIO.TextFieldParser(rowsFilePath);
+            rowsParser.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.FixedWidth;
+            rowsParser.FieldWidths = new int[] { 3, 4, 2, 3, 8, 5, 1, 3, 20, 10, 4, 4, 12, 3, 5, 12, 12, 12, 8, 12, 10, 3, 4, 3, 8, 5, 2, 4, 5, 1, 10, -1 };
+            while (!rowsParser.EndOfData)
             {
-                var fields = headersParser.ReadFields();
+                var fields = rowsParser.ReadFields();
 
                 string documentNumber = fields[4];
                 string sourceStoreCode = fields[3];
@@ -1925,8 +1907,8 @@ namespace DordeTor
                     // seen is kept.
                     if (result.Where(x => x.Code == fields[2]).Count() == 0)
                     {
-                        var currentProduct = new Color { Code = fields[2], Name = fields[3], ColorGrupCode = "-" };
-                        result.Add(currentProduct);
+                        var color = new Color { Code = fields[2], Name = fields[3], ColorGrupCode = "-" };
+                        result.Add(color);
                     }
                 }
 
@@ -2047,7 +2029,7 @@ namespace DordeTor
         /// </summary>
         private CreateUpdateProductDTO CreateProductFromFileRow(string[] fields)
         {
-            var apiProduct = new CreateUpdateProductDTO()
+            return new CreateUpdateProductDTO()
             {
                 Code = fields[1],
                 ExternalId = fields[1],
@@ -2057,7 +2039,6 @@ namespace DordeTor
                 UnitOfMeasureExternalId = fields[14],
                 CompositionExternalId = fields[8],
             };
-            return apiProduct;
         }
 
         /// <summary>
@@ -2080,12 +2061,12 @@ namespace DordeTor
                 {
                     fileLineNumber++;
                     string[] fields = parser.ReadFields();
-                    var valori = fields[1].Trim();
-                    if (valori.Length >= 10)
+                    var codeAndName = fields[1].Trim();
+                    if (codeAndName.Length >= 10)
                     {
                         IProductAttribute productAttribute = ProductAttributeFactory.CreateProductAttribute(fields[0]);
-                        productAttribute.ExternalId = valori.Substring(0, 10).Trim();
-                        productAttribute.Name = valori.Substring(10).Trim();
+                        productAttribute.ExternalId = codeAndName.Substring(0, 10).Trim();
+                        productAttribute.Name = codeAndName.Substring(10).Trim();
                         if (productAttribute is ProducerLine producerLine)
                         {
                             // A producer line belongs to the producer whose external id is the first character of the line's external id
@@ -2116,7 +2097,7 @@ namespace DordeTor
         /// Sorts attributes by type, then saves each kind. Producers are saved together with the
         /// producer lines attached while reading.
         /// </summary>
-        public void SaveProductAttributesTodb(List<IProductAttribute> productAttributesList)
+        public void SaveProductAttributesToDb(List<IProductAttribute> productAttributesList)
         {
             var fileSeasons = new List<Season>();
             var fileProducers = new List<Producer>();
