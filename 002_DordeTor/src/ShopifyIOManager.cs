@@ -277,19 +277,19 @@ namespace DordeTor
         {
             if (customerDTO.FidelityCard.CardBarcode != null)
             {
-                Contacts existingFC = GetContactByFidelityCardBarcode(customerDTO.FidelityCard.CardBarcode);
+                Contacts existingContact = GetContactByFidelityCardBarcode(customerDTO.FidelityCard.CardBarcode);
                 // A barcode is kept only if that card already exists in the database. If the card
                 // has no email, it is claimed by this customer and committed at once. If it has a
                 // different email (compared trimmed and case-insensitively), the barcode is
                 // dropped so the card is not linked to a second person.
-                if (existingFC != null)  //se la carta è nella base dati ma non è associata alla stessa mail
+                if (existingContact != null)  //se la carta è nella base dati ma non è associata alla stessa mail
                 {
-                    if (string.IsNullOrEmpty(existingFC.Email))
+                    if (string.IsNullOrEmpty(existingContact.Email))
                     {
-                        existingFC.Email = customerDTO.Email;
+                        existingContact.Email = customerDTO.Email;
                         unitOfWork.CommitChanges();
                     }
-                    else if (existingFC.Email.Trim().ToLower() != customerDTO.Email.Trim().ToLower())
+                    else if (existingContact.Email.Trim().ToLower() != customerDTO.Email.Trim().ToLower())
                     {
                         customerDTO.FidelityCard.CardBarcode = null;
                     }
@@ -338,16 +338,16 @@ namespace DordeTor
 
 
                 //Points Timestamp
-                MetaField points_timestamp = metafields.Items.FirstOrDefault(mf => mf.Key == META_loyalty_points_updated_at_time);
-                if (points_timestamp != null)
+                MetaField pointsTimestamp = metafields.Items.FirstOrDefault(mf => mf.Key == META_loyalty_points_updated_at_time);
+                if (pointsTimestamp != null)
                 {
                     // The stored value is written with the invariant culture in
                     // UpdateFidelityPointsUpdatedAtMetaField. It therefore takes the form
                     // month/day/year hours:minutes:seconds, and parsing with the same culture
                     // reads it back unambiguously.
-                    var time = DateTime.Parse((string)points_timestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
+                    var time = DateTime.Parse((string)pointsTimestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
                     // Stamped again when more than 5 minutes have passed in all.
-                    if (points_timestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
+                    if (pointsTimestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
                     {
                         await UpdateFidelityPointsUpdatedAtMetaField(customerId, metaFieldService);
                     }
@@ -614,11 +614,11 @@ namespace DordeTor
         }
         private string GetMetafieldValueAsString(string key, ListResult<MetaField> customerMetafields)
         {
-            MetaField mfDate = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
-            if (mfDate == null) { return null; }
-            if (mfDate.Value == null) { return null; }
+            MetaField metafield = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
+            if (metafield == null) { return null; }
+            if (metafield.Value == null) { return null; }
 
-            return mfDate.Value.ToString();
+            return metafield.Value.ToString();
         }
 
         /// <summary>
@@ -628,8 +628,8 @@ namespace DordeTor
         private bool? GetMetafieldValueAsBool(string key, ListResult<MetaField> customerMetafields)
         {
 
-            MetaField mfMarketing = customerMetafields.Items.FirstOrDefault(mfMarketing => mfMarketing.Key == key);
-            if (mfMarketing == null)
+            MetaField metafield = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
+            if (metafield == null)
             {
                 return null;
             }
@@ -637,7 +637,7 @@ namespace DordeTor
 
             // A metafield whose Value is null would make ToString fail here.
             // GetMetafieldValueAsString checks for that case, and this method does not.
-            if (bool.TryParse(mfMarketing.Value.ToString(), out auth))
+            if (bool.TryParse(metafield.Value.ToString(), out auth))
             {
                 return auth;
             }
@@ -754,18 +754,18 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromLineItems(Order sfOrder, IEnumerable<LineItem> lineItems)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            foreach (LineItem lineItems1 in lineItems)
+            foreach (LineItem lineItem in lineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
                 // The row number is the line's position in the order, starting at 1.
-                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.Id) + 1;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 #region Manage GiftCard
 
                 // The variant id is translated to an internal style through the SHPAP-Styles key
                 // map written by MapStyles or MapProduct.
-                var styleId = GetInternalKey<int>(lineItems1.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
+                var styleId = GetInternalKey<int>(lineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
                 iposOrderDetailDto.StyleId = styleId;
                 // A line counts as a gift card only when its mapped style equals shpapGiftCard.
                 if (iposOrderDetailDto.StyleId == shpapGiftCard)
@@ -776,11 +776,11 @@ namespace DordeTor
                 #endregion
                 iposOrderDetailDto.StyleCode = null;
                 iposOrderDetailDto.ProductCode = null;
-                iposOrderDetailDto.ProductName = lineItems1.Name.ToString();
-                iposOrderDetailDto.Quantity = lineItems1.Quantity.Value;
-                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItems1.Price.Value;
+                iposOrderDetailDto.ProductName = lineItem.Name.ToString();
+                iposOrderDetailDto.Quantity = lineItem.Quantity.Value;
+                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItem.Price.Value;
                 // Lines without tax get a zero rate and value.
-                if (lineItems1.TaxLines.Count() == 0)
+                if (lineItem.TaxLines.Count() == 0)
                 {
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = decimal.Zero;
@@ -790,7 +790,7 @@ namespace DordeTor
                 {
                     // Only the first tax line is used. Additional tax lines on the same item are
                     // ignored.
-                    TaxLine tl = lineItems1.TaxLines.First();
+                    TaxLine tl = lineItem.TaxLines.First();
 
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = tl.Rate.GetValueOrDefault();
@@ -800,7 +800,7 @@ namespace DordeTor
                 // Every discount allocation becomes a separate discount row with cause code "-4".
                 // The amount is converted with the invariant culture so a dot decimal separator is
                 // read correctly.
-                iposOrderDetailDto.OrderDetailDiscounts = lineItems1.DiscountAllocations
+                iposOrderDetailDto.OrderDetailDiscounts = lineItem.DiscountAllocations
                     .Select(da => new OrderDetailDiscountsDTO { DiscountCauseCode = "-4", DiscountValue = Convert.ToDecimal(da.Amount, System.Globalization.CultureInfo.InvariantCulture) })
                     .ToList();
 
@@ -808,7 +808,7 @@ namespace DordeTor
                 // The net row value is price times quantity rounded to 2 decimals, minus the
                 // summed discounts. For example, 19.99 × 3 = 59.97, and with 5.00 of discounts the
                 // result is 54.97.
-                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItems1.Price.Value * lineItems1.Quantity), 2) - iposOrderDetailDto.RowDiscountValue;
+                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItem.Price.Value * lineItem.Quantity), 2) - iposOrderDetailDto.RowDiscountValue;
                 iposOrderDetailDto.Notes = sfOrder.Note;
 
                 iposOrderDetailsDto.Add(iposOrderDetailDto);
@@ -837,19 +837,19 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromRefunds(Order sfOrder, Refund refund)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            foreach (RefundLineItem lineItems1 in refund.RefundLineItems)
+            foreach (RefundLineItem refundLineItem in refund.RefundLineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.LineItem.Id) + 1;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == refundLineItem.LineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
-                var styleId = GetInternalKey<int>(lineItems1.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
+                var styleId = GetInternalKey<int>(refundLineItem.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
                 iposOrderDetailDto.StyleId = styleId;
                 iposOrderDetailDto.StyleCode = null;
                 iposOrderDetailDto.ProductCode = null;
-                iposOrderDetailDto.Quantity = lineItems1.Quantity.Value;
-                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItems1.LineItem.Price.Value;
-                if (lineItems1.LineItem.TaxLines.Count() == 0)
+                iposOrderDetailDto.Quantity = refundLineItem.Quantity.Value;
+                iposOrderDetailDto.GrossUnitValueVatIncluded = refundLineItem.LineItem.Price.Value;
+                if (refundLineItem.LineItem.TaxLines.Count() == 0)
                 {
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = decimal.Zero;
@@ -857,21 +857,21 @@ namespace DordeTor
                 }
                 else
                 {
-                    TaxLine tl = lineItems1.LineItem.TaxLines.First();
+                    TaxLine tl = refundLineItem.LineItem.TaxLines.First();
 
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = tl.Rate.GetValueOrDefault();
                     iposOrderDetailDto.VatValue = tl.Price.GetValueOrDefault();
                 }
 
-                iposOrderDetailDto.OrderDetailDiscounts = lineItems1.LineItem.DiscountAllocations
+                iposOrderDetailDto.OrderDetailDiscounts = refundLineItem.LineItem.DiscountAllocations
                     .Select(da => new OrderDetailDiscountsDTO { DiscountCauseCode = "-4", DiscountValue = Convert.ToDecimal(da.Amount, System.Globalization.CultureInfo.InvariantCulture) })
                     .ToList();
 
                 iposOrderDetailDto.RowDiscountValue = iposOrderDetailDto.OrderDetailDiscounts.Sum(x => x.DiscountValue);
                 // Uses the refunded quantity. For example, refunding 1 of 3 items at 19.99 gives
                 // 19.99, minus the full discount allocated to the original line.
-                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItems1.LineItem.Price.Value * lineItems1.Quantity.Value), 2) - iposOrderDetailDto.RowDiscountValue;
+                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(refundLineItem.LineItem.Price.Value * refundLineItem.Quantity.Value), 2) - iposOrderDetailDto.RowDiscountValue;
                 iposOrderDetailDto.Notes = sfOrder.Note;
 
                 iposOrderDetailsDto.Add(iposOrderDetailDto);
@@ -1181,9 +1181,9 @@ namespace DordeTor
                 // Convert.ToInt32 throws if shpapStoreId is not numeric.
                 int storeId = Convert.ToInt32(shpapStoreId);
 
-                ShopifySharp.Location locations = await ExportLocations();
+                ShopifySharp.Location location = await ExportLocations();
 
-                LogHelper.LogInfo($"Start exporting Stocks from locationId : {locations.Id} ");
+                LogHelper.LogInfo($"Start exporting Stocks from locationId : {location.Id} ");
 
                 //StyleStock is a simple class that contains Style StyleId and  AvailableStockQuantity from the many to many relation HQTStoreProductStocks
                 List<StyleStock> styleList = await GetStyleStocks(storeId, ts);
@@ -1211,9 +1211,9 @@ namespace DordeTor
 
                     // GetVariant returns null when Shopify does not have the variant.
                     ProductVariant variant = await GetVariant(variantId);
-                    ListResult<InventoryLevel> invetoryLevels = await GetInvetoryLevel(variant.InventoryItemId.Value, location: locations.Id.Value);
+                    ListResult<InventoryLevel> inventoryLevels = await GetInvetoryLevel(variant.InventoryItemId.Value, location: location.Id.Value);
 
-                    foreach (InventoryLevel iv in invetoryLevels.Items)
+                    foreach (InventoryLevel iv in inventoryLevels.Items)
                     {
                         // The IPOS quantity is written as the absolute available stock, replacing
                         // whatever Shopify held, not added as a delta.
@@ -1242,8 +1242,8 @@ namespace DordeTor
             {
                 LogHelper.LogDebug($"Get the variant from Shopify for the variantId  : {variantId}");
 
-                ProductVariantService cleint = new ProductVariantService(shpapURL, shpapApiKey);
-                return await cleint.GetAsync(variantId);
+                ProductVariantService variantService = new ProductVariantService(shpapURL, shpapApiKey);
+                return await variantService.GetAsync(variantId);
             }
             catch (Exception)
             {
@@ -1257,18 +1257,18 @@ namespace DordeTor
             InventoryLevelService service = new InventoryLevelService(shpapURL, shpapApiKey);
             LogHelper.LogDebug($"Get the invetoryLevel level from Shopify for the invetoryItemId  : {inventoryItemId}");
 
-            List<long> inventoryItemList = new List<long>() { inventoryItemId };
-            List<long> location1 = new List<long>() { location };
+            List<long> inventoryItemIds = new List<long>() { inventoryItemId };
+            List<long> locationIds = new List<long>() { location };
 
-            var l = new InventoryLevelListFilter()
+            var filter = new InventoryLevelListFilter()
             {
-                InventoryItemIds = inventoryItemList,
-                LocationIds = location1
+                InventoryItemIds = inventoryItemIds,
+                LocationIds = locationIds
 
 
             };
 
-            var result = await service.ListAsync(l);
+            var result = await service.ListAsync(filter);
 
 
             // An empty result throws, so a variant not stocked at the location ends the whole
@@ -1454,21 +1454,21 @@ namespace DordeTor
                 if (isNewVariant)
                 {
 
-                    List<ProductVariant> l = new List<ProductVariant>();
+                    List<ProductVariant> variants = new List<ProductVariant>();
                     // The variant list is copied and extended because the product's collection may
                     // be read-only or null.
                     if (sfProduct.Variants != null)
                     {
-                        l = sfProduct.Variants.ToList<ProductVariant>();
-                        l.Add(variant);
+                        variants = sfProduct.Variants.ToList<ProductVariant>();
+                        variants.Add(variant);
                     }
 
                     else
                     {
-                        l.Add(variant);
+                        variants.Add(variant);
                     }
 
-                    sfProduct.Variants = l;
+                    sfProduct.Variants = variants;
 
                 }
             }
@@ -1568,8 +1568,8 @@ namespace DordeTor
                     throw new Exception("The voucher " + giftCard.Code + " does not exist in IPOS. All vouchers should have been first created in IPOS and exported to Shopify.");
                 }
 
-                IEnumerable<GiftCardAdjustment> giftCardListAdjustment = await giftCardAdjustmentService.ListAsync((long)giftCard.Id);
-                CreateVoucherMovement(voucher, giftCardListAdjustment, ApiEntity.GiftCardAdjustment);
+                IEnumerable<GiftCardAdjustment> adjustments = await giftCardAdjustmentService.ListAsync((long)giftCard.Id);
+                CreateVoucherMovement(voucher, adjustments, ApiEntity.GiftCardAdjustment);
             }
         }
 
@@ -1619,10 +1619,10 @@ namespace DordeTor
             }
         }
 
-        public void CreateVoucherMovement(Vouchers voucher, IEnumerable<GiftCardAdjustment> giftCardListAdjustment, ApiEntity apiEntity)
+        public void CreateVoucherMovement(Vouchers voucher, IEnumerable<GiftCardAdjustment> adjustments, ApiEntity apiEntity)
         {
             //this method actually does the work of iteratig a list of movements in shopify and converting them into IPOS VoucherMovements 
-            foreach (GiftCardAdjustment adjustment in giftCardListAdjustment)
+            foreach (GiftCardAdjustment adjustment in adjustments)
             {
                 
                 string internalKey;
