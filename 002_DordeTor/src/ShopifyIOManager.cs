@@ -172,7 +172,7 @@ namespace DordeTor
             DateTime startOfImport = DateTime.Now;
             DateTime ts = GetTimestamp(IOManager.ApiEntity.Orders);
             OrderService orderService = new OrderService(shpapURL, shpapApiKey);
-            IEnumerable<Order> sfOrders = await GetOrdersUpdatedAfter(ts);
+            IEnumerable<Order> sfOrders = await GetOrdersCreatedAfter(ts);
 
             foreach (Order sfOrder in sfOrders)
             {
@@ -237,7 +237,7 @@ namespace DordeTor
 
 
 
-        private async Task<IEnumerable<Order>> GetOrdersUpdatedAfter(DateTime ts)
+        private async Task<IEnumerable<Order>> GetOrdersCreatedAfter(DateTime ts)
         {
             OrderService service = new OrderService(shpapURL, shpapApiKey);
             var filter = new OrderListFilter { CreatedAtMin = ts, Status = "any" };
@@ -428,7 +428,7 @@ namespace DordeTor
                 // the code that ConvertToCustomerDTO reads back as the customer's store.
                 if (contact.CreateStoreId.Code != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.Code).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
+                    await UpdateStoreCodeMetafields(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
@@ -436,13 +436,13 @@ namespace DordeTor
                 // AuthMarketingNotifications, which ConvertToCustomerDTO reads them back into.
                 if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
+                    await UpdateStoreCodeMetafields(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
                 if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
+                    await UpdateStoreCodeMetafields(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
@@ -467,7 +467,7 @@ namespace DordeTor
             await metaFieldService.CreateAsync(newMetafield, customerId, "customers");
         }
 
-        private static async Task UpdateStoreCodeMetafileds(string storeCode, long customerId, MetaFieldService metaFieldService, string key)
+        private static async Task UpdateStoreCodeMetafields(string storeCode, long customerId, MetaFieldService metaFieldService, string key)
         {
             var newMetafield = new MetaField
             {
@@ -1181,7 +1181,7 @@ namespace DordeTor
                 // Convert.ToInt32 throws if shpapStoreId is not numeric.
                 int storeId = Convert.ToInt32(shpapStoreId);
 
-                ShopifySharp.Location location = await ExportLocations();
+                ShopifySharp.Location location = await GetStockLocation();
 
                 LogHelper.LogInfo($"Start exporting Stocks from locationId : {location.Id} ");
 
@@ -1211,7 +1211,7 @@ namespace DordeTor
 
                     // GetVariant returns null when Shopify does not have the variant.
                     ProductVariant variant = await GetVariant(variantId);
-                    ListResult<InventoryLevel> inventoryLevels = await GetInvetoryLevel(variant.InventoryItemId.Value, location: location.Id.Value);
+                    ListResult<InventoryLevel> inventoryLevels = await GetInventoryLevels(variant.InventoryItemId.Value, locationId: location.Id.Value);
 
                     foreach (InventoryLevel iv in inventoryLevels.Items)
                     {
@@ -1252,13 +1252,13 @@ namespace DordeTor
             }
         }
 
-        private async Task<ListResult<InventoryLevel>> GetInvetoryLevel(long inventoryItemId, long location)
+        private async Task<ListResult<InventoryLevel>> GetInventoryLevels(long inventoryItemId, long locationId)
         {
             InventoryLevelService service = new InventoryLevelService(shpapURL, shpapApiKey);
             LogHelper.LogDebug($"Get the invetoryLevel level from Shopify for the invetoryItemId  : {inventoryItemId}");
 
             List<long> inventoryItemIds = new List<long>() { inventoryItemId };
-            List<long> locationIds = new List<long>() { location };
+            List<long> locationIds = new List<long>() { locationId };
 
             var filter = new InventoryLevelListFilter()
             {
@@ -1275,7 +1275,7 @@ namespace DordeTor
             // stock export through the outer catch.
             if (result.Items.Any())
             { return result; }
-            else throw new Exception($"No invetoryLevel level fin at this inventoryItemId{inventoryItemId} and this location {location} ");
+            else throw new Exception($"No invetoryLevel level fin at this inventoryItemId{inventoryItemId} and this location {locationId} ");
 
 
 
@@ -1293,7 +1293,7 @@ namespace DordeTor
         /// <summary>
         /// The first location returned by Shopify is used as the single stock location.
         /// </summary>
-        private async Task<ShopifySharp.Location> ExportLocations()
+        private async Task<ShopifySharp.Location> GetStockLocation()
         {
             //we only have one "main" Location Id in Shopify
             // this can be replaced by a service that gets the location of the warehouse store. 
