@@ -147,9 +147,6 @@ namespace DordeTor
         {
             OrderService orderService = new OrderService(shpapURL, shpapApiKey);
 
-
-            MetaFieldService metaFieldService = new MetaFieldService(shpapURL, shpapApiKey);
-
             LogHelper.LogDebug($"Download from Shopify order with the id {shopifyOrderId} ");
             Order sfOrder = await orderService.GetAsync(shopifyOrderId);
             OrderDTO iposOrder = ConvertToOrderDTO(sfOrder);
@@ -160,18 +157,12 @@ namespace DordeTor
         private async Task ImportOrders()
         {
 
-
-            MetaFieldService metaFieldService = new MetaFieldService(shpapURL, shpapApiKey);
-
-
-
             // Orders are selected by creation time from the stored timestamp, with any status.
             // Updates to older orders are not fetched by this query. The start time is stored once
             // every order is saved, so a failed order and orders created during the run are read
             // again by the next run.
             DateTime startOfImport = DateTime.Now;
             DateTime ts = GetTimestamp(IOManager.ApiEntity.Orders);
-            OrderService orderService = new OrderService(shpapURL, shpapApiKey);
             IEnumerable<Order> sfOrders = await GetOrdersCreatedAfter(ts);
 
             foreach (Order sfOrder in sfOrders)
@@ -301,11 +292,7 @@ namespace DordeTor
                     customerDTO.FidelityCard.CardBarcode = null;
                 }
             }
-            customerDTO = SaveCustomerInDb(customerDTO);
-
-
-
-            return customerDTO;
+            return SaveCustomerInDb(customerDTO);
         }
 
         private async Task UpdateCustomerMetaFields(string cardBarcode, long customerId, MetaFieldService metaFieldService, string email)
@@ -652,10 +639,6 @@ namespace DordeTor
         /// </summary>
         private OrderDTO ConvertToOrderDTO(Order sfOrder)
         {
-            ProductVariantService variantService = new ProductVariantService(shpapURL, shpapApiKey);
-
-            List<PaymentDTO> payments = new List<PaymentDTO>();
-
             OrderDTO orderDto = new OrderDTO();
             orderDto.ExternalId = sfOrder.Id.ToString();
             // The Shopify order id serves both as the external id and as the barcode.
@@ -729,7 +712,6 @@ namespace DordeTor
                     RefundsDTO refundsDto = new RefundsDTO();
                     refundsDto.Id = refund.Id.ToString();
                     refundsDto.CreateTime = refund.CreatedAt.Value.DateTime;
-                    refundsDto.RefundOrderDetails = new List<OrderDetailDTO>();
                     refundsDto.RefundOrderDetails = GetOrderDetailsFromRefunds(sfOrder, refund);
 
                     refundsDTOs.Add(refundsDto);
@@ -871,7 +853,7 @@ namespace DordeTor
                 iposOrderDetailDto.RowDiscountValue = iposOrderDetailDto.OrderDetailDiscounts.Sum(x => x.DiscountValue);
                 // Uses the refunded quantity. For example, refunding 1 of 3 items at 19.99 gives
                 // 19.99, minus the full discount allocated to the original line.
-                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(refundLineItem.LineItem.Price.Value * refundLineItem.Quantity.Value), 2) - iposOrderDetailDto.RowDiscountValue;
+                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round(refundLineItem.LineItem.Price.Value * refundLineItem.Quantity.Value, 2) - iposOrderDetailDto.RowDiscountValue;
                 iposOrderDetailDto.Notes = sfOrder.Note;
 
                 iposOrderDetailsDto.Add(iposOrderDetailDto);
@@ -955,8 +937,6 @@ namespace DordeTor
 
         private async Task ExportFidelityPoints()
         {
-            CustomerService customerService = new CustomerService(shpapURL, shpapApiKey);
-
             DateTime ts = GetTimestamp(IOManager.ApiEntity.FidelityPoints);
 
             LogHelper.LogInfo($"Start exporting Fidelity Points from '{ts}' ");
@@ -1300,8 +1280,7 @@ namespace DordeTor
             // Configuration Environment can be to store the locationId or to store the name of the warehouse.
             LocationService locationService = new LocationService(shpapURL, shpapApiKey);
             var result = await locationService.ListAsync();
-            ShopifySharp.Location locations = result.Items.FirstOrDefault();
-            return locations;
+            return result.Items.FirstOrDefault();
         }
 
         /// <summary>
@@ -1353,8 +1332,6 @@ namespace DordeTor
 
         private async Task<Product> CreateOrUpdateShopifyProduct(Products product, ProductService productService)
         {
-            ProductVariantService productVariantService = new ProductVariantService(shpapURL, shpapApiKey);
-
             long shopifyVariantId;
 
             Product sfProduct = null;
@@ -1580,7 +1557,7 @@ namespace DordeTor
                 long shopifyGiftCardId;
 
                 //GiftCard already exists, we only need to sync GiftCardAdjustment
-                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
+                if (TryGetExternalKey<long>(voucher.VoucherCode, ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
                 {
                     await SyncGiftCardAdjustment(voucher, giftCardAdjustmentService, shopifyGiftCardId);
                 }
