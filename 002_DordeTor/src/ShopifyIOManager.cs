@@ -62,8 +62,8 @@ namespace DordeTor
             shpapGiftCard = Convert.ToInt32(Program.Config.GetConnectionString("shpapGiftCard"));
             shpapVoucherGeneratorId = Convert.ToInt32(voucherGeneratorId);
             // The retry policy applies to every ShopifySharp service created afterwards, in this
-            // class and elsewhere in the process.
-            ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true)); //this is a shopity wrapper configuring it to retry on 429 requests;
+            // class and elsewhere in the process. It retries requests the shop refuses with 429.
+            ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true));
         }
 
         /// <summary>
@@ -622,8 +622,7 @@ namespace DordeTor
             }
             bool auth;
 
-            // A metafield whose Value is null would make ToString fail here.
-            // GetMetafieldValueAsString checks for that case, and this method does not.
+            // A metafield whose Value is null makes ToString throw here.
             if (bool.TryParse(metafield.Value.ToString(), out auth))
             {
                 return auth;
@@ -1493,7 +1492,8 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// Main Export Method, for now only the vouchers are parsed
+        /// Pushes IPOS vouchers changed in the last 100 days to Shopify gift cards, then books the
+        /// Shopify gift card adjustments back as IPOS voucher movements.
         /// </summary>
         private async Task SyncVouchers()
         {
@@ -1670,9 +1670,8 @@ namespace DordeTor
 
 
         /// <summary>
-        /// For testing
+        /// Lists the gift cards; used by TEST-CONNECTION to check that the shop answers.
         /// </summary>
-        /// <returns></returns>
         private async Task<List<GiftCard>> ListGiftCards()
         {
             GiftCardService service = new GiftCardService(shpapURL, shpapApiKey);
