@@ -40,10 +40,10 @@ namespace DordeTor
             mirodorUsername = Program.Config.GetConnectionString("mirodorUsername");
             mirodorPassword = Program.Config.GetConnectionString("mirodorPassword");
             mirodorSecurityToken = Program.Config.GetConnectionString("mirodorSecurityToken");
-            CreateWebClient();
+            CreateHttpClient();
         }
 
-        private void CreateWebClient()
+        private void CreateHttpClient()
         {
             var httpHandler = new HttpClientHandler();
             httpClient = new HttpClient(httpHandler);
@@ -149,13 +149,13 @@ namespace DordeTor
             var done = true;
             do
             {
-                using var request1 = new HttpRequestMessage(HttpMethod.Get, query);
-                request1.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
-                var task1 = httpClient.SendAsync(request1);
-                var response1 = task1.Result;
-                var content1 = response1.Content.ReadAsStringAsync().Result;
-                if (!response1.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response1.StatusCode} Content: {content1}");
-                var clusterDetailsList = JsonConvert.DeserializeObject<ContactClusterDetailsList>(content1);
+                using var detailsRequest = new HttpRequestMessage(HttpMethod.Get, query);
+                detailsRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
+                var task1 = httpClient.SendAsync(detailsRequest);
+                var detailsResponse = task1.Result;
+                var detailsContent = detailsResponse.Content.ReadAsStringAsync().Result;
+                if (!detailsResponse.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {detailsResponse.StatusCode} Content: {detailsContent}");
+                var clusterDetailsList = JsonConvert.DeserializeObject<ContactClusterDetailsList>(detailsContent);
                 done = clusterDetailsList.done;
                 foreach (var beltelorClusterDetail in clusterDetailsList.records)
                 {
@@ -247,9 +247,9 @@ namespace DordeTor
                     var upsertResult = upsertResults[i];
                     if (!upsertResults[i].success)
                     {
-                        var query = JsonConvert.SerializeObject(upsertRequest.records[i]);
+                        var recordJson = JsonConvert.SerializeObject(upsertRequest.records[i]);
                         var errors = JsonConvert.SerializeObject(upsertResult.errors);
-                        throw new Exception("Upsert failed for the record " + query + ". Errors: " + errors);
+                        throw new Exception("Upsert failed for the record " + recordJson + ". Errors: " + errors);
                     }
                 }
             }
@@ -498,7 +498,7 @@ namespace DordeTor
             var posProductSubfamilies = GetProductSubfamilies();
             LogHelper.LogInfo($"{posProductSubfamilies.Count} product subfamilies to export");
 
-            var ProductSubfamilyRecords = new List<ProductSubfamilyRecord>();
+            var productSubfamilyRecords = new List<ProductSubfamilyRecord>();
             foreach (var p in posProductSubfamilies)
             {
                 var row = new ProductSubfamilyRecord
@@ -510,13 +510,13 @@ namespace DordeTor
                     BELTELOR_ProductFamilyId__c = p.ProductFamilyId.ProductFamilyId,
                     BELTELOR_IsEnabled__c = p.IsEnabled
                 };
-                ProductSubfamilyRecords.Add(row);
+                productSubfamilyRecords.Add(row);
             }
 
             const int MAX_BATCH_RECORDS = 100;
             var total = 0;
 
-            foreach (var batch in ProductSubfamilyRecords.ChunkBy(MAX_BATCH_RECORDS))
+            foreach (var batch in productSubfamilyRecords.ChunkBy(MAX_BATCH_RECORDS))
             {
                 var upsertRequest = new UpsertListRequest
                 {
@@ -525,7 +525,7 @@ namespace DordeTor
                 };
                 UpsertEntities("SottoCategoria_Merceologica__c", "BELTELOR_ProductSubfamilyId__c", upsertRequest);
                 total += batch.Count;
-                LogHelper.LogInfo($"{total} / {ProductSubfamilyRecords.Count} Product Subfamilies exported");
+                LogHelper.LogInfo($"{total} / {productSubfamilyRecords.Count} Product Subfamilies exported");
             }
             LogHelper.LogInfo("Finished exporting Product Subfamilies");
         }
