@@ -345,9 +345,6 @@ namespace DordeTor
 
             foreach (var posReceipt in posReceipts)
             {
-                // This lookup result is not used when building the record.
-                var fidelityCard = posReceipt.FidelityCardId != null ? unitOfWork.GetObjectByKey<FidelityCards>(posReceipt.FidelityCardId) : null;
-
                 var receiptRecord = new TransactionRecord
                 {
                     attributes = new TransactionAttributes(),
