@@ -31,7 +31,7 @@ namespace DordeTor
 
         private Token token;
 
-        public SalesforceIOManager(string connectionString) : base(connectionString, "MIRODOR", null)
+        public SalesforceIOManager(string connectionString) : base(connectionString, Models.ApiEntitySource.MIRODOR.ToString(), null)
         {
             mirodorOauthRoot2URL = Program.Config.GetConnectionString("mirodorOauthRoot2URL");
             mirodorServiceRootURL = Program.Config.GetConnectionString("mirodorServiceRootURL");
