@@ -99,8 +99,7 @@ namespace DordeTor
 
             using var request = new HttpRequestMessage(HttpMethod.Get, query);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
-            var task = httpClient.SendAsync(request);
-            var response = task.Result;
+            var response = httpClient.SendAsync(request).Result;
             var content = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response.StatusCode} Content: {content}");
             var clusterList = JsonConvert.DeserializeObject<ContactClusterList>(content);
@@ -151,8 +150,7 @@ namespace DordeTor
             {
                 using var detailsRequest = new HttpRequestMessage(HttpMethod.Get, query);
                 detailsRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
-                var task1 = httpClient.SendAsync(detailsRequest);
-                var detailsResponse = task1.Result;
+                var detailsResponse = httpClient.SendAsync(detailsRequest).Result;
                 var detailsContent = detailsResponse.Content.ReadAsStringAsync().Result;
                 if (!detailsResponse.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {detailsResponse.StatusCode} Content: {detailsContent}");
                 var clusterDetailsList = JsonConvert.DeserializeObject<ContactClusterDetailsList>(detailsContent);
@@ -214,12 +212,10 @@ namespace DordeTor
             // reserved URL characters in them would alter the query string.
             var apiRequestText = $"{mirodorOauthRoot2URL}/token?client_id={mirodorClientId}&client_secret={mirodorClientSecret}&username={mirodorUsername}&grant_type=password&password={HttpUtility.UrlEncode(mirodorPassword)}{HttpUtility.UrlEncode(mirodorSecurityToken)}";
 
-            var task = httpClient.PostAsync(apiRequestText, null);
-            var response = task.Result;
+            var response = httpClient.PostAsync(apiRequestText, null).Result;
             var content = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode) throw new Exception($"Authentication failed. Cannot get Token, the server responded: {content} ReasonPhrase: {response.ReasonPhrase}");
-            var token = JsonConvert.DeserializeObject<Token>(content);
-            return token;
+            return JsonConvert.DeserializeObject<Token>(content);
         }
 
         private void UpsertEntities(string entityType, string entityKeyFieldName, UpsertListRequest upsertRequest)
@@ -234,8 +230,7 @@ namespace DordeTor
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
                 request.Content = new StringContent(jsonString, Encoding.UTF8, "application/json");
-                var responseTask = httpClient.SendAsync(request);
-                var response = responseTask.Result;
+                var response = httpClient.SendAsync(request).Result;
                 var content = response.Content.ReadAsStringAsync().Result;
                 if (!response.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response.StatusCode} Content: {content}");
                 var upsertResults = JsonConvert.DeserializeObject<UpsertRecordResult[]>(content);
@@ -245,7 +240,7 @@ namespace DordeTor
                 for (int i = 0; i < upsertResults.Length; i++)
                 {
                     var upsertResult = upsertResults[i];
-                    if (!upsertResults[i].success)
+                    if (!upsertResult.success)
                     {
                         var recordJson = JsonConvert.SerializeObject(upsertRequest.records[i]);
                         var errors = JsonConvert.SerializeObject(upsertResult.errors);
@@ -351,7 +346,7 @@ namespace DordeTor
                     BELTELOR_RecepitId__c = posReceipt.ReceiptId.ToString(),
                     BELTELOR_StoreId__c = posReceipt.StoreId.StoreId,
                     BELTELOR_CashRegister__c = posReceipt.CashRegister,
-                    BELTELOR_FidelityCardId__c = ((Guid?) posReceipt.FidelityCardId)?.ToString(),
+                    BELTELOR_FidelityCardId__c = posReceipt.FidelityCardId?.ToString(),
                     BELTELOR_CashierUserName__c = posReceipt.CashierUserId?.UserName,
                     BELTELOR_InvoiceNumber__c = posReceipt.InvoiceNumber,
                     BELTELOR_InvoiceDate__c = posReceipt.InvoiceDate,
@@ -404,7 +399,7 @@ namespace DordeTor
 
                 posReceiptsExported += 1;
 
-                double percentD = 100 * ((double)posReceiptsExported / (double)posReceipts.Count);
+                double percentD = 100 * ((double)posReceiptsExported / posReceipts.Count);
                 if (posReceiptsExported % 5 == 0 || posReceiptsExported == posReceipts.Count) LogHelper.LogInfo($"{posReceiptsExported} / {posReceipts.Count} exported ({(int)percentD}%)");
 
                 // Receipts are ordered by Day, so when the day changes every earlier day has been
@@ -491,7 +486,6 @@ namespace DordeTor
         private void ExportProductSubcategories()
         {
             LogHelper.LogInfo("Start exporting Product Subfamilies");
-            var startExport = DateTime.Now;
             var posProductSubfamilies = GetProductSubfamilies();
             LogHelper.LogInfo($"{posProductSubfamilies.Count} product subfamilies to export");
 
@@ -532,7 +526,6 @@ namespace DordeTor
             try
             {
                 LogHelper.LogInfo("Start exporting product families");
-                var startExport = DateTime.Now;
                 var posProductFamilies = GetProductFamilies();
                 LogHelper.LogInfo($"{posProductFamilies.Count} product families to export");
                 if (posProductFamilies.Count == 0) return;
@@ -627,10 +620,8 @@ namespace DordeTor
                 }
 
                 const int MAX_BATCH_RECORDS = 100;
-                var batches = productRecords.ChunkBy(MAX_BATCH_RECORDS);
-
                 var total = 0;
-                foreach (var batch in batches)
+                foreach (var batch in productRecords.ChunkBy(MAX_BATCH_RECORDS))
                 {
                     var upsertRequest = new UpsertListRequest
                     {
@@ -639,7 +630,7 @@ namespace DordeTor
                     };
                     UpsertEntities("Product2", "BELTELOR_ProductId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)productRecords.Count);
+                    var percentD = 100 * ((double)total / productRecords.Count);
                     LogHelper.LogInfo($"{total} / {productRecords.Count} Products exported ({(int)percentD}%)");
                 }
 
@@ -758,10 +749,8 @@ namespace DordeTor
                 }
 
                 const int MAX_BATCH_RECORDS = 100;
-                var batches = customersRecords.ChunkBy(MAX_BATCH_RECORDS);
-
                 var total = 0;
-                foreach (var batch in batches)
+                foreach (var batch in customersRecords.ChunkBy(MAX_BATCH_RECORDS))
                 {
                     var upsertRequest = new UpsertListRequest
                     {
@@ -772,7 +761,7 @@ namespace DordeTor
                     // account through the contact id.
                     UpsertEntities("Account", "BELTELOR_ContactId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)customersRecords.Count);
+                    var percentD = 100 * ((double)total / customersRecords.Count);
                     LogHelper.LogInfo($" {total} / {customersRecords.Count} Customer records exported ({(int)percentD}%)");
                 }
 
@@ -786,7 +775,7 @@ namespace DordeTor
                     };
                     UpsertEntities("Fidelity__c", "BELTELOR_FidelityCardId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)fidelityRecords.Count);
+                    var percentD = 100 * ((double)total / fidelityRecords.Count);
                     LogHelper.LogInfo($" {total} / {fidelityRecords.Count} Fidelity records exported ({(int)percentD}%)");
                 }
 
