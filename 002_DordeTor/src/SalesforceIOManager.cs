@@ -494,7 +494,7 @@ namespace DordeTor
             {
                 var row = new ProductSubfamilyRecord
                 {
-                    attributes = new ProductSubfamiliesAttributes(),
+                    attributes = new ProductSubfamilyAttributes(),
                     BELTELOR_ProductSubfamilyId__c = p.ProductSubfamilyId,
                     BELTELOR_SubFamCode__c = p.Code,
                     Name = p.Name,
@@ -734,7 +734,7 @@ namespace DordeTor
                         var fidelityCard = c.FidelityCardsCollection[0];
                         var fidelity = new FidelityRecord()
                         {
-                            attributes = new CustomerFidelitiesAttributes(),
+                            attributes = new FidelityAttributes(),
                             BELTELOR_ContactId__c = fidelityCard.ContactId.ContactId.ToString(),
                             BELTELOR_FidelityCardId__c = fidelityCard.ContactId.ContactId.ToString(),
                             BELTELOR_CardBarcode__c = fidelityCard.CardBarcode,

@@ -2,7 +2,7 @@ using System;
 
 namespace DordeTor.Bridavio_Salesforce.Models
 {
-    public class CustomerFidelitiesAttributes
+    public class FidelityAttributes
     {
         public string type { get; } = "Fidelity__c";
     }
@@ -12,7 +12,7 @@ namespace DordeTor.Bridavio_Salesforce.Models
     /// </summary>
     public class FidelityRecord
     {
-        public CustomerFidelitiesAttributes attributes { get; set; }
+        public FidelityAttributes attributes { get; set; }
         public string BELTELOR_ContactId__c { get; set; }
         public string BELTELOR_FidelityCardId__c { get; set; }
         public string BELTELOR_CardBarcode__c { get; set; }

@@ -1,6 +1,6 @@
 namespace DordeTor.Bridavio_Salesforce.Models
 {
-    public class ProductSubfamiliesAttributes
+    public class ProductSubfamilyAttributes
     {
         public string type { get; } = "SottoCategoria_Merceologica__c";
     }
@@ -11,7 +11,7 @@ namespace DordeTor.Bridavio_Salesforce.Models
     /// </summary>
     public class ProductSubfamilyRecord
     {
-        public ProductSubfamiliesAttributes attributes { get; set; }
+        public ProductSubfamilyAttributes attributes { get; set; }
         public int BELTELOR_ProductSubfamilyId__c { get; set; }
         public string BELTELOR_SubFamCode__c { get; set; }
         public string Name { get; set; }
