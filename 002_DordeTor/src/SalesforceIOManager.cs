@@ -31,7 +31,7 @@ namespace DordeTor
 
         private Token token;
 
-        public SalesforceIOManager(string connectionString) : base(connectionString, "MIRODOR", null)
+        public SalesforceIOManager(string connectionString) : base(connectionString, Models.ApiEntitySource.MIRODOR.ToString(), null)
         {
             mirodorOauthRoot2URL = Program.Config.GetConnectionString("mirodorOauthRoot2URL");
             mirodorServiceRootURL = Program.Config.GetConnectionString("mirodorServiceRootURL");
@@ -40,10 +40,10 @@ namespace DordeTor
             mirodorUsername = Program.Config.GetConnectionString("mirodorUsername");
             mirodorPassword = Program.Config.GetConnectionString("mirodorPassword");
             mirodorSecurityToken = Program.Config.GetConnectionString("mirodorSecurityToken");
-            CreateWebClient();
+            CreateHttpClient();
         }
 
-        private void CreateWebClient()
+        private void CreateHttpClient()
         {
             var httpHandler = new HttpClientHandler();
             httpClient = new HttpClient(httpHandler);
@@ -99,8 +99,7 @@ namespace DordeTor
 
             using var request = new HttpRequestMessage(HttpMethod.Get, query);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
-            var task = httpClient.SendAsync(request);
-            var response = task.Result;
+            var response = httpClient.SendAsync(request).Result;
             var content = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response.StatusCode} Content: {content}");
             var clusterList = JsonConvert.DeserializeObject<ContactClusterList>(content);
@@ -149,13 +148,12 @@ namespace DordeTor
             var done = true;
             do
             {
-                using var request1 = new HttpRequestMessage(HttpMethod.Get, query);
-                request1.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
-                var task1 = httpClient.SendAsync(request1);
-                var response1 = task1.Result;
-                var content1 = response1.Content.ReadAsStringAsync().Result;
-                if (!response1.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response1.StatusCode} Content: {content1}");
-                var clusterDetailsList = JsonConvert.DeserializeObject<ContactClusterDetailsList>(content1);
+                using var detailsRequest = new HttpRequestMessage(HttpMethod.Get, query);
+                detailsRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
+                var detailsResponse = httpClient.SendAsync(detailsRequest).Result;
+                var detailsContent = detailsResponse.Content.ReadAsStringAsync().Result;
+                if (!detailsResponse.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {detailsResponse.StatusCode} Content: {detailsContent}");
+                var clusterDetailsList = JsonConvert.DeserializeObject<ContactClusterDetailsList>(detailsContent);
                 done = clusterDetailsList.done;
                 foreach (var beltelorClusterDetail in clusterDetailsList.records)
                 {
@@ -214,12 +212,10 @@ namespace DordeTor
             // reserved URL characters in them would alter the query string.
             var apiRequestText = $"{mirodorOauthRoot2URL}/token?client_id={mirodorClientId}&client_secret={mirodorClientSecret}&username={mirodorUsername}&grant_type=password&password={HttpUtility.UrlEncode(mirodorPassword)}{HttpUtility.UrlEncode(mirodorSecurityToken)}";
 
-            var task = httpClient.PostAsync(apiRequestText, null);
-            var response = task.Result;
+            var response = httpClient.PostAsync(apiRequestText, null).Result;
             var content = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode) throw new Exception($"Authentication failed. Cannot get Token, the server responded: {content} ReasonPhrase: {response.ReasonPhrase}");
-            var token = JsonConvert.DeserializeObject<Token>(content);
-            return token;
+            return JsonConvert.DeserializeObject<Token>(content);
         }
 
         private void UpsertEntities(string entityType, string entityKeyFieldName, UpsertListRequest upsertRequest)
@@ -234,8 +230,7 @@ namespace DordeTor
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.access_token);
                 request.Content = new StringContent(jsonString, Encoding.UTF8, "application/json");
-                var responseTask = httpClient.SendAsync(request);
-                var response = responseTask.Result;
+                var response = httpClient.SendAsync(request).Result;
                 var content = response.Content.ReadAsStringAsync().Result;
                 if (!response.IsSuccessStatusCode) throw new Exception($"Error: Received Status Code {response.StatusCode} Content: {content}");
                 var upsertResults = JsonConvert.DeserializeObject<UpsertRecordResult[]>(content);
@@ -245,11 +240,11 @@ namespace DordeTor
                 for (int i = 0; i < upsertResults.Length; i++)
                 {
                     var upsertResult = upsertResults[i];
-                    if (!upsertResults[i].success)
+                    if (!upsertResult.success)
                     {
-                        var query = JsonConvert.SerializeObject(upsertRequest.records[i]);
+                        var recordJson = JsonConvert.SerializeObject(upsertRequest.records[i]);
                         var errors = JsonConvert.SerializeObject(upsertResult.errors);
-                        throw new Exception("Upsert failed for the record " + query + ". Errors: " + errors);
+                        throw new Exception("Upsert failed for the record " + recordJson + ". Errors: " + errors);
                     }
                 }
             }
@@ -345,16 +340,13 @@ namespace DordeTor
 
             foreach (var posReceipt in posReceipts)
             {
-                // This lookup result is not used when building the record.
-                var fidelityCard = posReceipt.FidelityCardId != null ? unitOfWork.GetObjectByKey<FidelityCards>(posReceipt.FidelityCardId) : null;
-
                 var receiptRecord = new TransactionRecord
                 {
                     attributes = new TransactionAttributes(),
                     BELTELOR_RecepitId__c = posReceipt.ReceiptId.ToString(),
                     BELTELOR_StoreId__c = posReceipt.StoreId.StoreId,
                     BELTELOR_CashRegister__c = posReceipt.CashRegister,
-                    BELTELOR_FidelityCardId__c = ((Guid?) posReceipt.FidelityCardId)?.ToString(),
+                    BELTELOR_FidelityCardId__c = posReceipt.FidelityCardId?.ToString(),
                     BELTELOR_CashierUserName__c = posReceipt.CashierUserId?.UserName,
                     BELTELOR_InvoiceNumber__c = posReceipt.InvoiceNumber,
                     BELTELOR_InvoiceDate__c = posReceipt.InvoiceDate,
@@ -407,7 +399,7 @@ namespace DordeTor
 
                 posReceiptsExported += 1;
 
-                double percentD = 100 * ((double)posReceiptsExported / (double)posReceipts.Count);
+                double percentD = 100 * ((double)posReceiptsExported / posReceipts.Count);
                 if (posReceiptsExported % 5 == 0 || posReceiptsExported == posReceipts.Count) LogHelper.LogInfo($"{posReceiptsExported} / {posReceipts.Count} exported ({(int)percentD}%)");
 
                 // Receipts are ordered by Day, so when the day changes every earlier day has been
@@ -494,29 +486,28 @@ namespace DordeTor
         private void ExportProductSubcategories()
         {
             LogHelper.LogInfo("Start exporting Product Subfamilies");
-            var startExport = DateTime.Now;
             var posProductSubfamilies = GetProductSubfamilies();
             LogHelper.LogInfo($"{posProductSubfamilies.Count} product subfamilies to export");
 
-            var ProductSubfamilyRecords = new List<ProductSubfamilyRecord>();
+            var productSubfamilyRecords = new List<ProductSubfamilyRecord>();
             foreach (var p in posProductSubfamilies)
             {
                 var row = new ProductSubfamilyRecord
                 {
-                    attributes = new ProductSubfamiliesAttributes(),
+                    attributes = new ProductSubfamilyAttributes(),
                     BELTELOR_ProductSubfamilyId__c = p.ProductSubfamilyId,
                     BELTELOR_SubFamCode__c = p.Code,
                     Name = p.Name,
                     BELTELOR_ProductFamilyId__c = p.ProductFamilyId.ProductFamilyId,
                     BELTELOR_IsEnabled__c = p.IsEnabled
                 };
-                ProductSubfamilyRecords.Add(row);
+                productSubfamilyRecords.Add(row);
             }
 
             const int MAX_BATCH_RECORDS = 100;
             var total = 0;
 
-            foreach (var batch in ProductSubfamilyRecords.ChunkBy(MAX_BATCH_RECORDS))
+            foreach (var batch in productSubfamilyRecords.ChunkBy(MAX_BATCH_RECORDS))
             {
                 var upsertRequest = new UpsertListRequest
                 {
@@ -525,7 +516,7 @@ namespace DordeTor
                 };
                 UpsertEntities("SottoCategoria_Merceologica__c", "BELTELOR_ProductSubfamilyId__c", upsertRequest);
                 total += batch.Count;
-                LogHelper.LogInfo($"{total} / {ProductSubfamilyRecords.Count} Product Subfamilies exported");
+                LogHelper.LogInfo($"{total} / {productSubfamilyRecords.Count} Product Subfamilies exported");
             }
             LogHelper.LogInfo("Finished exporting Product Subfamilies");
         }
@@ -535,7 +526,6 @@ namespace DordeTor
             try
             {
                 LogHelper.LogInfo("Start exporting product families");
-                var startExport = DateTime.Now;
                 var posProductFamilies = GetProductFamilies();
                 LogHelper.LogInfo($"{posProductFamilies.Count} product families to export");
                 if (posProductFamilies.Count == 0) return;
@@ -630,10 +620,8 @@ namespace DordeTor
                 }
 
                 const int MAX_BATCH_RECORDS = 100;
-                var batches = productRecords.ChunkBy(MAX_BATCH_RECORDS);
-
                 var total = 0;
-                foreach (var batch in batches)
+                foreach (var batch in productRecords.ChunkBy(MAX_BATCH_RECORDS))
                 {
                     var upsertRequest = new UpsertListRequest
                     {
@@ -642,7 +630,7 @@ namespace DordeTor
                     };
                     UpsertEntities("Product2", "BELTELOR_ProductId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)productRecords.Count);
+                    var percentD = 100 * ((double)total / productRecords.Count);
                     LogHelper.LogInfo($"{total} / {productRecords.Count} Products exported ({(int)percentD}%)");
                 }
 
@@ -746,7 +734,7 @@ namespace DordeTor
                         var fidelityCard = c.FidelityCardsCollection[0];
                         var fidelity = new FidelityRecord()
                         {
-                            attributes = new CustomerFidelitiesAttributes(),
+                            attributes = new FidelityAttributes(),
                             BELTELOR_ContactId__c = fidelityCard.ContactId.ContactId.ToString(),
                             BELTELOR_FidelityCardId__c = fidelityCard.ContactId.ContactId.ToString(),
                             BELTELOR_CardBarcode__c = fidelityCard.CardBarcode,
@@ -761,10 +749,8 @@ namespace DordeTor
                 }
 
                 const int MAX_BATCH_RECORDS = 100;
-                var batches = customersRecords.ChunkBy(MAX_BATCH_RECORDS);
-
                 var total = 0;
-                foreach (var batch in batches)
+                foreach (var batch in customersRecords.ChunkBy(MAX_BATCH_RECORDS))
                 {
                     var upsertRequest = new UpsertListRequest
                     {
@@ -775,7 +761,7 @@ namespace DordeTor
                     // account through the contact id.
                     UpsertEntities("Account", "BELTELOR_ContactId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)customersRecords.Count);
+                    var percentD = 100 * ((double)total / customersRecords.Count);
                     LogHelper.LogInfo($" {total} / {customersRecords.Count} Customer records exported ({(int)percentD}%)");
                 }
 
@@ -789,7 +775,7 @@ namespace DordeTor
                     };
                     UpsertEntities("Fidelity__c", "BELTELOR_FidelityCardId__c", upsertRequest);
                     total += batch.Count;
-                    var percentD = 100 * ((double)total / (double)fidelityRecords.Count);
+                    var percentD = 100 * ((double)total / fidelityRecords.Count);
                     LogHelper.LogInfo($" {total} / {fidelityRecords.Count} Fidelity records exported ({(int)percentD}%)");
                 }
 

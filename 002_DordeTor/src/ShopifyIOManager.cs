@@ -62,8 +62,8 @@ namespace DordeTor
             shpapGiftCard = Convert.ToInt32(Program.Config.GetConnectionString("shpapGiftCard"));
             shpapVoucherGeneratorId = Convert.ToInt32(voucherGeneratorId);
             // The retry policy applies to every ShopifySharp service created afterwards, in this
-            // class and elsewhere in the process.
-            ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true)); //this is a shopity wrapper configuring it to retry on 429 requests;
+            // class and elsewhere in the process. It retries requests the shop refuses with 429.
+            ShopifyService.SetGlobalExecutionPolicy(new RetryExecutionPolicy(true));
         }
 
         /// <summary>
@@ -147,9 +147,6 @@ namespace DordeTor
         {
             OrderService orderService = new OrderService(shpapURL, shpapApiKey);
 
-
-            MetaFieldService metaFieldService = new MetaFieldService(shpapURL, shpapApiKey);
-
             LogHelper.LogDebug($"Download from Shopify order with the id {shopifyOrderId} ");
             Order sfOrder = await orderService.GetAsync(shopifyOrderId);
             OrderDTO iposOrder = ConvertToOrderDTO(sfOrder);
@@ -160,19 +157,13 @@ namespace DordeTor
         private async Task ImportOrders()
         {
 
-
-            MetaFieldService metaFieldService = new MetaFieldService(shpapURL, shpapApiKey);
-
-
-
             // Orders are selected by creation time from the stored timestamp, with any status.
             // Updates to older orders are not fetched by this query. The start time is stored once
             // every order is saved, so a failed order and orders created during the run are read
             // again by the next run.
             DateTime startOfImport = DateTime.Now;
             DateTime ts = GetTimestamp(IOManager.ApiEntity.Orders);
-            OrderService orderService = new OrderService(shpapURL, shpapApiKey);
-            IEnumerable<Order> sfOrders = await GetOrdersUpdatedAfter(ts);
+            IEnumerable<Order> sfOrders = await GetOrdersCreatedAfter(ts);
 
             foreach (Order sfOrder in sfOrders)
             {
@@ -237,7 +228,7 @@ namespace DordeTor
 
 
 
-        private async Task<IEnumerable<Order>> GetOrdersUpdatedAfter(DateTime ts)
+        private async Task<IEnumerable<Order>> GetOrdersCreatedAfter(DateTime ts)
         {
             OrderService service = new OrderService(shpapURL, shpapApiKey);
             var filter = new OrderListFilter { CreatedAtMin = ts, Status = "any" };
@@ -277,19 +268,19 @@ namespace DordeTor
         {
             if (customerDTO.FidelityCard.CardBarcode != null)
             {
-                Contacts existingFC = GetContactByFidelityCardBarcode(customerDTO.FidelityCard.CardBarcode);
+                Contacts existingContact = GetContactByFidelityCardBarcode(customerDTO.FidelityCard.CardBarcode);
                 // A barcode is kept only if that card already exists in the database. If the card
                 // has no email, it is claimed by this customer and committed at once. If it has a
                 // different email (compared trimmed and case-insensitively), the barcode is
                 // dropped so the card is not linked to a second person.
-                if (existingFC != null)  //se la carta è nella base dati ma non è associata alla stessa mail
+                if (existingContact != null)  //se la carta è nella base dati ma non è associata alla stessa mail
                 {
-                    if (string.IsNullOrEmpty(existingFC.Email))
+                    if (string.IsNullOrEmpty(existingContact.Email))
                     {
-                        existingFC.Email = customerDTO.Email;
+                        existingContact.Email = customerDTO.Email;
                         unitOfWork.CommitChanges();
                     }
-                    else if (existingFC.Email.Trim().ToLower() != customerDTO.Email.Trim().ToLower())
+                    else if (existingContact.Email.Trim().ToLower() != customerDTO.Email.Trim().ToLower())
                     {
                         customerDTO.FidelityCard.CardBarcode = null;
                     }
@@ -301,11 +292,7 @@ namespace DordeTor
                     customerDTO.FidelityCard.CardBarcode = null;
                 }
             }
-            customerDTO = SaveCustomerInDb(customerDTO);
-
-
-
-            return customerDTO;
+            return SaveCustomerInDb(customerDTO);
         }
 
         private async Task UpdateCustomerMetaFields(string cardBarcode, long customerId, MetaFieldService metaFieldService, string email)
@@ -338,16 +325,16 @@ namespace DordeTor
 
 
                 //Points Timestamp
-                MetaField points_timestamp = metafields.Items.FirstOrDefault(mf => mf.Key == META_loyalty_points_updated_at_time);
-                if (points_timestamp != null)
+                MetaField pointsTimestamp = metafields.Items.FirstOrDefault(mf => mf.Key == META_loyalty_points_updated_at_time);
+                if (pointsTimestamp != null)
                 {
                     // The stored value is written with the invariant culture in
                     // UpdateFidelityPointsUpdatedAtMetaField. It therefore takes the form
                     // month/day/year hours:minutes:seconds, and parsing with the same culture
                     // reads it back unambiguously.
-                    var time = DateTime.Parse((string)points_timestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
+                    var time = DateTime.Parse((string)pointsTimestamp.Value, System.Globalization.CultureInfo.InvariantCulture);
                     // Stamped again when more than 5 minutes have passed in all.
-                    if (points_timestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
+                    if (pointsTimestamp == null || (DateTime.Now.Subtract(time).TotalMinutes > 5))
                     {
                         await UpdateFidelityPointsUpdatedAtMetaField(customerId, metaFieldService);
                     }
@@ -428,7 +415,7 @@ namespace DordeTor
                 // the code that ConvertToCustomerDTO reads back as the customer's store.
                 if (contact.CreateStoreId.Code != null && !metafields.Items.Where(mf => mf.Key == META_store_code && mf.Value.ToString() == contact.CreateStoreId.Code).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
+                    await UpdateStoreCodeMetafields(contact.CreateStoreId.Code, customerId, metaFieldService, META_store_code);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
@@ -436,13 +423,13 @@ namespace DordeTor
                 // AuthMarketingNotifications, which ConvertToCustomerDTO reads them back into.
                 if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_sms && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
+                    await UpdateStoreCodeMetafields(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_sms);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
                 if (contact.AuthMarketingNotifications != null && !metafields.Items.Where(mf => mf.Key == META_auth_marketing_notifications_email && mf.Value.ToString() == contact.AuthMarketingNotifications.ToString()).Any())
                 {
-                    await UpdateStoreCodeMetafileds(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
+                    await UpdateStoreCodeMetafields(contact.AuthMarketingNotifications.ToString(), customerId, metaFieldService, META_auth_marketing_notifications_email);
                     LogHelper.LogDebug($"StoreCode for the customer has been update to '" + DateTime.Now.ToString() + "' update ");
                 }
 
@@ -467,7 +454,7 @@ namespace DordeTor
             await metaFieldService.CreateAsync(newMetafield, customerId, "customers");
         }
 
-        private static async Task UpdateStoreCodeMetafileds(string storeCode, long customerId, MetaFieldService metaFieldService, string key)
+        private static async Task UpdateStoreCodeMetafields(string storeCode, long customerId, MetaFieldService metaFieldService, string key)
         {
             var newMetafield = new MetaField
             {
@@ -614,11 +601,11 @@ namespace DordeTor
         }
         private string GetMetafieldValueAsString(string key, ListResult<MetaField> customerMetafields)
         {
-            MetaField mfDate = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
-            if (mfDate == null) { return null; }
-            if (mfDate.Value == null) { return null; }
+            MetaField metafield = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
+            if (metafield == null) { return null; }
+            if (metafield.Value == null) { return null; }
 
-            return mfDate.Value.ToString();
+            return metafield.Value.ToString();
         }
 
         /// <summary>
@@ -628,16 +615,15 @@ namespace DordeTor
         private bool? GetMetafieldValueAsBool(string key, ListResult<MetaField> customerMetafields)
         {
 
-            MetaField mfMarketing = customerMetafields.Items.FirstOrDefault(mfMarketing => mfMarketing.Key == key);
-            if (mfMarketing == null)
+            MetaField metafield = customerMetafields.Items.FirstOrDefault(mf => mf.Key == key);
+            if (metafield == null)
             {
                 return null;
             }
             bool auth;
 
-            // A metafield whose Value is null would make ToString fail here.
-            // GetMetafieldValueAsString checks for that case, and this method does not.
-            if (bool.TryParse(mfMarketing.Value.ToString(), out auth))
+            // A metafield whose Value is null makes ToString throw here.
+            if (bool.TryParse(metafield.Value.ToString(), out auth))
             {
                 return auth;
             }
@@ -652,10 +638,6 @@ namespace DordeTor
         /// </summary>
         private OrderDTO ConvertToOrderDTO(Order sfOrder)
         {
-            ProductVariantService variantService = new ProductVariantService(shpapURL, shpapApiKey);
-
-            List<PaymentDTO> payments = new List<PaymentDTO>();
-
             OrderDTO orderDto = new OrderDTO();
             orderDto.ExternalId = sfOrder.Id.ToString();
             // The Shopify order id serves both as the external id and as the barcode.
@@ -729,7 +711,6 @@ namespace DordeTor
                     RefundsDTO refundsDto = new RefundsDTO();
                     refundsDto.Id = refund.Id.ToString();
                     refundsDto.CreateTime = refund.CreatedAt.Value.DateTime;
-                    refundsDto.RefundOrderDetails = new List<OrderDetailDTO>();
                     refundsDto.RefundOrderDetails = GetOrderDetailsFromRefunds(sfOrder, refund);
 
                     refundsDTOs.Add(refundsDto);
@@ -754,18 +735,18 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromLineItems(Order sfOrder, IEnumerable<LineItem> lineItems)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            foreach (LineItem lineItems1 in lineItems)
+            foreach (LineItem lineItem in lineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
                 // The row number is the line's position in the order, starting at 1.
-                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.Id) + 1;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
                 #region Manage GiftCard
 
                 // The variant id is translated to an internal style through the SHPAP-Styles key
                 // map written by MapStyles or MapProduct.
-                var styleId = GetInternalKey<int>(lineItems1.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
+                var styleId = GetInternalKey<int>(lineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
                 iposOrderDetailDto.StyleId = styleId;
                 // A line counts as a gift card only when its mapped style equals shpapGiftCard.
                 if (iposOrderDetailDto.StyleId == shpapGiftCard)
@@ -776,11 +757,11 @@ namespace DordeTor
                 #endregion
                 iposOrderDetailDto.StyleCode = null;
                 iposOrderDetailDto.ProductCode = null;
-                iposOrderDetailDto.ProductName = lineItems1.Name.ToString();
-                iposOrderDetailDto.Quantity = lineItems1.Quantity.Value;
-                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItems1.Price.Value;
+                iposOrderDetailDto.ProductName = lineItem.Name.ToString();
+                iposOrderDetailDto.Quantity = lineItem.Quantity.Value;
+                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItem.Price.Value;
                 // Lines without tax get a zero rate and value.
-                if (lineItems1.TaxLines.Count() == 0)
+                if (lineItem.TaxLines.Count() == 0)
                 {
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = decimal.Zero;
@@ -790,7 +771,7 @@ namespace DordeTor
                 {
                     // Only the first tax line is used. Additional tax lines on the same item are
                     // ignored.
-                    TaxLine tl = lineItems1.TaxLines.First();
+                    TaxLine tl = lineItem.TaxLines.First();
 
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = tl.Rate.GetValueOrDefault();
@@ -800,7 +781,7 @@ namespace DordeTor
                 // Every discount allocation becomes a separate discount row with cause code "-4".
                 // The amount is converted with the invariant culture so a dot decimal separator is
                 // read correctly.
-                iposOrderDetailDto.OrderDetailDiscounts = lineItems1.DiscountAllocations
+                iposOrderDetailDto.OrderDetailDiscounts = lineItem.DiscountAllocations
                     .Select(da => new OrderDetailDiscountsDTO { DiscountCauseCode = "-4", DiscountValue = Convert.ToDecimal(da.Amount, System.Globalization.CultureInfo.InvariantCulture) })
                     .ToList();
 
@@ -808,7 +789,7 @@ namespace DordeTor
                 // The net row value is price times quantity rounded to 2 decimals, minus the
                 // summed discounts. For example, 19.99 × 3 = 59.97, and with 5.00 of discounts the
                 // result is 54.97.
-                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItems1.Price.Value * lineItems1.Quantity), 2) - iposOrderDetailDto.RowDiscountValue;
+                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItem.Price.Value * lineItem.Quantity), 2) - iposOrderDetailDto.RowDiscountValue;
                 iposOrderDetailDto.Notes = sfOrder.Note;
 
                 iposOrderDetailsDto.Add(iposOrderDetailDto);
@@ -837,19 +818,19 @@ namespace DordeTor
         public List<OrderDetailDTO> GetOrderDetailsFromRefunds(Order sfOrder, Refund refund)
         {
             List<OrderDetailDTO> iposOrderDetailsDto = new List<OrderDetailDTO>();
-            foreach (RefundLineItem lineItems1 in refund.RefundLineItems)
+            foreach (RefundLineItem refundLineItem in refund.RefundLineItems)
             {
                 OrderDetailDTO iposOrderDetailDto = new OrderDetailDTO();
-                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == lineItems1.LineItem.Id) + 1;
+                iposOrderDetailDto.RowNumber = sfOrder.LineItems.ToList().FindIndex(x => x.Id == refundLineItem.LineItem.Id) + 1;
                 iposOrderDetailDto.Barcode = null;
 
-                var styleId = GetInternalKey<int>(lineItems1.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
+                var styleId = GetInternalKey<int>(refundLineItem.LineItem.VariantId.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Styles.ToString());
                 iposOrderDetailDto.StyleId = styleId;
                 iposOrderDetailDto.StyleCode = null;
                 iposOrderDetailDto.ProductCode = null;
-                iposOrderDetailDto.Quantity = lineItems1.Quantity.Value;
-                iposOrderDetailDto.GrossUnitValueVatIncluded = lineItems1.LineItem.Price.Value;
-                if (lineItems1.LineItem.TaxLines.Count() == 0)
+                iposOrderDetailDto.Quantity = refundLineItem.Quantity.Value;
+                iposOrderDetailDto.GrossUnitValueVatIncluded = refundLineItem.LineItem.Price.Value;
+                if (refundLineItem.LineItem.TaxLines.Count() == 0)
                 {
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = decimal.Zero;
@@ -857,21 +838,21 @@ namespace DordeTor
                 }
                 else
                 {
-                    TaxLine tl = lineItems1.LineItem.TaxLines.First();
+                    TaxLine tl = refundLineItem.LineItem.TaxLines.First();
 
                     iposOrderDetailDto.VatCode = null;
                     iposOrderDetailDto.VatRate = tl.Rate.GetValueOrDefault();
                     iposOrderDetailDto.VatValue = tl.Price.GetValueOrDefault();
                 }
 
-                iposOrderDetailDto.OrderDetailDiscounts = lineItems1.LineItem.DiscountAllocations
+                iposOrderDetailDto.OrderDetailDiscounts = refundLineItem.LineItem.DiscountAllocations
                     .Select(da => new OrderDetailDiscountsDTO { DiscountCauseCode = "-4", DiscountValue = Convert.ToDecimal(da.Amount, System.Globalization.CultureInfo.InvariantCulture) })
                     .ToList();
 
                 iposOrderDetailDto.RowDiscountValue = iposOrderDetailDto.OrderDetailDiscounts.Sum(x => x.DiscountValue);
                 // Uses the refunded quantity. For example, refunding 1 of 3 items at 19.99 gives
                 // 19.99, minus the full discount allocated to the original line.
-                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round((decimal)(lineItems1.LineItem.Price.Value * lineItems1.Quantity.Value), 2) - iposOrderDetailDto.RowDiscountValue;
+                iposOrderDetailDto.NetRowValueVatIncluded = Math.Round(refundLineItem.LineItem.Price.Value * refundLineItem.Quantity.Value, 2) - iposOrderDetailDto.RowDiscountValue;
                 iposOrderDetailDto.Notes = sfOrder.Note;
 
                 iposOrderDetailsDto.Add(iposOrderDetailDto);
@@ -955,8 +936,6 @@ namespace DordeTor
 
         private async Task ExportFidelityPoints()
         {
-            CustomerService customerService = new CustomerService(shpapURL, shpapApiKey);
-
             DateTime ts = GetTimestamp(IOManager.ApiEntity.FidelityPoints);
 
             LogHelper.LogInfo($"Start exporting Fidelity Points from '{ts}' ");
@@ -1181,9 +1160,9 @@ namespace DordeTor
                 // Convert.ToInt32 throws if shpapStoreId is not numeric.
                 int storeId = Convert.ToInt32(shpapStoreId);
 
-                ShopifySharp.Location locations = await ExportLocations();
+                ShopifySharp.Location location = await GetStockLocation();
 
-                LogHelper.LogInfo($"Start exporting Stocks from locationId : {locations.Id} ");
+                LogHelper.LogInfo($"Start exporting Stocks from locationId : {location.Id} ");
 
                 //StyleStock is a simple class that contains Style StyleId and  AvailableStockQuantity from the many to many relation HQTStoreProductStocks
                 List<StyleStock> styleList = await GetStyleStocks(storeId, ts);
@@ -1211,9 +1190,9 @@ namespace DordeTor
 
                     // GetVariant returns null when Shopify does not have the variant.
                     ProductVariant variant = await GetVariant(variantId);
-                    ListResult<InventoryLevel> invetoryLevels = await GetInvetoryLevel(variant.InventoryItemId.Value, location: locations.Id.Value);
+                    ListResult<InventoryLevel> inventoryLevels = await GetInventoryLevels(variant.InventoryItemId.Value, locationId: location.Id.Value);
 
-                    foreach (InventoryLevel iv in invetoryLevels.Items)
+                    foreach (InventoryLevel iv in inventoryLevels.Items)
                     {
                         // The IPOS quantity is written as the absolute available stock, replacing
                         // whatever Shopify held, not added as a delta.
@@ -1242,8 +1221,8 @@ namespace DordeTor
             {
                 LogHelper.LogDebug($"Get the variant from Shopify for the variantId  : {variantId}");
 
-                ProductVariantService cleint = new ProductVariantService(shpapURL, shpapApiKey);
-                return await cleint.GetAsync(variantId);
+                ProductVariantService variantService = new ProductVariantService(shpapURL, shpapApiKey);
+                return await variantService.GetAsync(variantId);
             }
             catch (Exception)
             {
@@ -1252,30 +1231,30 @@ namespace DordeTor
             }
         }
 
-        private async Task<ListResult<InventoryLevel>> GetInvetoryLevel(long inventoryItemId, long location)
+        private async Task<ListResult<InventoryLevel>> GetInventoryLevels(long inventoryItemId, long locationId)
         {
             InventoryLevelService service = new InventoryLevelService(shpapURL, shpapApiKey);
             LogHelper.LogDebug($"Get the invetoryLevel level from Shopify for the invetoryItemId  : {inventoryItemId}");
 
-            List<long> inventoryItemList = new List<long>() { inventoryItemId };
-            List<long> location1 = new List<long>() { location };
+            List<long> inventoryItemIds = new List<long>() { inventoryItemId };
+            List<long> locationIds = new List<long>() { locationId };
 
-            var l = new InventoryLevelListFilter()
+            var filter = new InventoryLevelListFilter()
             {
-                InventoryItemIds = inventoryItemList,
-                LocationIds = location1
+                InventoryItemIds = inventoryItemIds,
+                LocationIds = locationIds
 
 
             };
 
-            var result = await service.ListAsync(l);
+            var result = await service.ListAsync(filter);
 
 
             // An empty result throws, so a variant not stocked at the location ends the whole
             // stock export through the outer catch.
             if (result.Items.Any())
             { return result; }
-            else throw new Exception($"No invetoryLevel level fin at this inventoryItemId{inventoryItemId} and this location {location} ");
+            else throw new Exception($"No invetoryLevel level fin at this inventoryItemId{inventoryItemId} and this location {locationId} ");
 
 
 
@@ -1293,15 +1272,14 @@ namespace DordeTor
         /// <summary>
         /// The first location returned by Shopify is used as the single stock location.
         /// </summary>
-        private async Task<ShopifySharp.Location> ExportLocations()
+        private async Task<ShopifySharp.Location> GetStockLocation()
         {
             //we only have one "main" Location Id in Shopify
             // this can be replaced by a service that gets the location of the warehouse store. 
             // Configuration Environment can be to store the locationId or to store the name of the warehouse.
             LocationService locationService = new LocationService(shpapURL, shpapApiKey);
             var result = await locationService.ListAsync();
-            ShopifySharp.Location locations = result.Items.FirstOrDefault();
-            return locations;
+            return result.Items.FirstOrDefault();
         }
 
         /// <summary>
@@ -1353,8 +1331,6 @@ namespace DordeTor
 
         private async Task<Product> CreateOrUpdateShopifyProduct(Products product, ProductService productService)
         {
-            ProductVariantService productVariantService = new ProductVariantService(shpapURL, shpapApiKey);
-
             long shopifyVariantId;
 
             Product sfProduct = null;
@@ -1454,21 +1430,21 @@ namespace DordeTor
                 if (isNewVariant)
                 {
 
-                    List<ProductVariant> l = new List<ProductVariant>();
+                    List<ProductVariant> variants = new List<ProductVariant>();
                     // The variant list is copied and extended because the product's collection may
                     // be read-only or null.
                     if (sfProduct.Variants != null)
                     {
-                        l = sfProduct.Variants.ToList<ProductVariant>();
-                        l.Add(variant);
+                        variants = sfProduct.Variants.ToList<ProductVariant>();
+                        variants.Add(variant);
                     }
 
                     else
                     {
-                        l.Add(variant);
+                        variants.Add(variant);
                     }
 
-                    sfProduct.Variants = l;
+                    sfProduct.Variants = variants;
 
                 }
             }
@@ -1516,7 +1492,8 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// Main Export Method, for now only the vouchers are parsed
+        /// Pushes IPOS vouchers changed in the last 100 days to Shopify gift cards, then books the
+        /// Shopify gift card adjustments back as IPOS voucher movements.
         /// </summary>
         private async Task SyncVouchers()
         {
@@ -1568,8 +1545,8 @@ namespace DordeTor
                     throw new Exception("The voucher " + giftCard.Code + " does not exist in IPOS. All vouchers should have been first created in IPOS and exported to Shopify.");
                 }
 
-                IEnumerable<GiftCardAdjustment> giftCardListAdjustment = await giftCardAdjustmentService.ListAsync((long)giftCard.Id);
-                CreateVoucherMovement(voucher, giftCardListAdjustment, ApiEntity.GiftCardAdjustment);
+                IEnumerable<GiftCardAdjustment> adjustments = await giftCardAdjustmentService.ListAsync((long)giftCard.Id);
+                CreateVoucherMovement(voucher, adjustments, ApiEntity.GiftCardAdjustment);
             }
         }
 
@@ -1580,7 +1557,7 @@ namespace DordeTor
                 long shopifyGiftCardId;
 
                 //GiftCard already exists, we only need to sync GiftCardAdjustment
-                if (TryGetExternalKey<long>(voucher.VoucherCode.ToString(), ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
+                if (TryGetExternalKey<long>(voucher.VoucherCode, ApiEntitySource.SHPAP.ToString() + "-" + ApiEntity.Vouchers.ToString(), out shopifyGiftCardId))
                 {
                     await SyncGiftCardAdjustment(voucher, giftCardAdjustmentService, shopifyGiftCardId);
                 }
@@ -1619,10 +1596,10 @@ namespace DordeTor
             }
         }
 
-        public void CreateVoucherMovement(Vouchers voucher, IEnumerable<GiftCardAdjustment> giftCardListAdjustment, ApiEntity apiEntity)
+        public void CreateVoucherMovement(Vouchers voucher, IEnumerable<GiftCardAdjustment> adjustments, ApiEntity apiEntity)
         {
             //this method actually does the work of iteratig a list of movements in shopify and converting them into IPOS VoucherMovements 
-            foreach (GiftCardAdjustment adjustment in giftCardListAdjustment)
+            foreach (GiftCardAdjustment adjustment in adjustments)
             {
                 
                 string internalKey;
@@ -1693,9 +1670,8 @@ namespace DordeTor
 
 
         /// <summary>
-        /// For testing
+        /// Lists the gift cards; used by TEST-CONNECTION to check that the shop answers.
         /// </summary>
-        /// <returns></returns>
         private async Task<List<GiftCard>> ListGiftCards()
         {
             GiftCardService service = new GiftCardService(shpapURL, shpapApiKey);
