@@ -54,10 +54,7 @@ namespace DordeTor.Models
     /// </summary>
     public class ReceiptDiscount
     {
-        /// <summary>
-        /// The property name keeps its spelling.
-        /// </summary>
-        public Guid ReceiptDiscoutId { get; set; }
+        public Guid ReceiptDiscountId { get; set; }
         public int DiscountCauseId { get; set; }
         public string DiscountCauseCode { get; set; }
         public decimal DiscountValue { get; set; }
