@@ -16,10 +16,7 @@ namespace DordeTor.Models
         public decimal VatRate { get; set; }
         public string ProductCode { get; set; }
         public decimal Quantity { get; set; }
-        /// <summary>
-        /// The property name keeps its spelling.
-        /// </summary>
-        public decimal GrosUnitPriceVatIncluded { get; set; }
+        public decimal GrossUnitPriceVatIncluded { get; set; }
         public decimal NetUnitPriceVatIncluded { get; set; }
         public decimal NetUnitPriceVatExcluded { get; set; }
         public decimal UnitDiscountValue { get; set; }
