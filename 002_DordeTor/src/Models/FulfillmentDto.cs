@@ -11,7 +11,7 @@ namespace DordeTor.Models
         public string Id { get; set; }
         public DateTime CreateTime { get; set; }
         /// <summary>
-        /// Null until assigned. The property name keeps its spelling.
+        /// Null until assigned.
         /// </summary>
         public List<OrderDetailDTO> FulfillementOrderDetails { get; set; }
     }

@@ -52,7 +52,7 @@ namespace DordeTor.Models
         public string TrackingNumber { get; set; }
         public int SaleState { get; set; }
         /// <summary>
-        /// The property name keeps its spelling. Null when no voucher generator applies.
+        /// Null when no voucher generator applies.
         /// </summary>
         public int? VouhcerGeneratorId { get; set; }
 

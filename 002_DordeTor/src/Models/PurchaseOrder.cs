@@ -19,9 +19,6 @@ namespace DordeTor.Models
     public class PurchaseOrder
     {
         
-        /// <summary>
-        /// The property name keeps this exact casing, and serializers may match on it.
-        /// </summary>
         public Guid PurchaseOrderID { get; set; }
         public int OrderNumber { get; set; }
         public DateTime OrderDate { get; set; }
