@@ -8,14 +8,8 @@ namespace DordeTor.Models
     /// </summary>
     public class OrderDetailDTO
     {
-        /// <summary>
-        /// A short, so row numbers are limited to 32767.
-        /// </summary>
         public int RowNumber { get; set; }
         public string RowType { get; set; }
-        /// <summary>
-        /// Nullable, while StyleCode is not, so a row can carry the code without an id.
-        /// </summary>
         public int? StyleId { get; set; }
         public string StyleCode { get; set; }
         public string Barcode { get; set; }

@@ -30,9 +30,6 @@ namespace DordeTor.Models
         public string Name { get; set; }
     }
 
-    /// <summary>
-    /// This class has no IProductAttribute, unlike the slots around it.
-    /// </summary>
     public class ProductAttribute4
     {
         public string ExternalId { get; set; }
