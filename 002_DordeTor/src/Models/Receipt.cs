@@ -1,7 +1,6 @@
 using DordeTor.Interfaces;
 using System;
 using System.Collections.Generic;
-using static DordeTor.Models.ReceiptRow;
 
 namespace DordeTor.Models
 {
@@ -103,9 +102,6 @@ namespace DordeTor.Models
         public string ProductFamilyCode { get; set; }
         public string ProductSubfamilyCode { get; set; }
 
-        /// <summary>
-        /// A nested type, brought into scope in this file by the using static directive.
-        /// </summary>
         public class ReceiptDiscountRow
         {
             public Guid ReceiptDiscountRowId { get; set; }
