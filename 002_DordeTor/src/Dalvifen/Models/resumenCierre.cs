@@ -21,7 +21,7 @@ namespace DordeTor.Dalvifen.Models
         public override string ToString()
         {
             var stringBuilder = new StringBuilder();
-            // Append line with cabecera and detalle
+            // Header and main body on one line
             stringBuilder.AppendLine(cabeceraTransaccion?.ToString() + "|" +  cuerpoPrincipal?.ToString());
 
             // Throws if lineasDeAgregacions is null; a null header or body only leaves that side

@@ -24,7 +24,7 @@ namespace DordeTor.Dalvifen.Models
         public override string ToString()
         {
             var stringBuilder = new StringBuilder();
-            // Append line with cabecera and detalle
+            // Header and main body on one line
             stringBuilder.AppendLine(cabeceraTransaccion?.ToString() + "|" + cuerpoPrincipal?.ToString());
 
             // None of the three lists may be null, or the loops throw. The line order is fixed:
