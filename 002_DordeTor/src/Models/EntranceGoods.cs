@@ -34,9 +34,6 @@ namespace DordeTor.Models
         public int RowIndex { get; set; }
         public string Barcode { get; set; }
         public string LotNumber { get; set; }
-        /// <summary>
-        /// Decimal, unlike the integer quantity in Stock.
-        /// </summary>
         public decimal ArrivedQuantity { get; set; }
     }
 }

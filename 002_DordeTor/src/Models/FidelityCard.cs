@@ -8,9 +8,6 @@ namespace DordeTor.Models
     /// </summary>
     public class FidelityCard
     {
-        /// <summary>
-        /// Held as a string, while other models hold contact ids as Guid.
-        /// </summary>
         public string ContactId { get; set; }
         public int FidelityCardTypeId { get; set; }
         public string CardBarcode { get; set; }

@@ -91,10 +91,6 @@ namespace DordeTor.Models
         public decimal RowDiscountValue { get; set; }
         public decimal NetRowValueVatIncluded { get; set; }
         public string VatCode { get; set; }
-        /// <summary>
-        /// A float here, while other models hold the VAT rate as decimal. Converting between them
-        /// can add rounding error.
-        /// </summary>
         public float VatRate { get; set; }
         public decimal NetUnitValueVatExcluded { get; set; }
         public string Notes { get; set; }

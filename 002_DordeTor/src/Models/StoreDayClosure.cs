@@ -30,9 +30,6 @@ namespace DordeTor.Models
         public char DocumentType { get; set; }
         public int VatId { get; set; }
         public string VatCode { get; set; }
-        /// <summary>
-        /// A float, like ReceiptRow.VatRate and unlike the decimal in ReceiptVat.
-        /// </summary>
         public float VatRate { get; set; }
         public decimal VatValue { get; set; }
         public decimal ValueVatExcluded { get; set; }

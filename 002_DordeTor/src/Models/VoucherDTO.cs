@@ -12,9 +12,6 @@ namespace DordeTor.Models
         public int VoucherGeneratorId { get; set; }
         public string VoucherCode { get; set; }
         public int PromotionsId { get; set; }
-        /// <summary>
-        /// A string here, while other models hold StoreId as an int.
-        /// </summary>
         public string StoreId { get; set; }
         public int CashRegister { get; set; }
         public decimal DiscountValue { get; set; }
