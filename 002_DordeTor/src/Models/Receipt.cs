@@ -1,7 +1,6 @@
 using DordeTor.Interfaces;
 using System;
 using System.Collections.Generic;
-using static DordeTor.Models.ReceiptRow;
 
 namespace DordeTor.Models
 {
@@ -54,10 +53,7 @@ namespace DordeTor.Models
     /// </summary>
     public class ReceiptDiscount
     {
-        /// <summary>
-        /// The property name keeps its spelling.
-        /// </summary>
-        public Guid ReceiptDiscoutId { get; set; }
+        public Guid ReceiptDiscountId { get; set; }
         public int DiscountCauseId { get; set; }
         public string DiscountCauseCode { get; set; }
         public decimal DiscountValue { get; set; }
@@ -95,10 +91,6 @@ namespace DordeTor.Models
         public decimal RowDiscountValue { get; set; }
         public decimal NetRowValueVatIncluded { get; set; }
         public string VatCode { get; set; }
-        /// <summary>
-        /// A float here, while other models hold the VAT rate as decimal. Converting between them
-        /// can add rounding error.
-        /// </summary>
         public float VatRate { get; set; }
         public decimal NetUnitValueVatExcluded { get; set; }
         public string Notes { get; set; }
@@ -106,9 +98,6 @@ namespace DordeTor.Models
         public string ProductFamilyCode { get; set; }
         public string ProductSubfamilyCode { get; set; }
 
-        /// <summary>
-        /// A nested type, brought into scope in this file by the using static directive.
-        /// </summary>
         public class ReceiptDiscountRow
         {
             public Guid ReceiptDiscountRowId { get; set; }
