@@ -1492,7 +1492,7 @@ namespace DordeTor
         }
 
         /// <summary>
-        /// Pushes IPOS vouchers changed in the last 100 days to Shopify gift cards, then books the
+        /// Pushes IPOS vouchers activated in the last 100 days to Shopify gift cards, then books the
         /// Shopify gift card adjustments back as IPOS voucher movements.
         /// </summary>
         private async Task SyncVouchers()
